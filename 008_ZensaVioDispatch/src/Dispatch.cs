@@ -11,6 +11,9 @@ public sealed record RunwayEnd(string Ident, int HeadingTrue, bool Approx, int? 
     public double? SlopePct => ElevationFt is { } a && OppositeElevationFt is { } b && LengthFt is { } len && len > 0
         ? Math.Round((b - a) * 100.0 / len, 1)
         : null;
+
+    /// <summary>Both thresholds are placed, so the runway can be drawn end to end.</summary>
+    public bool HasEnds => Lat is not null && Lon is not null && OppositeLat is not null && OppositeLon is not null;
 }
 
 /// <summary>Runway summary: both ends with their elevations, length, surface, slope and true headings.</summary>

@@ -107,7 +107,7 @@ public static class SimBrief
     if (read.Plan is not null) return (read.Plan, null, body);
     // A 400 with no readable error in the body means the username has no plan; a body that gave
     // its own reason keeps that reason.
-    string? markedError = res.StatusCode == HttpStatusCode.BadRequest && read.Error is null ? "SimBrief has no plan for that username." : read.Error;
+    string? markedError = res.StatusCode == HttpStatusCode.BadRequest && read.Error?.StartsWith("SimBrief says") != true ? "SimBrief has no plan for that username." : read.Error;
     // On failure the raw body is not returned.
     return (null, markedError ?? $"SimBrief answered {(int)res.StatusCode}.", "");
   }
