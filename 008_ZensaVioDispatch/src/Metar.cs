@@ -179,7 +179,7 @@ public static class Metar
         "NSC" => "no significant cloud",
         "SKC" or "CLR" => "sky clear",
         "NCD" => "no cloud detected",
-        _ => (l.Cover == "VV" ? "vertical visibility" : Sky[Array.IndexOf(Covers, l.Cover)].ToLowerInvariant())
+        _ => l.Cover switch { "FEW" => "few", "SCT" => "scattered", "BKN" => "broken", "OVC" => "overcast", _ => "vertical visibility" }
              + (l.BaseFt is { } b ? " " + b.ToString("#,0", CultureInfo.InvariantCulture) + " ft" : "")
              + (l.Kind is { } k ? " " + k : ""),
     };
