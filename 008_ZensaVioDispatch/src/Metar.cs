@@ -131,7 +131,7 @@ public static class Metar
         parts.Add(visibility.Length > 0 ? "visibility " + visibility : "");
         parts.Add(weather.Count > 0 ? condition.ToLowerInvariant() : "");
         parts.Add(cavok ? "no cloud below 5,000 ft" : string.Join(", ", clouds.Select(LayerText)));
-        parts.Add(temp is { } tc ? $"{tc}°C" + (dew is { } dc ? $", dew point {dc}°C" : "") : "");
+        parts.Add(temp is { } tc ? FormattableString.Invariant($"{tc}°C") + (dew is { } dc ? FormattableString.Invariant($", dew point {dc}°C") : "") : "");
         parts.Add(qnh is { } q ? $"QNH {q}" : "");
         var summary = Capital(string.Join(", ", parts.Where(s => s.Length > 0)));
         if (category.Length > 0) summary += (summary.Length > 0 ? " - " : "") + category;
