@@ -597,6 +597,23 @@ public sealed class TriggerStore
         }
     }
 
+    /// <summary>When a routine last ran all its steps on its own, not as a test: null until one has.</summary>
+    public static DateTime? LastRun { get; private set; }
+
+    /// <summary>Notes that a routine ran all its steps on its own, at <paramref name="at"/>.</summary>
+    public static void Tick(DateTime at) => LastRun = at;
+
+    /// <summary>
+    /// What to tell the pilot when a test of <paramref name="t"/> ended: nothing when it ran to its
+    /// end, otherwise that it stopped, why, and that what its steps had already done stays done.
+    /// </summary>
+    public static string? Left(Trigger t, string ended) => ended.Length == 0 ? null
+        : $"stopped before the end of its {t.Steps.Count} step{(t.Steps.Count == 1 ? "" : "s")} ({ended}); what it had already done stays done";
+
+    /// <summary>What a copy of a routine is called before <see cref="FreeName"/> makes it unique: its
+    /// name cut to leave room for " copy" within the 60 characters a name may have.</summary>
+    public static string CopyName(string name) => Trim(name, 55, "Routine") + " copy";
+
     /// <summary>What a routine is called in a complaint about it, made up when it has no name.</summary>
     internal static string Who(Trigger t) => t.Name.Length > 0 ? Trim(t.Name, 60, "A routine")! : "A routine";
 
