@@ -98,6 +98,11 @@ namespace ZensaVio
 				GetIconFileTypeRet = ImageIcon;
 				return GetIconFileTypeRet;
 			}
+			catch (DllNotFoundException)
+			{
+				// No shell32 (Mono): the framework's own icon for the file stands in.
+				return Icon.ExtractAssociatedIcon(FileName).ToBitmap();
+			}
 			catch (Exception e)
 			{
 				MessageBox.Show(e.Message, "", MessageBoxButtons.OK, MessageBoxIcon.Error);
