@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZensaVio.Shared;
 
 namespace ZensaVio.Debrief;
 

@@ -145,7 +145,7 @@ public static class MedalFacts
         // crab = wind correction angle = heading vs track at touchdown
         if (lr.TrackTrue is { } trk) set("crab", Math.Abs(((lr.HeadingTrue - trk + 540) % 360) - 180));
         var wind = LandingScore.Wind(lr, rw);
-        if (wind is { } w) set("crosswind", w.xwd);
+        if (wind is { } w) set("crosswind", w.across);
         set("vis", lr.VisibilityM);
         // night-grade environment: sun below -0.833° at touchdown
         if (lr.SimUtc is { } sun && LandingScore.SunAltitude(lr.Lat, lr.Lon, sun) < -0.833)
