@@ -207,7 +207,7 @@ public sealed class Logbook
     // A runway lookup that fails leaves the flight unscored rather than out of the logbook.
     private static int? Score(FlightLog f)
     {
-        try { return LandingScore.Compute(f, Runways?.Invoke(f))?.Score; }
+        try { return LandingScore.Compute(f, Runways?.Invoke(f)!)?.Score; }
         catch { return null; }
     }
 
