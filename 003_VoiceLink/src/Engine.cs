@@ -42,6 +42,8 @@ public sealed class Engine : IDisposable
     public Settings Settings { get; private set; } = new();
     public VoiceLink.Speech.CommandSet Record { get; private set; } = new();
     public ProfileSet Profiles { get; private set; } = ProfileSet.Default();
+    /// <summary>The voice profiles, by id and name, for the routines' editor.</summary>
+    public IEnumerable<Profile> Voices => Profiles.Profiles;
     public Rejections Review { get; } = Rejections.Load();
     public string ModelPath { get; private set; } = "";
 

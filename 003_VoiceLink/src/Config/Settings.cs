@@ -172,6 +172,54 @@ public sealed class Settings
     /// </summary>
     public void Save() => SafeFile.Write(Path_, JsonSerializer.Serialize(this, Opts));
 
+    /// <summary>Settings in settings.json that no property here holds, kept so a save keeps them.</summary>
+    [JsonExtensionData] public Dictionary<string, JsonElement>? Extra { get; set; }
+
+    /// <summary>One setting of the saved settings.json by its name, as text; the fallback when it
+    /// is not there, is empty or the file does not read.</summary>
+    public static string Value(string key, string fallback = "")
+    {
+        if (!File.Exists(Path_)) return fallback;
+        try
+        {
+            using var doc = JsonDocument.Parse(SafeFile.ReadAllText(Path_));
+            foreach (var p in doc.RootElement.EnumerateObject())
+                if (p.Name.Equals(key, StringComparison.OrdinalIgnoreCase))
+                    return (p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() : p.Value.GetRawText()) is { Length: > 0 } v ? v : fallback;
+        }
+        catch (Exception ex) when (ex is IOException or JsonException) { }
+        return fallback;
+    }
+
+    /// <summary>
+    /// Sets one setting by its name in settings.json and saves: a value as JSON gives it
+    /// ("true", "0.8"), text for a text setting, and an empty value its default. A name no
+    /// property has is kept beside them. Returns what it is now, to show.
+    /// </summary>
+    public string SaveTo(string field, string value)
+    {
+        var prop = typeof(Settings).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+            .FirstOrDefault(p => p.CanWrite && p.Name != nameof(Extra) && (p.GetCustomAttributes(typeof(JsonPropertyNameAttribute), false)
+                .OfType<JsonPropertyNameAttribute>().FirstOrDefault()?.Name ?? p.Name).Equals(field, StringComparison.OrdinalIgnoreCase));
+        string shown = value;
+        if (prop is null)
+        {
+            Extra ??= new();
+            if (value.Length == 0) Extra.Remove(field);
+            else Extra[field] = JsonSerializer.SerializeToElement(value);
+        }
+        else
+        {
+            var v = value.Length == 0 ? prop.GetValue(new Settings())
+                  : prop.PropertyType == typeof(string) ? value
+                  : JsonSerializer.Deserialize(value, prop.PropertyType, Opts);
+            prop.SetValue(this, v);
+            shown = v as string ?? JsonSerializer.Serialize(v, prop.PropertyType, Opts);
+        }
+        Save();
+        return $"{field} is now {shown}";
+    }
+
     private static readonly JsonSerializerOptions Opts = new()
     {
         WriteIndented = true,

@@ -1,5 +1,4 @@
 using System.Speech.Synthesis;
-using VoiceLink.Grammar;
 
 namespace VoiceLink.Speech;
 
@@ -33,7 +32,7 @@ public sealed class PhraseTester : IDisposable
         // A fresh engine per check keeps one phrase's results from leaking into the next;
         // microphone -1 means all audio comes from Feed, and TailMs 0 adds no extra wait after the
         // flush.
-        using var engine = new VoskEngine(_modelPath, microphoneIndex: -1, watchdogMs: 500) { TailMs = 0 };
+        using var engine = new VoskEngine(_modelPath, deviceNumber: -1, preRollMs: 500) { TailMs = 0 };
         engine.LoadGrammar(set);
 
         PhraseCheck? verdict = null;

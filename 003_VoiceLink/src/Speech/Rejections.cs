@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using VoiceLink.Config;
-using VoiceLink.Grammar;
 
 namespace VoiceLink.Speech;
 

@@ -175,7 +175,7 @@ public sealed class SapiRecognizer : IDisposable
     private static string? CommandIdOf(RecognitionResult r)
     {
         // A "command" entry with a null value falls through to the root semantic value.
-        if (r.Semantics.TryGetValue("command", out var sv) && sv.Value is not null) return sv.Value.ToString();
+        if (((IDictionary<string, SemanticValue>)r.Semantics).TryGetValue("command", out var sv) && sv.Value is not null) return sv.Value.ToString();
         return r.Semantics.Value?.ToString();
     }
 
@@ -185,7 +185,7 @@ public sealed class SapiRecognizer : IDisposable
 
         // The verdict comes from Confidence.Decide; the command id is reported
         // whatever the verdict.
-        var verdict = Confidence.Decide(cmd, hasMatch: true, confidence: r.Confidence,
+        var verdict = Confidence.Decide(cmd, exact: true, confidence: r.Confidence,
                                         exactAt: ExactAt, acceptAt: AcceptAt, unsureAt: UnsureAt);
         return new Heard(r.Text, r.Confidence, verdict == "accepted" ? cmd : cmd, verdict, ms);
     }

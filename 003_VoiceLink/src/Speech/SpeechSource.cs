@@ -17,4 +17,13 @@ public enum SpeechSource
     Routine,
     Pause,
     Test,
+    // The App's names: the same kinds under the names its switches use, and its own.
+    Commands = ReadBack,
+    Answers = Answer,
+    Delivery = WingLink,
+    Routines = Routine,
+    CalloutZensaVio = Callout,
+    ScoreZensaVio = Landing,
+    Widget,
+    App,
 }
