@@ -8,7 +8,7 @@ namespace VoiceLink.Config;
 /// </summary>
 public static class Backups
 {
-    private const string Stamp = "yyyyMMdd-HHmmss";
+    private const string Stamp = "yyyyMMdd-HHmmss-fffffff";
 
     /// <summary>The files each copy takes from the folder.</summary>
     private static readonly string[] Files = { "settings.json", "profiles.json", "commands*.json" };
@@ -26,7 +26,7 @@ public static class Backups
         dir ??= Settings.Dir;
         var name = DateTime.Now.ToString(Stamp, CultureInfo.InvariantCulture) + "-" + reason;
         var to = Path.Combine(RootOf(dir), name);
-        // Two in the same second for the same reason get a number.
+        // Two taken at the same moment for the same reason get a number.
         for (var n = 2; Directory.Exists(to); n++) to = Path.Combine(RootOf(dir), name + "-" + n);
         Directory.CreateDirectory(to);
         var files = Directory.Exists(dir) ? Files.SelectMany(f => Directory.GetFiles(dir, f)).ToList() : new List<string>();
