@@ -6,12 +6,11 @@ using System.Text.Json;
 
 namespace Vosk;
 
-/// <summary>Stand-in: the library's switches. Logging is the only one VoskEngine sets.</summary>
+/// <summary>Stand-in: the library's switches. Logging is the only one VoskEngine sets, and the
+/// stand-in logs nothing.</summary>
 public static class Vosk
 {
-    public static int LogLevel { get; private set; }
-
-    public static void SetLogLevel(int level) => LogLevel = level;
+    public static void SetLogLevel(int level) { }
 }
 
 /// <summary>Stand-in: a speech model, named by its folder. It holds no model.</summary>
