@@ -1,8 +1,8 @@
 namespace ZensaVio.Group;
 
-using Challenges;                          // Rule, Band
-using HuntPlan;                            // Hunt
-using QuickCourse;                         // Point (QC-only, for the one shape)
+using static Challenges;                   // Rule, Band
+using static HuntPlan;                     // Hunt
+using static QuickCourse;                  // Point (QC-only, for the one shape)
 
 
 //

@@ -96,7 +96,7 @@ public sealed partial class GroupService : IDisposable
         // Reconnecting pilots are left out. You are always included, even when not in _pilots.
         List<string> names = _pilots.Where(p => !p.Reconnecting).Select(p => p.Name)
             .Append(you).Distinct().ToList();
-        return idx.Select(code => new AirportBoard(code, AirportRows(you, code), names.ToArray())).ToArray();
+        return idx.Select(code => new AirportBoard(code, AirportRows(you, code, "score"), AirportRows(you, code, "fpm"), names.ToArray())).ToArray();
     }
 
     private PilotGroupFacts[] PilotGroupFactsNow(string you)

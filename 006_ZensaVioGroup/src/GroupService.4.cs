@@ -162,7 +162,7 @@ public sealed partial class GroupService : IDisposable
                     // The code is copied before ClearGroup, which may reset _code; the copy then
                     // fills the rejoin box and the messages.
                     var code = _code;
-                    ClearGroup(fx, quiet: true);
+                    ClearGroup(fx, keepOwn: false);
                     _rejoinPinCode = code;
                     _pinNeeded = true;
                     _joinHint = $"Flight {code} needs its PIN to let you back in.";
@@ -173,7 +173,7 @@ public sealed partial class GroupService : IDisposable
                     fx.Log("warn", $"Could not get back into group {_code} after reconnecting ({reason}).");
                     // The code goes back into the join box.
                     var code = _code;
-                    ClearGroup(fx, quiet: true);
+                    ClearGroup(fx, keepOwn: false);
                     _rejoinPinCode = code;
                     _toast = $"You're out of flight {code}. Join is filled in: press Join flight to go back in";
                     fx.Later(() => fx.AppRaise(Ev.NicknameToast, new Dictionary<string, string> { ["message"] = $"You're out of flight {code}" }));
@@ -267,7 +267,7 @@ public sealed partial class GroupService : IDisposable
                 if (!LandingGap.Take(_landingCounted, name, Environment.TickCount64)) break;
                 // Airborne time outside 0..86400 s becomes null; inside it is rounded, so 61.6
                 // gives 62. A missing time falls back to now in round-trip format.
-                AddLanding(name, false, new GroupLanding(sink, Num(m, "g") ?? 0, Str(m, "icao") ?? "", Str(m, "at") ?? DateTime.UtcNow.ToString("o")) { Score = Score(m), AirborneS = Num(m, "airborneS") is { } ab && ab is >= 0 and <= 86400 ? (int?)Math.Round(ab) : null }, schedule: true);
+                AddLanding(name, false, new GroupLanding(sink, Num(m, "g") ?? 0, Str(m, "icao") ?? "", Str(m, "at") ?? DateTime.UtcNow.ToString("o")) { Score = Score(m), AirborneS = Num(m, "airborneS") is { } ab && ab is >= 0 and <= 86400 ? (int?)Math.Round(ab) : null });
                 fx.Changed = true;
                 break;
             }
@@ -433,7 +433,7 @@ public sealed partial class GroupService : IDisposable
                 break;
             }
             case "airport_coords":
-                MergeFixes(FixList(m, "airports"), resolve: false);
+                MergeFixes(FixList(m, "airports"), ownSim: false);
                 ResolveRoute();
                 fx.Changed = true;
                 break;
@@ -449,7 +449,7 @@ public sealed partial class GroupService : IDisposable
             case "flight_reset":
             {
                 var plan = StrList(m, "flightPlan");
-                MergeFixes(FixList(m, "resolvedAirports"), resolve: false);
+                MergeFixes(FixList(m, "resolvedAirports"), ownSim: false);
                 _path = PathList(m);
                 // With no plan in the message the current plan is set again, but the fixes and
                 // path are still replaced.
@@ -503,7 +503,7 @@ public sealed partial class GroupService : IDisposable
             case "leader_reconnected":
             {
                 var name = Str(m, "name");
-                ShowNotice(fx, $"{name ?? "The leader"} is back and leading again", color: "green");
+                ShowNotice(fx, $"{name ?? "The leader"} is back and leading again", "", "green", true);
                 if (name == null) break;
                 MarkBack(name);
                 SetLeader(name);
@@ -513,7 +513,7 @@ public sealed partial class GroupService : IDisposable
             case "new_leader":
             {
                 var name = Str(m, "name") ?? "";
-                ShowNotice(fx, $"{name} is now the leader", color: "cyan");
+                ShowNotice(fx, $"{name} is now the leader", "", "cyan", true);
                 var was = _leaderName;
                 // The old leader is removed only when nobody handed the lead over and they are
                 // already off the pilot list.
@@ -536,7 +536,7 @@ public sealed partial class GroupService : IDisposable
                 // Clearing this lets group_time be ignored again only because _isLeader is now
                 // set.
                 _restoringLeader = false; // explicit confirmation outranks the optimistic return
-                ShowNotice(fx, "You're now the leader", color: "green");
+                ShowNotice(fx, "You're now the leader", "", "green", true);
                 // A handed-over lead is remembered under this flight's code.
                 if (Bool(m, "handed") && _code != "" && _resumeToken != "") RememberLeaderKey(fx, _code, _resumeToken);
                 if (m.TryGetProperty("pilots", out _)) ReplacePilots(m);
@@ -557,7 +557,7 @@ public sealed partial class GroupService : IDisposable
                 {
                     fx.Log("warn", $"The rejoin to {_code} was refused for the name; join again when it is free.");
                     var code = _code;
-                    ClearGroup(fx, quiet: true);
+                    ClearGroup(fx, keepOwn: false);
                     _rejoinPinCode = code;
                     fx.Later(() => fx.AppRaise(Ev.RejoinNeedsName));
                 }

@@ -344,7 +344,7 @@ namespace ZensaVio.Group
                 _seriesLive = null;   // acting on the offer: the plain move above carries the route (its series tag with it, via Capture)
                 Send(new { type = "leave_group" });
                 fx.Log("info", $"Moving from {_code} into {to}'s live flight, the challenge leg carried across.");
-                ClearGroup(fx, autostart: false);   // keep the move; clear the old group's state
+                ClearGroup(fx, keepOwn: true);   // keep the move; clear the old group's state
                 StartMove(fx, CloseWaitMs);
                 ok = true;
             });
@@ -384,7 +384,7 @@ namespace ZensaVio.Group
             // Only a parked relay move that leaves this very code is carried out. Any other
             // dissolve is left to the caller.
             var mv = _move; if (mv == null || !mv.Relay || mv.From != _code) return false;
-            ClearGroup(fx, autostart: false);   // keep the move and the roster; clear the old group's flight state
+            ClearGroup(fx, keepOwn: true);   // keep the move and the roster; clear the old group's flight state
             _toast = "Moved to " + mv.To + ": the live flight closed while you were flying a leg, and your leg carries on there";
             // A cell we create waits CloseWaitMs, while a join waits only 2.5 s.
             StartMove(fx, mv.Create ? CloseWaitMs : 2500);

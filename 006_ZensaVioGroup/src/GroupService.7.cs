@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
-using static ZensaVio.Group.Landing;
 
 namespace ZensaVio.Group;
 
@@ -325,7 +324,7 @@ public sealed partial class GroupService : IDisposable
         public bool Reconnecting;
     }
 
-    private sealed class Fx
+    private sealed partial class Fx
     {
         public bool Changed;
         public bool Persist;
@@ -392,6 +391,4 @@ public sealed partial class GroupService : IDisposable
         public readonly Channel<string> Outbox = Channel.CreateUnbounded<string>(
             new UnboundedChannelOptions { SingleReader = true });
     }
-
-    private sealed partial record SoloStrip(string[] Names, double[] Positions, List<RoutePoint> Route, double Total);
 }

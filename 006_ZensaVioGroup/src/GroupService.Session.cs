@@ -107,29 +107,35 @@ namespace ZensaVio.Group
                     };
                     ChallengeScore mine = null;
                     if (challengeOn) _challengeMines.TryGetValue(_challenge.Id, out mine);
-                    state.ChallengeMine = mine;
-                    state.ChallengeMines = challengeOn ? _challengeMines.Values.Where(c => ChallengeHas(c.Id)).ToArray() : Array.Empty<ChallengeScore>();
-                    state.ChallengeAnswers = challengeOn ? _challengeAnswersView : NoAnswers;
-                    state.Airports = inGroup ? AirportBoards(you) : Array.Empty<AirportBoard>();
-                    state.MedalFacts = inGroup ? _medalFacts.Values.ToArray() : Array.Empty<MedalSet>();
-                    state.MedalRev = _medalRev;
-                    state.PilotFacts = inGroup ? PilotGroupFactsNow(you) : Array.Empty<PilotGroupFacts>();
-                    state.Standing = inGroup ? _standing : null;
-                    state.StandingOpen = StandingOpenNow;
-                    state.Series = challengeOn ? _challengeSeries : null;
-                    state.Teams = challengeOn && _challengeTeams != null ? _challengeTeams.ToArray() : Array.Empty<RelayTeams.Team>();
+                    state = state with
+                    {
+                        ChallengeMine = mine,
+                        ChallengeMines = challengeOn ? _challengeMines.Values.Where(c => ChallengeHas(c.Id)).ToArray() : Array.Empty<ChallengeScore>(),
+                        ChallengeAnswers = challengeOn ? _challengeAnswersView : NoAnswers,
+                        Airports = inGroup ? AirportBoards(you) : Array.Empty<AirportBoard>(),
+                        MedalFacts = inGroup ? _medalFacts.Values.ToArray() : Array.Empty<MedalSet>(),
+                        MedalRev = _medalRev,
+                        PilotFacts = inGroup ? PilotGroupFactsNow(you) : Array.Empty<PilotGroupFacts>(),
+                        Standing = inGroup ? _standing : null,
+                        StandingOpen = StandingOpenNow,
+                        Series = challengeOn ? _challengeSeries : null,
+                        Teams = challengeOn && _challengeTeams != null ? _challengeTeams.ToArray() : Array.Empty<RelayTeams.Team>(),
+                    };
                     RouteWaypoint[] strip;
                     if (!inGroup) strip = Array.Empty<RouteWaypoint>();
                     else if (_stripAll is { } sa) strip = sa.Item1.Select((n, i) => new RouteWaypoint(n, sa.Item2[i], false, sa.Item3[i])).ToArray();
                     else strip = _wpNames.Select((n, i) => new RouteWaypoint(n, i < _wpPos.Length ? _wpPos[i] : 0, false, true)).ToArray();
-                    state.Strip = strip;
-                    state.RaceGate = inGroup ? _raceGate?.Name : null;
-                    state.RaceOn = inGroup && _raceOn && _raceGate != null;
-                    state.RaceNext = inGroup ? _raceGate : null;
-                    state.NextPoint = inGroup ? _nextPoint : null;
-                    state.RaceAdmins = inGroup ? _raceAdmins.ToArray() : Array.Empty<string>();
-                    state.IsRaceAdmin = RaceAdminNow;
-                    state.RaceByMe = inGroup && OnTheFly(_challenge) && string.Equals(_challenge.By, you, StringComparison.OrdinalIgnoreCase);
+                    state = state with
+                    {
+                        Strip = strip,
+                        RaceGate = inGroup ? _raceGate?.Name : null,
+                        RaceOn = inGroup && _raceOn && _raceGate != null,
+                        RaceNext = inGroup ? _raceGate : null,
+                        NextPoint = inGroup ? _nextPoint : null,
+                        RaceAdmins = inGroup ? _raceAdmins.ToArray() : Array.Empty<string>(),
+                        IsRaceAdmin = RaceAdminNow,
+                        RaceByMe = inGroup && OnTheFly(_challenge) && string.Equals(_challenge.By, you, StringComparison.OrdinalIgnoreCase),
+                    };
                     return state;
                 }
             }
@@ -262,7 +268,7 @@ namespace ZensaVio.Group
         /// </summary>
         private void Run(Action<Fx> body)
         {
-            var fx = new Fx();
+            var fx = new Fx { Owner = this };
             try
             {
                 lock (_gate)
@@ -467,10 +473,10 @@ namespace ZensaVio.Group
             {
                 // Waypoint progress is kept only while the strip's names are unchanged; a
                 // different strip starts progress over.
-                if (!sp.Names.SequenceEqual(_wpNames)) _progress.Clear();   // a new strip has no history to resume
-                _wpNames = sp.Names; _wpPos = sp.At;
+                if (!sp.names.SequenceEqual(_wpNames)) _progress.Clear();   // a new strip has no history to resume
+                _wpNames = sp.names; _wpPos = sp.pos;
                 _stripAll = (sp.Item5, sp.Item6, sp.Item7);
-                _route = sp.All; _routeTotal = sp.Total;
+                _route = sp.route; _routeTotal = sp.total;
                 return;
             }
             _stripAll = null;

@@ -151,7 +151,7 @@ public sealed partial class GroupService : IDisposable
                 _codeHint = new CodeHint("A PIN is 4 digits", "error");
                 return;
             }
-            MergeFixes(extraAirports, persist: false);
+            MergeFixes(extraAirports);
             _path = CleanPath(route);
             SetPlan(plan);
             RequestUnresolved(fx);
@@ -193,7 +193,7 @@ public sealed partial class GroupService : IDisposable
             var plan = Validation.PlanCodes(flightPlan);
             if (plan.Count < 2) { fx.Log("warn", "Departure and arrival airports are required."); return; }
             if (RefuseOffline(fx, "the new route")) return;
-            MergeFixes(extraAirports, persist: false);
+            MergeFixes(extraAirports);
             _path = CleanPath(route);
             SetPlan(plan);
             RequestUnresolved(fx);
@@ -243,7 +243,7 @@ public sealed partial class GroupService : IDisposable
 
     private void ReplacePlan(GroupService.Fx fx, IReadOnlyList<string> plan, IReadOnlyList<AirportFix> extraAirports, IReadOnlyList<AirportFix> route)
     {
-        MergeFixes(extraAirports, persist: false);
+        MergeFixes(extraAirports);
         _path = CleanPath(route);
         SetPlan(plan.ToList());
         RequestUnresolved(fx);
@@ -355,17 +355,14 @@ public sealed partial class GroupService : IDisposable
     public void SetChallenge(ChallengeDef? c, IReadOnlyList<ChallengeDef>? legs = null, SeriesTag? series = null) => Run(fx =>
     {
         var was = _challenge;
-        _challenge = c;
-        _challengeLegs = legs is { Count: > 0 } ? legs.ToList() : null;
-        _challengeScores.Clear();
-        _challengeRevealed = null;
-        _seriesLive = c == null ? null : series?.Rep;
-        // A challenge with no elapsed time leaves _challengeAt alone.
-        if (c is { ElapsedSeconds: > 0 }) _challengeAt = Environment.TickCount64;   // the clock starts here
+        // The leader's card, legs and series go to the flight through the relay.
+        ChallengeAccept(fx, c, legs, series, null);
+        // Without a challenge set, _challengeAt is left alone.
+        if (_challenge != null) _challengeAt = Environment.TickCount64;   // the clock starts here
         fx.Changed = true;
         // ChallengeStarted only fires going from no challenge to one. Swapping one challenge for
         // another does not raise it again.
-        if (c != null && was == null) fx.Later(() => ChallengeStarted?.Invoke(c, series));
+        if (_challenge is { } set && was == null) fx.Later(() => ChallengeStarted?.Invoke(set, _challengeSeries));
     });
 
     /// <summary>
@@ -378,8 +375,10 @@ public sealed partial class GroupService : IDisposable
         Run(fx =>
         {
             if (_challenge == null) return;
-            _challengeScores.Clear();
-            _challengeRevealed = null;
+            var id = _challenge.Id;
+            ChallengeReload(fx);
+            // ChallengeReload gives a restarted card a new id; one it refused keeps its own.
+            if (_challenge.Id == id) return;
             _challengeAt = Environment.TickCount64;
             fx.Changed = true;
             fx.Later(() => ChallengeRestarted?.Invoke());

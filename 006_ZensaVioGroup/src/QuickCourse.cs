@@ -43,7 +43,7 @@ public static class QuickRally
     }
 
     public static ChallengeDef Def(string id, IReadOnlyList<QuickCourse.Point> course, int kt, long untilMs) =>
-        new(id, Name, "points", "rally", kt: RallyClock.ValidKt(kt) ? kt : 120, rules: Rules(), course: course, untilMs: untilMs);
+        new(id, Name, "points", "rally", "", "", Rules(), "", RallyKt: RallyClock.ValidKt(kt) ? kt : 120, Course: course, Until: untilMs);
 
     /// <summary>A course is required: a rally defined without gates cannot be flown, so this
     /// answers no.</summary>

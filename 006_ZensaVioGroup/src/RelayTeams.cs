@@ -1,5 +1,5 @@
 using System.Text.Json;
-using HuntPlan;
+using static ZensaVio.Group.HuntPlan;
 
 namespace ZensaVio.Group;
 
