@@ -262,7 +262,7 @@ public sealed partial class GroupService : IDisposable
             if (!_dev) Send(new Dictionary<string, object?>
             {
                 ["type"] = "challenge",
-                ["schema"] = QuickRally.Wire(_challenge),
+                ["challenge"] = QuickRally.Wire(_challenge),
                 ["legs"] = _challengeLegs.Select(QuickRally.Wire).ToArray(),
                 ["teams"] = RelayTeams.Payload(cast),
             });

@@ -32,12 +32,12 @@ public sealed partial class GroupService : IDisposable
                 Send(new
                 {
                     type = "challenge",
-                    name = QuickRally.Wire(_challenge!),
+                    challenge = QuickRally.Wire(_challenge!),
                     legs = _challengeLegs.Select(QuickRally.Wire).ToArray(),
                     series = sr,
                 });
             else
-                Send(new { type = "challenge", name = _challenge == null ? (object?)null : QuickRally.Wire(_challenge) });
+                Send(new { type = "challenge", challenge = _challenge == null ? (object?)null : QuickRally.Wire(_challenge) });
         }
         fx.Log("info", _challenge == null ? "No challenge for this flight."
             : _challengeLegs.Count > 0 ? $"Set a challenge for each of {_challengeLegs.Count} legs."
@@ -67,12 +67,12 @@ public sealed partial class GroupService : IDisposable
                 Send(new
                 {
                     type = "challenge",
-                    name = QuickRally.Wire(_challenge),
+                    challenge = QuickRally.Wire(_challenge),
                     legs = _challengeLegs.Select(QuickRally.Wire).ToArray(),
                     teams = TeamsPayload,
                 });
             else
-                Send(new { type = "challenge", name = QuickRally.Wire(_challenge) });
+                Send(new { type = "challenge", challenge = QuickRally.Wire(_challenge) });
         }
         fx.Log("info", $"Restarted the challenge \"{_challenge.Name}\": everyone's scores start again.");
         fx.Changed = true;

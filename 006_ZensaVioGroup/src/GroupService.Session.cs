@@ -29,7 +29,7 @@ namespace ZensaVio.Group
                 // Fixes are sent to the group only while in one; an empty code means no group.
                 if (_code != "")
                 {
-                    Send(new { type = "airport_coords", coords = added.Select(a => new { icao = a.Icao, lat = a.Lat, lon = a.Lon }).ToArray() });
+                    Send(new { type = "airport_coords", airports = added.Select(a => new { icao = a.Icao, lat = a.Lat, lon = a.Lon }).ToArray() });
                 }
                 // Re-resolving here lets the new fixes replace the even split with real positions.
                 ResolveRoute();     // the path re-resolves with the new fixes
