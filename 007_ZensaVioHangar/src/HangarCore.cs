@@ -36,7 +36,7 @@ public sealed record AdoptResult(
     IReadOnlyList<string>? Skipped = null);
 
 /// <summary>An add-on Adopt could not move, and why, in plain words you can put on a screen as is.</summary>
-public sealed record AdoptFailure(string Name, string Why, string Fix)
+public sealed record AdoptFailure(string Name, string Why, string Fix, string? Detail = null)
 {
     /// <summary>
     /// Why and Fix are joined as two sentences, so Why is expected to carry no trailing full stop;

@@ -24,7 +24,7 @@ public sealed partial class HangarService
     private HangarSettings _s = new();
     private IReadOnlyList<SimInstall> _sims = Array.Empty<SimInstall>();
     private Dictionary<string, Package> _library = new(StringComparer.OrdinalIgnoreCase);
-    private (int, int, string, List<ForSaleAirport>) _forSale = (-1, -1, "", new List<ForSaleAirport>());
+    private (int Version, int Airports, string Sim, List<ForSaleAirport> Result) _forSale = (-1, -1, "", new List<ForSaleAirport>());
     private List<Entry> _community = new();
     private Dictionary<string, string> _linked = new(StringComparer.OrdinalIgnoreCase);
     private string _otherSim = "";
@@ -35,7 +35,7 @@ public sealed partial class HangarService
     private readonly Dictionary<string, bool> _soundPending = new(StringComparer.Ordinal);
     /// <summary>What sits in the library's _sound_ai folder, set aside for MSFS: each is
     /// its add-on's folder name and when the set-aside was last written</summary>
-    private Dictionary<string, List<(string, long)>> _soundOff = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, List<(string Rel, long Size)>> _soundOff = new(StringComparer.OrdinalIgnoreCase);
     private string _moving = "";
     /// <summary>the names a plan asked for, kept while they are pending</summary>
     private readonly HashSet<string> _fromPlan = new(StringComparer.OrdinalIgnoreCase);
@@ -54,13 +54,13 @@ public sealed partial class HangarService
 
     public TimeSpan GoneGather { get; set; } = TimeSpan.FromSeconds(3);
     private readonly object _goneGate = new();
-    private readonly List<(string, string)> _gone = new();
+    private readonly List<(string Name, string Lost)> _gone = new();
     private readonly object _journalGate = new();
     private readonly Dictionary<string, string> _adoptConflicts = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _conflictGate = new();
-    private (PlacesData?, string, IReadOnlyDictionary<string, HandcraftedAirport>) _handcrafted
+    private (PlacesData? Places, string Sim, IReadOnlyDictionary<string, HandcraftedAirport> Result) _handcrafted
         = (null, "", new Dictionary<string, HandcraftedAirport>());
-    private (IReadOnlyDictionary<string, HandcraftedAirport>?, int, List<HandcraftedPin>) _handPins
+    private (IReadOnlyDictionary<string, HandcraftedAirport>? Src, int Count, List<HandcraftedPin> Pins) _handPins
         = (null, -1, new List<HandcraftedPin>());
 
     public HangarService(string settingsDir, Func<IReadOnlyList<SimInstall>> findSims,

@@ -109,13 +109,13 @@ public sealed partial class HangarService
         if (ownWasGroup) { Say("info", "a library sub-folder changed, so the library is read again"); Scan(); return 1; }
         if (lib2.Count + com2.Count == 0) return 0;
         // A linked library add-on whose folder just disappeared.
-        List<(string Name, string Title)> lost;
+        List<(string Name, string Folder)> lost;
         // Only an add-on that is linked into this sim or the other one counts as lost; an unlinked
         // add-on leaving the library is just an edit. Nothing is reported when the library folder
         // itself is gone, since then every entry would look lost at once.
         lock (_gate) lost = lib == "" || !Directory.Exists(lib) ? [] : lib2
             .Where(v => v.Package == null && _library.ContainsKey(v.Name) && (_linked.ContainsKey(v.Name) || _otherLinked.ContainsKey(v.Name)))
-            .Select(v => (v.Name, Title: _library[v.Name].Title is { Length: > 0 } t ? t : v.Name)).ToList();
+            .Select(v => (v.Name, _library[v.Name].Folder)).ToList();
         // A folder that is in the library again, somewhere else, is not gone.
         if (lost.Count > 0)
         {
@@ -451,7 +451,7 @@ public sealed partial class HangarService
         return null;
     }
 
-    public (int Changed, List<string> Skipped) ToggleMany(IEnumerable<string> names, bool on)
+    public (int Changed, List<string> Refused) ToggleMany(IEnumerable<string> names, bool on)
     {
         int changed = 0; var skipped = new List<string>();
         lock (_gate)
@@ -477,4 +477,19 @@ public sealed partial class HangarService
 
     /// <summary>Something other than our own link already sits in Community under that name, so a link would collide with it.</summary>
     private bool BlocksOn(string name) => _community.Any(e => e.Kind != Kind.OurLink && e.Name.Equals(name, StringComparison.OrdinalIgnoreCase) && MovedTo(e) == null);
+
+    /// <summary>Whether a sim's Community folder is somewhere inside the folder, which makes it the sim's and not a
+    /// library. Called under the lock.</summary>
+    private bool IsCopyLibrary(string path)
+        => path.Length > 0 && _sims.Any(s => s.Community.Length > 0 && !SamePath(Junction.Resolve(s.Community), Junction.Resolve(path))
+            && Inside(Junction.Resolve(s.Community), Junction.Resolve(path)));
+
+    /// <summary>Whether the folder is inside a sim's Community folder or one of the Official folders beside it.</summary>
+    private static bool IsNested(string path, string community)
+    {
+        if (community.Length == 0) return false;
+        var packages = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(community)) ?? community;
+        return new[] { community, Path.Combine(packages, "Official"), Path.Combine(packages, "Official2020"), Path.Combine(packages, "Official2024") }
+            .Any(f => Inside(Junction.Resolve(path), Junction.Resolve(f)));
+    }
 }

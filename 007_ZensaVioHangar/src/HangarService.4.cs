@@ -16,7 +16,7 @@ public sealed partial class HangarService
                 changed = true;
                 // Not for what is already in the sim or already waiting: Apply would put a link where one is already there.
                 if (!firstLook && !_linked.ContainsKey(name) && !_pending.ContainsKey(name)
-                    && !_community.Any(e => e.Kind != Kind.Airport && e.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+                    && !_community.Any(e => e.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
                 {
                     _pending[name] = true;
                     newOn.Add(name);
@@ -58,7 +58,7 @@ public sealed partial class HangarService
         var rel = id[(bar + 1)..];
         var p = SoundPackage(name);
         if (p != null && p.SoundAi.Any(s => s.Rel.Equals(rel, StringComparison.OrdinalIgnoreCase))) return true;
-        if (_soundOff.TryGetValue(name, out var paths) && paths.Any(s => s.File.Equals(rel, StringComparison.OrdinalIgnoreCase))) return false;
+        if (_soundOff.TryGetValue(name, out var paths) && paths.Any(s => s.Rel.Equals(rel, StringComparison.OrdinalIgnoreCase))) return false;
         return null;
     }
 
@@ -94,11 +94,11 @@ public sealed partial class HangarService
                 var id = SoundAi.Id(p.Name, rel);
                 if (!seen.Add(id)) continue;
                 bool loose = _soundOff.TryGetValue(p.Name, out var off)
-                    && off.Any(x => x.File.Equals(rel, StringComparison.OrdinalIgnoreCase));
+                    && off.Any(x => x.Rel.Equals(rel, StringComparison.OrdinalIgnoreCase));
                 bool on = !_soundPending.TryGetValue(id, out var w) || w;
                 rows.Add(new SoundAiRow(id, p.Name, p.Title, rel, size, on,
                     _soundPending.ContainsKey(id), SoundAi.IsJetway(rel),
-                    string.Join(" ", p.Airports.Select(a => a.Icao)), ThumbOf(p).Thumb,
+                    string.Join(" ", p.Airports.Select(a => a.Icao)), ThumbOf(p).Stamp,
                     loose, false));
             }
         // Sounds that are switched off, so the packages no longer list them.
@@ -111,7 +111,7 @@ public sealed partial class HangarService
                 bool on = _soundPending.TryGetValue(id, out var w) && w;
                 rows.Add(new SoundAiRow(id, name, p?.Title ?? name, rel, size, on, _soundPending.ContainsKey(id),
                     SoundAi.IsJetway(rel), p == null ? "" : string.Join(" ", p.Airports.Select(a => a.Icao)),
-                    p == null ? "" : ThumbOf(p).Thumb, false, p == null));
+                    p == null ? "" : ThumbOf(p).Stamp, false, p == null));
             }
         return rows.OrderBy(r => r.Jetway).ThenByDescending(r => r.Size).ToList();
     }
@@ -367,11 +367,11 @@ public sealed partial class HangarService
         {
             sim = CurrentSim();
             lib = _s.Library;
-            attachments = _community.Where(e => e.Kind == Kind.Folder && e.Exists && !e.IsLink
-                && !e.Package.SimAttached && e.RelatesTo.Length == 0 && !e.Name.Equals("Official", StringComparison.OrdinalIgnoreCase)).ToList();
+            attachments = _community.Where(e => e.Kind == Kind.Folder
+                && !e.Name.Equals("Official", StringComparison.OrdinalIgnoreCase)).ToList();
             if (only != null)
-                attachments = attachments.Where(e => e.Kind == Kind.Folder && e.Exists
-                    && only.Contains(e.Name, StringComparer.OrdinalIgnoreCase)).ToList();
+                attachments = attachments.Where(e =>
+                    only.Contains(e.Name, StringComparer.OrdinalIgnoreCase)).ToList();
             else if (!iniBuilds)
             {
                 // Clicking the panel sweep asks; "Move" on one row already said which and went on.
@@ -414,7 +414,7 @@ public sealed partial class HangarService
                 else
                 {
                     var step = new AdoptStep { Name = e.Name, From = e.Path, To = to,
-                        Relinks = homes.Where(o => SamePath(o.Home, e.Path)).Select(o => o.Sim).ToList() };
+                        Relinks = homes.Where(o => SamePath(o.Target, e.Path)).Select(o => o.Link).ToList() };
                     try { AddJournal(step); }
                     catch (Exception ex)
                     {
@@ -472,5 +472,5 @@ public sealed partial class HangarService
         return new AdoptResult(moved, failed, notMoved, skipped);
     }
 
-    public event Action<IReadOnlyList<(string Name, string Path)>> FoldersGone;
+    public event Action<IReadOnlyList<(string Name, string Folder)>> FoldersGone;
 }

@@ -637,4 +637,14 @@ public sealed partial class HangarService
             throw;
         }
     }
+
+    /// <summary>The numbers of a dotted version, or null when a part is not a number.</summary>
+    private static int[]? Ints(string version)
+    {
+        var parts = (version ?? "").Trim().Split('.');
+        var n = new int[parts.Length];
+        for (int i = 0; i < parts.Length; i++)
+            if (parts[i].Length == 0 || !parts[i].All(char.IsAsciiDigit) || !int.TryParse(parts[i], out n[i])) return null;
+        return n;
+    }
 }

@@ -344,6 +344,45 @@ public sealed partial class HangarService
         return null;
     }
 
+    /// <summary>
+    /// What each flight plan option would switch for this plan, with nothing applied: a row per option, the
+    /// library's add-ons at the plan's airports or switched by an option as pins, and the route.
+    /// </summary>
+    public PlanPreview Preview(string title, IReadOnlyList<(string, double?, double?)> airports, IReadOnlyList<double[]> route)
+    {
+        var plan = new PlanChoice
+        {
+            Title = title,
+            Source = "Dispatch",
+            Airports = airports.Where(a => a.Item1.Length > 0).DistinctBy(a => a.Item1.ToUpperInvariant())
+                .Select(a => new PlanAirport { Icao = a.Item1.ToUpperInvariant(), Lat = a.Item2, Lon = a.Item3 }).ToList(),
+            Route = route.Where(p => p.Length >= 2).Select(p => new[] { p[0], p[1] }).ToList()
+        };
+        lock (_gate)
+        {
+            // As PlanToPending would see it: the changes made by hand stay, and nothing is declined yet.
+            var handMade = _pending.Keys.Where(n => !_fromPlan.Contains(n)).ToList();
+            var codes = new HashSet<string>(plan.Airports.Select(a => a.Icao), StringComparer.OrdinalIgnoreCase);
+            var shown = _library.Values.Where(p => p.Airports.Any(a => codes.Contains(a.Icao))).Select(p => p.Name)
+                .ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var rows = new List<PreviewRow>();
+            foreach (var mode in PlanModes)
+            {
+                var changes = PlanChanges(plan, mode, _s.PlanCorridorNm, handMade, []);
+                shown.UnionWith(changes.Keys);
+                List<string> Titles(bool on) => changes.Where(c => c.Value == on).Select(c => TitleOf(c.Key))
+                    .Order(StringComparer.CurrentCultureIgnoreCase).ToList();
+                rows.Add(new PreviewRow(mode, mode == "route" ? _s.PlanCorridorNm : 0, changes.Count(c => c.Value),
+                    changes.Count(c => !c.Value), Titles(true), Titles(false), changes.Keys.Order(StringComparer.OrdinalIgnoreCase).ToList()));
+            }
+            var pins = shown.Select(n => _library[n])
+                .SelectMany(p => p.Airports.Select(a => (p.Name, a.Icao, At: Position(a))))
+                .Where(x => x.At.Lat.HasValue && x.At.Lon.HasValue)
+                .Select(x => new PreviewPin(x.Name, x.Icao, x.At.Lat!.Value, x.At.Lon!.Value, IsOn(x.Name))).ToList();
+            return new PlanPreview(title, rows, pins, RouteOf(plan));
+        }
+    }
+
     private void UsePlan(PlanChoice plan)
     {
         lock (_gate)
@@ -636,4 +675,15 @@ public sealed partial class HangarService
         Raise();
         return null;
     }
+
+    /// <summary>hangar.json and the move journal: the public names are the keys.</summary>
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+
+    /// <summary>What a flight plan does to the library: nothing, add what its airports need, also switch off
+    /// the airports it does not visit, or add what lies within the corridor of its route.</summary>
+    private static readonly string[] PlanModes = ["none", "add", "airports", "route"];
+
+    private (double? Lat, double? Lon) PlanPosition(PlanAirport a) => Position(new AirportRef(a.Icao, a.Lat, a.Lon));
+
+    private bool HasPosition(AirportRef a) => Position(a) is ({ }, { });
 }

@@ -329,8 +329,8 @@ public sealed partial class HangarService
             if (!Index.TryPlace(grouped.Key, out double lat, out double lon)) continue;
             result.Add(new ForSaleAirport(grouped.Key, Index.Name(grouped.Key), lat, lon,
                 grouped.OrderBy(l => l.Title, StringComparer.OrdinalIgnoreCase)
-                    .ThenBy(l => l.Id, StringComparer.CurrentCultureIgnoreCase)
-                    .Select(l => new ForSaleListing(l.Title, l.North, l.Url)).ToList()));
+                    .ThenBy(l => l.Store, StringComparer.CurrentCultureIgnoreCase)
+                    .Select(l => new ForSaleListing(l.Store, l.Title, l.Publisher, l.Url, l.Price, l.Currency, l.Sims)).ToList()));
         }
         _forSale = (places.Version, knows, simId, result);
         return result;
@@ -533,4 +533,7 @@ public sealed partial class HangarService
         }
         if (changed) Raise();
     }
+
+    /// <summary>Whether a store listing is for this sim's year ("2020", "2024"); any is, with no sim.</summary>
+    private static bool SimAllowed(StoreListing l, string year) => year.Length == 0 || l.Sims.Split(' ').Contains(year);
 }

@@ -50,16 +50,17 @@ public sealed partial class HangarService
             {
                 var stops = pl.Airports.Select(a =>
                 {
-                    var at = Index.TryPlace(a.Icao, out var x, out var y) ? new[] { x, y } : null;
-                    // The pins list is still empty at this point, so update is always null here
-                    // and the missing count below is always 0.
-                    var update = pins.FirstOrDefault(p => p.Name.Equals(Index.Name(a.Icao), StringComparison.OrdinalIgnoreCase))?.Update;
-                    return new PlanStop(a.Icao, Index.Name(a.Icao), at, a.Via, update);
+                    var (lat, lon) = PlanPosition(a);
+                    // The add-on at this stop, one that is on first: its state and its title.
+                    var here = pins.Where(p => p.Icao.Equals(a.Icao, StringComparison.OrdinalIgnoreCase))
+                        .OrderByDescending(p => p.On).FirstOrDefault();
+                    return new PlanStop(a.Icao, lat, lon, here is null ? "none" : here.On ? "on" : "off", here?.Title ?? "");
                 }).ToList();
                 var route = RouteOf(pl);
-                var missing = pins.Where(p => p.Update is not null)
-                    .Select(p => p.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count();
-                plan = new PlanView(pl.Title, pl.Source, stops, route, missing);
+                // The library's add-ons with an airport within the corridor of the route.
+                var codes = new HashSet<string>(pl.Airports.Select(a => a.Icao), StringComparer.OrdinalIgnoreCase);
+                var along = _library.Values.Count(p => WantedByPlan(p, codes, route, "route", _s.PlanCorridorNm));
+                plan = new PlanView(pl.Title, pl.Source, stops, route, along);
             }
 
             // Notable places, and whether they have been visited
@@ -73,7 +74,7 @@ public sealed partial class HangarService
             // Updates with changes to list
             var updates = (_places?.Updates ?? [])
                 .Concat(_s.MyLists.Select(l => new WorldUpdate(l.Id, l.Name, "", true)))
-                .Select(Changed).Where(u => u.Count > 0).ToList();
+                .Select(UpdateRowOf).Where(u => u.Count > 0).ToList();
 
             return new HangarState(
                 _s.SetUp,
@@ -106,14 +107,43 @@ public sealed partial class HangarService
                 SoundRows(),
                 _moving,
                 _otherSim,
-                _sims.Where(s => s.Write && s.Id != sim?.Id)
+                _sims.Where(s => s.Id != sim?.Id)
                      .Sum(s => _s.PendingBySim.GetValueOrDefault(s.Id)?.Count ?? 0),
                 _s.BothSims,
                 _libMoving,
                 RuleRows(),
                 _s.KnownInLibrary.Count > 0 || _library.Count > 0,
                 RemovedFolderFor(_s.Library));
+
+            // One package as the list shows it, with its airports put on the map as pins.
+            PackageRow Row(Package p, bool on, bool changed, string locked, string source, string folder, string link,
+                bool? otherOn, string newer)
+            {
+                var fromPlan = _fromPlan.Contains(p.Name);
+                var onMap = !_s.HiddenOnMap.Contains(p.Name, StringComparer.OrdinalIgnoreCase);
+                foreach (var a in p.Airports)
+                {
+                    var (lat, lon) = Position(a);
+                    pins.Add(new AirportPin(a.Icao, lat, lon, p.Title, p.Creator, p.Size, p.Name, on, locked, fromPlan,
+                        p.Guessed, p.Kind, onMap && !_s.HiddenOnMap.Contains(a.Icao, StringComparer.OrdinalIgnoreCase)));
+                }
+                var (thumb, mine, own) = ThumbOf(p);
+                var (paints, paintsFor) = owners.TryGetValue(p.Name, out var o) ? o : ("", "");
+                var (needs, neededBy, not, neededByOn, why) = RowRules(p.Name);
+                return new PackageRow(p.Name, p.Title, p.Creator, p.Kind, p.Size, string.Join(" ", p.Airports.Select(a => a.Icao)),
+                    on, changed, locked, fromPlan, source, thumb, paints, paintsFor, p.Liveries, p.LiveryCount, source,
+                    IsIniBuilds(p), p.Figures, p.Version, folder, link, otherOn, newer, p.Group, mine, own,
+                    needs, neededBy, not, neededByOn, why, onMap);
+            }
         }
+    }
+
+    /// <summary>One world update, or one list of your own, with how many of its places there are and how many
+    /// are visited.</summary>
+    private UpdateRow UpdateRowOf(WorldUpdate u)
+    {
+        var pois = AllPois().Where(p => p.Update.Equals(u.Id, StringComparison.OrdinalIgnoreCase)).ToList();
+        return new UpdateRow(u.Id, u.Name, u.Released, pois.Count, pois.Count(p => _s.Visited.ContainsKey(p.Id)), u.Mine);
     }
 
     // One pin per handcrafted airport, kept until the source or the index changes

@@ -236,6 +236,17 @@ public sealed partial class HangarService
         }
     }
 
+    /// <summary>The files inside a folder, without a bad one failing the rest.</summary>
+    static IEnumerable<string> SafeFiles(string dir)
+    {
+        try { return Directory.Exists(dir) ? Directory.GetFiles(dir) : []; }
+        catch (Exception e)
+        {
+            Trace.TraceWarning($"hangar: a folder's files could not be listed: {dir}: {e.GetType().Name}: {e.Message}");
+            return [];
+        }
+    }
+
     /// <summary>Reads the settings the first time they are needed.</summary>
     void EnsureLoaded()
     {
@@ -472,5 +483,174 @@ public sealed partial class HangarService
                 problem = $"{Path.GetPathRoot(to)} has {Gb(free)} free and the library needs {Gb(bytes)}, with a gigabyte to spare.";
         }
         return new(from, to, names.Count, bytes, sameDrive, free, problem);
+    }
+
+    /// <summary>Why a folder can't hold the library, or null when it can.</summary>
+    string? LibraryPlaceProblem(string to)
+    {
+        if (IsDriveRoot(to)) return DriveRootProblem(to);
+        lock (_gate)
+        {
+            if (_sims.Any(s => IsNested(to, s.Community))) return "The library cannot be inside a sim's Community or Official folder.";
+            if (IsCopyLibrary(to)) return "That folder has a sim's Community folder inside it. The library is a separate folder that ZENSAVIO links into Community from.";
+        }
+        var basename = Path.GetFileName(Path.TrimEndingDirectorySeparator(to));
+        return basename.StartsWith("Community", StringComparison.OrdinalIgnoreCase) || basename.StartsWith("Official", StringComparison.OrdinalIgnoreCase)
+            ? "That's a sim's Community or Official folder. The library is a separate, empty folder that ZENSAVIO links into Community from."
+            : null;
+    }
+
+    /// <summary>The size of everything in a folder, not following links out of it.</summary>
+    static long FolderBytes(string folder)
+    {
+        try
+        {
+            return new DirectoryInfo(folder).EnumerateFiles("*", new EnumerationOptions
+            { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint }).Sum(f => f.Length);
+        }
+        catch (Exception e)
+        {
+            Trace.TraceWarning($"hangar: a folder's size could not be read: {folder}: {e.GetType().Name}: {e.Message}");
+            return 0;
+        }
+    }
+
+    static string Gb(long bytes) => $"{bytes / 1_073_741_824.0:0.#} GB";
+
+    /// <summary>
+    /// Moves the library to <paramref name="to"/>, or finishes the move the journal names when it is null, and
+    /// points the sims' links at each add-on's new place as soon as it is there. On one drive the folders are
+    /// renamed; onto another they are copied, and the old library is kept beside itself as safe to delete.
+    /// <see cref="StopLibraryMove"/> stops it between add-ons; the journal keeps what is left for Finish moving.
+    /// </summary>
+    public (int Moved, int Total, IReadOnlyList<string> Failed, bool Stopped) MoveLibrary(string? to, Action<int, int, long, long> progress)
+    {
+        var failed = new List<string>();
+        var j = UnfinishedMove();
+        if (to is null)
+        {
+            if (j is null) return (0, 0, ["There is no library move to finish."], false);
+        }
+        else
+        {
+            var plan = PlanLibraryMove(to);
+            if (plan.Problem is not null) return (0, 0, [plan.Problem], false);
+            // A move to the same folder that was cut off is taken up where it stopped.
+            if (j is null || !SamePath(j.From, plan.From) || !SamePath(j.To, plan.To)) j = new LibraryMoveJournal { From = plan.From, To = plan.To };
+        }
+        var running = _runningSim();
+        if (running is { Length: > 0 })
+            return (0, 0, [$"{running} {IsAre(running)} running and {HasHave(running)} these folders open. Close {ItThem(running)} first."], false);
+        IReadOnlyList<SimInstall> sims;
+        CancellationToken stop;
+        lock (_gate)
+        {
+            if (_libMoving) return (0, 0, ["The library is being moved already."], false);
+            _libMoving = true;
+            _libMoveStop = new CancellationTokenSource();
+            stop = _libMoveStop.Token;
+            sims = _sims;
+        }
+        int moved = 0, total = 0;
+        bool stopped = false;
+        try
+        {
+            Raise();
+            Directory.CreateDirectory(j.To);
+            SaveMoveJournal(j);
+            // Links an earlier run still owes come first.
+            MakePendingLinks(j, failed);
+            var sameDrive = !MoveAsIfAnotherDrive && string.Equals(Path.GetPathRoot(Junction.Resolve(j.From)),
+                Path.GetPathRoot(Junction.Resolve(j.To)), StringComparison.OrdinalIgnoreCase);
+            // Every folder in the library moves whole, group folders too; one already at the new place has moved.
+            var items = SafeDirs(j.From).Where(d => !Directory.Exists(Path.Combine(j.To, Path.GetFileName(d)))).ToList();
+            total = items.Count;
+            var sizes = items.Select(d => sameDrive ? 0 : FolderBytes(d)).ToList();
+            long all = sizes.Sum(), done = 0;
+            progress(0, total, 0, all);
+            for (int i = 0; i < items.Count; i++)
+            {
+                if (stop.IsCancellationRequested) { stopped = true; break; }
+                if (_runningSim() is { Length: > 0 } started)
+                {
+                    failed.Add($"{started} started while ZENSAVIO was moving your library, so the rest stay where they are");
+                    break;
+                }
+                var src = items[i];
+                var dst = Path.Combine(j.To, Path.GetFileName(src));
+                // The links into this folder are written down before it moves, so a cut-off run still makes them.
+                var links = SimLinks(sims).Where(l => Inside(l.Target, src)).Select(l => new LibraryMoveJournal.OwedLink
+                    { Link = l.Link, To = Path.GetFullPath(Path.Combine(dst, Path.GetRelativePath(src, l.Target))) }).ToList();
+                try
+                {
+                    j.Links.AddRange(links);
+                    SaveMoveJournal(j);
+                    if (sameDrive) Directory.Move(Real(src), Real(dst));
+                    else
+                    {
+                        // Copied under a name no scan reads, then named; the old library keeps its own copy.
+                        var copying = dst + ".copying";
+                        if (Directory.Exists(copying)) Directory.Delete(copying, true);   // ZENSAVIO's own, from a cut-off run
+                        CopyFolder(src, copying);
+                        Directory.Move(copying, dst);
+                    }
+                }
+                catch (Exception x)
+                {
+                    j.Links.RemoveAll(links.Contains);
+                    try { SaveMoveJournal(j); }
+                    catch (Exception e) { Say("warn", "library move: the journal could not be updated: " + e.GetType().Name + ": " + e.Message); }
+                    failed.Add(Path.GetFileName(src) + ": " + MoveProblem(x).Why);
+                    Say("error", $"library move: {src} was not moved: {x.GetType().Name}: {x.Message}");
+                    continue;
+                }
+                MakePendingLinks(j, failed);
+                moved++;
+                done += sizes[i];
+                progress(moved, total, done, all);
+            }
+            var left = SafeDirs(j.From).Count(d => !Directory.Exists(Path.Combine(j.To, Path.GetFileName(d))));
+            // The library is where its add-ons are now; those not moved yet still work from where they are.
+            if (moved > 0 || left == 0)
+                lock (_gate) { _s.Library = j.To; Save(); }
+            if (left == 0 && j.Links.Count == 0 && failed.Count == 0)
+            {
+                // Nothing is deleted: an emptied folder goes, one still holding anything is kept aside.
+                if (!SafeDirs(j.From).Any() && !SafeFiles(j.From).Any()) Directory.Delete(j.From);
+                else
+                {
+                    var parent = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(j.From)) ?? j.From;
+                    var aside = Path.Combine(parent, MovedAsideName);
+                    for (var n = 2; Directory.Exists(aside) || File.Exists(aside); n++) aside = Path.Combine(parent, $"{MovedAsideName} {n}");
+                    Directory.Move(j.From, aside);
+                }
+                File.Delete(MoveJournalPath);
+            }
+            Say("info", $"library move: {moved} of {total} moved to {j.To}{(stopped ? ", then stopped" : "")}{(failed.Count > 0 ? $", {failed.Count} problem(s)" : "")}");
+        }
+        catch (Exception e)
+        {
+            failed.Add("The library move could not go on: " + e.Message);
+            Say("error", $"library move: {e.GetType().Name}: {e.Message}");
+        }
+        finally
+        {
+            lock (_gate)
+            {
+                _libMoving = false;
+                _libMoveStop?.Dispose();
+                _libMoveStop = null;
+            }
+        }
+        Scan();
+        return (moved, total, failed, stopped);
+    }
+
+    /// <summary>A folder copied file by file; links inside it are not followed.</summary>
+    static void CopyFolder(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
+        foreach (var d in Directory.GetDirectories(from).Where(d => !Junction.IsLink(d))) CopyFolder(d, Path.Combine(to, Path.GetFileName(d)));
     }
 }

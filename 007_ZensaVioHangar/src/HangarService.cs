@@ -19,7 +19,7 @@ public sealed partial class HangarService
     private int _done, _total;
     private readonly string _starterList;
     private volatile bool _indexLoaded;
-    private PlacesData _places = new([], "CommunityFolder");
+    private PlacesData _places = new(0, [], [], [], [], []);
     private bool _following;
     private bool _followWaitSaid;
 
@@ -502,4 +502,32 @@ public sealed partial class HangarService
         }
         return (needs, neededBy, not, neededByOn, since);
     }
+
+    /// <summary>The picture files a package may have of its own, as extensions.</summary>
+    private static readonly string[] PictureExts = [".jpg", ".jpeg", ".png"];
+
+    /// <summary>Names Windows keeps for devices, which no file may take.</summary>
+    private static readonly HashSet<string> Reserved = new(
+        new[] { "CON", "PRN", "AUX", "NUL" }.Concat(Enumerable.Range(1, 9).SelectMany(i => new[] { "COM" + i, "LPT" + i })),
+        StringComparer.OrdinalIgnoreCase);
+
+    private RuleRow RuleRowOf(string kind, string a, string b) => new(kind, a, TitleOf(a), b, TitleOf(b));
+
+    /// <summary>The names, each once, or null when there are none.</summary>
+    private static IReadOnlyList<string>? RuleList(IEnumerable<string> names)
+        => names.Distinct(StringComparer.OrdinalIgnoreCase).ToList() is { Count: > 0 } list ? list : null;
+
+    private static bool NamesIn(KeyValuePair<string, List<string>> needs, string name)
+        => needs.Value.Contains(name, StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Whether <paramref name="n"/> is on and needs <paramref name="name"/>, through any link.</summary>
+    private bool NeedsOnFor(string n, string name)
+        => !n.Equals(name, StringComparison.OrdinalIgnoreCase) && IsOn(n) && NeedsAll(n).Contains(name);
+
+    /// <summary>Whether <paramref name="n"/>, never on together with <paramref name="name"/>, is on.</summary>
+    private bool OnAgainst(string n, string name) => IsOn(n) && NotTogether(n, name);
+
+    /// <summary>Whether an add-on is on once <paramref name="changes"/> are made.</summary>
+    private bool OnAfter(Dictionary<string, bool> changes, string name)
+        => changes.TryGetValue(name, out var on) ? on : _linked.ContainsKey(name);
 }

@@ -25,7 +25,7 @@ public sealed class Package
     public List<string> Provides { get; set; } = new();   // titles this publishes as models (airframes)
     public List<string> Paints { get; set; } = new();     // titles this publishes as paint jobs
     public List<string> Liveries { get; set; } = new();   // titles this publishes as liveries (configurations)
-    public List<(string Sim, long Size)> SoundAi { get; set; } = new(); // sound models found in the package
+    public List<(string Rel, long Size)> SoundAi { get; set; } = new(); // sound models found in the package
 
     /// <summary>
     /// What the hangar should show it as: an airport when it places one, otherwise by its content type.

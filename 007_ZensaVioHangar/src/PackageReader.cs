@@ -58,12 +58,12 @@ public static class PackageReader
             var survey    = AircraftCfg.Survey(folder, p.Name);
             p.Aircraft    = survey.Entries;
             p.Shape       = survey.Kind;
-            p.Provides    = survey.Provides;
-            p.Paints      = survey.Paints;
-            p.Liveries    = survey.Liveries;
+            p.Provides    = survey.Titles;
+            p.Paints      = survey.LiveryFolders;
+            p.Liveries    = survey.LiveryNames;
             p.LiveryCount = survey.LiveryCount;
-            p.Figures     = survey.Figures;
-            p.FiguresByTitle = survey.FiguresByTitle;
+            p.Figures     = survey.Gauge;
+            p.FiguresByTitle = survey.GaugesByTitle;
         }
 
         // Sound models in the package; empty where there are none.
