@@ -557,6 +557,7 @@ public sealed partial class HangarService
         {
             Raise();
             Directory.CreateDirectory(j.To);
+            Directory.CreateDirectory(_dir);
             SaveMoveJournal(j);
             // Links an earlier run still owes come first.
             MakePendingLinks(j, failed);
