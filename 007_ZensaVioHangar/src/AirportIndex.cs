@@ -237,9 +237,10 @@ public sealed class AirportIndex
         var all = _all;
         if (all.Count == 0) return null;
         var least = SizeRank((minSize ?? "").ToLowerInvariant());
-        var width = LonWrap.Diff(east, west) is var w && w < 0 ? w + 360 : w;
-        return all.Where(kv => kv.Value.Lat >= south && kv.Value.Lat <= north
-                && (LonWrap.Diff(kv.Value.Lon, west) is var off && off < 0 ? off + 360 : off) <= width)
+        // Degrees east of the west edge, 0 to 360, so a view that runs over the 180th meridian is one span too.
+        static double East(double d) => (d % 360 + 360) % 360;
+        var width = east - west >= 360 ? 360 : East(east - west);
+        return all.Where(kv => kv.Value.Lat >= south && kv.Value.Lat <= north && East(kv.Value.Lon - west) <= width)
             .Select(kv => (kv.Key, kv.Value, Hand: handcrafted.GetValueOrDefault(kv.Key)))
             .Where(x => x.Hand is not null || SizeRank(x.Value.Size) >= least)
             .OrderByDescending(x => x.Hand is not null).ThenByDescending(x => SizeRank(x.Value.Size)).ThenBy(x => x.Key, StringComparer.Ordinal)

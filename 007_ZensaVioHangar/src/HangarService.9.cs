@@ -639,7 +639,6 @@ public sealed partial class HangarService
             lock (_gate)
             {
                 _libMoving = false;
-                _libMoveStop?.Dispose();
                 _libMoveStop = null;
             }
         }

@@ -50,7 +50,8 @@ public class AirportIndexTests
 
         Assert.Equal(["NZQN", "NZAA"], view.Select(h => h.Icao));   // handcrafted first, whatever its size
         Assert.Equal(("Queenstown HD", 3), (view[0].Hand, view[0].HandConfidence));
-        Assert.Null(new AirportIndex().InView(-90, -180, 90, 180, 10, "", hand));   // no list at all
+        Assert.Equal(53, index.InView(-90, -180, 90, 180, 100, "", hand)!.Count);   // the whole world
+        Assert.Null(new AirportIndex().InView(-90, -180, 90, 180, 10, "", hand));     // no list at all
     }
 
     [Fact]
