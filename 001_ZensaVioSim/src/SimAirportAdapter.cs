@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ZensaVio.Contracts;
 
 namespace ZensaVio.Sim;
 
@@ -27,3 +26,6 @@ public sealed record SimAirportFacts(
     IReadOnlyList<AirportFrequency> Frequencies,
     IReadOnlyList<int> Approaches,
     IReadOnlyList<AirportRunwayFacts> Runways);
+
+/// <summary>One of an airport's radio frequencies: the sim's frequency type, its MHz and its name.</summary>
+public sealed record AirportFrequency(int Type, double Mhz, string Name);

@@ -359,13 +359,13 @@ public sealed partial class SimService : IDisposable
             AirborneS = Math.Round(_touch.LastAirborneMs / 1000.0),
         };
         // Unknown surface is its own answer.
-        landing.Surface = buf.Length >= dataAt + 64 && double.IsFinite(F64(buf, dataAt + 56))
+        landing = landing with { Surface = buf.Length >= dataAt + 64 && double.IsFinite(F64(buf, dataAt + 56))
                                && F64(buf, dataAt + 56) is >= 0 and < 1000
-            ? (int)Math.Round(F64(buf, dataAt + 56)) : -1;
+            ? (int)Math.Round(F64(buf, dataAt + 56)) : -1 };
         // The aircraft kind can mark it as able to land on water even when the touchdown field
         // doesn't.
-        landing.CanLandOnWater = _waterKind
-                               || buf.Length >= dataAt + 72 && F64(buf, dataAt + 64) >= 0.5;
+        landing = landing with { CanLandOnWater = _waterKind
+                               || buf.Length >= dataAt + 72 && F64(buf, dataAt + 64) >= 0.5 };
         Say("info", $"Landed at {landing.Fpm:0} fpm, {landing.G:0.00} G, {landing.Kias:0} kt, surface {(landing.Surface < 0 ? "not sent" : landing.Surface.ToString())}{(landing.CanLandOnWater ? ", can land on water" : "")}");
         Raise(Landed, landing);
     }

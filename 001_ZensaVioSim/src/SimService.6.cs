@@ -471,7 +471,7 @@ public sealed partial class SimService : IDisposable
                     { Say("warn", $"too many kinds of object values; {v.Key} is not set"); break; }
                     // Define ids come from the count; keys are never removed, so each key keeps a
                     // unique id within the band.
-                    def = ((uint)(ObjectValueDefineFirst + _valueDefines.Count), v.Vars.Length);
+                    def = ((uint)(ObjectValuesDefineFirst + _valueDefines.Count), v.Vars.Length);
                     foreach (var (name, units) in v.Vars)
                         if (!Check(lib.AddToDataDefinition(_handle, def.Define, name, units, DataType.Float64, 0, NA), $"object values {v.Key}: {name}")) return;
                     _valueDefines[v.Key] = def;

@@ -1,4 +1,3 @@
-using ZensaVio.Cdu;
 
 namespace ZensaVio.Sim;
 
@@ -190,6 +189,6 @@ public sealed partial class SimService : IDisposable {
     
     abstract partial record Outgoing(string What) : IEquatable<Outgoing> {
         readonly string my = What;
-        public abstract Outgoing mz();
+        public virtual Outgoing mz() => this with { };
     }
 }

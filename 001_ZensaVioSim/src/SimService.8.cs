@@ -1,4 +1,4 @@
-using SimConnectLibrary;
+using static ZensaVio.Sim.SimConnectLibrary;
 
 namespace ZensaVio.Sim;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZensaVio.Log;
-using ZensaVio.SimConnect;
 
 namespace ZensaVio.Sim;
 

@@ -48,7 +48,7 @@ public sealed partial class SimService : IDisposable
     private const uint InputEventsRequest = 63;
     private int _queueFullSaid;
     private volatile bool _outsideSaid;
-    private (Action<IReadOnlyList<SimInputEvent>> Done, List<SimInputEvent> Found, DateTime Stop)? _inputs;
+    private (Action<IReadOnlyList<SimInputEvent>> Done, List<SimInputEvent> Acc, DateTime Started)? _inputs;
 
     public const string UiVarPrefix = "L:ZENSAVIO_UI_";
 
@@ -61,18 +61,18 @@ public sealed partial class SimService : IDisposable
     private const int RecvEvent = 4;
     private const int RecvSimObjectData = 8;
     private const int RecvSystemState = 15;
-    private const uint SimEvent = 1;
+    private const uint SimEvent = (uint)SysEvent.Sim;
     private const uint SimStateRequest = 20;
-    private const uint PauseEvent = 2;
-    private const uint CrashedEvent = 3;
+    private const uint PauseEvent = (uint)SysEvent.Pause;
+    private const uint CrashedEvent = (uint)SysEvent.Crashed;
 
     private const int RecvAirportList = 18;
 
-    private const int DataTypeFloat64 = 4;
+    private const int DataTypeFloat64 = SimConnectLibrary.DataTypeFloat64;
 
-    private const int PeriodSecond = 4;
+    private const int PeriodSecond = SimConnectLibrary.PeriodSecond;
 
-    private const int FacilityListAirport = 0;
+    private const int FacilityListAirport = SimConnectLibrary.FacilityListAirport;
 
     // SimConnect's "no request" sentinel (SIMCONNECT_UNUSED).
     private const uint Unused = unchecked((uint)-1);
@@ -106,10 +106,10 @@ public sealed partial class SimService : IDisposable
     private const uint TouchCondDefine = 52;
     private const uint TouchCondRequest = 82;
 
-    private const int DataTypeString32 = 6;
-    private const int DataTypeString256 = 9;
-    private const int PeriodOnce = 1;
-    private const int PeriodSimFrame = 3;
+    private const int DataTypeString32 = SimConnectLibrary.DataTypeString32;
+    private const int DataTypeString256 = SimConnectLibrary.DataTypeString256;
+    private const int PeriodOnce = SimConnectLibrary.PeriodOnce;
+    private const int PeriodSimFrame = SimConnectLibrary.PeriodFrame;
     private const uint FlagChanged = 1;
 
     private const uint GroundAskRequest = 60;
@@ -174,12 +174,12 @@ public sealed partial class SimService : IDisposable
     private double _lastDescentFpm;
 
     private const int RecvEventFrame = 7;
-    private const uint FrameEvent = 4;
+    private const uint FrameEvent = (uint)SysEvent.Frame;
     private const int RecvEventObjectAddRemove = 5;
     private const int RecvEventFilename = 6;
-    private const uint ObjectAddedEvent = 5;
-    private const uint FlightSavedEvent = 6;
-    private const uint PositionChangedEvent = 7;
+    private const uint ObjectAddedEvent = (uint)SysEvent.ObjectAdded;
+    private const uint FlightSavedEvent = (uint)SysEvent.FlightSaved;
+    private const uint PositionChangedEvent = (uint)SysEvent.PositionChanged;
     private volatile bool _framesWanted;
     private bool _framesOn;
     private bool _framesRefusedSaid;
@@ -210,7 +210,7 @@ public sealed partial class SimService : IDisposable
     private const uint InstrWeatherRequest = 27;
     private const uint InstrNamesRequest = 28;
     private const int NameBytes = 32;
-    private const int PeriodNever = 0;
+    private const int PeriodNever = SimConnectLibrary.PeriodNever;
     private const uint InstrFrameInterval = 5;
     public const int NavRadios = 4;
     public const int ApproachVarsEach = 6;
@@ -248,9 +248,9 @@ public sealed partial class SimService : IDisposable
     private const int RecvVorList = 19;
     private const int RecvNdbList = 20;
     private const int RecvWaypointList = 21;
-    private const int FacilityListWaypoint = 1;
-    private const int FacilityListNdb = 2;
-    private const int FacilityListVor = 3;
+    private const int FacilityListWaypoint = SimConnectLibrary.FacilityListWaypoint;
+    private const int FacilityListNdb = SimConnectLibrary.FacilityListNdb;
+    private const int FacilityListVor = SimConnectLibrary.FacilityListVor;
     private const uint VorRequest = 64;
     private const uint NdbRequest = 65;
     private const uint WaypointRequest = 66;
@@ -286,12 +286,12 @@ public sealed partial class SimService : IDisposable
     private const uint ScanRequest = 7002;
     private const uint ScanDefine = 7200;
     private bool _scanDefined;
-    private (Action<IReadOnlyList<SimNearbyObject>> Done, List<SimNearbyObject> Found, DateTime Stop)? _scanning;
+    private (Action<IReadOnlyList<SimNearbyObject>> Done, List<SimNearbyObject> Found, DateTime Sent)? _scanning;
 
     [ThreadStatic]
     private static bool _placeWasRefused;
     private bool _moveDefined;
-    private (Action<IReadOnlyList<SimObjectTitle>> Done, List<SimObjectTitle> Found, DateTime Stop)? _listing;
+    private (Action<IReadOnlyList<SimObjectTitle>> Done, List<SimObjectTitle> Found, DateTime Sent)? _listing;
     private int _objectCount;
 
     private const uint RunwaysDefine = 56;
@@ -514,7 +514,7 @@ public sealed partial class SimService : IDisposable
         {
             _cardProbeDefined = true;
             for (uint g = 0; g < CardProbeGroups.Length; g++)
-                foreach (var field in CardProbeGroups[g].Fields)
+                foreach (var field in CardProbeGroups[g].Sentence)
                     Check(_lib!.AddToFacilityDefinition(_handle, CardProbeFirst + g, field),
                         "card probe " + CardProbeGroups[g].Name + " " + field);
         }
@@ -770,7 +770,7 @@ public sealed partial class SimService : IDisposable
         _setDefines.Clear();
         _readUsed.Clear();
         foreach (var r in _reads.Values)
-            SafeCall(() => r.Ask.Done(null));
+            SafeCall(() => r.Req.Done(null));
         _reads.Clear();
         _nextRead = FirstReadDefine;
 
