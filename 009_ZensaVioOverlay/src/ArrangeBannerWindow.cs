@@ -113,7 +113,7 @@ public sealed class ArrangeBannerWindow : Window
  // Bottom-right corner of the monitor's work area, inset by 16 scaled units on both edges.
  Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST,
   work.right - w - margin, work.bottom - h - margin, 0, 0,
-  Native.NOACTIVATE | Native.NOSIZE | Native.SHOWWINDOW);
+  Native.SWP_NOACTIVATE | Native.SWP_NOSIZE | Native.SWP_SHOWWINDOW);
  }
 
  public void KeepOnTop()
@@ -121,6 +121,6 @@ public sealed class ArrangeBannerWindow : Window
   if (_hwnd == nint.Zero || !IsVisible)
   return;
   Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, 0, 0, 0, 0,
-  Native.NOMOVE | Native.NOSIZE | Native.NOACTIVATE);
+  Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
  }
 }

@@ -160,7 +160,7 @@ public sealed class ArrangeGuideWindow : Window
         if (_hwnd != IntPtr.Zero)
             Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST,
                 mi.rcWork.left, mi.rcWork.top, mi.rcWork.right - mi.rcWork.left,
-                mi.rcWork.bottom - mi.rcWork.top, Native.NOACTIVATE);
+                mi.rcWork.bottom - mi.rcWork.top, Native.SWP_NOACTIVATE);
         _surface.Origin(mi.rcWork.left, mi.rcWork.top);
     }
 

@@ -134,7 +134,7 @@ public sealed class BackgroundWindow : Window
         if (_hwnd == IntPtr.Zero) return;
         // A position in device pixels; NOSIZE keeps the size, and FitSize then fits the DIP size
         // to the new monitor's scale.
-        Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, x, y, 0, 0, Native.NOSIZE | Native.NOACTIVATE | 0x0040);
+        Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, x, y, 0, 0, Native.SWP_NOSIZE | Native.SWP_NOACTIVATE | 0x0040);
         FitSize();
     }
 
@@ -144,7 +144,7 @@ public sealed class BackgroundWindow : Window
         // Z-order is left alone until the window exists and is shown.
         if (_hwnd == IntPtr.Zero || !IsVisible) return;
         Native.SetWindowPos(_hwnd, lowest == 0 ? Native.HWND_TOPMOST : lowest, 0, 0, 0, 0,
-            Native.NOMOVE | Native.NOSIZE | Native.NOACTIVATE);
+            Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
     }
 
     public bool Rect(out DeviceRect r)
@@ -206,7 +206,7 @@ public sealed class BackgroundWindow : Window
         // With no Snap handler, the window goes to the raw cursor position.
         var snap = Snap?.Invoke(moved) ?? (moved.Left, moved.Top);
         Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, snap.X, snap.Y, 0, 0,
-            Native.NOSIZE | Native.NOACTIVATE);
+            Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
     }
 
     private void EndPress()

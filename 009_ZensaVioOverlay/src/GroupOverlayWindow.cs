@@ -408,7 +408,7 @@ public sealed class GroupOverlayWindow : Window
         // Without a handle there is nothing to restyle yet; OnSourceInitialized applies the
         // recorded state later.
         if (_hwnd != IntPtr.Zero)
-            Native.MakeOverlayStyles(_hwnd, interactive: !on);
+            Native.MakeOverlayStyles(_hwnd, paintOnly: !on);
 
         _outline.BorderBrush = on ? TealB : Brushes.Transparent;
         _captionBox.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
@@ -431,7 +431,7 @@ public sealed class GroupOverlayWindow : Window
         _hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
         // The styles are applied as soon as the handle exists and reflect the current arranging
         // state. SetArranging before this point only records the flag.
-        Native.MakeOverlayStyles(_hwnd, interactive: !_arranging);
+        Native.MakeOverlayStyles(_hwnd, paintOnly: !_arranging);
         // Clicking the overlay must never activate it and take focus from the sim.
         System.Windows.Interop.HwndSource.FromHwnd(_hwnd)?.AddHook(WndProc);
     }

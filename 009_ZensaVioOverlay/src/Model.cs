@@ -5,7 +5,7 @@ using ZensaVio.Sim;
 namespace ZensaVio.Overlay;
 
 /// <summary>A named progress marker on the route bar.</summary>
-public sealed record RouteWaypoint(string Name, double Pos, bool Arriving);
+public sealed record RouteWaypoint(string Name, double Pos, bool Arriving = false);
 
 /// <summary>
 /// One pilot's position mark on the progress bar.
@@ -23,7 +23,15 @@ public sealed record RouteDot(
     bool IsFollowed = false);
 
 /// <summary>The current guidance line.</summary>
-public sealed record VoiceLine(VoiceState State, string Text, string Keys);
+public sealed record VoiceLine(VoiceState State, string Text = "", string Keys = "");
+
+/// <summary>
+/// The guidance figures to the next point: distance (nm), bearing, the height to make up (ft), the
+/// target altitude and speed, the arrow's angle off the nose, and our own altitude where known.
+/// HasData false shows dashes.
+/// </summary>
+public sealed record NavData(bool HasData, double Dist, double Brg, double AltDiff, double? TargetAlt,
+    double TargetSpd, double ArrowAngle, double? OwnAlt);
 
 /// <summary>
 /// Everything the overlay needs, flat — the view binds straight into these.

@@ -12,7 +12,16 @@ public enum PillState
     Accepted,
     Rejected,
     Blocked,
-    Practice
+    Practice,
+    // The voice engine's own words: armed and waiting, live (listening now), a phrase heard or
+    // missed, a command sent, a route dialog answered or cancelled.
+    Armed,
+    Live,
+    Heard,
+    Missed,
+    Sent,
+    Dialog,
+    Cancel
 }
 
 /// <summary>
@@ -21,6 +30,9 @@ public enum PillState
 public enum VoiceState
 {
     None,
+    // Nothing to show, as the bar and the App name it.
+    Idle = None,
+    Off = None,
     Listening,
     Accepted,
     Rejected,

@@ -75,7 +75,7 @@ public sealed partial class RaceTickerWindow : Window
         _hwnd = new WindowInteropHelper(this).Handle;
         // Makes the window an overlay at the Win32 level too, so clicks go to whatever is
         // underneath.
-        Native.MakeOverlayStyles(_hwnd, topmost: true);
+        Native.MakeOverlayStyles(_hwnd, paintOnly: true);
     }
 
     /// <summary>How long a horse has been running: 1:42 up to the hour, then 1:01:42. Never negative.</summary>

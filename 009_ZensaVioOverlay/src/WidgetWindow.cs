@@ -149,7 +149,7 @@ public sealed class WidgetWindow : Window
   if (_hwnd == nint.Zero)
   return;
   Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, x, y, 0, 0,
-   Native.NOACTIVATE | Native.NOSIZE | Native.SHOWWINDOW);
+   Native.SWP_NOACTIVATE | Native.SWP_NOSIZE | Native.SWP_SHOWWINDOW);
  }
 
  public (int X, int Y)? Position
@@ -187,7 +187,7 @@ public sealed class WidgetWindow : Window
   if (_hwnd == nint.Zero || !IsVisible)
   return;
   Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, 0, 0, 0, 0,
-   Native.NOMOVE | Native.NOSIZE | Native.NOACTIVATE);
+   Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
  }
 
  protected override void OnSourceInitialized(EventArgs e)
@@ -256,7 +256,7 @@ public sealed class WidgetWindow : Window
   // Without a Snap handler the card follows the raw cursor offset.
   var (x, y) = Snap?.Invoke(this, raw) ?? (raw.Left, raw.Top);
   Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, x, y, 0, 0,
-   Native.NOSIZE | Native.NOACTIVATE);
+   Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
  }
 
  public bool Dragging => _dragging;
