@@ -9,9 +9,9 @@ using Brushes = System.Windows.Media.Brushes;
 namespace ZensaVio.Overlay;
 
 /// <summary>
-/// A label and its shown value, both kept as text.
+/// A label and its shown value, both kept as text, and the value's unit where it has one.
 /// </summary>
-public sealed record WidgetRow(string Key, string Value);
+public sealed record WidgetRow(string Key, string Value, string Unit = "");
 /// <summary>
 /// One ranked entry; IsYou marks the user's own row.
 /// </summary>

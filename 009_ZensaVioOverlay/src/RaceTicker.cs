@@ -12,7 +12,7 @@ namespace ZensaVio.Overlay;
 
 /// <summary>One horse's row in the ticker.</summary>
 /// <param name="RunningFrom">When the horse started running. null → no clock.</param>
-public sealed record TickerEntry(int Place, string Name, string Figure, string State, bool IsYou,
+public sealed record TickerEntry(int Place, string Name, string Figure, string State, bool IsYou = false,
     DateTime? RunningFrom = null);
 
 /// <summary>What the bottom ticker shows for either track. null Feed → nothing worth drawing yet.</summary>

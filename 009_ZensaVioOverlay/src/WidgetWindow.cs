@@ -306,6 +306,11 @@ public sealed class WidgetWindow : Window
   return true;
  }
 
+ /// <summary>
+ /// The card on screen, the window less its outline room; null while the window is not showing.
+ /// </summary>
+ public DeviceRect? DragRect => IsVisible && Rect(out var r) ? r.Inset(OverlayMath.ToDevice(OutlineRoom, Scale)) : null;
+
  public double Scale => Native.ScaleForMonitor(
   Native.MonitorFromWindow(_hwnd, Native.MONITOR_DEFAULTTONEAREST), 1);
 
