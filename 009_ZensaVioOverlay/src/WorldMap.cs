@@ -7,7 +7,8 @@ namespace ZensaVio.Overlay;
 /// <summary>
 /// The moving map's world: a Web-Mercator square 256 units a side, north up, with land and country
 /// borders from the embedded world_map.json (Natural Earth's 1:110m land and borders, each ring or line
-/// a flat list of longitude, latitude pairs). It is one tile at zoom 0, repeated east and west.
+/// a flat list of longitude, latitude pairs; a ring over the date line comes whole on either side of it).
+/// It is one tile at zoom 0, repeated east and west.
 /// </summary>
 public static class WorldMap
 {
