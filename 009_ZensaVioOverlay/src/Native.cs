@@ -108,13 +108,7 @@ public static class Native
     public static double ScaleForMonitor(nint monitor, double fallback)
     {
         if (monitor == 0) return fallback;
-        try
-        {
-            return GetDpiForMonitor(monitor, MDT_EFFECTIVE_DPI, out uint dpi, out _) == 0 && dpi > 0 ? dpi / 96.0 : fallback;
-        }
-        // shcore's call is there from Windows 8.1 on.
-        catch (EntryPointNotFoundException) { return fallback; }
-        catch (DllNotFoundException) { return fallback; }
+        return GetDpiForMonitor(monitor, MDT_EFFECTIVE_DPI, out uint dpi, out _) == 0 && dpi > 0 ? dpi / 96.0 : fallback;
     }
 
     /// <summary>Whether the primary mouse button is down now, the swapped-buttons setting honoured.</summary>
