@@ -12,7 +12,7 @@ namespace ZensaVio.Overlay;
 
 /// <summary>One horse's row in the ticker.</summary>
 /// <param name="RunningFrom">When the horse started running. null → no clock.</param>
-public sealed record TickerEntry(int Place, string Name, string Figure, string State, bool IsYou,
+public sealed record TickerEntry(int Place, string Name, string Figure, string State, bool IsYou = false,
     DateTime? RunningFrom = null);
 
 /// <summary>What the bottom ticker shows for either track. null Feed → nothing worth drawing yet.</summary>
@@ -75,7 +75,7 @@ public sealed partial class RaceTickerWindow : Window
         _hwnd = new WindowInteropHelper(this).Handle;
         // Makes the window an overlay at the Win32 level too, so clicks go to whatever is
         // underneath.
-        Native.MakeOverlayStyles(_hwnd, topmost: true);
+        Native.MakeOverlayStyles(_hwnd, paintOnly: true);
     }
 
     /// <summary>How long a horse has been running: 1:42 up to the hour, then 1:01:42. Never negative.</summary>
