@@ -334,6 +334,7 @@ public sealed class AppSettings
         // differently cased keys.
         string json = JsonSerializer.Serialize(this, Opts);
         VoiceLink.Config.SafeFile.Write(Path_, json);
+        SaveNextKeys(json);
     }
 
     /// <summary>Adds the next-only keys a build other than this one has
@@ -430,4 +431,7 @@ public sealed class AppSettings
     /// </summary>
     private static readonly JsonSerializerOptions Opts = new()
     { WriteIndented = true, PropertyNameCaseInsensitive = true };
+
+    /// <summary>Whether a medal's sound plays; off restarts the medal watch every tick.</summary>
+    [JsonPropertyName("soundOnMedal")] public bool SoundOnMedal { get; set; } = true;
 }

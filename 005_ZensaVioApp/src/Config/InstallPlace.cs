@@ -36,6 +36,15 @@ public static class InstallPlace
         Path.Combine(Recorded(SiblingAppId)
                      ?? Path.Combine(Programs, Flavour.Sibling), SiblingExe);
 
+    /// <summary>The sibling build's install folder by name, for the page to switch to as it quits;
+    /// null when this machine has no sibling build.</summary>
+    public static string? SiblingIndex()
+    {
+        if (SiblingExe.Length == 0) return null;
+        string exe = SiblingPath();
+        return File.Exists(exe) ? Path.GetFileName(Path.GetDirectoryName(exe)) : null;
+    }
+
     /// <summary>Where the installer recorded this build's folder, or null if
     /// nothing is recorded.</summary>
     public static string? Recorded(string appId = AppId)

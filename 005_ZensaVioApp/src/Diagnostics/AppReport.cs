@@ -132,7 +132,9 @@ public static class CrashLog
 }
 
 /// <summary>
-/// The developer's log. In this build its entry points record nothing.
+/// The developer's log: the page's messages both ways and the sim's state, written through the
+/// logger <see cref="Start"/> is given. Nothing is
+/// recorded before that.
 /// </summary>
 public static class DevLog
 {
@@ -150,14 +152,17 @@ public static class DevLog
 
     private static string? _gps;
 
-    /// <summary>Takes the logger; this build writes nothing.</summary>
-    public static void Start(Action<string, string> log)
-    {
-    }
+    /// <summary>Takes the logger (level, text) everything here is written through.</summary>
+    public static void Start(Action<string, string> log) => _log = log;
 
-    /// <summary>A page-sent message and its answer.</summary>
+    /// <summary>A page-sent message and its answer. The log's own lines and the meters are left
+    /// out, big payloads give only their size, and the rest is cut at <see cref="MaxJson"/>.</summary>
     public static void Message(bool fromPage, string type, string json)
     {
+        if (_log is null || Skip.Contains(type)) return;
+        string body = SizeOnly.Contains(type) ? $"({json.Length:N0} characters)"
+            : json.Length > MaxJson ? json[..MaxJson] + $"... ({json.Length:N0} characters)" : json;
+        Say($"dev: {(fromPage ? "page to app" : "app to page")}: {type} {body}");
     }
 
     private static readonly HashSet<string> Skip =
@@ -179,12 +184,28 @@ public static class DevLog
     public static void Sim(double vs, double gs, double fuelLb, double windDir, double windKt,
         bool onGround, double weightLb)
     {
+        if (_log is null) return;
+        long n = Interlocked.Increment(ref _sim);
+        Say(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"dev: sim {n}: {vs:0} fpm, {gs:0} kt over the ground, fuel {fuelLb:0} lb, wind {windDir:000}/{windKt:0} kt, {(onGround ? "on the ground" : "in the air")}, {weightLb:0} lb"));
     }
 
+    /// <summary>The GPS's next waypoint and plan, written when either changes (the distance
+    /// changes all the time).</summary>
     public static void Gps(string? next, bool plan, double distNm)
     {
+        if (_log is null) return;
+        string now = (next ?? "") + "|" + plan;
+        if (now == _gps) return;
+        _gps = now;
+        Say(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"dev: gps: next {(string.IsNullOrEmpty(next) ? "none" : next)} at {distNm:0.0} nm, {(plan ? "flying a plan" : "no plan")}"));
     }
+
     public static void Position(double lat, double lon, double altFt, double hdg, double gs)
     {
+        if (_log is null) return;
+        Say(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"dev: position {lat:0.00000} {lon:0.00000}, {altFt:0} ft, heading {hdg:000}, {gs:0} kt"));
     }
 }

@@ -269,6 +269,10 @@ public sealed class MemoryTrim : IDisposable
         lock (_gate) { if (!_done && _waiting) Later(); }
     }
 
+    /// <summary>What the app is doing changed (a flight began or ended): a trim the busy window turned away
+    /// gets its moment again, as after <see cref="FlightEnded"/>.</summary>
+    public void Check() => FlightEnded();
+
     /// <summary>The timer ran out: hands memory back once, unless busy, in which case it waits for FlightEnded.</summary>
     public void TrimNow()
     {
