@@ -133,8 +133,7 @@ public static class CrashLog
 
 /// <summary>
 /// The developer's log: the page's messages both ways and the sim's state, written through the
-/// logger <see cref="Start"/> is given. Nothing is
-/// recorded before that.
+/// logger <see cref="Start"/> is given. Nothing is recorded before that.
 /// </summary>
 public static class DevLog
 {
