@@ -28,8 +28,8 @@ public static partial class WidgetCatalog
             Shown = new WidgetShown("PITCH", "Attitude", pitch, "", bank, ""),
             Choices =
             [
-                Choice("PITCH", pitch),
-                Choice("BANK", bank.StartsWith("Bank ") ? bank[5..] : bank == "Wings level" ? "Level" : bank),
+                C("PITCH", pitch),
+                C("BANK", bank.StartsWith("Bank ") ? bank[5..] : bank == "Wings level" ? "Level" : bank),
             ],
         };
     }
@@ -57,7 +57,7 @@ public static partial class WidgetCatalog
             Rate = v?.TurnRate ?? double.NaN,
             Ball = v?.Ball ?? double.NaN,
             Shown = new WidgetShown("TURN", "Rate of turn", turn, "°/s", "Ball " + value.ToLowerInvariant(), ""),
-            Choices = [Choice("TURN", turn, "°/s"), Choice("BALL", ball)],
+            Choices = [C("TURN", turn, "°/s"), C("BALL", ball)],
         };
     }
 
@@ -92,7 +92,7 @@ public static partial class WidgetCatalog
                 new WidgetTick(3, "3"),
             ],
             Shown = new WidgetShown("G", "G force", g, "G", max, tone),
-            Choices = [Choice("G", g, "G", tone), Choice("MAX G", Fixed(double.IsFinite(memory.MaxG) ? memory.MaxG : null, 2), "G", "", "This flight")],
+            Choices = [C("G", g, "G", tone), C("MAX G", Fixed(double.IsFinite(memory.MaxG) ? memory.MaxG : null, 2), "G", "", "This flight")],
         };
     }
 
@@ -150,7 +150,7 @@ public static partial class WidgetCatalog
                 new WidgetRow("Desired track", track == Dash ? Dash : track + "°"),
             ],
             Shown = new WidgetShown("NEXT WPT", "Next waypoint", value, "", sub, ""),
-            Choices = [Choice("NEXT WPT", value), Choice("WPT DIST", dist, "nm"), Choice("WPT TIME", time, time == Dash ? "" : "min"), Choice("DES TRACK", track, "°")],
+            Choices = [C("NEXT WPT", value), C("WPT DIST", dist, "nm"), C("WPT TIME", time, time == Dash ? "" : "min"), C("DES TRACK", track, "°")],
         };
     }
 
@@ -252,7 +252,7 @@ public static partial class WidgetCatalog
                 new WidgetRow("Desired track", trackS == Dash ? Dash : trackS + "°"),
             ],
             Shown = new WidgetShown("NEXT WPT", "Next waypoint", value, "", sub, ""),
-            Choices = [Choice("NEXT WPT", value), Choice("WPT DIST", distS, "nm"), Choice("WPT TIME", timeS, timeS == Dash ? "" : "min"), Choice("DES TRACK", trackS, "°")],
+            Choices = [C("NEXT WPT", value), C("WPT DIST", distS, "nm"), C("WPT TIME", timeS, timeS == Dash ? "" : "min"), C("DES TRACK", trackS, "°")],
         };
     }
 
@@ -302,8 +302,6 @@ public static partial class WidgetCatalog
         // it.
         return double.IsFinite(offRouteNm) && offRouteNm <= PlanNearRouteNm;
     }
-
-    public sealed record FuelArrival(double Lb, bool Plan, double ToGoS);
 
     /// <summary>
     /// Arvioitu polttoainemäärä (lb) perillä: reitin polttoainesuunnitelmasta, jos se on,
@@ -433,10 +431,10 @@ public static partial class WidgetCatalog
             Shown = new WidgetShown("DEST", "Final destination", value, "", sub, ""),
             Choices =
             [
-                Choice("DEST", value),
-                Choice("DIST", dist, "nm"),
-                Choice("ETE", time),
-                Choice("ETA", arrival, arrival == Dash ? "" : "Z"),
+                C("DEST", value),
+                C("DIST", dist, "nm"),
+                C("ETE", time),
+                C("ETA", arrival, arrival == Dash ? "" : "Z"),
             ],
         };
     }
@@ -559,10 +557,10 @@ public static partial class WidgetCatalog
             Shown = new WidgetShown("NEXT APT", "Next airport", shown, "", sub, ""),
             Choices =
             [
-                Choice("NEXT APT", shown),
-                Choice("APT DIST", distS, "nm", "", value.Length > 0 ? "To " + value : ""),
-                Choice("APT ETE", etaS, "", "", value.Length > 0 ? "To " + value : ""),
-                Choice("APT T/D", topS, topS == Dash ? "nm" : topU, topT, label),
+                C("NEXT APT", shown),
+                C("APT DIST", distS, "nm", "", value.Length > 0 ? "To " + value : ""),
+                C("APT ETE", etaS, "", "", value.Length > 0 ? "To " + value : ""),
+                C("APT T/D", topS, topS == Dash ? "nm" : topU, topT, label),
             ],
         };
     }

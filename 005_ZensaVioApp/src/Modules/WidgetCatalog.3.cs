@@ -282,7 +282,7 @@ public static partial class WidgetCatalog
             {
                 C("FUEL", fuel, unit, tone),
                 C("FLOW", burn, unit + "/h"),
-                C("ENDUR", endur, "", tone, endur == Dash ? "" : air.DescentAhead ? "With the descent ahead" : "At this burn"),
+                C("ENDUR", endur, "", tone, endur == Dash ? "" : air.Plan ? "With the descent ahead" : "At this burn"),
                 C("FUEL", pctText, "%", tone, gauge),
                 C("FUEL AT DEST", arrival, unit, arrivalTone, arrivalSub),
             },
@@ -309,14 +309,14 @@ public static partial class WidgetCatalog
         {
             bars = new List<WidgetBar>
             {
-                new("Levers 1 and 2", LeverText((levers[0] + levers[1]) / 2), Math.Max(0, (levers[0] + levers[1]) / 2) / 100, "plain"),
-                new("Levers 3 and 4", LeverText((levers[2] + levers[3]) / 2), Math.Max(0, (levers[2] + levers[3]) / 2) / 100, "plain"),
+                new("Levers 1 and 2", LeverPercent((levers[0] + levers[1]) / 2), Math.Max(0, (levers[0] + levers[1]) / 2) / 100, "plain"),
+                new("Levers 3 and 4", LeverPercent((levers[2] + levers[3]) / 2), Math.Max(0, (levers[2] + levers[3]) / 2) / 100, "plain"),
             };
         }
         else
         {
             bars = levers
-                .Select((p, i) => new WidgetBar($"Lever {i + 1}", LeverText(p), double.IsFinite(p) ? Math.Max(0, p) / 100 : 0, "plain"))
+                .Select((p, i) => new WidgetBar($"Lever {i + 1}", LeverPercent(p), double.IsFinite(p) ? Math.Max(0, p) / 100 : 0, "plain"))
                 .ToList();
         }
         var sub = v is null ? "" : count == 0 ? "No engines" : $"Autothrottle {(v.ApThrottle ? "on" : "off")}";

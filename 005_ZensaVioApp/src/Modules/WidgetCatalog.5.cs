@@ -321,7 +321,7 @@ public static partial class WidgetCatalog
         string whom = g.FollowTarget ?? (g.IsLeader ? "nearest pilot" : "leader");
         // InGroup does not check Nav, so this relies on Nav being set whenever the pilot is in a
         // group.
-        NavData nav = g.Nav!;
+        var nav = g.Nav!;
         string distTxt = nav.HasData ? Nm(nav.Dist) : Dash;
         string brgTxt = nav.HasData ? Heading(nav.Brg) : Dash;
         // At 18000 ft and above, altitude switches to a flight level. For example, 23500 gives

@@ -76,6 +76,13 @@ public static partial class WidgetCatalog
                 C("3RD", third is null ? Dash : KindValue(third), third is null ? "fpm" : KindUnit(third), "", third is null ? "" : third.IsYou ? "You" : third.Name),
             ],
         };
+
+        // A row's figure: its score on a score board once it has one, else its rate of descent.
+        bool Scored(BoardRow r) => byScore && r.Score is not null;
+        string KindValue(BoardRow r) => Scored(r) ? r.Score!.Value.ToString(Inv) : MinusFeet(r.Fpm);
+        string KindUnit(BoardRow r) => Scored(r) ? "" : "fpm";
+        string RankUnit(BoardRow r) => KindUnit(r);
+        string BestTone(BoardRow r) => Scored(r) ? ScoreTone(r.Score!.Value) : LandingTone(Math.Abs(r.Fpm));
     }
 
     /// <summary>The next gate from the tracker's own note (RaceNext): distance, time and bearing live.</summary>
@@ -216,6 +223,23 @@ public static partial class WidgetCatalog
                 C("1ST PLACE", first is null ? Dash : ChallValue(first), first is null ? "" : ChallUnit(first), "good", first is null ? "Nobody yet" : first.IsYou ? "You" : first.Name),
             ],
         };
+
+        // A row's figure: a race's time, or the distance left while still flying; else its points.
+        string ChallValue(ChallengeRow r) => race
+            ? r.Ms is long ms ? ZensaVio.Group.Challenges.Clock(ms, true) : r.LeftNm is double left ? Nm(left) : Dash
+            : r.Points is int p ? p.ToString(Inv) : Dash;
+        string ChallUnit(ChallengeRow r) => race
+            ? r.Ms is null && r.LeftNm is not null ? "nm" : ""
+            : r.Points is int p ? p == 1 ? "pt" : "pts" : "";
+        // Where the pilot stands: finished, still flying, out and why, or watching.
+        string ChallSub(ChallengeRow? r) => r is null ? "Not in this challenge" : r.State switch
+        {
+            "final" or "done" or "landed" => "Finished",
+            "flying" => r.LeftNm is double left ? Nm(left) + " nm to go" : "Flying",
+            "watching" => "Watching",
+            "out" => r.Why is { Length: > 0 } why ? "Out: " + why : "Out",
+            _ => r.Why is { Length: > 0 } why ? why : "Not started",
+        };
     }
 
     private static WidgetModel Timer(WidgetTimes t, DateTime now)
@@ -294,7 +318,7 @@ public static partial class WidgetCatalog
         return code.All(ch => ch >= '0' && ch <= '7') ? code : Dash;
     }
 
-    private static WidgetShown C(string shortName, string value, string unit, string tone = "", string sub = "")
+    private static WidgetShown C(string shortName, string value, string unit = "", string tone = "", string sub = "")
         => new(shortName, "", value, unit, sub, tone);
 
     private static bool Ok(double? d) => d is double x && double.IsFinite(x);

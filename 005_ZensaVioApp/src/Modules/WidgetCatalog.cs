@@ -267,6 +267,14 @@ public static partial class WidgetCatalog
         };
     }
 
+    /// <summary>A position on the map's snap grid, as text: a move smaller than a step keeps it.</summary>
+    private static string SnapKey(double lat, double lon, double step) =>
+        Math.Round(lat / step).ToString(Inv) + "," + Math.Round(lon / step).ToString(Inv);
+
+    /// <summary>Another pilot as the map's key sees them: where, heading in 2° bins, and how drawn.</summary>
+    private static string PilotKey(MapPilot p, double step) =>
+        string.Join(",", SnapKey(p.Lat, p.Lon, step), Math.Round(p.Heading / 2).ToString(Inv), p.Name, p.Role, p.Kind, p.Type);
+
     /// <summary>
     /// Below the PlanNearRouteNm value in knots, or without a finite track, the true heading is
     /// used. Otherwise the track is turned to true by adding the true − magnetic difference.

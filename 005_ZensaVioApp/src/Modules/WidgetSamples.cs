@@ -233,7 +233,7 @@ public static class WidgetSamples
             // only one logical parent.
             root = (System.Windows.FrameworkElement)host.Content!;
             host.Content = null;
-            RouteWaypoint[] w = { new("EGPH", 0), new("EGEO", 0.46), new("EGPR", 1) };
+            ZensaVio.Overlay.RouteWaypoint[] w = { new("EGPH", 0), new("EGEO", 0.46), new("EGPR", 1) };
             ZensaVio.Overlay.RouteDot[] d =
             {
                 new("SAM", 12, "far", false, false, 1, false),
@@ -346,14 +346,14 @@ public static class WidgetSamples
         // shared flying sample with per-id extras.
         return id switch
         {
-            "map" => WidgetCatalog.Build(id, MapFlying, memory, Landing, Times, 0, Now, MapRoute, group: MapGroup, arc: 0, settings: MapSettings),
+            "map" => WidgetCatalog.Build(id, MapFlying, memory, Landing, Times, 0, Now, MapRoute, group: MapGroup, look: 0, map: MapSettings),
             "markradar" => WidgetCatalog.Build(id, Flying, memory, Landing, Times, pick, Now, Route,
-                group: RaceGroup with { RaceGate = null, RaceNext = null }, arc: look),
+                group: RaceGroup with { RaceGate = null, RaceNext = null }, look: look),
             "race" => WidgetCatalog.Build(id, Flying, memory, Landing, Times, pick, Now, Route,
-                group: RaceGroup, arc: look, challenge: RaceChallenge),
+                group: RaceGroup, look: look, challenge: RaceChallenge),
             _ => WidgetCatalog.Build(id,
                 id is "taxi" or "airport" ? Taxiing : Flying, memory, Landing, Times, pick, Now, Route,
-                group: id == "formation" ? Formation : Groupwide, arc: look,
+                group: id == "formation" ? Formation : Groupwide, look: look,
                 airport: id == "airport" ? Airport : null,
                 atis: id == "atis" ? Atis : null,
                 challenge: id == "challenge" ? Challenge : null),

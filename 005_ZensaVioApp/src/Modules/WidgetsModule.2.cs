@@ -97,7 +97,7 @@ public sealed partial class WidgetsModule : IDisposable
                     // The pending key is cleared before it is used, so the same captured key is
                     // not taken twice.
                     _pendingSetKey = null;
-                    UseSetKey(sk.Name, sk.Key); // writes and notes it
+                    UseSetKey(sk.Set, sk.Key); // writes and notes it
                     StartSetKeys();             // and the PTT input takes it
                     Interlocked.Exchange(ref _dirty, 1);
                 }

@@ -245,7 +245,7 @@ public sealed partial class WidgetsModule : IDisposable
         var now = DateTime.UtcNow;
         // A frame built less than 200 ms ago is given back as is, e.g. a source asking 30 times a
         // second builds about five frames a second.
-        if (_obsKept.TryGetValue(setName, out var had) && now - had.at < TimeSpan.FromMilliseconds(200)) return had.frame;
+        if (_obsKept.TryGetValue(setName, out var had) && now - had.At < TimeSpan.FromMilliseconds(200)) return had.Frame;
         var set = FindSet(setName);
         if (set == null) return null;
         // a screenshot: read the instruments too, for the five seconds until the source's address stops asking
@@ -299,12 +299,12 @@ public sealed partial class WidgetsModule : IDisposable
             // none of these is left out of the frame.
             if (wasOur && _windows.TryGetValue(w.Key, out var win) && win.IsVisible && win.Position is { } p) { x = p.X; y = p.Y; }
             else if (set.Positions.TryGetValue("any|" + w.Key, out var c)) { x = c.X; y = c.Y; }
-            else if (defaults.TryGetValue(w.Key, out var d)) { x = d.x; y = d.y; }
+            else if (defaults.TryGetValue(w.Key, out var d)) (x, y) = d;
             else continue;
             WidgetModel model;
             lock (_gate) model = WidgetUnits.Apply(WidgetCatalog.Build(w.Id, instruments, memory, landing, times, w.Pick, now, _routeNow, _fuelUnitsNow, _groupNow, w.Look, airport, _atisNow, MapViewNow with { Kind = OwnKind, Type = OwnType }, w.Places, _challengeNow), _unitsNow);
             // the same front twice in a row is the same one, its serial only changes when it actually does
-            var serial = _obsSeen.TryGetValue(w.Key, out var saw) && WidgetView.Same(saw.model, model) ? saw.serial : saw.serial + 1;
+            var serial = _obsSeen.TryGetValue(w.Key, out var saw) && WidgetView.Same(saw.Model, model) ? saw.Pair : saw.Pair + 1;
             _obsSeen[w.Key] = (model, serial);
             var size = WidgetSizes.Of(w.Size);
             // Positions are made relative to the sim monitor's area and moved in by the outline

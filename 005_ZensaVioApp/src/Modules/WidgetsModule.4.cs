@@ -6,7 +6,6 @@ using System.Diagnostics ;
 using System.Text.Json;
 using System.Threading;
 using System.Windows.Threading;
-using VoiceLink.Core;
 using VoiceLink.Speech;
 using ZensaVio.Dispatch;
 using ZensaVio.Hangar;
@@ -21,7 +20,7 @@ public sealed partial class WidgetsModule : IDisposable
     /// <summary>The live airport, if you are on one: the lit runway beside.</summary>
     private AirportView? AirportNow(SimInstruments? v)
     {
-        Tuple<double, double, double> p;
+        (double Lat, double Lon, double Hdg) p;
         AirportLayout? l;
         lock (_gate)
         {
@@ -56,7 +55,7 @@ public sealed partial class WidgetsModule : IDisposable
             // both farther away is dropped, even if it passes close to the plane.
             if (Math.Min(Math.Sqrt(X1 * X1 + Y1 * Y1), Math.Sqrt(X2 * X2 + Y2 * Y2)) > 700) continue;
             segs.Add(new WidgetSeg(Math.Round(X1, 1), Math.Round(Y1, 1), Math.Round(X2, 1), Math.Round(Y2, 1),
-                pa.WidthM, pa.Name, IsRunway: false, false));
+                pa.WidthM, pa.Name, Runway: false, false));
             if (pa.Name.Length > 0)
             {
                 double d = SegDistance(X1, Y1, X2, Y2) - pa.WidthM / 2;
@@ -69,7 +68,7 @@ public sealed partial class WidgetsModule : IDisposable
             (double X, double Y) = Rel(pk.Lat, pk.Lon);
             if (Math.Sqrt(X * X + Y * Y) > 700) continue;
             segs.Add(new WidgetSeg(Math.Round(X, 1), Math.Round(Y, 1), Math.Round(X, 1), Math.Round(Y, 1),
-                pk.RadiusM, pk.Label, IsRunway: false, IsParking: true));
+                pk.RadiusM, pk.Label, Runway: false, Parking: true));
         }
         // The runways, and the head the wind is down, which is the runway to be on.
         string on = ""; double onKt = double.NegativeInfinity;
@@ -82,7 +81,7 @@ public sealed partial class WidgetsModule : IDisposable
             // Runways go to the front of the list, so everything added later, taxiways and
             // parking, comes after them.
             segs.Insert(0, new WidgetSeg(Math.Round(X1, 1), Math.Round(Y1, 1), Math.Round(X2, 1), Math.Round(Y2, 1),
-                45, r.End1 + "|" + r.End2, IsRunway: true, false));
+                45, r.End1 + "|" + r.End2, Runway: true, false));
 
             // Below 2 kt, or with no wind reading, no runway is picked, and the runway name stays
             // empty.

@@ -373,11 +373,6 @@ public sealed partial class WidgetsModule : IDisposable
     }
 
     /// <summary>
-    /// Where each card was last put by PlaceFree, and when.
-    /// </summary>
-    private readonly Dictionary<string, (string Place, DateTime At)> _placed = new();
-
-    /// <summary>
     /// Put a card switched on while arranging in the middle of the sim's screen, clear of
     /// the others (TakenCards).
     /// </summary>

@@ -133,7 +133,7 @@ public sealed partial class WidgetsModule : IDisposable
     {
         var area = default(DeviceRect);
         double scale = 0;
-        if (_bg == null || !WidgetLayout.WorkArea(GroupOverlayWindow.SimMonitor(), ref area, ref scale)) return;
+        if (_bg == null || !WidgetLayout.WorkArea(GroupOverlayWindow.SimMonitor(), out area, out scale)) return;
         // Centres on the sim monitor's work area, e.g. a 1920 wide area with a 1280 wide backdrop
         // starts at Left + 320.
         _bg.PlaceAt(area.Left + (area.Width - Bg.Width) / 2, area.Top + (area.Height - Bg.Height) / 2);

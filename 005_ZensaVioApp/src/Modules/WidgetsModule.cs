@@ -134,7 +134,7 @@ public sealed partial class WidgetsModule : IDisposable
     SimValues NeedInstruments => (_s.Widgets.Count > 0 || _obsUntil > DateTime.UtcNow
                                      ? SimValues.All
                                      : WarningValues(_s.Warnings))
-                                 | (_obsMapUntil > DateTime.UtcNow ? SimValues.PlaneAndPosition : 0);
+                                 | (_obsMapUntil > DateTime.UtcNow ? SimValues.Flight | SimValues.Route : 0);
 
     /// <summary>What the warnings need from the sim; nothing when no warning is switched on.</summary>
     public static SimValues WarningValues(WarningSwitches? w)
@@ -142,15 +142,16 @@ public sealed partial class WidgetsModule : IDisposable
         // Null switches and switches with nothing on are both treated as "nothing needed".
         if (w is not { Any: true }) return SimValues.None;
         // The low-rate flag is requested only when none of the callout-style warnings is on. For
-        // example, with only Fuel on the result is OnGround | FuelFlow | FuelOnBoard | LowRate,
-        // but adding Bank drops LowRate.
+        // example, with only Fuel on the result is Flight | Fuel | Route | Slow, but adding Bank
+        // drops Slow.
         var callouts = w.Sink || w.Gear || w.Bank || w.Callouts;
-        // OnGround is always included once any warning is on.
-        var v = SimValues.OnGround
-                | (w.Gear ? SimValues.RadarHeight : 0)
-                | (w.Mismatch ? SimValues.Configuration : 0)
-                | (w.Fuel ? SimValues.FuelFlow | SimValues.FuelOnBoard : 0);
-        return callouts ? v : v | SimValues.LowRate;
+        // Flight (height, rates, on the ground) is always included once any warning is on; the
+        // plan checks read the position, which comes with the route group.
+        var v = SimValues.Flight
+                | (w.Gear ? SimValues.Gear : 0)
+                | (w.Mismatch ? SimValues.Route : 0)
+                | (w.Fuel ? SimValues.Fuel | SimValues.Route : 0);
+        return callouts ? v : v | SimValues.Slow;
     }
 
     public bool Showing => _visible;
@@ -242,8 +243,8 @@ public sealed partial class WidgetsModule : IDisposable
     readonly Dictionary<string, (string Side, DateTime At)> _placed = new(StringComparer.Ordinal);
     double _mapRangeNow;
 
-    (string Active, List<On> Widgets, Dictionary<string, OverlayPos> Positions, bool Bar,
-        Dictionary<string, OverlayPos> BarPositions, bool BarSnap)? _beforeRace;
+    (string set, List<On> widgets, Dictionary<string, OverlayPos> positions, bool bar,
+        Dictionary<string, OverlayPos> barPos, bool overlays)? _beforeRace;
     string _flowWritten = "";
 
     string _held;
