@@ -329,7 +329,11 @@ public sealed partial class AvModule : IDisposable
     {
         // A round trip through JSON gives a deep copy the caller can change without touching the
         // live settings.
-        lock (_gate) return JsonSerializer.Deserialize<AvSettings>(JsonSerializer.Serialize(_s, Json), Json)!;
+        AvSettings copy;
+        lock (_gate) copy = JsonSerializer.Deserialize<AvSettings>(JsonSerializer.Serialize(_s, Json), Json)!;
+        // Which look is on the screens isn't kept in the file, so it is marked on the copy.
+        foreach (var l in copy.Looks) l.On = l.Id == _showing;
+        return copy;
     }
 
     public static AvSettings Read(string text)
@@ -930,6 +934,36 @@ public sealed partial class AvModule : IDisposable
             if (_s.Seen.Count > 40) _s.Seen.RemoveRange(40, _s.Seen.Count - 40);
         }
         Save();
+    }
+
+    /// <summary>
+    /// Shares sounds as a small text file, saved where the dialog says: the one sound the message
+    /// names by id, or else every sound, with the kind of aircraft each is used for.
+    /// </summary>
+    private void Export(JsonElement m)
+    {
+        var id = Str(m, "id");
+        List<SoundDef> sounds;
+        var kinds = new Dictionary<string, string>();
+        lock (_gate)
+        {
+            sounds = [.. _s.Sounds.Where(x => id.Length == 0 || x.Id == id)];
+            // Kinds go by the sound's name, which is how ReadShared and ImportDo find them again.
+            foreach (var (group, sound) in _s.KindSound)
+                if (sounds.Count > 1 && sounds.FirstOrDefault(x => x.Id == sound) is { } used) kinds[group] = used.Name;
+        }
+        if (sounds.Count == 0) return;
+        var name = sounds.Count == 1 ? sounds[0].Name : "ZENSAVIO sounds";
+        var path = SaveAs(string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '-' : c)) + ".json");
+        if (path == null) return;
+        try { File.WriteAllText(path, AvSounds.Export(sounds, kinds, Pilot(), Version)); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            _post("notice", new { title = "Not exported", text = "That file couldn't be written: " + e.Message });
+            return;
+        }
+        _log("info", $"av: exported {sounds.Count} sound{(sounds.Count == 1 ? "" : "s")} to {Path.GetFileName(path)}");
+        _post("notice", new { title = "Exported", text = Path.GetFileName(path) + " is ready to share: Import in ZENSAVIO reads it." });
     }
 
     private void ImportPick()
@@ -2198,6 +2232,10 @@ public sealed partial class AvModule : IDisposable
         public string Colour { get; set; } = "#9fc6e8";
         public bool Same { get; set; } = true;
         public Dictionary<string, ScreenSet> Screens { get; set; } = [];
+        /// <summary>
+        /// Whether this look is on the screens now; set on Snapshot's copy, never saved.
+        /// </summary>
+        [JsonIgnore] public bool On { get; set; }
     }
 
     public sealed record HangarAircraft(string Key, string Title, string Type, string Kind, IReadOnlyList<string> Titles);

@@ -51,6 +51,10 @@ public sealed class HangarModule
     private string? _closedNote;
     private string _moveTo = "";
     public HangarService Service { get; }
+    /// <summary>The pilot's own names for Fleet aircraft and the types merged together.</summary>
+    public Editions Editions { get; }
+    /// <summary>The airports the add-ons that are on bring, where their own files put them.</summary>
+    public AirportOverrides Overrides { get; }
 
     public HangarModule(Window owner, string settingsDir,
         Action<string, object?> post, Action<string, string> log,
@@ -65,6 +69,8 @@ public sealed class HangarModule
             Path.Combine(AppContext.BaseDirectory, "resources", "airports.txt"),
             runningSimTick: runningSimTick);
         Service.Log += log;
+        Editions = new Editions(settingsDir, log);
+        Overrides = new AirportOverrides(Service);
         Service.Changed += () => Interlocked.Exchange(ref _dirty, 1);
         Service.FoldersGone += items =>
         {
@@ -124,8 +130,19 @@ public sealed class HangarModule
     /// <summary>Asks the server for its places list again.</summary>
     public void RefreshPlacesNow() => _ = RefreshPlaces();
 
+    /// <summary>Fetches the server's places list again; forced, it is fetched even when this PC's copy has the
+    /// server's version.</summary>
+    public Task RepairServerCopy(bool force) => RefreshPlaces(force);
+
+    /// <summary>Records a Fleet merge: the first type is shown and counted as the second. An empty one un-merges
+    /// it.</summary>
+    public void MergeEdition(string was, string into) => Editions.Merge(was, into);
+
+    /// <summary>Gives a Fleet aircraft the pilot's own name. An empty one gives it back the sim's name.</summary>
+    public void NameEdition(string key, string name) => Editions.Name(key, name);
+
     /// <summary>Pulls the server's places list when its version is newer than the one on this PC.</summary>
-    private async Task RefreshPlaces()
+    private async Task RefreshPlaces(bool force = false)
     {
         if (Places.ServerShut) { _log("info", "places: ZENSAVIO is offline until you agree to the terms; using the list on this PC"); return; }
         // The Exchange both tests and sets the flag. Only the caller that finds it at 0 goes on;
@@ -134,7 +151,7 @@ public sealed class HangarModule
         if (_placesBase is null || Interlocked.Exchange(ref _refreshing, 1) == 1) return;
         try
         {
-            var ver = await Places.ServerVersionAsync(_http, _placesBase);
+            var ver = force ? null : await Places.ServerVersionAsync(_http, _placesBase);
             // A null version means the server did not say which list it has, so the whole list is
             // fetched anyway. Example: if the server has version 12 and this PC has 12, nothing is
             // fetched.

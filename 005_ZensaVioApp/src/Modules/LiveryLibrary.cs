@@ -125,9 +125,9 @@ public sealed class LiveryLibrary {
 
     private readonly HttpClient _http = ZensaVio.Hangar.Places.Client();
 
-    /// `(pictures, waiting)`: your own pictures as the server lists them, and the
+    /// `(pics, left)`: your own pictures as the server lists them, and the
     /// `waiting` count it gives. Null if there's no server to ask or it couldn't be read.
-    public async Task<(IReadOnlyList<Pic> Pictures, int Waiting)?> MineAsync(string install) {
+    public async Task<(IReadOnlyList<Pic> pics, int left)?> MineAsync(string install) {
         var d = await GetJson($"/liveries/mine?install={Uri.EscapeDataString(install)}");
         if (d is not { } doc) return null;
         // A missing or non-integer `waiting` counts as 0.

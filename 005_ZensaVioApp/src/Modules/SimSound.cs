@@ -739,6 +739,10 @@ public sealed partial class SimSound : IDisposable
         public readonly ManualResetEventSlim Event = new();
         public void ActivateCompleted(IActivateAudioInterfaceAsyncOperation op) => Event.Set();
     }
+    // The marker a COM object carries to say any thread may call it. NAudio's declaration of it is
+    // internal, so it is declared here.
+    [ComImport, Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    private interface IAgileObject { }
     [DllImport("Mmdevapi.dll", ExactSpelling = true, PreserveSig = false)]
     private static extern void ActivateAudioInterfaceAsync([MarshalAs(UnmanagedType.LPWStr)] string path, ref Guid iid, nint parms, IActivateAudioInterfaceCompletionHandler handler, out IActivateAudioInterfaceAsyncOperation op);
     [ComImport, Guid("41D949AB-9862-444A-80F6-C261334DA5EB"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
