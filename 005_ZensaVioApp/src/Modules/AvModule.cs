@@ -954,7 +954,7 @@ public sealed partial class AvModule : IDisposable
         }
         if (sounds.Count == 0) return;
         var name = sounds.Count == 1 ? sounds[0].Name : "ZENSAVIO sounds";
-        var path = SaveAs(string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '-' : c)) + ".json");
+        var path = SaveAs(string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '-' : c)) + ".zensavio-sound.json");
         if (path == null) return;
         try { File.WriteAllText(path, AvSounds.Export(sounds, kinds, Pilot(), Version)); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
