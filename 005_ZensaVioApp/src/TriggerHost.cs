@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ZensaVio.App.Modules;
 using ZensaVio.Launcher;
 using ZensaVio.Sim;
 
@@ -18,11 +19,11 @@ public sealed class TriggerHost
     /// Required like the callbacks above, with no default.
     /// </summary>
     public required ControlShare Shared { get; init; }
-    /// <summary>Whether the pilot is in an aircraft.</summary>
-    public required Func<bool> InAircraft { get; init; }
+    /// <summary>Whether the pilot is in an aircraft; left out, the sim's own in-flight state.</summary>
+    public Func<bool>? InAircraft { get; init; }
 
-    /// <summary>The latest reading of the flight.</summary>
-    public required Func<SimInstruments> Values { get; init; }
+    /// <summary>The latest reading of the flight; left out, the sim's last one.</summary>
+    public Func<SimInstruments?>? Values { get; init; }
     /// <summary>Loads the fuel and weight data, handing back whether it worked and a message.</summary>
     public required Action<Action<bool, string>> LoadFuel { get; init; }
     /// <summary>The aircraft now loaded — its title and its key — or a blank one with nothing loaded.</summary>
@@ -31,6 +32,8 @@ public sealed class TriggerHost
     /// Both default to empty, so callers must treat "" as no aircraft loaded.
     /// </summary>
     public Func<string> AircraftKey { get; init; } = () => "";
+    /// <summary>Told the title of an aircraft the pilot was moved into; nothing when left out.</summary>
+    public Action<string>? SetCurrentBody { get; init; }
     /// <summary>The airport at a position, or none.</summary>
     public Func<double, double, string?> AirportAt { get; init; } = (_, _) => null!;
 
@@ -81,9 +84,9 @@ public sealed class TriggerHost
     public Func<string, string> Overlays { get; init; } = _ => "no overlays here";
 
     /// <summary>
-    /// The answer to a voice request, by the words it is asked in.
+    /// The answer to a voice request, by the words it is asked in: null when it was done, else why not.
     /// </summary>
-    public Func<string, string, string> Voice { get; init; } = (_, _) => "Voice commands aren't here";
+    public Func<string, string, string?> Voice { get; init; } = (_, _) => "Voice commands aren't here";
 
     /// <summary>The voice profiles there are — their keys and their names.</summary>
     public Func<IReadOnlyList<(string Id, string Name)>> VoiceProfiles { get; init; } = () => Array.Empty<(string, string)>();

@@ -363,6 +363,9 @@ public sealed class TriggerStore
     /// </summary>
     public static string NewId() => Guid.NewGuid().ToString("N")[..10];
 
+    /// <summary>What triggers.json holds right now, itself rather than a copy: for a quick look, not for changing.</summary>
+    public TriggerData Data { get { lock (_gate) return _data; } }
+
     /// <summary>What triggers.json holds right now, as a copy - so a backup isn't a live reference.</summary>
     public TriggerData Snapshot()
     {

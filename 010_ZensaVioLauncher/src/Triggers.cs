@@ -89,6 +89,10 @@ public sealed class Trigger
     }
 
     public List<TriggerStep> Steps { get; set; } = new();
+
+    /// <summary>A copy of the routine, its steps and their controls included, sharing nothing with it.</summary>
+    public Trigger Clone() => JsonSerializer.Deserialize<Trigger>(JsonSerializer.Serialize(this))!;
+
     public TriggerRun? Last { get; set; }
     public bool Imported { get; set; }
     public bool Check { get; set; }

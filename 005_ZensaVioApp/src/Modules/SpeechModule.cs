@@ -95,8 +95,17 @@ public sealed class SpeechModule : IDisposable {
         Speaker.Hold(_app.SpeechKeepOpen);
     }
 
-    /// <summary>Say something. True if it will be said.</summary>
-    public bool Say(string words, SpeechSource source) => Speaker.Say(words, source);
+    /// <summary>Say something; a line of ZENSAVIO's own unless it says what it is. True if it will be said.</summary>
+    public bool Say(string words, SpeechSource source = SpeechSource.App) => Speaker.Say(words, source);
+
+    /// <summary>The voice phrases a routine can start on: each enabled command's id and its first phrase.</summary>
+    public IReadOnlyList<(string Word, string Text)> Phrases() =>
+        _engine() is { } e ? [.. e.Record.Enabled.Where(c => c.Phrases.Count > 0).Select(c => (c.Id, c.Phrases[0]))] : [];
+
+    /// <summary>A phrase that only starts routines, added to the voice commands (VoiceModule.AddRoutinePhrase):
+    /// its id, or an empty id and why not.</summary>
+    public (string Id, string? Error) Add(string say) =>
+        VoiceModule.Of(_engine()) is { } voice ? voice.AddRoutinePhrase(say) : ("", "voice commands aren't running");
 
     /// <summary>Handles a message addressed to the voice.</summary>
     public void Handle(string name, JsonElement msg) {

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Input;
 using ZensaVio.Launcher;
 using ZensaVio.Sim;
+using Trigger = ZensaVio.Launcher.Trigger;
 
 namespace ZensaVio.App.Modules;
 
@@ -287,27 +288,27 @@ public sealed partial class TriggersModule
         // With All routines off and no wait in progress nothing is asked for, whatever the
         // routines hold.
         if (routines.Count == 0 && !untilWaiting) return SimValues.None;
-        var v = SimValues.EngineCore;
+        var v = SimValues.Flight;
         // An "until" step on any routine keeps these values wanted all the time, not only while it
         // waits.
         if (untilWaiting || routines.Any(t => t.Steps.Any(s => s.Kind == "until")))
-            v |= SimValues.Inputs | (SimValues.Flight | SimValues.OnGround);
+            v |= SimValues.Throttle | SimValues.Running | SimValues.Gear;
         // Words to say: a tell is answered from the readout, which needs a wider reading.
         if (untilWaiting || routines.Any(t => t.Steps.Any(s =>
                 s.Kind is "say" or "message" && s.Action.Length > 0)))
-            v |= SimValues.Sim | (SimValues.Speeds | SimValues.Radios)
-                | (SimValues.Position | SimValues.Goal);
+            v |= SimValues.Outside | (SimValues.Fuel | SimValues.Radios)
+                | (SimValues.Route | SimValues.Names | SimValues.Bugs);
         // What the WHENs that fire from the reading need.
         foreach (var e in routines.Select(t => t.When.Event).Distinct())
             v |= e switch
             {
-                "engines_started" or "engines_stopped" => SimValues.Inputs | SimValues.OnGround,
-                "brake_released" or "brake_set" or "gear_down" or "gear_up" => SimValues.Flight,
-                "flaps_moved" => SimValues.Aircraft,
-                "top_of_descent" or "distance_left" => SimValues.Position,
-                "icing_off" or "icing_on" => SimValues.World,
-                "ap_on" or "ap_off" => SimValues.Controls,
-                "taxi_fast" => SimValues.OnGround,
+                "engines_started" or "engines_stopped" => SimValues.Throttle | SimValues.Running,
+                "brake_released" or "brake_set" or "gear_down" or "gear_up" => SimValues.Gear,
+                "flaps_moved" => SimValues.FlapsTrim,
+                "top_of_descent" or "distance_left" => SimValues.Route,
+                "icing_off" or "icing_on" => SimValues.Weather,
+                "ap_on" or "ap_off" => SimValues.Autopilot,
+                "taxi_fast" => SimValues.Throttle,
                 _ => SimValues.None,
             };
         return v;
@@ -472,7 +473,7 @@ public sealed partial class TriggersModule
                 foreach (var s in t.Steps)
                     await Step(s, token, manual, depth, t);
                 // Only a run whose steps all finished reaches this; a cancel or error skips it.
-                if (!manual) TriggerStore.Tick(_host.At);
+                if (!manual) TriggerStore.Tick(DateTime.UtcNow);
             }
             catch (OperationCanceledException)
             {
@@ -493,7 +494,7 @@ public sealed partial class TriggersModule
                 if (manual && TriggerStore.Left(t, ended) is { } already)
                 {
                     _log("info", $"triggers: {t.Name}: {already}");
-                    Notice("Routines", $"{t.Name}: {already}");
+                    Notice("Routines", $"{t.Name}: {already}", "warn");
                 }
                 else _log("info", $"triggers: {t.Name}: done ({ended})");
                 MarkDirty();
@@ -543,7 +544,7 @@ public sealed partial class TriggersModule
                     fail = s.Text.Length == 0 ? "no message written" : null;
                 }
                 if (fail is not null) return (fail, null);
-                _ui.Invoke(() => _host.Message(words));
+                _ui.Invoke(() => _host.ShowMessage(words, s.Seconds));
                 return (null, null);
             }
             case "say":
@@ -551,7 +552,7 @@ public sealed partial class TriggersModule
                 {
                     var (words, fail) = await AnswerFor(s, token);
                     if (fail is not null) return (fail, null);
-                    _ui.Invoke(() => _host.Announce(words));
+                    _ui.Invoke(() => _host.Say(words));
                     return (null, null);
                 }
                 // A say step without an action falls through to Basic.
@@ -568,13 +569,13 @@ public sealed partial class TriggersModule
                         : "no web address" + (s.Name.Length > 0
                             ? " (the sharer used " + s.Name + "): add yours"
                             : "")), null);
-                _ui.Invoke(() => { try { Process.Start(new ProcessStartInfo(address) { UseShellExecute = true }); } catch (Exception ex) { _host.Notify("Routines", ex.Message, "warn"); } });
+                _ui.Invoke(() => { try { Process.Start(new ProcessStartInfo(address) { UseShellExecute = true }); } catch (Exception ex) { Notice("Routines", ex.Message, "warn"); } });
                 return (null, null);
             }
             case "overlay":
                 if (!TriggerCatalog.OverlayActions.Any(a => a.Item1 == s.Action))
                     return ("no overlay change chosen", null);
-                return (_ui.Invoke(() => _host.Overlay(s.Action)), null);
+                return (_ui.Invoke(() => _host.Overlays(s.Action)), null);
             case "voice":
                 if (!TriggerCatalog.VoiceActions.Any(a => a.Item1 == s.Action))
                     return ("no voice commands change chosen", null);

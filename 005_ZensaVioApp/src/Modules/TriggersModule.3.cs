@@ -3,7 +3,6 @@ using System.Text.Json;
 using ZensaVio.Launcher;
 using ZensaVio.Sim;
 using VoiceLink.Speech;
-using VoiceLink.Core;
 using VoiceLink.Config;
 using ZensaVio.Debrief;
 using ZensaVio.Hangar;
@@ -233,7 +232,7 @@ public sealed partial class TriggersModule
                     var r = Programs.Start(new LaunchStep { Kind = "program", Name = s.Name, Path = s.Path, Minimised = s.Minimised });
                     // A program that was already running counts as done, so a routine can start
                     // the same program more than once without failing.
-                    return r.Outcome is StartOutcome.Started or StartOutcome.AlreadyRunning ? null : $"{s.Name}: {r.Outcome}";
+                    return r.Outcome is StartOutcome.Started or StartOutcome.AlreadyOpen ? null : $"{s.Name}: {r.Outcome}";
                 }
             case "wait":
                 await Task.Delay(TimeSpan.FromSeconds(Math.Clamp(s.Seconds, 1, 600)), token);

@@ -248,6 +248,38 @@ public sealed partial class TriggersModule
         });
     }
 
+    /// <summary>The key the aircraft the sim names goes by, its title kept with it; the key known
+    /// so far when the sim gives none.</summary>
+    private string AircraftKey(string title, string key)
+    {
+        lock (_gate)
+        {
+            if (key.Length == 0) return _aircraftKey;
+            _aircraftTitle = title;
+            return key;
+        }
+    }
+
+    /// <summary>
+    /// The sim listed this aircraft's controls: the routines tied to it by its title are pinned to
+    /// its key, and other pilots' controls for it are asked for.
+    /// </summary>
+    private void NamesReceived(string key, IReadOnlyList<SimInputEvent>? names)
+    {
+        if (key.Length == 0 || names == null) return;
+        string title;
+        lock (_gate) title = _aircraftTitle;
+        Store.Edit(d =>
+        {
+            foreach (var t in d.Triggers.Where(t => t.AircraftKey.Length == 0
+                         && string.Equals(t.Aircraft, title, StringComparison.OrdinalIgnoreCase)))
+                t.AircraftKey = key;
+        });
+        _host.Shared?.RefreshAsync(key, MarkDirty);
+        Invalidate();
+        MarkDirty();
+    }
+
     /// <summary>
     /// Sends every learnt control a routine has set on this aircraft but has not shared yet.
     /// </summary>
@@ -352,28 +384,8 @@ public sealed partial class TriggersModule
             return;
         }
         _post("learning", new { trigger = triggerId, step = stepId, phase = "listing" });
-        _host.AircraftControls((title, key, list) =>
-        {
-            // A later entry with the same hash replaces an earlier one.
-            var byHash = new Dictionary<ulong, SimInputEvent>();
-            foreach (var c in list) byHash[c.Hash] = c;
-            lock (_gate)
-            {
-                // Since is taken when the list arrives, not when learning was asked for, so the
-                // warm-up counts from when inputs are watched.
-                _learn = new Learning
-                {
-                    Trigger = triggerId,
-                    Step = stepId,
-                    Key = key,
-                    Title = title,
-                    Since = DateTime.UtcNow,
-                    ByHash = byHash,
-                    Record = record,
-                };
-            }
-            _post("learning", new { trigger = triggerId, step = stepId, phase = "watching", title, count = byHash.Count });
-        });
+        // The list is taken on the UI thread: the inputs are watched and a give-up timer set.
+        _host.AircraftControls(new LearnScope { triggerId = triggerId, stepId = stepId, module = this, record = record }.OnAircraftControls);
     }
 
     private void OnControlMoved(ulong hash, double value)

@@ -22,20 +22,11 @@ public sealed partial class TriggersModule
         List<TriggerControl> seq;
         // The recorded sequence is copied under the lock so the store edit below works on its own
         // list, not one the learning callback may still be adding to.
-        lock (_gate) { seq = l.Seq.Select(x => new TriggerControl { Input = x.Input.Name, Value = x.Value }).ToList(); }
+        lock (_gate) { seq = l.Seq.Select(x => new TriggerControl { Input = x.Item1.Name, Value = x.Item2 }).ToList(); }
         if (seq.Count == 0) return;   // she sent nothing: nothing to keep
-        Store.Edit(d =>
-        {
-            // A part being built targets a step's controls when the step id matches, otherwise the
-            // trigger's check controls; when neither is found nothing is written, though learning
-            // still stops below.
-            if (l.SetPart) { var t = d.Triggers.FirstOrDefault(x => x.Id == l.Trigger); var s = t?.Steps.FirstOrDefault(x => x.Id == l.Step); if (s != null) s.Controls = seq; else if (t != null) t.CheckControls = seq; }      // before, or after: wherever she was building it
-            else
-            {
-                var s = d.Triggers.FirstOrDefault(x => x.Id == l.Trigger)?.Steps.FirstOrDefault(x => x.Id == l.Step);   // a step's sequence
-                if (s != null) s.Sequence = new SimSequence { AircraftKey = l.Key, AircraftTitle = l.Title, SeenAt = DateTime.UtcNow.ToString("o"), Controls = seq };
-            }
-        });
+        // The cockpit step's sequence, with the aircraft it was recorded in; when the step is gone
+        // nothing is written, though learning still stops below.
+        Store.Edit(new KeepSequence { l = l, seq = seq }.Apply);
         _log("info", $"triggers: recorded {seq.Count} cockpit control{(seq.Count == 1 ? "" : "s")} for {l.Title}: {string.Join(", ", seq.Select(c => c.Input))}");
         // The aircraft just learnt from becomes the current one, so later lookups go by this key
         // and title.
@@ -49,12 +40,8 @@ public sealed partial class TriggersModule
     /// <summary>Remove what was learnt for one control.</summary>
     void ForgetLearnt(string triggerId, string stepId, string key)
     {
-        Store.Edit(d =>
-        {
-            // An empty step id means the trigger's own check controls, not a step's.
-            if (stepId.Length == 0) d.Triggers.FirstOrDefault(t => t.Id == triggerId)?.CheckControls.RemoveAll(c => Equals(SimCommands.NameOf(c.Input), key));
-            else d.Triggers.FirstOrDefault(t => t.Id == triggerId)?.Steps.FirstOrDefault(s => s.Id == stepId)?.Controls?.RemoveAll(c => Equals(SimCommands.NameOf(c.Input), key));
-        });
+        // The step's control learnt for one aircraft, by that aircraft's key.
+        Store.Edit(new ForgetControl { triggerId = triggerId, stepId = stepId, key = key }.Apply);
         Invalidate(); MarkDirty();
     }
 
@@ -77,7 +64,7 @@ public sealed partial class TriggersModule
     /// <summary>The simulator's input event for the control learnt on the aircraft
     /// it names now, with the value learnt for it; nothing when the simulator
     /// doesn't answer within five seconds or that control isn't there.</summary>
-    async Task<(SimInputEvent, double)?> ThisAircraftsControl(IReadOnlyDictionary<string, TriggerControl> learnt)
+    async Task<(SimInputEvent Ev, double Value)?> ThisAircraftsControl(IReadOnlyDictionary<string, TriggerControl> learnt)
     {
         // Continuations run asynchronously so the simulator's callback thread is not used to run
         // the rest of this method.

@@ -485,5 +485,32 @@ public sealed partial class TriggersModule {
 		// At most three missing names are listed here; the log line above lists them all.
 		return ($"{set} of {seq.Count} set; this aircraft has no {string.Join(", ", Enumerable.Take<string>(missing, 3))} now", null);
 	}
+	
+	/// <summary>A cockpit step: the recorded controls set again.</summary>
+	private Task<(string, string)> Cockpit(TriggerStep s, CancellationToken token) => RunCockpitSequenceAsync(s, token);
+	
+	// The other halves of the closures above: what each one captured.
+	private sealed partial class anb {
+		public Func<Trigger, bool> jyu;
+		public Func<TriggerStep, bool> jyv;
+		public string triggerId, stepId, key, title;
+		public ValueTuple<string, double> g;
+	}
+	
+	private sealed class aly {
+		public TaskCompletionSource<(string, string, IReadOnlyList<SimInputEvent>)> got;
+		
+		internal void jvs(string title, string key, IReadOnlyList<SimInputEvent> list) {
+			got.TrySetResult((title, key, list));
+		}
+	}
+	
+	private sealed class alz {
+		public TriggerControl c;
+		
+		internal bool jvt(SimInputEvent e) {
+			return e.Name == c.Input;
+		}
+	}
 }
 }

@@ -68,6 +68,7 @@ public sealed partial class TriggersModule
     private readonly HashSet<string> _pilotsSeen = new(StringComparer.Ordinal);
 
     private CancellationTokenSource? _testCts;
+    private volatile bool _shutDown;   // the window closed: runs cancelled by it end as shut down
     private const double TaxiKt = 30;   // "taxiing" ends well below vRotate
 
     private readonly object _watch = new();
@@ -104,22 +105,22 @@ public sealed partial class TriggersModule
     public const double TaxiFastS = 3;
     public const double TaxiFastThrottle = 70;   // the wire's 0-100, not the sim's 0-16384
     private const int EnginesRunningGroup = 16384;
+    /// <summary>Bits of SimInstruments.ControlGroupsSeen: the control groups SimValues holds shifted up by 8.</summary>
+    private static class ControlGroups { public const int Autopilot = (int)SimValues.Autopilot >> 8; }
     public const double CrossVsFpm = 100;  // level flight must not chatter
 
     // Read on the sim thread, one reference a beat behind.
     private LiveCopy? _live;
     private int _liveVersion;
     public const SimValues TellValues
-        = SimValues.Altitude | SimValues.IndicatedAirspeed | SimValues.VerticalSpeed
-          | SimValues.Agl | SimValues.GroundSpeed | SimValues.Heading | SimValues.Pitch
-          | SimValues.Configuration;
+        = SimValues.Flight | SimValues.FlapsTrim | SimValues.Gear;
 
     // Waiting on a key. Depth, not a flag: two "until I say" triggers fire together.
     private int _untilWaiting;
     private KeyboardHook? _keyHook;
     private KeyboardHook? _keyCapture;
     private int _swallowKeyUp;
-    private (string id, PttKey sc)? _pendingShortcut;
+    private (string Id, PttKey Key)? _pendingShortcut;
     private int _looking;
     private const int RecordGiveUpS = 300;
 
@@ -142,7 +143,7 @@ public sealed partial class TriggersModule
         _ui.BeginInvoke(new Action(SyncKeyHook));   // the UI thread owns the window it listens on
 
         _sim.InputEventChanged += OnControlMoved;
-        _sim.InFlightChanged += OnFlight;
+        _sim.InFlightChanged += OnInCockpit;
         _sim.Aircraft += (title, _) =>
         {
             // An in-flight aircraft switch (ATC's "aircraft_reassigned" / fleet
@@ -158,7 +159,7 @@ public sealed partial class TriggersModule
                 if (Store.Data.Triggers.Any(t => t.On && t.When.Event == "in_cockpit"))
                     _log("info", $"in cockpit: in the cockpit of {title} (switch)");
                 Fire("in_cockpit", "");
-                Fire("in_cockpit", "", controlled: true, aircraftTitle: title);
+                Fire("in_cockpit", "", forAircraft: true, aircraft: title);
             }
             // else: arm the seat edge — flying away already spent the flight-start edge, so without this a fleet
             // block with no boarding step never announced even when the pilot later walked into the cockpit.
@@ -176,9 +177,10 @@ public sealed partial class TriggersModule
             });
             if (!linked) ResetWatch();   // tick was the only thing resending values
         };
-        _sim.PausedChanged += p => _pausedSeen = p;
-        _sim.Crashed += () => Fire("crash");
+        _sim.PausedChanged += OnPaused;
+        _sim.Crashed += OnCrashed;
         _sim.Instruments += Watch;
+        owner.Closed += (_, _) => { _shutDown = true; Stop(_ => true, ""); };
     }
 
     public void Start()
@@ -226,6 +228,18 @@ public sealed partial class TriggersModule
     // SimBrief landed and the aircraft was told who's coming.
     public void PlanLoaded() => Fire("simbrief");
 
+    /// <summary>A SimBrief briefing arrived: the same moment as <see cref="PlanLoaded"/>.</summary>
+    public void Briefing() => PlanLoaded();
+
+    /// <summary>The landing's roll is over: the same moment as <see cref="RolledOut"/>.</summary>
+    public void LandingToStep() => RolledOut();
+
+    /// <summary>VoiceLink ran a command: a phrase it handled is a phrase heard.</summary>
+    public void OnVoice(string command, string text, bool handled)
+    {
+        if (handled) PhraseHeard(command);
+    }
+
     public void GroupCodeMoved(string from, string to)
     {
         if (_groupCode == from) _groupCode = to;
@@ -249,8 +263,8 @@ public sealed partial class TriggersModule
         }
         if (!fired) return;
         _log("info", "triggers: in the seat: In the cockpit");
-        Fire("in_cockpit", "", controlled: false);
-        if (titleKnown) Fire("in_cockpit", "", controlled: true, aircraftTitle: _host.AircraftTitle());
+        Fire("in_cockpit", "", forAircraft: false);
+        if (titleKnown) Fire("in_cockpit", "", forAircraft: true, aircraft: _host.AircraftTitle());
     }
 
     /// <summary>The heartbeat: sim changes that no control or state message
@@ -268,7 +282,7 @@ public sealed partial class TriggersModule
             if (cockpitDue) _cockpitWaitSince = null;
         }
         if (cockpitDue)
-            Fire("in_cockpit", "", controlled: true, aircraftTitle: _host.AircraftTitle());
+            Fire("in_cockpit", "", forAircraft: true, aircraft: _host.AircraftTitle());
         var g = _host.Group();
         var phase = g?.Phase ?? "none";
         var code = g?.Code ?? "";

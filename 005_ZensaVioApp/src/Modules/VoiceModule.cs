@@ -67,11 +67,22 @@ public sealed class VoiceModule : IDisposable
     public string UpgradedFrom { get; private set; } = "";
     private string _setupMic = "";
 
+    /// <summary>The module each engine belongs to, for those handed only the engine.</summary>
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Engine, VoiceModule> Owners = new();
+
     public VoiceModule(Window owner, Action<string, object> post)
     {
         _owner = owner;
         _post = post;
+        Owners.AddOrUpdate(Engine, this);
     }
+
+    /// <summary>The module an engine belongs to, or none.</summary>
+    internal static VoiceModule? Of(Engine? engine) =>
+        engine is not null && Owners.TryGetValue(engine, out var module) ? module : null;
+
+    /// <summary>Whether voice commands are armed: null until they are set up.</summary>
+    public bool? Heard => Settings.SetUp ? Engine.Armed : null;
 
     public void Start()
     {
