@@ -10,7 +10,7 @@ namespace ZensaVio.Hangar;
 /// list (learnt from the sim, or read from its files, and kept in airports.json), and the airports
 /// the server's places list adds. Where they disagree the sim's place wins, then the server's.
 /// </summary>
-public sealed class AirportIndex
+public sealed class AirportIndex : ITerrainIndex
 {
     private sealed record Known(double Lat, double Lon, string Name, string Town, string Size, string Iata);
 

@@ -54,16 +54,26 @@ public sealed class AirportFacts(Func<IReadOnlyCollection<string>> handcrafted, 
             return icao is { Length: > 2 } && _runways is not null && _runways.TryGetValue(icao.Trim(), out var e) ? e : null;
     }
 
+    /// <summary>The airports of the runway table none of whose runways states its surface, in code order.</summary>
+    public IReadOnlyList<string> Categoryless
+    {
+        get
+        {
+            Ends("");
+            lock (_gate) return [.. _runways.Where(a => a.Value.All(e => string.IsNullOrEmpty(e.Surface))).Select(a => a.Key).Order(StringComparer.Ordinal)];
+        }
+    }
+
     // The runway table is read once and kept; a table that could not be read is kept empty and logged.
     private List<RunwayEnd> Ends(string icao)
     {
-        // Codes of two characters or fewer give null without reading the table.
-        if (icao is null or not { Length: > 2 }) return null;
         lock (_gate)
         {
             if (_runways is null)
                 try { _runways = AirportWeather.Shared(Path.Combine(AppContext.BaseDirectory, "resources", "runways.txt")); }
                 catch (Exception ex) { _runways = new(); log("warn", "runways.txt could not be read for the badges: " + ex.Message); }
+            // Codes of two characters or fewer give null.
+            if (icao is null or not { Length: > 2 }) return null;
             // Unlike OursFor, this goes through AirportWeather.EndsFor rather than an exact
             // dictionary lookup.
             return AirportWeather.EndsFor(_runways, icao);

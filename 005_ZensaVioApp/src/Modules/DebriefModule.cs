@@ -180,6 +180,9 @@ namespace ZensaVio.App.Modules
             _medalsPath = Path.Combine(settingsDir, "flights", "winglink-medals.json");
             _padPath = Path.Combine(settingsDir, "scratchpad.txt");
             Recorder = new FlightRecorder(group, planFrom, nearest, log, planTo);
+            Passport = new VisitNotes(Recorder);
+            Places = new PageList(FleetChanged);
+            Info = new InstrumentFeed(Recorder);
             // Fires on the recorder's thread. All the work is queued so the simulator is never
             // kept waiting on the disk.
             Recorder.Saved += flight =>
@@ -408,9 +411,9 @@ namespace ZensaVio.App.Modules
         {
             // When nothing is left out, an all-empty message tells the page to hide the prompt.
             if (Recorder.LeftOut() is { } l)
-                _post?.Invoke("leftOut", new { icao = l.Icao, name = l.Name, since = l.At.ToLocalTime().ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture), fresh });
+                _post?.Invoke("leftOut", new { icao = l.From, to = l.To, since = l.At.ToLocalTime().ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture), fresh });
             else
-                _post?.Invoke("leftOut", new { icao = "", name = "", since = "", fresh = false });
+                _post?.Invoke("leftOut", new { icao = "", to = "", since = "", fresh = false });
         }
 
         public void Tick() => Recorder.Tick(DateTime.UtcNow);
@@ -516,7 +519,7 @@ namespace ZensaVio.App.Modules
                     loaded = Book.Loaded,
                     flights = rows,
                     stats = Book.Stats(DateTime.UtcNow),
-                    passport = Passport.Compute(rows, Countries, _passportDepartures),
+                    passport = ZensaVio.Debrief.Passport.Compute(rows, Countries, _passportDepartures),
                     countries = Countries.Codes.ToDictionary(c => c, c => Countries.Name(c)),
                     badges = _badges,
                     fleet,
@@ -984,6 +987,43 @@ namespace ZensaVio.App.Modules
         /// <summary>A rename, a merge or a changed picture — the pages that earn the Fleet their
         /// badges need a nudge to look again, since nothing in the logbook itself moved.</summary>
         public void FleetChanged() => Changed();
+
+        /// <summary>The points of interest the Hangar marks visited, noted in the flight being recorded.</summary>
+        public VisitNotes Passport { get; }
+        /// <summary>The page's list, sent again when a picture it shows has changed.</summary>
+        public PageList Places { get; }
+        /// <summary>The instruments, read into the recorder.</summary>
+        public InstrumentFeed Info { get; }
+
+        public sealed class VisitNotes(FlightRecorder recorder)
+        {
+            /// <summary>Notes the place in the flight being recorded, off the caller's thread.</summary>
+            public Task NoteVisit(ZensaVio.Hangar.PlacePoi poi) => Task.Run(() => recorder.Visited(poi.Name, DateTime.UtcNow));
+        }
+
+        public sealed class PageList(Action changed)
+        {
+            public void Invalidate() => changed();
+        }
+
+        public sealed class InstrumentFeed(FlightRecorder recorder)
+        {
+            /// <summary>The vertical and ground speeds, the fuel, the wind, the ground and the weight, as the sim reads them.</summary>
+            public void Read(SimInstruments i) =>
+                recorder.Flight(i.Vs, i.Gs, i.FuelLb, i.WindFrom, i.WindKt, i.OnGround, DateTime.UtcNow, i.WeightLb);
+        }
+
+        /// <summary>A break in what the page is told (a program started): the kept recorder notice is not shown again,
+        /// and a title or text given is the notice now.</summary>
+        public void NoticeBreak(string title, string text)
+        {
+            lock (_noticeGate) _lastNotice = null;
+            if (title.Length > 0 || text.Length > 0) _post?.Invoke("notice", new { title, text });
+        }
+
+        /// <summary>The flight has ended: the page asks whether to go to the Hangar, knowing whether the aircraft's
+        /// edition is one the Hangar holds.</summary>
+        public void AskHangarAfterFlight(bool known) => _post?.Invoke("askHangar", new { known });
 
         /// <summary>
         /// Volatile because it is read by Push and set from other threads.

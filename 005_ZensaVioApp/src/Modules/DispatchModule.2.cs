@@ -87,6 +87,25 @@ public sealed partial class DispatchModule
         return "Asking for the destination weather now. Ask again in a moment";
     }
 
+    /// <summary>A report as it is said: the airport's letters, the wind, the visibility, the weather and the QNH.</summary>
+    private static string WeatherWords(string icao, MetarReport m)
+    {
+        var words = new List<string> { "Weather at " + string.Join(" ", icao.ToUpperInvariant().ToCharArray()) };
+        words.Add(m.WindDir is { } dir ? $"wind {dir:000} degrees, {m.WindKt} knots" + (m.GustKt is { } g ? $", gusting {g}" : "")
+            : m.WindKt > 0 ? $"wind variable, {m.WindKt} knots" : "wind calm");
+        if (m.Visibility.Length > 0) words.Add("visibility " + m.Visibility);
+        if (m.Condition.Length > 0) words.Add(m.Condition.ToLowerInvariant());
+        if (m.QnhHpa is { } q) words.Add($"QNH {q}");
+        return string.Join(", ", words);
+    }
+
+    /// <summary>Fetches the destination's live report into the kept ones, so the next ask answers from it.</summary>
+    private async Task FetchDestinationWeatherAsync(string icao)
+    {
+        try { await LiveWx(icao, force: false); }
+        catch (Exception e) { _log("info", $"the destination weather for {icao} could not be fetched: {e.GetType().Name}: {e.Message}"); }
+    }
+
     /// <summary>Posts the kept weather layer where the page holds an older one, and fetches a new one once it is
     /// stale, one fetch at a time.</summary>
     /// <param name="pageHas">The time stamp of the layer the page already shows.</param>
@@ -281,6 +300,42 @@ public sealed partial class DispatchModule
         return new WidgetRoute(to, pts, null,
             codes, middle, null, null, null, null);
     }
+
+    /// <summary>
+    /// The briefing as a window draws it: the origin, the fixes on the route and the destination, named, with the
+    /// top of descent and the planned fuel at each point where the plan gives it for all. Null when the briefing
+    /// cannot place both its airports.
+    /// </summary>
+    private static WidgetRoute? WidgetsFromBriefing(Briefing? b)
+    {
+        if (b is null || b.Origin.Lat is not { } olat || b.Origin.Lon is not { } olon
+            || b.Destination.Lat is not { } dlat || b.Destination.Lon is not { } dlon) return null;
+        var fixes = b.Fixes.Where(f => OnRoute(b, f)).ToList();
+        var lb = b.Units == "lb" ? 1.0 : 2.20462;
+        List<int?> fuel = [b.Fuel.PlanTakeoff, .. fixes.Select(f => f.FuelOnboard), b.Fuel.Landing];
+        return new WidgetRoute(b.Destination.Icao,
+            [(olat, olon), .. fixes.Select(f => (f.Lat, f.Lon)), (dlat, dlon)],
+            b.Destination.ElevationFt,
+            [b.Origin.Icao, .. fixes.Select(f => f.Ident), b.Destination.Icao],
+            [],
+            b.Tod is { } tod ? (tod.Lat, tod.Lon) : null,
+            fuel.All(f => f is not null) ? [.. fuel.Select(f => f!.Value * lb)] : null,
+            b.Fuel.Landing * lb,
+            b.LoadedAt);
+    }
+
+    /// <summary>A fix that is a point of the route between the airports: placed, and not one of the airports itself.</summary>
+    private static bool OnRoute(Briefing b, BriefFix f)
+        => double.IsFinite(f.Lat) && double.IsFinite(f.Lon) && f.Ident.Length > 0
+           && f.Ident != b.Origin.Icao && f.Ident != b.Destination.Icao;
+
+    private static double[] RoutePoint(BriefFix f) => [f.Lat, f.Lon];
+
+    /// <summary>Whether the fix gives the time since take-off and the height it is planned at.</summary>
+    private static bool HasProfilePoint(BriefFix f) => f.TimeTotalS is not null && f.AltFt is not null;
+
+    /// <summary>The height profile's point at the fix: seconds since take-off, and feet.</summary>
+    private static double[] ProfilePoint(BriefFix f) => [f.TimeTotalS!.Value, f.AltFt!.Value];
 
     /// <summary>The briefing as the debrief keeps it: the route, the height profile over the flight time, the
     /// times, fuel, weights and the destination's wind.</summary>

@@ -216,7 +216,7 @@ public sealed partial class DispatchModule
             }
             // The mounted packages, read off disk again on every push, so a package
             // that lands while Dispatch is open appears without waiting on a restart.
-            var gtnNames = GtnFolders().Select(g => g.folder).Distinct().ToList();
+            var gtnNames = GtnFolders().Select(g => g.Folder).Distinct().ToList();
             _post("state", new { username = name, draft, busy, plan, gotPln, units, atisPads, gtnNames });
         }
         // The Aircraft tab's picture: every type the hangar knows, the types that can
@@ -630,6 +630,119 @@ public sealed partial class DispatchModule
         {
             post(Forecast(taf, ends));
         }
+    }
+
+    /// <summary>
+    /// The weather card for an airport: its live report (the nearest station's within 30 nm when it has none),
+    /// decoded, the runway into the wind among the airport's own runway ends, and into the sim's wind where the sim
+    /// gives one there. Its forecast follows.
+    /// </summary>
+    private void AirportWx(string icao, bool force)
+    {
+        if (!AirportCode.Is(icao)) return;
+        var taf = Taf(icao);
+        _ = Task.Run(async () =>
+        {
+            var ends = EndsFor(icao);
+            try
+            {
+                var live = await LiveWx(icao, force);
+                var wx = live is null ? null : Metar.Decode(live.Raw);
+                var sim = wx is not null && SimWindAt?.Invoke(icao) is (var dir, var kt) ? WithWind(wx, dir, kt) : null;
+                _post("airportWeather", new
+                {
+                    icao, ok = true, name = _hangar.Service.Index.Name(icao), live, wx,
+                    favoured = wx is null ? null : AirportWeather.IntoWind(wx, ends),
+                    sim = sim is null ? null : new { wind = sim.WindDir, windKt = sim.WindKt, favoured = AirportWeather.IntoWind(sim, ends) },
+                    runways = AirportWeather.Runways(ends),
+                });
+            }
+            catch (Exception ex)
+            {
+                _log("warn", $"the weather at {icao} could not be fetched: {ex.GetType().Name}: {ex.Message}");
+                _post("airportWeather", new { icao, ok = false, error = "The weather service could not be reached. Try again in a moment." });
+            }
+            await WithForecast(icao, ends, forecast => _post("airportForecast", new { icao, forecast }), taf);
+        });
+    }
+
+    /// <summary>
+    /// An airport's live report: the kept one while it is fresh, else asked for (once more, waiting longer, when the
+    /// first ask goes unanswered) and kept, a "no report" too.
+    /// </summary>
+    private async Task<LiveMetar?> LiveWx(string icao, bool force)
+    {
+        (DateTime At, LiveMetar? Wx) kept = default;
+        lock (_wxCache) if (_wxCache.TryGetValue(icao, out var k)) kept = k;
+        if (kept.At != default && WxStillFresh(kept.At, kept.Wx, DateTime.UtcNow, force)) return kept.Wx;
+        double? lat = null, lon = null;
+        if (_hangar.Service.Index.TryPlace(icao, out var la, out var lo)) (lat, lon) = (la, lo);
+        LiveMetar? live;
+        try { live = await Within(WxWait, ct => AirportWeather.FetchAsync(_http, icao, lat, lon, ct)); }
+        catch (TaskCanceledException) { live = await Within(WxWaitAgain, ct => AirportWeather.FetchAsync(_http, icao, lat, lon, ct)); }
+        lock (_wxCache) _wxCache[icao] = (DateTime.UtcNow, live!);
+        return live;
+    }
+
+    /// <summary>
+    /// An airport's forecast: the kept one while it is fresh, else asked for and kept. A forecast that could not be
+    /// fetched is asked for again after a minute.
+    /// </summary>
+    private async Task<TafReport?> Taf(string icao)
+    {
+        lock (_tafCache)
+            if (_tafCache.TryGetValue(icao, out var kept) && DateTime.UtcNow - kept.Item1 < TafFresh) return kept.Item2;
+        var at = DateTime.UtcNow;
+        TafReport? taf = null;
+        try
+        {
+            double? lat = null, lon = null;
+            if (_hangar.Service.Index.TryPlace(icao, out var la, out var lo)) (lat, lon) = (la, lo);
+            taf = await Within(TafWait, ct => AirportWeather.FetchTafAsync(_http, icao, lat, lon, DateTime.UtcNow, ct));
+        }
+        catch (Exception ex)
+        {
+            _log("info", $"the forecast for {icao} could not be fetched: {ex.GetType().Name}: {ex.Message}");
+            at = at - TafFresh + TafFailedFor;
+        }
+        lock (_tafCache) _tafCache[icao] = (at, taf!);
+        return taf;
+    }
+
+    /// <summary>An airport's runway ends, from the runway table; empty when it holds none.</summary>
+    public List<RunwayEnd> EndsFor(string icao)
+    {
+        lock (_gate) _runways ??= AirportWeather.Shared(Path.Combine(AppContext.BaseDirectory, "resources", "runways.txt"));
+        return AirportWeather.EndsFor(_runways, icao) ?? [];
+    }
+
+    /// <summary>
+    /// Rough figures for the drafted flight before any plan exists: each leg's distance (along the loaded .pln where
+    /// it flies these stops, else direct), time and cruise level, and the fuel the draft's aircraft type burns.
+    /// </summary>
+    private void Rough(JsonElement m)
+    {
+        JsonElement? d;
+        lock (_gate) d = _s.Draft;
+        var codes = d is { ValueKind: JsonValueKind.Object } draft ? Strings(draft, "stops") : [];
+        var type = d is { ValueKind: JsonValueKind.Object } dt ? SimBrief.Code(Str(dt, "type")) : "";
+        if (codes.Count < 2) { _post("rough", new { ok = false, error = "Enter where you are flying from and to." }); return; }
+        var legs = PlnFor(codes) is { } pln ? LegsAlong(pln.Fixes, codes) : null;
+        if (legs is null)
+        {
+            legs = [];
+            var index = _hangar.Service.Index;
+            foreach (var code in codes)
+                if (!index.TryPlace(code, out _, out _))
+                { _post("rough", new { ok = false, error = code + " is not an airport ZENSAVIO knows." }); return; }
+            for (var i = 0; i + 1 < codes.Count; i++)
+            {
+                index.TryPlace(codes[i], out var la, out var lo);
+                index.TryPlace(codes[i + 1], out var lb, out var ob);
+                legs.Add(ZensaVio.Debrief.Geo.Nm(la, lo, lb, ob));
+            }
+        }
+        _post("rough", new { ok = true, brief = Aircraft.Build([.. legs.Select((nm, i) => (codes[i], codes[i + 1], nm))], type) });
     }
 
 

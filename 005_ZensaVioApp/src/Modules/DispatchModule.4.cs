@@ -95,7 +95,7 @@ public sealed partial class DispatchModule
         // The same wait as Lookup, but 360 tries, up to three minutes.
         if (!_hangar.Service.IndexLoaded) { _ = Task.Run(async () => { for (var i = 0; i < 360 && !_hangar.Service.IndexLoaded; i++) await Task.Delay(500); Answer(); }); return; }
         Answer();
-        void Answer() => _post("raceEnds", new { seq, start = At(start), finish = At(finish) });
+        void Answer() => _post("raceEnds", new { seq, start = Pl(_hangar.Service.Index, start), finish = Pl(_hangar.Service.Index, finish) });
     }
 
     void Answer(List<string> codes)
@@ -130,6 +130,13 @@ public sealed partial class DispatchModule
             _post("plnLoaded", new { name, codes = plan.Codes, cruise, points = plan.Fixes.Count });
         }
         catch (Exception ex) { _log("warn", name + " could not be read as a flight plan: " + ex.Message); Notice("Flight plan", name + " could not be read as a flight plan. Is it an MSFS .pln?", "warn"); }
+    }
+
+    /// <summary>A .pln the pilot picks, for a challenge's zone or a race's start: its path, or null when none is picked.</summary>
+    public string? OpenPln()
+    {
+        var open = new OpenFileDialog { Filter = "MSFS flight plan (*.pln)|*.pln", Title = "Load a flight plan" };
+        return open.ShowDialog(_owner) == true ? open.FileName : null;
     }
 
     // A race's own route: its stops, placed by the airport index or else by the race's own leg points, with each leg's
@@ -305,8 +312,8 @@ public sealed partial class DispatchModule
         if (basePlan is not null && !basePlan.Codes.SequenceEqual(codes, StringComparer.OrdinalIgnoreCase))
         {
             var fixed_ = Restopped(basePlan, codes);
-            basePlan = fixed_?.Plan;
-            if (fixed_ is { } f && points.Count > 0) RestopNotice(f.Plan, f.Was, f.Origins);
+            basePlan = fixed_?.Pln;
+            if (fixed_ is { } f && points.Count > 0) RestopNotice(f.Pln, f.Kept, f.Direct);
         }
         if (points.Count == 0 || codes.Count < 2)   // no points, no built route
         {

@@ -256,10 +256,10 @@ public sealed partial class DispatchModule
             codes.Add(c);
     }
 
-    internal static DateTime? FromUnix(long? unix) =>
+    internal static DateTime? SnapTime(long? unix) =>
         unix is { } s ? DateTimeOffset.FromUnixTimeSeconds(s).UtcDateTime : null;
 
-    internal static Place ToPlace(BriefAirport a) =>
+    internal static Place SnapAirport(BriefAirport a) =>
         new() { Icao = a.Icao, Name = a.Name, Lat = a.Lat, Lon = a.Lon };
 
     private static object? Pl(ITerrainIndex index, string? code)
@@ -269,6 +269,29 @@ public sealed partial class DispatchModule
         if (code is null || !index.TryPlace(code, out var la, out var lo))
             return null;
         return new { icao = code, name = index.Name(code), lat = la, lon = lo };
+    }
+
+    /// <summary>The real airline routes, read from resources/routes.txt on first use; null when it cannot be read.</summary>
+    private RealRoutes? Routes()
+    {
+        lock (_gate)
+        {
+            if (_routesTried) return _routes;
+            _routesTried = true;
+            try { _routes = RealRoutes.Load(Path.Combine(AppContext.BaseDirectory, "resources", "routes.txt")); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                _log("warn", "dispatch: routes.txt could not be read, so random flights keep to any airports: " + ex.GetType().Name + ": " + ex.Message);
+            }
+            return _routes;
+        }
+    }
+
+    /// <summary>The nearest airport the index knows within <paramref name="metres"/>, with its name; empty when none is.</summary>
+    public (string code, string name) NearestAirport(double lat, double lon, double metres)
+    {
+        var index = _hangar.Service.Index;
+        return index.Nearest(lat, lon, metres / 1852) is { } code ? (code, index.Name(code)) : ("", "");
     }
 
     public sealed class Saved

@@ -10,6 +10,24 @@ public sealed partial class DispatchModule
     /// <summary>Where a four-letter identifier lies (false when it is not known).</summary>
     public delegate bool AirportPlace(string icao, out double lat, out double lon);
 
+    /// <summary>The page's "feeling adventurous" for one slot: who asks, the slot, its neighbours and the airports already taken.</summary>
+    private void RandomAirport(JsonElement m)
+    {
+        var (minNm, maxNm) = RandomReach(m);
+        var slot = m.TryGetProperty("slot", out var s) && s.ValueKind == JsonValueKind.Number && s.TryGetInt32(out var n) ? n : 0;
+        _ = Task.Run(() => RandomAirportAsync(Str(m, "who"), slot, SimBrief.Code(Str(m, "near")), SimBrief.Code(Str(m, "next")),
+            Strings(m, "not"), Flag(m, "real"), Flag(m, "mine"), minNm, maxNm));
+    }
+
+    /// <summary>The page's "feeling adventurous" for a whole flight.</summary>
+    private void RandomFlight(JsonElement m)
+    {
+        var (minNm, maxNm) = RandomReach(m);
+        _ = Task.Run(() => RandomFlightAsync(Flag(m, "real"), Flag(m, "mine"), minNm, maxNm));
+    }
+
+    private static bool Flag(JsonElement m, string n) => m.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.True;
+
     /// <summary>
     /// "Feeling adventurous" for one slot of the plan: an airport near or leading to the
     /// neighbouring ones, on a real airline route when asked for, posted to the page.

@@ -68,7 +68,7 @@ public sealed class LauncherModule : ILaunchHost
                 _openUrl(step.Path);
                 return new(StartOutcome.Started, "");
             case "website":
-                return new(StartOutcome.Refused, "not a web address");
+                return new(StartOutcome.Declined, "not a web address");
             default:
                 return Programs.Start(step);
         }
@@ -153,6 +153,12 @@ public sealed class LauncherModule : ILaunchHost
     }
 
     public void PageReady() { MarkDirty(); Push(open: true); }
+
+    /// <summary>The programs the pilot has chosen by hand, newest first, for the routines' own program steps.</summary>
+    public IReadOnlyList<FoundProgram> Chosen() => Store.ChosenPrograms();
+
+    /// <summary>Remembers a program chosen elsewhere, so Find it lists it at the top.</summary>
+    public void Remember(string name, string path) => Store.RememberChosen(name, path);
 
     /// <summary>Send the state while the panel is open and something has changed.</summary>
     public void Push(bool open)
@@ -256,15 +262,15 @@ public sealed class LauncherModule : ILaunchHost
         if (step is null) return;
         _runSim = simId;
         var r = Start(step);
-        // Started and AlreadyRunning log as info because they come first in StartOutcome. Every
+        // Started and AlreadyOpen log as info because they come first in StartOutcome. Every
         // later outcome logs as a warning.
-        _log(r.Outcome is <= StartOutcome.AlreadyRunning ? "info" : "warn",
+        _log(r.Outcome is <= StartOutcome.AlreadyOpen ? "info" : "warn",
              $"launcher: start now {step.Name}: {r.Outcome}");
         var (notice, tone) = r.Outcome switch
         {
             StartOutcome.Started => ($"{step.Name} started.", "good"),
-            StartOutcome.AlreadyRunning => ($"{step.Name} is already open, so it was left as it is.", ""),
-            StartOutcome.NotFound => ($"Can't find {step.Name}. Use Find it again.", "warn"),
+            StartOutcome.AlreadyOpen => ($"{step.Name} is already open, so it was left as it is.", ""),
+            StartOutcome.Missing => ($"Can't find {step.Name}. Use Find it again.", "warn"),
             StartOutcome.Declined => ($"You said no in the Windows box, so {step.Name} didn't start.", "warn"),
             _ => ($"{step.Name} didn't start{(r.Message.Length > 0 ? $": {r.Message}" : "")}.", "warn"),
         };
@@ -377,7 +383,7 @@ public sealed class LauncherModule : ILaunchHost
                 Name: Opt(s, "name"),
                 On: OptBool(s, "on"),
                 Start: Opt(s, "start"),
-                Wait: OptInt(s, "waitSeconds"),
+                WaitSeconds: OptInt(s, "waitSeconds"),
                 Admin: OptBool(s, "admin"),
                 Args: Opt(s, "args"),
                 Minimised: OptBool(s, "minimised"));
