@@ -730,17 +730,11 @@ public sealed partial class DispatchModule
         var legs = PlnFor(codes) is { } pln ? LegsAlong(pln.Fixes, codes) : null;
         if (legs is null)
         {
-            legs = [];
-            var index = _hangar.Service.Index;
+            var at = new List<(double Lat, double Lon)>();
             foreach (var code in codes)
-                if (!index.TryPlace(code, out _, out _))
-                { _post("rough", new { ok = false, error = code + " is not an airport ZENSAVIO knows." }); return; }
-            for (var i = 0; i + 1 < codes.Count; i++)
-            {
-                index.TryPlace(codes[i], out var la, out var lo);
-                index.TryPlace(codes[i + 1], out var lb, out var ob);
-                legs.Add(ZensaVio.Debrief.Geo.Nm(la, lo, lb, ob));
-            }
+                if (_hangar.Service.Index.TryPlace(code, out var la, out var lo)) at.Add((la, lo));
+                else { _post("rough", new { ok = false, error = code + " is not an airport ZENSAVIO knows." }); return; }
+            legs = [.. at.Zip(at.Skip(1), (a, b) => ZensaVio.Debrief.Geo.Nm(a.Lat, a.Lon, b.Lat, b.Lon))];
         }
         _post("rough", new { ok = true, brief = Aircraft.Build([.. legs.Select((nm, i) => (codes[i], codes[i + 1], nm))], type) });
     }
