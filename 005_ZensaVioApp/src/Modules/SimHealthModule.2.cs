@@ -182,7 +182,7 @@ public sealed partial class SimHealthModule : IDisposable
                 // are logged.
                 if (prev != null && prev.Length > 0 && _histNow.Print.Length > 0 && prev != _histNow.Print)
                     _log("info", "health: the sim's settings changed since its last session: " +
-                        string.Join("; ", SimSettings.Diff(_hist.Sessions[^2].Settings, cfg).Take(8).Select(d => $"{d.what} {d.from} to {d.to}")));
+                        string.Join("; ", SimSettings.Diff(_hist.Sessions[^2].Settings, cfg).Take(8).Select(d => $"{d.name} {d.before} to {d.after}")));
             }
         }
         if (_flying && !_sim.Paused) _histFlyingS++;

@@ -8,21 +8,7 @@ namespace ZensaVio.App.Modules;
 public sealed partial class SimHealthModule : IDisposable
 {
     /// <summary>What the pilot has said, and what it will do about it.</summary>
-    public sealed record HealthState(
-        bool Accepted,
-        bool AskAgain,
-        int Wording,
-        bool Compare,
-        bool Watch,
-        string Folder,
-        bool FolderChosen,
-        string UsualFolder,
-        bool Store,
-        bool Server,
-        string LastFlight,
-        bool Watching,
-        bool AddonNames
-    );
+    public sealed partial record HealthState;
 
     /// <summary>One thing it has done, or seen.</summary>
     public sealed record EventRow(string At, string Kind, string App);

@@ -14,7 +14,7 @@ public sealed partial class SimHealthModule : IDisposable
     /// this file.
     /// </summary>
     public sealed record AddonNote(string Name, string Text, string Date, string Link);
-    public sealed record NoteRow(string Name, string Text, string Date, string Link, string Where);
+    public sealed partial record NoteRow(string Name, string Text, string Date, string Link, string Where);
     /// <summary>
     /// Spike is stored beside Usual rather than derived here from Pilots against Usual.
     /// </summary>

@@ -272,7 +272,7 @@ public sealed partial class SimHealthModule : IDisposable
             _frames.InAircraft(_sim.Connected && _sim.InFlight, Environment.TickCount64);
             _frames.Paused(_sim.Connected && _sim.Paused, Environment.TickCount64);
             _sim.WantFrames(true);
-            _sim.WantInstruments("health", SimValues.Position | SimValues.Moments);
+            _sim.WantInstruments("health", SimValues.Flight | SimValues.Fair);
             // A session line marks when watching began.
             lock (_gate) _session.Add(new SessionEvent(DateTime.UtcNow.ToString("o"), "start", "Watching began", _app.HealthWatch ? "Watch while I fly is on." : "While this page is open.", "", ""));
             // MaxAddons is used both as the delay and as the period, in milliseconds.
@@ -282,7 +282,7 @@ public sealed partial class SimHealthModule : IDisposable
         else
         {
             _sim.WantFrames(false);
-            _sim.WantInstruments("health", default);
+            _sim.WantInstruments("health", SimValues.None);
             _timer?.Dispose(); _timer = null;
             ReleaseCounters();
             _log("info", "health: stopped watching the sim");
