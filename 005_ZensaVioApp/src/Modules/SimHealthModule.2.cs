@@ -249,7 +249,7 @@ public sealed partial class SimHealthModule : IDisposable
                 bool report = false;
                 try { report = Directory.Exists(Folder) && Directory.EnumerateFiles(Folder, "AsoboReport-Crash*").Any(f => File.GetLastWriteTimeUtc(f) >= wentAt.AddMinutes(-1)); }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException) { _log("info", "health: the crash folder could not be looked at: " + e.Message); }
-                if (!report) report = ReadEventLog(TimeSpan.FromMinutes(3)).Any(e => e.Kind is "crash" or "hang" && e.At >= wentAt.AddMinutes(-1));
+                if (!report) report = ReadEventLog(TimeSpan.FromMinutes(3)).Any(e => e.Kind is "fault" or "hang" && e.At >= wentAt.AddMinutes(-1));
                 if (report) { _log("info", $"health: the sim stopped while flying and wrote a crash report; it's on Crashes"); return; }
                 var why = ZensaVio.Health.StutterAdvice.AtTheEnd(last, cap);
                 session.EndedBadly = new StutterHistory.Ended(wentAt.ToString("o"), aircraft, place, why.Cause.ToString(), why.Evidence, last, before);

@@ -112,7 +112,7 @@ public sealed partial class SimHealthModule : IDisposable
         }
     }
 
-    /// <summary>The server's address; a test gives its own client.</summary>
+    /// <summary>The client the server is asked through; a test gives its own.</summary>
     internal HttpClient Http { get => _http; set => _http = value; }
     /// <summary>Where Windows keeps its crash records.</summary>
     internal string WerRoot { get; set; } = WindowsCrash.DefaultRoot;
@@ -170,12 +170,20 @@ public sealed partial class SimHealthModule : IDisposable
         UpdateLive();
     }
 
-    /// <summary>A message from the page.</summary>
+    /// <summary>A message from the page; the finder's go to the crash finder.</summary>
     public void Handle(string name, JsonElement msg)
     {
         if (name.StartsWith("finder", StringComparison.Ordinal)) { _finder?.Handle(name, msg); return; }
         switch (name)
         {
+            case "crashes": Task.Run(Refresh); return;
+            case "detail": Detail(Str(msg, "id")); return;
+            case "full": Full(Str(msg, "id")); return;
+            case "day": _ = FetchDay(Str(msg, "at")); return;
+            case "notes": PushNotes(); return;
+            case "stutters": PushStutters(Str(msg, "day")); return;
+            case "openFolder": Open?.Invoke(Folder); return;
+            case "chooseFolder": ChooseFolder(); return;
             case "accept":
                 _app.HealthAccepted = true;
                 _app.HealthAcceptedAt = DateTime.UtcNow.ToString("o");
@@ -185,25 +193,14 @@ public sealed partial class SimHealthModule : IDisposable
                 UpdateLive();
                 PageReady();
                 _ = FetchNotes();
-                break;
-            case "decline":
-                _app.HealthAccepted = false;
-                _save();
-                UpdateLive();
-                break;
+                return;
+            case "decline": _app.HealthAccepted = false; _save(); WatchFolder(); UpdateLive(); break;
             case "compare": _app.HealthCompare = Bool(msg, "on"); _save(); break;
             case "watch": _app.HealthWatch = Bool(msg, "on"); _save(); UpdateLive(); break;
             case "addonNames": _app.HealthAddonNames = Bool(msg, "on"); _save(); break;
-            case "shown": _pageShown = Bool(msg, "on"); UpdateLive(); break;
-            case "chooseFolder": ChooseFolder(); break;
+            // The Sim health page shown or left: it is watched while shown.
+            case "shown": _pageShown = Bool(msg, "on"); UpdateLive(); return;
             case "usualFolder": _app.HealthFolder = ""; _save(); WatchFolder(); Task.Run(Refresh); break;
-            case "openFolder": Open?.Invoke(Folder); break;
-            case "crashes": Task.Run(Refresh); break;
-            case "detail": Detail(Str(msg, "id")); break;
-            case "full": Full(Str(msg, "id")); break;
-            case "day": _ = FetchDay(Str(msg, "at")); break;
-            case "notes": PushNotes(); break;
-            case "stutters": PushStutters(Str(msg, "day")); break;
             default: return;
         }
         PushState();
@@ -222,6 +219,7 @@ public sealed partial class SimHealthModule : IDisposable
         _app.HealthFolder = d.FolderName;
         _save();
         WatchFolder();
+        PushState();
         Task.Run(Refresh);
     }
 
@@ -238,6 +236,8 @@ public sealed partial class SimHealthModule : IDisposable
         try { events = ReadEventLog(TimeSpan.FromDays(30)); }
         catch (Exception x) { _log("info", "health: Windows' event log is not here: " + x.GetType().Name); events = new(); }
         lock (_gate) { _crashes = crashes; _windows = windows; _events = events; }
+        // A folder the sim has made since the last look is watched from now on.
+        if (_watcher is null) WatchFolder();
         _post("crashes", new CrashesPayload(DateTime.UtcNow.ToString("o"), folder,
             crashes.Select(c => Row(c, crashes, windows)).ToList(),
             events.Select(e => new EventRow(e.At.ToString("o"), e.Kind, e.App)).ToList()));
