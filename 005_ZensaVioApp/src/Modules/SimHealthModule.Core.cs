@@ -32,7 +32,8 @@ public sealed partial class SimHealthModule : IDisposable
     static readonly JsonSerializerOptions FactsJson = new() { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
     readonly object _gate = new();
-    readonly Window _owner;
+    // The window the folder dialog belongs to; held untyped, so a module made without WPF (a test on Linux) still loads.
+    readonly object _owner;
     readonly AppSettings _app;
     readonly Action _save;
     readonly Action<string, object> _post;
@@ -122,7 +123,7 @@ public sealed partial class SimHealthModule : IDisposable
     /// <summary>The folder the crash reports are read from: the one chosen, else the sim's own.</summary>
     string Folder => _app.HealthFolder.Length > 0 ? _app.HealthFolder : CrashFolders.Usual();
 
-    public SimHealthModule(Window owner, AppSettings app, Action save, Action<string, object> post, Action<string, string> log,
+    public SimHealthModule(object owner, AppSettings app, Action save, Action<string, object> post, Action<string, string> log,
         SimService sim, Func<double, double, double, (string code, string name)?> nearest, Func<string> community,
         Func<IEnumerable<string>> stores, string serverBase, string build, Func<bool> pulling)
     {
@@ -215,7 +216,7 @@ public sealed partial class SimHealthModule : IDisposable
     {
         var d = new Microsoft.Win32.OpenFolderDialog { Title = "The folder the sim writes its crash reports to" };
         if (Directory.Exists(Folder)) d.InitialDirectory = Folder;
-        if (d.ShowDialog(_owner) != true) return;
+        if (d.ShowDialog(_owner as Window) != true) return;
         _app.HealthFolder = d.FolderName;
         _save();
         WatchFolder();
