@@ -19,13 +19,15 @@ public sealed class FeedbackSender
 
     private readonly string? _base;
     private readonly Action<string, string> _log;
-    private readonly HttpClient _http = ZensaVio.Hangar.Places.Client();
+    private readonly HttpClient _http;
     private int _sending;
 
-    public FeedbackSender(string? placesBase, Action<string, string> log)
+    /// <summary>Sends through the server's own client, or through the one given.</summary>
+    public FeedbackSender(string? placesBase, Action<string, string> log, HttpClient? http = null)
     {
         _base = placesBase;
         _log = log;
+        _http = http ?? ZensaVio.Hangar.Places.Client();
     }
 
     public sealed record Outcome(string? Problem, string? Note = null);

@@ -9,6 +9,7 @@ namespace ZensaVio.App.Modules;
 public sealed class LocalApi : IDisposable
 {
     public const int Port = 3301;
+    private readonly int _port;
     private readonly ConcurrentDictionary<Guid, WebSocket> _clients = new();
     private HttpListener? _listener;
     private CancellationTokenSource? _stop;
@@ -17,6 +18,10 @@ public sealed class LocalApi : IDisposable
     public event Action<string, string>? Log; // level, text
 
     public bool Running => _listener is not null;
+    private bool? _simConnected;
+
+    /// <summary>The API on <see cref="Port"/>, or on another port of this machine.</summary>
+    public LocalApi(int port = Port) => _port = port;
 
     public void Start()
     {
@@ -24,17 +29,17 @@ public sealed class LocalApi : IDisposable
         try
         {
             var listener = new HttpListener();
-            listener.Prefixes.Add($"http://localhost:{Port}/");
+            listener.Prefixes.Add($"http://localhost:{_port}/");
             listener.Start();
             _listener = listener;
             _stop = new CancellationTokenSource();
             _ = AcceptLoop(listener, _stop.Token);
-            Say("info", $"local API listening on ws://localhost:{Port}");
+            Say("info", $"local API listening on ws://localhost:{_port}");
         }
         catch (Exception ex)
         {
             _listener = null;
-            Say("error", $"could not start the local API on port {Port}: {ex.Message}");
+            Say("error", $"could not start the local API on port {_port}: {ex.Message}");
         }
     }
 
@@ -154,6 +159,16 @@ public sealed class LocalApi : IDisposable
             _clients.TryRemove(id, out _);
             try { ws.Dispose(); } catch { }
         }
+    }
+
+    /// <summary>
+    /// Every client gets the state again when the sim comes or goes, so none has to ask for it.
+    /// </summary>
+    public void Tick(bool simConnected)
+    {
+        if (_simConnected == simConnected) return;
+        _simConnected = simConnected;
+        if (Status?.Invoke() is { } status) Broadcast(status);
     }
 
     public void Broadcast(object message)

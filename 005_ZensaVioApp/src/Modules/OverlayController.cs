@@ -528,7 +528,7 @@ public sealed class OverlayController : IDisposable
     /// </summary>
     private GroupOverlayModel Model(OverlayFrame f) => new(_settings.OverlayStyle, _settings.OverlaySize, _settings.OverlayOpacity, _settings.OverlayAccent,
         Solo ? "SOLO" : f.Code, Solo ? 1 : f.PilotCount, Solo ? "Nobody" : f.FollowName,
-        new NavData(f.Nav.HasData, f.Nav.Dist, f.Nav.Brg, f.Nav.AltDiff, f.Nav.TargetAlt, f.Nav.TargetSpd, f.Nav.ArrowAngle, f.Nav.OwnAlt),
+        new Overlay.NavData(f.Nav.HasData, f.Nav.Dist, f.Nav.Brg, f.Nav.AltDiff, f.Nav.TargetAlt, f.Nav.TargetSpd, f.Nav.ArrowAngle, f.Nav.OwnAlt),
         f.Waypoints.Select(w => new Overlay.RouteWaypoint(w.Name, w.Pos, w.Arriving)).ToList(), f.Dots.Select(StripDot).ToList(),
         new VoiceLine(VoiceState.Off, "", "")) { Pilots = f.Pilots, Counted = Solo ? null : Counted?.Invoke() is { } n ? new CountedLine(n.Text, n.Administering) : null };
 
