@@ -85,7 +85,7 @@ public sealed partial class ObsModule : IDisposable
             if (_ui is not null) _painter ??= new Painter(_log);
             Problem = "";
             _ = AcceptLoop(l, _stop.Token);
-            _log("info", $"OBS: listening on {Base} for OBS's Browser sources");
+            _log("info", $"OBS: listening on http://localhost:{_port}/ for OBS's Browser sources");
         }
         catch (Exception ex)
         {
@@ -94,7 +94,7 @@ public sealed partial class ObsModule : IDisposable
             // say which port so the fix is obvious.
             var inUse = ex is HttpListenerException h && (h.ErrorCode == 32 || h.ErrorCode == 183);
             Problem = inUse ? $"Another program is using port {_port}." : ex.Message;
-            _log("error", $"OBS: could not listen on {Base}: {ex.GetType().Name}: {ex.Message}");
+            _log("error", $"OBS: could not listen on http://localhost:{_port}/: {ex.GetType().Name}: {ex.Message}");
         }
     }
 
