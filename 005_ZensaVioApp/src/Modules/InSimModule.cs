@@ -298,7 +298,7 @@ public sealed class InSimModule : IDisposable
     /// <summary>A round is over: its results stand on the board until the next target.</summary>
     public void OnTargetEnded(TargetEnd e)
     {
-        if (_target is not null && _target.Target.Id != e.Id) return;
+        if ((_target?.Target ?? _round?.Target)?.Id != e.Id) return;
         _ended = e;
         _target = null;
         foreach (var (name, m) in e.Results) _round?.Note(name, m);
@@ -354,7 +354,7 @@ public sealed class InSimModule : IDisposable
         var state = TargetState();
         var sub = live
             ? $"{t.Icao} {t.End} · {TimeSpan.FromSeconds(state?.gap ?? Math.Max(0, (_round.Until - DateTime.UtcNow).TotalSeconds)):m\\:ss} left"
-            : _ended is not null ? $"{t.Icao} {t.End} · over" : $"{t.Icao} {t.End} · taken away";
+            : _ended is not null || DateTime.UtcNow > _round.Until ? $"{t.Icao} {t.End} · over" : $"{t.Icao} {t.End} · taken away";
         var my = _targets.Select(x => (x.Id, $"{x.Icao} {x.End}",
             me is { } m ? LandingTargetMath.Nm(m.Lat, m.Lon, x.Lat, x.Lon) : double.NaN, x.Icao)).ToList();
         var ranked = _round.Ranked();
