@@ -177,7 +177,7 @@ public sealed partial class ChallengeModule {
 		}
 		if (!inAircraft) _tracker.LeftAircraft(now);
 		// A leg that was in the air when the app closed carries on once adopted.
-		if (gs.ChallengeMines.FirstOrDefault(s => s.Sid == _group.MemberSid && string.Equals(s.Course, c.Id, StringComparison.OrdinalIgnoreCase)) is { } carried
+		if (gs.ChallengeMines.FirstOrDefault(s => string.Equals(s.Id, c.Id, StringComparison.OrdinalIgnoreCase)) is { } carried
 			&& _tracker.Adopt(carried, CarriedLeg, now) && CarriedLeg?.Id == c.Id) {
 			CarriedLeg = null;
 			if (_tracker.State == "flying")
@@ -229,7 +229,7 @@ public sealed partial class ChallengeModule {
 			// and near the finish.
 			var names = AirportCheck?.Invoke(u).Item3 ?? [];
 			if (names.Count > 0 && !ChallengeTracker.LinedUp(RunwaysOf(u), airb.Lat, airb.Lon, airb.HdgTrue)
-				&& names.FirstOrDefault(n => Challenges.Wrong(NavData.RunwayWord(_locales.Language, n), airb.Lat, airb.Lon)) is { } onWords) {
+				&& names.FirstOrDefault(n => Challenges.Wrong(n, airb.Lat, airb.Lon)) is { } onWords) {
 				_wrongFieldSaid = c.Id;
 				_log.Invoke("info", $"group: lined up on {onWords}, not the leg's finish {u}: said over the sim");
 				Notice?.Invoke($"CHECK THE AIRPORT  ·  you're lined up on {onWords}, this leg finishes at {u}");
@@ -264,26 +264,14 @@ public sealed partial class ChallengeModule {
 			_sentAt = now;
 		}
 
-		var rows = gs.ChallengeScores.Where(s => s.Course == c.Id).Select(s => s with { Name = gs.PilotFor(s)?.DisplayName ?? s.Name }).ToList();
+		var rows = gs.ChallengeScores.Where(s => s.Id == c.Id).ToList();
 		var you = gs.Pilots.FirstOrDefault(p => p.IsYou)?.Name ?? "You";
 		if (now2 is not null && joined) rows.Add(ScoreOf(you, c.Id, now2, now));
 		// The rows in rank order; unplaced rows last, nearest first.
-		var view = Challenges.Rank(c, rows, gs.LeaderName).Select(x => new ChallengeRow {
-			Place = x.Place,
-			Name = x.Name,
-			Points = x.Score.Points,
-			Ms = x.Score.State == "watching" ? null : x.Score.Ms ?? Challenges.TimeOf(c, x.Score),
-			SimS = x.Score.State == "watching" ? null : x.Score.SimS,
-			State = !string.IsNullOrEmpty(x.Score.Why) ? x.Score.Why : x.Score.State == "final" ? "done" : x.Score.State,
-			LeftNm = x.Score.LeftNm,
-			Lost = x.Score.Lost?.Sum(l => l.Cost) ?? 0,
-			Add = x.Score.AddedS,
-			You = x.Name == you,
-			Missed = x.Score.Why == "landed" && NoFinish(c, x.Score) ? MissedFinish(c, x.Score) : null,
-		}).OrderBy(x => x.Place == 0 ? 1 : 0).ThenBy(x => x.Place).ThenBy(x => x.Place == 0 ? (x.LeftNm ?? 9999) : 0).ToList();
-		var standing = rows.Where(s => s.State is "watching" or "out").Select(x => new ChallengeRow {
-			Place = 0, Name = x.Name ?? "", You = x.Name == you,
-		}).ToList();
+		var view = Challenges.Rank(c, rows, gs.LeaderName).Select(x => RowOf(x.Place, x.Score, x.Name == you && joined,
+			x.Name == you && joined ? now2?.LeftNm : LeftOf(gs, x.Name, fin)))
+			.OrderBy(x => x.Place == 0 ? 1 : 0).ThenBy(x => x.Place).ThenBy(x => x.Place == 0 ? (x.LeftNm ?? 9999) : 0).ToList();
+		var standing = rows.Where(s => s.State is "watching" or "out").Select(x => RowOf(0, x, x.Name == you && joined, null)).ToList();
 		_view = new ChallengeView(c, joined, view, standing, now2, said.HasValue);
 		RaceClock = joined ? _tracker.Clock() : null;
 		TickerTick(gs, c, joined, now2, now);

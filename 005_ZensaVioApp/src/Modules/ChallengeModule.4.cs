@@ -1,5 +1,5 @@
 using ZensaVio.Group;
-using ZensaVio.Group.Challenges;
+using static ZensaVio.Group.Challenges;
 using ZensaVio.Sim;
 
 namespace ZensaVio.App.Modules;
@@ -218,7 +218,7 @@ public sealed partial class ChallengeModule
         Notice?.Invoke(placed.Count == 0 ? "HUNT OVER  ·  nobody found any"
             : OverLine("HUNT OVER",
                 v.Rows.FirstOrDefault(r => r.IsYou && r.State != "watching") is { } you ? "you " + (PointsOf(you) is { Length: > 0 } p ? p : "0 pts") : "",
-                placed.Take(3).Select(r => $"{r.Place} {r.Name} {dst(r)}")));
+                placed.Take(3).Select(r => $"{r.Place} {r.Name} {PointsOf(r)}")));
         // A hunt's result is kept as the last race, marked kind "hunt".
         var hunt = v.Def.Hunt?.Treasures.Count ?? 0;
         _lastRace = new { kind = "hunt", name = v.Def.Name, hunt, left = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), rows = placed.Concat(v.Rows.Where(r => !placedNames.Contains(r.Name))).Concat(v.Watching).Select(r => new { r.Place, r.Name, r.IsYou, r.Points, r.Found, r.State, r.Why }).ToArray() };
@@ -234,7 +234,7 @@ public sealed partial class ChallengeModule
     private object? HuntPagePart(ChallengeDef c, bool joined, DateTime now)
     {
         if (c.Hunt is null) return null;
-        var finds = joined ? _tracker.HuntFinds(c.Id) : (ValueTuple<IReadOnlyList<DateTime?>, bool>?)null;
+        var finds = joined ? _tracker.HuntFinds(c.Id) : ((IReadOnlyList<DateTime?> Stamps, bool Scored)?)null;
         // Only treasures with a stamp are marked found.
         var found = finds is { } f ? f.Stamps.Select((s, i) => (s, i)).Where(p => p.s is not null).Select(p => p.i).ToArray() : System.Array.Empty<int>();
         bool scored = finds is { } h && h.Scored;

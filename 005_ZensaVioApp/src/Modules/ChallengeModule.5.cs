@@ -24,7 +24,7 @@ public sealed partial class ChallengeModule
         {
             lat = pickLat;
             lon = pickLon;
-            if (RouteMarkers.Nm(me.Lat, me.Lon, lat, lon) >= 2) hdg = RouteMarkers.Bearing(me.Lat, me.Lon, lat, lon);   // a pick far enough off points the course at it
+            if (LandingTargetMath.Nm(me.Lat, me.Lon, lat, lon) >= 2) hdg = LandingTargetMath.Bearing(me.Lat, me.Lon, lat, lon);   // a pick far enough off points the course at it
         }
         else (lat, lon) = QuickCourse.Ahead(me.Lat, me.Lon, hdg, 5);
 
@@ -34,7 +34,7 @@ public sealed partial class ChallengeModule
         // The counter makes every preview seed different, even when two previews share the same
         // group code and tick.
         var built = QuickCourse.RaceNear($"{gs.Code}|{now.Ticks}|{++_previewSeq}", lat, lon, hdg,
-            (a, b) => airports.All(x => RouteMarkers.Nm(x.Item1, x.Item2, a, b) >= 1.5), out var moved);
+            (a, b) => airports.All(x => LandingTargetMath.Nm(x.Item1, x.Item2, a, b) >= 1.5), out var moved);
         if (built == null)
         {
             // When nothing new fits, an existing preview is sent again with a note rather than
@@ -306,7 +306,7 @@ public sealed partial class ChallengeModule
         // A race route keeps up to 62 points and any other route up to 40.
         var newRoute = route != null && route.Value.ValueKind == JsonValueKind.Array ? ChallengeStore.ReadRoute(route.Value, now.Race ? 62 : 40) : null;
         if (newRoute is { Count: < 2 }) newRoute = null;                     // a path without two points is no course, same as no route
-        return Fingerprint(was.Def, was.Route) == Fingerprint(now, newRoute);
+        return RaceKey(was.Def, was.Route!) == RaceKey(now, newRoute!);
     }
 
     string? SaveRace(JsonElement challenge, JsonElement? route)

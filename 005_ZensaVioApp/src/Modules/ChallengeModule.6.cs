@@ -158,8 +158,8 @@ public sealed partial class ChallengeModule
         if (msg.TryGetProperty("lat", out var latE) && latE.TryGetDouble(out var clat)
             && msg.TryGetProperty("lon", out var lonE) && lonE.TryGetDouble(out var clon)
             && double.IsFinite(clat) && double.IsFinite(clon) && Math.Abs(clat) <= 80
-            && RouteMarkers.Nm(o.Lat, o.Lon, clat, clon) >= 2)
-            hdg = RouteMarkers.Bearing(o.Lat, o.Lon, clat, clon);
+            && LandingTargetMath.Nm(o.Lat, o.Lon, clat, clon) >= 2)
+            hdg = LandingTargetMath.Bearing(o.Lat, o.Lon, clat, clon);
         // A map point within 2 nm still centres the circuit, but the heading stays the aircraft's;
         // with no usable point the centre is 5 nm along the heading.
         var (clat2, clon2) = msg.TryGetProperty("lat", out latE) && latE.TryGetDouble(out clat)
@@ -170,7 +170,7 @@ public sealed partial class ChallengeModule
         // The sequence number makes each preview's seed new, so asking again in the same tick
         // still gives a fresh layout.
         var built = QuickCourse.Race($"{gs.Code}|rally|{now.Ticks}|{++_previewSeq}", clat2, clon2, hdg,
-            (a, b) => airports.All(x => RouteMarkers.Nm(x.Lat, x.Lon, a, b) >= 1.5), true);
+            (a, b) => airports.All(x => LandingTargetMath.Nm(x.Lat, x.Lon, a, b) >= 1.5), true);
         if (built is null)
         { _post("group.quickPreview", new { open = false, mode = "rally", why = "ZENSAVIO couldn't fit a circuit there without a checkpoint beside an airport. Try another spot on the map." }); return; }
         // One preview at a time: the rally replaces any other open one.
@@ -234,10 +234,10 @@ public sealed partial class ChallengeModule
         // then those watching.
         var done = v.Rows.Where(r => r.Place > 0).OrderBy(r => r.Place).ToList();
         Notice?.Invoke(done.Count == 0 ? "RALLY OVER  ·  nobody finished"
-            : OverLine("RALLY OVER", YouFinal(v.Rows, PointsOf), done.Take(3).Select(r => $"{r.Place} {r.Name} {dsy(r)}")));
-        _lastRace = new { name = v.Def.Name, quick = false, rally = true, kt = v.Def.RallyKt, endedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), rows = done.Concat(v.Rows.Where(r => r.Place <= 0)).Concat(v.Watching).Select(r => new { r.Place, r.Name, you = r.IsYou, y = dsy(r), z = dsz(r), r.Points, r.OffS, r.State, r.Why }).ToArray() };
+            : OverLine("RALLY OVER", YouFinal(v.Rows, PointsOf), done.Take(3).Select(r => $"{r.Place} {r.Name} {PointsOf(r)}")));
+        _lastRace = new { name = v.Def.Name, quick = false, rally = true, kt = v.Def.RallyKt, endedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), rows = done.Concat(v.Rows.Where(r => r.Place <= 0)).Concat(v.Watching).Select(r => new { r.Place, r.Name, you = r.IsYou, y = PointsOf(r), z = OffText(r), r.Points, r.OffS, r.State, r.Why }).ToArray() };
         _post("group.lastRace", _lastRace);
-        _post("group.raceOver", new { name = v.Def.Name, quick = false, rally = true, rows = v.Rows.Concat(v.Watching).Select(r => new { r.Place, r.Name, you = r.IsYou, y = dsy(r), z = dsz(r), r.State, r.Why }).ToArray() });
+        _post("group.raceOver", new { name = v.Def.Name, quick = false, rally = true, rows = v.Rows.Concat(v.Watching).Select(r => new { r.Place, r.Name, you = r.IsYou, y = PointsOf(r), z = OffText(r), r.State, r.Why }).ToArray() });
         _log("info", "group: the circuit rally is over: " + (done.Count == 0 ? "nobody finished" : string.Join(", ", done.Select(r => $"{r.Place} {r.Name} {r.Points} ({r.OffS} s off)"))));
     }
 
@@ -304,14 +304,14 @@ public sealed partial class ChallengeModule
         if (msg.TryGetProperty("lat", out var latE) && latE.TryGetDouble(out var clat)
             && msg.TryGetProperty("lon", out var lonE) && lonE.TryGetDouble(out var clon)
             && double.IsFinite(clat) && double.IsFinite(clon) && Math.Abs(clat) <= 80
-            && RouteMarkers.Nm(o.Lat, o.Lon, clat, clon) >= 2)
-            hdg = RouteMarkers.Bearing(o.Lat, o.Lon, clat, clon);
+            && LandingTargetMath.Nm(o.Lat, o.Lon, clat, clon) >= 2)
+            hdg = LandingTargetMath.Bearing(o.Lat, o.Lon, clat, clon);
         var (clat2, clon2) = msg.TryGetProperty("lat", out latE) && latE.TryGetDouble(out clat)
             && msg.TryGetProperty("lon", out lonE) && lonE.TryGetDouble(out clon)
             && double.IsFinite(clat) && double.IsFinite(clon) && Math.Abs(clat) <= 80 ? (clat, clon) : QuickCourse.Ahead(o.Lat, o.Lon, hdg, 5);
         IReadOnlyList<(double Lat, double Lon)> airports = AirportsNear?.Invoke(clat2, clon2, 30) ?? Array.Empty<(double Lat, double Lon)>();
         var built = QuickCourse.Race($"{gs.Code}|relay|{now.Ticks}|{++_previewSeq}", clat2, clon2, hdg,
-            (a, b) => airports.All(x => RouteMarkers.Nm(x.Lat, x.Lon, a, b) >= 1.5), true);
+            (a, b) => airports.All(x => LandingTargetMath.Nm(x.Lat, x.Lon, a, b) >= 1.5), true);
         if (built is null)
         { _post("group.quickPreview", new { open = false, mode = "relay", why = "ZENSAVIO couldn't fit a circuit there without a gate beside an airport. Try another spot on the map." }); return; }
         // Opening the relay preview closes the race and rally previews; the deal is kept with the

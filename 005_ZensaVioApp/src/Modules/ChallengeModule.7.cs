@@ -264,11 +264,11 @@ public sealed partial class ChallengeModule
             : "";
         Notice?.Invoke(board.Count == 0
             ? $"RELAY RACE OVER  ·  no team finished"
-            : OverLine($"RELAY RACE OVER", mineLeg, board.Take(3).Select(r => $"{Ord(r.Place)} {r.Team.Name} {(r.TotalMs is { } t ? Challenges.Clock(t, true) : "")}")));
+            : OverLine($"RELAY RACE OVER", mineLeg, board.Take(3).Select(r => $"{Ordinal(r.Place)} {r.Team.Name} {(r.TotalMs is { } t ? Challenges.Clock(t, true) : "")}")));
         _lastRace = new { task = RelayName, balanced = v.Def.Balanced, relay = true, at = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), table = RelayTable(results, you) };
         _post("group.lastRace", _lastRace);
         _post("group.raceOver", new { task = RelayName, balanced = v.Def.Balanced, relay = true, table = RelayTable(results, you) });
-        _log("info", "group: the relay race is over: " + (board.Count == 0 ? "no team finished" : string.Join(", ", board.Select(r => $"{r.Team.Name} {(r.Complete ? Ord(r.Place) : "")}"))));
+        _log("info", "group: the relay race is over: " + (board.Count == 0 ? "no team finished" : string.Join(", ", board.Select(r => $"{r.Team.Name} {(r.Complete ? Ordinal(r.Place) : "")}"))));
         return true;
     }
 

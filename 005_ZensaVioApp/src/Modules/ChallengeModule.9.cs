@@ -150,29 +150,3 @@ public sealed partial class ChallengeModule
         => !System.Linq.Enumerable.Any(at, (a) => (object)a.Item1 == (object)x.Item1);
     }
 }
-
-public sealed record ChallengeRow(
-int Place,
-string Name,
-bool IsYou,
-string State,
-int? Points,
-long? Ms,
-double? FlownS,
-double? LeftNm,
-System.Collections.Generic.IReadOnlyList<ZensaVio.Group.ChallengeLost> Lost,
-string Why,
-long? Bms = default,
-int? ParKt = default,
-string ParFrom = "",
-int? Found = default,
-System.Collections.Generic.IReadOnlyList<long?>? Splits = default,
-int? OffS = default);
-
-public sealed record ChallengeView(
-ZensaVio.Group.ChallengeDef Def,
-bool Joined,
-System.Collections.Generic.IReadOnlyList<ChallengeRow> Rows,
-System.Collections.Generic.IReadOnlyList<ChallengeRow> Watching,
-ChallengeTracker.Now Me,
-bool Answered = true);

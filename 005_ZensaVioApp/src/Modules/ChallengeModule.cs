@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ZensaVio.Debrief;
 using ZensaVio.Group;
 using ZensaVio.Sim;
 
@@ -173,7 +174,7 @@ public sealed partial class ChallengeModule
     public SoloRun? Solo { get; set; }
     public Action<SoloRun, ChallengeTracker.Now>? SoloFinished { get; set; }
     public Action<string>? Popup { get; set; }
-    public Func<string, (bool, bool, IReadOnlyList<string>)>? AirportCheck { get; set; }
+    public Func<string, (bool known, bool eligible, IReadOnlyList<string> ask)>? AirportCheck { get; set; }
     public Func<double, double, string, bool?>? AtAirport { get; set; }
 
     public void Landed(double fpm, double g, double kias, (double lat, double lon)? spot) =>
@@ -304,4 +305,149 @@ public sealed partial class ChallengeModule
     private DateTime? _relaySettled;
 
     private readonly TickerWatch _tickerWatch = new();
+
+    /// <summary>The race clock on the page while a race runs.</summary>
+    public ChallengeTracker.RaceClock? RaceClock { get; private set; }
+
+    /// <summary>The running challenge as the board shows it, or null.</summary>
+    public ChallengeView? View => _view;
+
+    /// <summary>This pilot's leg as a board row's score.</summary>
+    private static ChallengeScore ScoreOf(string name, string id, ChallengeTracker.Now me, DateTime now) =>
+        new(name, id, me.State, me.Points, me.Ms, me.FlownS, me.Lost, me.Why, now, me.Bms, me.ParKt, me.ParFrom, me.Found, me.Splits, me.OffS);
+
+    /// <summary>A board row from a score: its place (0 unplaced), whether it is yours, and how far it has left to fly.</summary>
+    internal static ChallengeRow RowOf(int place, ChallengeScore s, bool you, double? leftNm) =>
+        new(place, s.Name, you, s.State, s.Points, s.State == "watching" ? null : s.Ms, s.FlownS, leftNm, s.Lost, s.Why,
+            s.Bms, s.ParKt, s.ParFrom, s.Found, s.Splits, s.OffS);
+
+    /// <summary>How far a pilot in the traffic still has to the finish, in nm, or null.</summary>
+    private static double? LeftOf(GroupState gs, string name, (double, double)? fin) =>
+        fin is { } f && gs.Traffic.FirstOrDefault(t => !t.Stale && t.Name == name) is { } t
+            ? Math.Round(Challenges.Nm(t.Lat, t.Lon, f.Item1, f.Item2), 1) : null;
+
+    /// <summary>A board row for the page.</summary>
+    private static object Row(ChallengeRow r) => new
+    {
+        place = r.Place, name = r.Name, you = r.IsYou, state = r.State, points = r.Points, ms = r.Ms, flownS = r.FlownS,
+        leftNm = r.LeftNm, lost = r.Lost.Select(l => new { text = l.Text, cost = l.Cost, at = l.At }), why = r.Why,
+        bms = r.Bms, parKt = r.ParKt, parFrom = r.ParFrom, found = r.Found, splits = r.Splits, offS = r.OffS,
+    };
+
+    /// <summary>Where an airport is, or null.</summary>
+    private (double, double)? Fix(string code) => code.Length == 0 ? null : _place(code);
+
+    /// <summary>The answers to the challenge so far: in, out, none yet, and all the flight's pilots.</summary>
+    private static (int, int, int, int) Counts(GroupState gs, bool joined)
+    {
+        int @in = 0, @out = 0, none = 0;
+        foreach (var p in gs.Pilots)
+        {
+            var a = p.IsYou ? (joined ? "in" : "out") : gs.ChallengeAnswers.TryGetValue(p.Name, out var said) ? said : "";
+            if (a == "in") @in++; else if (a == "out") @out++; else none++;
+        }
+        return (@in, @out, none, gs.Pilots.Count);
+    }
+
+    /// <summary>
+    /// The leg of a trip this pilot is on: one under way is kept until it is done; on the ground at
+    /// the start of a leg not yet flown, that leg is next. A finished leg's result is kept.
+    /// </summary>
+    private int OnLeg(GroupState gs, IReadOnlyList<ChallengeDef> legs, DateTime now)
+    {
+        if (_leg < 0 || _leg >= legs.Count) _leg = 0;
+        if (_tracker.Def?.Id == legs[_leg].Id && _tracker.State is "flying" or "landed") return _leg;
+        if (_sim.LastInstruments is not { OnGround: true } v || !double.IsFinite(v.Lat)) return _leg;
+        var next = Enumerable.Range(0, legs.Count).Where(i => i != _leg && !_legDone.ContainsKey(legs[i].Id))
+            .FirstOrDefault(i => AtStart(gs, legs[i], v), -1);
+        if (next < 0) return _leg;
+        if (_tracker.Def?.Id == legs[_leg].Id && _tracker.State is "final" or "out" && _tracker.Snapshot(now) is { } done)
+            _legDone[legs[_leg].Id] = done;
+        _leg = next;
+        return _leg;
+    }
+
+    /// <summary>Whether the aircraft on the ground is at a leg's start: within 5 nm of it and, unless
+    /// the leg forgives, at that airport as far as the host can tell.</summary>
+    private bool AtStart(GroupState gs, ChallengeDef l, SimInstruments v)
+    {
+        // Coordinates the group resolved win over the module's own lookup.
+        var place = gs.Resolved.TryGetValue(l.Start, out var p) && p.Length >= 2 ? (p[0], p[1]) : Fix(l.Start);
+        if (place is not var (plat, plon) || Challenges.Nm(v.Lat, v.Lon, plat, plon) > 5) return false;
+        return l.Forgive || AtAirport?.Invoke(v.Lat, v.Lon, l.Start) != false;
+    }
+
+    /// <summary>A leg left behind, as it stands on the board now, with this pilot's kept result.</summary>
+    private ChallengeView DoneLeg(GroupState gs, ChallengeView was, string you, DateTime now)
+    {
+        var c = was.Def;
+        var me = _legDone.TryGetValue(c.Id, out var kept) ? kept : was.Me;
+        var scores = gs.ChallengeScores.Where(s => s.Id == c.Id).ToList();
+        if (me is not null && was.Joined) scores.Add(ScoreOf(you, c.Id, me, now));
+        var rows = Challenges.Rank(c, scores, gs.LeaderName).Select(x => RowOf(x.Place, x.Score, x.Name == you && was.Joined, null)).ToList();
+        var watching = scores.Where(s => s.State is "watching" or "out").Select(s => RowOf(0, s, s.Name == you && was.Joined, null)).ToList();
+        return was with { Rows = rows, Watching = watching, Me = me! };
+    }
+
+    /// <summary>The challenge this flight is flown in, for the debrief: the leg on the board now.</summary>
+    public ChallengeRecord? Record() => _recordView is { } v ? RecordOf(v) : null;
+
+    /// <summary>The legs of this trip already left behind, for the debrief.</summary>
+    public IReadOnlyList<ChallengeRecord> Earlier() => [.. _doneViews.Values.ToArray().Select(RecordOf)];
+
+    private static ChallengeRecord RecordOf(ChallengeView v) => new()
+    {
+        Id = v.Def.Id, Name = v.Def.Name, Start = v.Def.Start, Finish = v.Def.Finish,
+        Places = [.. v.Rows.Concat(v.Watching).Select(r => new ChallengePlace
+        {
+            Place = r.Place, IsYou = r.IsYou, Name = r.Name, State = r.State, Points = r.Points, Ms = r.Ms, Bms = r.Bms,
+            ParKt = r.ParKt, Why = r.Why,
+        })],
+    };
+
+    /// <summary>A row's time, the balanced one on a balanced card when it has one.</summary>
+    private static string TimeOf(ChallengeView v, ChallengeRow r) =>
+        ((v.Def.Balanced ? r.Bms : null) ?? r.Ms) is long t ? Challenges.Clock(t, true) : "";
+
+    /// <summary>One of the top three of a race that is over, in its notice.</summary>
+    private static string TopEntry(ChallengeView v, ChallengeRow r) => $"{r.Place} {r.Name} {TimeOf(v, r)}";
+
+    /// <summary>A row of the race just over: its points, else its time, and its balanced time.</summary>
+    private static object OverRow(ChallengeView v, ChallengeRow r) => new
+    {
+        r.Place, r.Name, you = r.IsYou, y = PointsOf(r) is { Length: > 0 } p ? p : TimeOf(v, r),
+        z = v.Def.Balanced && r.Bms is { } b ? Challenges.Clock(b, true) : "", r.State, r.Why,
+    };
+
+    /// <summary>A row of the race kept as the last one.</summary>
+    private static object LastRaceRow(ChallengeView v, ChallengeRow r) => OverRow(v, r);
+
+    /// <summary>A relay team's time, for its notice.</summary>
+    private static string RelayWords(RelayTeams.TeamResult r) => r.TotalMs is { } t ? Challenges.Clock(t, true) : "";
 }
+
+public sealed record ChallengeRow(
+int Place,
+string Name,
+bool IsYou,
+string State,
+int? Points,
+long? Ms,
+double? FlownS,
+double? LeftNm,
+System.Collections.Generic.IReadOnlyList<ZensaVio.Group.ChallengeLost> Lost,
+string Why,
+long? Bms = default,
+int? ParKt = default,
+string ParFrom = "",
+int? Found = default,
+System.Collections.Generic.IReadOnlyList<long?>? Splits = default,
+int? OffS = default);
+
+public sealed record ChallengeView(
+ZensaVio.Group.ChallengeDef Def,
+bool Joined,
+System.Collections.Generic.IReadOnlyList<ChallengeRow> Rows,
+System.Collections.Generic.IReadOnlyList<ChallengeRow> Watching,
+ChallengeTracker.Now Me,
+bool Answered = true);

@@ -82,6 +82,47 @@ public sealed class DepartureSpacing
 
     private void ClearMine() { _mine = null; _offSince = null; _reported = null; _mySeq = 0; _myIcao = ""; _said = ""; }
 
+    /// <summary>
+    /// One look at the aircraft: lined up on the flight's departure runway it joins the queue and
+    /// is told its place, the spacing left after the one before it, and its turn; off the ground it
+    /// has rolled, and off the runway for <see cref="LeftAfterS"/> it has left. The report for the
+    /// group, the line to show and the words to say, each null when there is none.
+    /// </summary>
+    public Step Tick(string icao, bool onGround, bool linedUp, bool near, TimeSpan spacing, DateTime now)
+    {
+        foreach (var gone in _queue.Where(q => now - q.Value.Seen > Forget).Select(q => q.Key).ToList()) _queue.Remove(gone);
+        if (_mine is not { } mine)
+        {
+            if (!onGround || !linedUp || !near || _flown || icao.Length == 0) return new Step(null!, null!, null!);
+            (_mine, _myIcao, _reported, _offSince) = (now, icao, now, null);
+            return new Step("lined_up", Finding, null!);
+        }
+        if (!onGround) { ClearMine(); return new Step("rolled", null!, null!); }
+        if (!linedUp)
+        {
+            // a take-off roll is off the slow lined-up state only for a moment
+            _offSince ??= now;
+            if ((now - _offSince.Value).TotalSeconds < LeftAfterS) return new Step(null!, null!, null!);
+            ClearMine();
+            return new Step("left", null!, null!);
+        }
+        _offSince = null;
+        // Lined up again every so often, so the others' queues don't forget this one.
+        string? report = null;
+        if (now - _reported >= SayAgain) { report = "lined_up"; _reported = now; }
+        // Ahead: the ones lined up here before, in the relay's order once it has mine, else as first heard.
+        var ahead = _queue.Values.Count(e => e.Icao.Equals(_myIcao, StringComparison.OrdinalIgnoreCase)
+            && (_mySeq > 0 && e.Seq > 0 ? e.Seq < _mySeq : e.At < mine));
+        var left = _lastRolled.TryGetValue(_myIcao, out var rolled) ? spacing - (now - rolled) : TimeSpan.Zero;
+        var (show, key, say) = _mySeq == 0 && now - mine < EchoWait ? (Finding, Finding, (string?)null)
+            : ahead > 0 ? ($"HOLD  ·  number {ahead + 1} for departure, {ahead} ahead", $"ahead{ahead}", $"Hold, number {ahead + 1} for departure")
+            : left > TimeSpan.Zero ? ($"HOLD  ·  {(int)left.TotalMinutes}:{left.Seconds:00} of spacing after the last departure", "spacing", "Hold for the spacing after the last departure")
+            : (YourTurn, YourTurn, "Your turn, roll when ready");
+        if (key == _said) say = null;
+        _said = key;
+        return new Step(report!, show, say!);
+    }
+
     public static bool OnRunway(IEnumerable<(double Cs, double De, double Ce, double Br)> runways,
         double lat, double lon, double hdgTrue)
     {

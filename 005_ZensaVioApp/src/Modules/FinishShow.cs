@@ -167,6 +167,34 @@ public sealed partial class FinishShow : IDisposable
         if (stop) End("over");
     }
 
+    /// <summary>Starts the show as the racer goes through the finish arch: the timetable runs, the
+    /// sound plays from the launcher's place, and this course's finish is not shown again.</summary>
+    private void Start(SimPosition me)
+    {
+        List<(double T, string Var, double V)> events;
+        try { events = Timetable(); }
+        catch (Exception ex) { _log("warn", $"finish show: show.json could not be read: {ex.GetType().Name}: {ex.Message}"); return; }
+        FinishShowSound? sound = null;
+        try { sound = FinishShowSound.Load(_dir); }
+        catch (Exception ex) { _log("warn", $"finish show: the show's sound could not be read, so it runs silent: {ex.GetType().Name}: {ex.Message}"); }
+        var stop = new CancellationTokenSource();
+        lock (_gate)
+        {
+            if (_startedAt is not null || _arch is null) { sound?.Dispose(); return; }
+            _startedAt = DateTime.UtcNow;
+            _done.Add(_archKey);
+            (_timetable, _stop, _sound) = (events, stop, sound);
+            var (lat, lon, hdg) = _at;
+            // The launcher stands on the ground: the arch's, when known, else the ground under the racer.
+            sound?.Origin(lat, lon, GroundOf?.Invoke(_arch.Key) ?? me.Alt - me.Agl, hdg);
+            sound?.SetListener(me.Lat, me.Lon, me.Alt, me.Hdg);
+        }
+        new Thread(() => Run(events, stop.Token)) { IsBackground = true, Name = "finish show" }.Start();
+        try { sound?.Play(Device()); }
+        catch (Exception ex) { _log("warn", $"finish show: the sound could not play: {ex.GetType().Name}: {ex.Message}"); }
+        _log("info", "finish show: through the finish arch, the show starts");
+    }
+
     /// <summary>The output device for the configured device id.</summary>
     private MMDevice? Device() => Speaker.OutputFor(_deviceId());
 

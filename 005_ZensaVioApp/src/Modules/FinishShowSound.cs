@@ -128,7 +128,8 @@ public sealed class FinishShowSound : ISampleProvider, IDisposable
 
     private static float[] Mono(string path)
     {
-        using var r = new AudioFileReader(path);
+        using var file = new WaveFileReader(path);
+        var r = file.ToSampleProvider();
         var list = new List<float>();
         var buf = new float[r.WaveFormat.SampleRate * r.WaveFormat.Channels];
         int n, ch = r.WaveFormat.Channels;

@@ -98,6 +98,9 @@ public sealed class GroupTime
 
     public void LeaderSent(DateTime sim, DateTime now) { _sent = (sim, now); _sentAt = now; _due = false; }
 
+    /// <summary>Whether a time the leader sent is held, waiting to be set.</summary>
+    public bool Waiting => _leader is not null;
+
     /// <summary>Remembers the leader's time, stamped with when it was heard.</summary>
     public void Heard(string group, DateTime utc, bool replay, DateTime now) => _leader = (utc, now, replay, group);
 

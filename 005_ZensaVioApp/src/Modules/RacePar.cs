@@ -354,11 +354,10 @@ public static class RaceSamples
     }
 
     public static void Sample(SimInstruments v, DateTime now, string? challenge, string type, string state,
-        bool clock, double? settled)
-    {
-    }
+        bool clock, double? settled) => Write(Line(v, now, challenge, type, state, clock, settled));
 
-    public static void Note(string text) { }
+    /// <summary>A note between the lines, such as the par a run is judged against.</summary>
+    public static void Note(string text) => Write($"# {DateTime.UtcNow:HH:mm:ss.f} {text}");
 
     private static readonly object Gate = new();
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ZensaVio.Group;
 
 namespace ZensaVio.App.Modules;
 
@@ -104,7 +105,7 @@ public sealed class RaceWatch
             _restart = false;
         }
         // A crossing has to come in one read from roughly where the last did.
-        var last = _last is { } p && RouteMarkers.Nm(p.Item1, p.Item2, lat, lon) > JumpNm;
+        var last = _last is { } p && LandingTargetMath.Nm(p.Item1, p.Item2, lat, lon) > JumpNm;
         var finished = false;
         var wide = false;
         string passed = "", passedKey = "";

@@ -95,6 +95,16 @@ public sealed class ScoreExceptions
                 : Array.Empty<string>();
     }
 
+    /// <summary>The checks left out where a flight landed, for its landing score; null when none are.</summary>
+    /// <remarks>The airport's list is asked for when this run hasn't had it.</remarks>
+    public LeftOutChecks? LeftOut(FlightLog f)
+    {
+        if (f.Landing is not { Icao.Length: > 0 } l) return null;
+        Want(l.Icao);
+        var ids = LeftOutAt(l.Icao, l.Runway);
+        return ids.Count == 0 ? null : new LeftOutChecks($"{l.Icao.Trim().ToUpperInvariant()} {RunwayKey(l.Runway)}".Trim(), ids);
+    }
+
     /// <summary>
     /// Whether a check at this runway has already been reported.
     /// </summary>
