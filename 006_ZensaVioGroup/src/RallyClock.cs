@@ -213,13 +213,16 @@ public static class RallyClock
             // produce a crossing with zero or negative elapsed time.
             if (prev is not { } pv || at <= pv.At) return outcomes;
             int next = Next;
+            // Whether the clock ran before this stretch: the crossing that starts it must not let
+            // a lap's last checkpoint, standing where the first does, pass in the same stretch.
+            bool running = _start is not null;
             for (int i = 0; i < _cps.Count; i++)
             {
                 if (_status[i] != Status.Pending) continue;
                 // With a lookahead, until the clock has STARTED only the next
                 // checkpoint is watched.  Holding this gate
                 // shut while the clock IS running would miss every future crossing.
-                if (_lookAhead > 0 && _start is null && i != next) continue;
+                if (_lookAhead > 0 && !running && i != next) continue;
                 if (!Crossed(_cps[i], pv.Lat, pv.Lon, lat, lon, out double acrossM, out double frac)) continue;
                 double offNm = System.Math.Abs(acrossM) / NmM;
                 if (offNm > WideNm) continue;                      // nowhere near it — keep watching this one

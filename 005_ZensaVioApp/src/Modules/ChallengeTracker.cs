@@ -172,12 +172,12 @@ public sealed partial class ChallengeTracker
             if (_def is not { } c) { _prev = null; return; }
             if (_state == "watching" && !_spectating && v.OnGround) { _state = "ready"; _why = ""; Change(); }
             var live = _state is "flying" or "landed" || _state is "ready" or "pending" && !v.OnGround;
-            if (live && v.Slew) Out("slew was on");
-            else if (live && v.Crashed) Out("crashed", true);
+            if (live && v.Slew) Out("slew was on", t);
+            else if (live && v.Crashed) Out("crashed", t, true);
             if (live && double.IsFinite(v.SimRate) && v.SimRate > 1.01)
             {
                 _rateSince ??= t;
-                if ((t - _rateSince.Value).TotalSeconds >= RateOutS) Out("the sim rate was above 1x");
+                if ((t - _rateSince.Value).TotalSeconds >= RateOutS) Out("the sim rate was above 1x", t);
             }
             else _rateSince = null;
             if (double.IsFinite(v.Lat) && double.IsFinite(v.Lon))
@@ -190,7 +190,7 @@ public sealed partial class ChallengeTracker
                 Finds(c, v, t);
                 Rules(c, v, t);
                 if (c.Until > 0 && t > DateTimeOffset.FromUnixTimeMilliseconds(c.Until).UtcDateTime)
-                    Out("didn't finish before the race closed");
+                    Out("didn't finish before the race closed", t);
             }
         }
     }
@@ -232,7 +232,7 @@ public sealed partial class ChallengeTracker
         if (_landingDone || _fpm is not { } fpm) return;
         _landingDone = true;
         for (var i = 0; i < c.Rules.Count; i++)
-            if (c.Rules[i] is { What: "fpm", When: "land" or "any" } r && fpm > r.N) Charge(c, i, DateTime.UtcNow);
+            if (c.Rules[i] is { What: "fpm", When: "land" or "any" } r && fpm > r.N) Charge(c, i, _end ?? DateTime.UtcNow);
         if (c.How == "points" && (c.Bands ?? []).FirstOrDefault(b => fpm <= b.Upto) is { } band)
         {
             _bandPoints = band.Points;
@@ -246,7 +246,7 @@ public sealed partial class ChallengeTracker
         {
             if (_def is not { } c || _state != "landed") return;
             for (var i = 0; i < c.Rules.Count; i++)
-                if (c.Rules[i].What == "bounce") Charge(c, i, DateTime.UtcNow);
+                if (c.Rules[i].What == "bounce") Charge(c, i, _end ?? DateTime.UtcNow);
         }
     }
 
@@ -260,7 +260,7 @@ public sealed partial class ChallengeTracker
             else if (_state == "flying" && _touchedAway)
             {
                 if (c.Hunt is not null) { _end = t; Final(t); }
-                else Out(c.IsQuick ? "landed before the finish arch" : $"landed away from the finish{(c.Finish.Length > 0 ? " " + c.Finish : "")}");
+                else Out(c.IsQuick ? "landed before the finish arch" : $"landed away from the finish{(c.Finish.Length > 0 ? " " + c.Finish : "")}", t);
             }
             _touchedAway = false;
         }
@@ -268,7 +268,7 @@ public sealed partial class ChallengeTracker
 
     public void Crash()
     {
-        lock (_gate) if (_state is "flying" or "landed" or "pending") Out("crashed", true);
+        lock (_gate) if (_state is "flying" or "landed" or "pending") Out("crashed", DateTime.UtcNow, true);
     }
 
     /// <summary>A pause holds a rally's clock; any other clock keeps running.</summary>
@@ -309,7 +309,7 @@ public sealed partial class ChallengeTracker
         {
             if (_state is not ("flying" or "landed")) { _leftSince = null; return; }
             _leftSince ??= t;
-            if ((t - _leftSince.Value).TotalSeconds >= LeftGraceS) Out(LeftWhy);
+            if ((t - _leftSince.Value).TotalSeconds >= LeftGraceS) Out(LeftWhy, t);
         }
     }
 
@@ -701,7 +701,7 @@ public sealed partial class ChallengeTracker
         var r = c.Rules[i]; var run = _runs[i];
         text ??= Challenges.BriefOf(r, c.How).Title;
         if (r.Cost == "none") return null;
-        if (r.Cost == "out") { Out(text.ToLowerInvariant()); return null; }
+        if (r.Cost == "out") { Out(text.ToLowerInvariant(), t); return null; }
         var each = r.Cost.EndsWith("each", StringComparison.Ordinal);
         if (r.Cost != "past" && (!each && run.Times > 0 || r.Cn > 0 && run.Times >= r.Cn)) return null;
         var n = r.Cost == "past" ? past : double.Parse(new string(r.Cost.Where(char.IsAsciiDigit).ToArray()), CultureInfo.InvariantCulture);
@@ -740,11 +740,11 @@ public sealed partial class ChallengeTracker
         Change();
     }
 
-    private void Out(string why, bool crashed = false)
+    private void Out(string why, DateTime t, bool crashed = false)
     {
         if (_state is "final" or "out" or "" || _spectating) return;
         _crashed |= crashed;
-        _state = "out"; _why = why; _end ??= DateTime.UtcNow;
+        _state = "out"; _why = why; _end ??= t;
         Pop("OUT OF THE CHALLENGE  ·  " + why);
         Change();
     }
