@@ -166,7 +166,16 @@ public sealed partial class ChallengeTracker
         {
             _v = v;
             _leftSince = null;
-            if (_air is null) _air = !v.OnGround;
+            if (_air is null)
+            {
+                _air = !v.OnGround;
+                // first seen in the air: a hunt runs from now, a leg between airports is only watched
+                if (_air == true && _state == "ready" && _def is { IsQuick: false } d)
+                {
+                    if (d.Hunt is not null) StartClock(d, t);
+                    else if (!_spectating) { _state = "watching"; Change(); }
+                }
+            }
             else if (_air == v.OnGround) GroundChange(v.OnGround, t);
             Reading(v, t);
             if (_def is not { } c) { _prev = null; return; }
@@ -209,7 +218,13 @@ public sealed partial class ChallengeTracker
         else if (_state == "flying")
         {
             // at the finish the clock stops at the touchdown; anywhere else the roll-out decides
-            if (c is { IsQuick: false, Hunt: null } && At(_places?.Finish ?? "", _places?.FinLat, _places?.FinLon)) { _state = "landed"; _end = t; Change(); }
+            if (c is { IsQuick: false, Hunt: null } && At(_places?.Finish ?? "", _places?.FinLat, _places?.FinLon))
+            {
+                _state = "landed"; _end = t;
+                // the gates not flown by the finish are missed
+                for (var j = Array.IndexOf(_gateState, 0); j >= 0; j = Array.IndexOf(_gateState, 0)) Miss(c, j, t);
+                Change();
+            }
             else _touchedAway = true;
         }
     }
@@ -260,6 +275,12 @@ public sealed partial class ChallengeTracker
             else if (_state == "flying" && _touchedAway)
             {
                 if (c.Hunt is not null) { _end = t; Final(t); }
+                else if (_rally is { } rally)
+                {
+                    // a rally landed is over: the checkpoints not reached are missed
+                    foreach (var r in rally.Finish()) Checkpoint(c, rally, r, t);
+                    _end = t; Final(t);
+                }
                 else Out(c.IsQuick ? "landed before the finish arch" : $"landed away from the finish{(c.Finish.Length > 0 ? " " + c.Finish : "")}", t);
             }
             _touchedAway = false;
@@ -327,6 +348,8 @@ public sealed partial class ChallengeTracker
         lock (_gate)
         {
             if (_def is not { } c || mine.Id != c.Id || _adopted == c.Id) return false;
+            // not known to be in the air yet: asked again on the next tick
+            if (mine.State == "flying" && _air is null) return false;
             _adopted = c.Id;
             if (_state is not ("ready" or "watching" or "pending") || _spectating) return false;
             if (mine.State is "final" or "out")
