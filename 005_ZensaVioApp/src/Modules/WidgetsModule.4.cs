@@ -466,7 +466,7 @@ public sealed partial class WidgetsModule : IDisposable
     private static double? ArrowTo(double lat, double lon, SimInstruments? v)
         => v is null || !double.IsFinite(lat) || !double.IsFinite(lon)
            || !double.IsFinite(v.Lat) || !double.IsFinite(v.Lon) || !double.IsFinite(v.HdgTrue) ? null
-           : ((LandingTargetMath.Bearing(v.Lat, v.Lon, lat, lon) - v.HdgTrue) % 360 + 540) % 360 - 180;
+           : ((ZensaVio.Group.LandingTargetMath.Bearing(v.Lat, v.Lon, lat, lon) - v.HdgTrue) % 360 + 540) % 360 - 180;
 
     /// <summary>A landing just happened: the window that says "good landing" cites it.</summary>
     public void Landed(double fpm, double g, double kias, string icao, DateTime at, int? score = null)
