@@ -38,6 +38,8 @@ public sealed partial class SimService : IDisposable
 	public static bool Nowhere(double lat, double lon) => System.Math.Abs(lat) < 0.01 && System.Math.Abs(lon) < 0.01;
 
 	public bool Paused => _paused;
+	/// <summary>Whether the sim is playing a replay: from its "replay starting" flow event to "replay ended".</summary>
+	public bool IsReplay => _replay;
 	public event Action<bool>? PausedChanged;
 	public event Action? Crashed;
 	/// <summary>
@@ -57,6 +59,7 @@ public sealed partial class SimService : IDisposable
 		else path = "";
 		// Kinds outside the name table are still passed on to subscribers, only logged as unknown.
 		var name = kind >= 0 && kind < FlowEventNames.Length ? FlowEventNames[kind] : "unknown (" + kind + ")";
+		if (kind is 12 or 13) _replay = kind == 12;
 		Say("info", $"flow event: {name}{(path.Length > 0 ? " (" + Path.GetFileName(path) + ")" : "")}, camera state {_camera}");
 		Invoke("FlowEvent", () => FlowEvent?.Invoke(kind, path));
 	}

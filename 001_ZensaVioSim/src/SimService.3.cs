@@ -387,7 +387,7 @@ public sealed partial class SimService : IDisposable
         _simVersion = "";
         _camera = -1;
         _onFoot = false;
-        _paused = false; _nowhere = false;
+        _paused = false; _nowhere = false; _replay = false;
         ForgetFrames();
         ForgetInstrumentRequests();
         _layoutBuild = null;

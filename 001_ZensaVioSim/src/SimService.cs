@@ -138,6 +138,7 @@ public sealed partial class SimService : IDisposable
 
     private bool _nowhere;
     private volatile bool _paused;
+    private volatile bool _replay;
 
     private const int RecvFlowEvent = 39;
 

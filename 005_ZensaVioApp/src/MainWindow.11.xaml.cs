@@ -22,6 +22,11 @@ public partial class MainWindow
 {
     private sealed partial class qu
     {
+        // The window the handlers below act on, its handle for the dialogs' owner, and its log.
+        internal MainWindow ers = null!;
+        internal nint mainHwnd;
+        private void esm(string area, string level, string text) => ers.LogEvent(area, level, text);
+
         internal IReadOnlyList<(double, double, double, double)> RunwaysFor(string icao)
         {
             IReadOnlyList<(double, double, double, double)> list2;

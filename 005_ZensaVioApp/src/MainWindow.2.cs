@@ -78,7 +78,7 @@ public partial class MainWindow
                 // plan's next fix is the fallback.
                 if (v!.WpNext.Length > 0 && double.IsFinite(v.WpDist)) return $"{Letters(v.WpNext)}, {v.WpDist:0.#} miles";
                 var fix = WidgetCatalog.NextFix(route, v.Lat, v.Lon);
-                return fix is null ? "No next waypoint" : $"{Letters(fix.Value.Ident)}, {Geo.Nm(v.Lat, v.Lon, fix.Value.Lat, fix.Value.Lon):0} miles";
+                return fix is null ? "No next waypoint" : $"{Letters(fix.Value.Name)}, {Geo.Nm(v.Lat, v.Lon, fix.Value.Lat, fix.Value.Lon):0} miles";
             case "q.descent":
             {
                 if (route is null) return "There's no plan for this flight";
@@ -198,7 +198,7 @@ public partial class MainWindow
             _challenge!.Tick(gs, matching || (_challenge.Solo is not null && !inGroup && _sim.Connected && _sim.InFlight), Web is not null);
             ShareForChallenge();
             // The instruments the group needs while matching; none otherwise.
-            _sim.WantInstruments("group", matching ? SimValues.StateMask | SimValues.NavMask | SimValues.AirState : 0);
+            _sim.WantInstruments("group", matching ? SimValues.Flight | SimValues.Route | SimValues.Outside | SimValues.Date : 0);
             var now = DateTime.UtcNow;
             var v = _sim.LastInstruments;
             var sim = matching ? GroupTime.SimUtc(v, now) : null;
@@ -399,7 +399,7 @@ public partial class MainWindow
             }
         }
         bool watching = _app.PauseAtDescent && _sim.Connected && _sim.InFlight;
-        _sim.WantInstruments("pause", watching ? SimValues.PauseMask : 0);
+        _sim.WantInstruments("pause", watching ? SimValues.Flight | SimValues.Route | SimValues.Bugs : 0);
         // While paused, no new pause is checked.
         if (!watching || _sim.Paused) return;
         var route = RouteForFlight();

@@ -356,7 +356,7 @@ public partial class MainWindow : Window
         // Asking for no values under the "medals" name withdraws this request when the watch is
         // off.
         _sim.WantInstruments("medals", want
-            ? SimValues.VelX | SimValues.VelY | SimValues.VelZ | SimValues.Airspeed | SimValues.Heading
+            ? SimValues.Flight
             : SimValues.None);
         // A new group code (including empty) clears the watch and the fingerprint, so the next
         // flight's first boards are always rebuilt.

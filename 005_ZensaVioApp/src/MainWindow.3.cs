@@ -377,5 +377,4 @@ partial class MainWindow
 
     void ShowChanges() => ShowAt("help", "changes");
 
-    string _lastPageMsg = "";
 }

@@ -24,7 +24,7 @@ namespace ZensaVio.App;
 
 public partial class MainWindow : Window
 {
-    private readonly Dictionary<string, (bool, bool, int, DateTime)> _deckClubs = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (bool Found, bool Flying, int Pilots, DateTime At)> _deckClubs = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _deckPeeking = new(StringComparer.OrdinalIgnoreCase);
     private DateTime _deckPeekAt = DateTime.MinValue;
     private DateTime _deckBookAt = DateTime.MinValue;
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
     private string _mkSharedCode = "";
     private string _mkSharedKey = "";
     private readonly Dictionary<string, bool> _liveryWritten = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (string, bool)> _writtenCurrent = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (string look, bool current)> _writtenCurrent = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _standingOwned = new(StringComparer.OrdinalIgnoreCase);
     private DateTime _looksFetchedAt = DateTime.MinValue;
     private readonly Dictionary<string, (DateTime, List<UiClubFlight>)> _uiClubs = new(StringComparer.OrdinalIgnoreCase);
@@ -81,8 +81,97 @@ public partial class MainWindow : Window
     private DateTime _lastPositionAt = DateTime.MinValue;
     private readonly PauseAtDescent _pause = new();
     private readonly Dictionary<SimNavaid, double> _ilsTrue = new();
-    private readonly Dictionary<string, (string Json, long At)> _lastSent = new();
+    private readonly Dictionary<string, (string json, long at)> _lastSent = new();
     private DateTime _saveFailToast = DateTime.MinValue;
+
+    // The modules, made in StartModules (OnLoaded) and joined there; the page's parts on first use.
+    private VoiceModule _voice = null!;
+    private SpeechModule _speech = null!;
+    private CardsKey _cardsKey = null!;
+    private ZensaVio.Group.GroupService _group = null!;
+    private DiscordPresence? _discord;
+    private OverlayController _overlay = null!;
+    private HangarModule _hangar = null!;
+    private DispatchModule _dispatch = null!;
+    private FlightExtras? _extras;
+    private ScoreExceptions? _scoreEx;
+    private DebriefModule _debrief = null!;
+    private AirportFacts? _debriefFacts;
+    private WidgetsModule _widgets = null!;
+    private LauncherModule _launcher = null!;
+    private ChallengeModule _challenge = null!;
+    private TriggersModule _triggers = null!;
+    private SimHealthModule _health = null!;
+    private CrashFinder _finder = null!;
+    private ZensaVio.App.Diagnostics.MemoryTrim? _trim;
+    private AvModule _av = null!;
+    private FeedbackSender _feedback = null!;
+    private ObsModule? _obs;
+    private InSimModule? _inSim;
+    private InSimUi? _insimUi;
+    private ZensaVio.App.Services.Tray? _tray;
+    private DeckModule? _deck;
+    private TilePainter? _tiles;
+    private ZensaVio.App.Diagnostics.PageProfiler? _profiler;
+    private CoreWebView2? _profiled;
+    private LiveryLibrary? _library;
+    private LookSlots? _slots;
+    private WebView2? Web, _nextWeb;
+
+    // The window and its page.
+    private long _ticks;
+    private bool _opening, _gaveUp, _recovering, _inviteReady, _inTray, _quitting, _shutDown, _switchAfterQuit, _closingForUpdate;
+    private string? _invite;
+    private (string Action, string Code)? _showAt;
+    private bool _powerWatching, _updatedSaid, _deckFetchOnReady;
+    private static bool _fullScreen, _pageDrag;
+    private static nint _maxMonitor;
+    private bool _fullWasMax;
+    private Rect _fullBounds;
+    private nint _fullStyle;
+    private Thickness _fullResize;
+    private long _lastBeat, _lastPageMsgAt;
+    private bool _beatStalled;
+
+    // The sim, the aircraft's controls and the Deck's cockpit switches.
+    private (string flown, string aircraft, Dictionary<string, ulong> events)? _aircraftInputs;
+    private List<Action<string, IReadOnlyList<string>?>>? _inputWaiters;
+    private int _launchWatch, _notingPlaces, _medalsOn, _ilsSign;
+    private (double From, double Kt, DateTime At)? _simWind;
+    private (double Lat, double Lon, double Agl, DateTime At)? _simAt;
+    private CockpitLearning? _cockpitLearn;
+    private object? _cockpitLearnShown;
+    private DateTime _cockpitLearnShownUntil = DateTime.MinValue;
+    private volatile bool _cockpitLvarReading;
+
+    // The group's flight: time, spacing, medals, challenges and the clubs' traffic.
+    private bool _timeAnswered, _timeAskPosted, _timeWaiting, _shareTurnedOn;
+    private string? _spacingShown;
+    private DateTime _spacingIcaoAt = DateTime.MinValue;
+    private DateTime? _pauseHeldAt;
+    private ZensaVio.Group.GroupState? _medalGs;
+    private (System.Text.Json.Nodes.JsonObject Body, DateTime At)? _clubTraffic;
+    private (double Lon, double Lat, double Zoom, double W, double H)? _obsAppView;
+
+    // The sim's own screens: markers, looks and the link's card.
+    private bool _mkWasFlying, _mkRaceCleaned, _liveryBusy, _slotBusy, _inSimInstalling, _insimUiBusy;
+    private string? _liveryPackage;
+    private DateTime _liveryPackageAt = DateTime.MinValue, _uiPushedAt = DateTime.MinValue,
+        _uiClubsAskedAt = DateTime.MinValue, _uiAptsAt = DateTime.MinValue;
+    private LiveryLibrary.Prepared? _picReady;
+
+    // How near the sim's wind counts (nm, and seconds old), and how high (ft above the ground).
+    private const int SimWindNm = 10, SimWindAglFt = 2000;
+    // How many looks are kept written in the sim.
+    private const int LooksInSim = 12;
+    // A cockpit switch is learnt within this many seconds, after the watch has settled this long.
+    private const int CockpitGiveUpS = 30;
+    private const double CockpitSettleS = 2;
+    // The smallest window, in 96-DPI units (the XAML's MinWidth and MinHeight).
+    private const int MinW = 800, MinH = 560;
+    // The page's picture hosts: the hangar's thumbnails, the overlays' examples, the looks.
+    private const string ThumbHost = "https://thumbs.zensavio/", OverlayPictureHost = "https://overlays.zensavio/",
+        LiveryPictureHost = "https://liveries.zensavio/";
 
     public MainWindow()
     {
@@ -151,12 +240,13 @@ public partial class MainWindow : Window
         _overlay.SetAvailable(inGroup || _sim.Connected, inGroup);
         // The route is checked every fourth tick, about once a second, since the tick runs four
         // times a second.
-        if (_ticks % 4 == 0) TickGuard("the Flight bar's route", () => SendRouteIfChanged(gs.Plan));
+        if (_ticks % 4 == 0) TickGuard("the Flight bar's route", () => { SendRouteIfChanged(gs.FlightPlan); SoloBarRoute(inGroup); });
         _overlay.Tick();
         TickGuard("the Stream Deck link", TickDeck);
         _widgets.Tick();
         TickGuard("the group's medals", () =>
         {
+            MedalTick(gs, open);
             (string icao, string planType, int pax, int fuel, int crew, string key) = MedalKey(gs);
             bool replay = _sim.IsReplay;
             // A replay's facts must never fire a medal, and turning the sound off does the same,
@@ -167,7 +257,7 @@ public partial class MainWindow : Window
                 _medalIcao = icao; _medalKey = key;
                 _medalWatch.Arm(icao, key);                       // what it will say depends on this, not on the fuel gauge's jitter
             }
-            string code = _medalWatch.Tick(_sim.Connected && icao.Length > 0 && !replay && _sim.TotalFuel, icao, planType, pax, fuel, crew);
+            string code = _medalWatch.Tick(_sim.Connected && icao.Length > 0 && !replay && double.IsFinite(_sim.LastInstruments?.FuelLb ?? double.NaN), icao, planType, pax, fuel, crew);
             if (code != _medalCode) _medalCode = code;
         });
         if (_ticks % 2 == 0) TickGuard("the in-sim panel", () => _api.Tick(_sim.Connected));
@@ -180,8 +270,8 @@ public partial class MainWindow : Window
         if (_ticks % 8 == 2 && gs.IsLeader && gs.Code.Length > 0)
             TickGuard("the group's route", () =>
             {
-                IReadOnlyList<ZensaVio.Group.AirportFix>? route = _dispatch.RouteForGroup(gs.Plan);
-                if (gs is { Plan.Count: >= 2 } && route != null && route.Count >= 2) _group.UpdateRoute(route);
+                IReadOnlyList<ZensaVio.Group.AirportFix>? route = _dispatch.RouteForGroup(gs.FlightPlan);
+                if (gs is { FlightPlan.Count: >= 2 } && route != null && route.Count >= 2) _group.UpdateRoute(route);
             });
         if (_ticks % 8 == 4) TickGuard("sharing the markers", ShareMarkersTick);
         if (_ticks % 120 == 30) TickGuard("the in-sim add-on", InSimPutInPlace);
@@ -206,6 +296,7 @@ public partial class MainWindow : Window
         _widgets.Push(open);
         if (_ticks % 4 == 0) TickGuard("audio and visual", () => _voice.PushStatus());
         if (_ticks % 4 == 0) TickGuard("pause at top of descent", PauseCheck);
+        if (_ticks % 4 == 0) TickGuard("the page's beat", CheckPageBeat);
         if (_ticks % 4 == 0) TickGuard("the group's time and spacing", GroupFlightTick);
         if (_ticks % 4 == 0)
         {
@@ -214,7 +305,7 @@ public partial class MainWindow : Window
             bool simTake = _sim.Connected && _voice.Engine.Profiles.Current?.ViaSim == true;
             // Asking with 0 withdraws this consumer's request for the values, so the sim stops
             // sending them for voice when that is not needed.
-            _sim.WantInstruments("voice", simTake ? SimValues.Position | SimValues.Block | SimValues.Instruments | SimValues.LiveOps : 0);
+            _sim.WantInstruments("voice", simTake ? SimValues.Route | SimValues.Fuel | SimValues.Flight | SimValues.Bugs | SimValues.Outside | SimValues.Names : 0);
             UpdateDiscord();
             _hangar.Service.Tick();
             _debrief.Recorder.RecordEverything = _app.RecordEveryFlight;
@@ -226,7 +317,7 @@ public partial class MainWindow : Window
             }
             if (_sim.Connected && _hangar.Service.WantsAirportList(_sim.SimVersion)) _sim.LearnAirports();
             bool wantInstruments = open && _app.MapHoverHeading && _app.Module == "map" && _sim.Connected && _sim.InFlight;
-            _sim.WantInstruments("maphover", wantInstruments ? SimValues.Position | SimValues.Instruments : 0);
+            _sim.WantInstruments("maphover", wantInstruments ? SimValues.Route | SimValues.Flight | SimValues.Outside : 0);
             if (open)
             {
                 _voice.PushStatus();

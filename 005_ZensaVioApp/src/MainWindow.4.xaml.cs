@@ -272,7 +272,7 @@ public partial class MainWindow
     {
         var rect = default(DeviceRect);
         var scale = 0.0;
-        if (!WidgetLayout.Screen(GroupOverlayWindow.SimMonitor(), ref rect, ref scale))
+        if (!WidgetLayout.Screen(GroupOverlayWindow.SimMonitor(), out rect, out scale))
         {
             // Without the sim's monitor, a 1920-wide screen at scale 1 is assumed.
             return (1920, 1);
@@ -285,7 +285,7 @@ public partial class MainWindow
     {
         var rect = default(DeviceRect);
         var scale = 0.0;
-        if (!WidgetLayout.Screen(GroupOverlayWindow.SimMonitor(), ref rect, ref scale))
+        if (!WidgetLayout.Screen(GroupOverlayWindow.SimMonitor(), out rect, out scale))
         {
             // This height stays in device pixels, unlike the width above.
             return 1080;

@@ -21,7 +21,6 @@ using ZensaVio.App.Config;
 using ZensaVio.App.Diagnostics;
 using ZensaVio.App.Modules;
 using ZensaVio.App.Services;
-using ZensaVio.App.Update;
 using ZensaVio.Group;
 using ZensaVio.Sim;
 
@@ -238,6 +237,7 @@ public partial class MainWindow : Window
             PromoteNext();
         }
         DevLog.Message(true, type, e.WebMessageAsJson);
+        if (NoteDevPageMessage(type, e.WebMessageAsJson)) return;
         // A type with no dot, or one that starts with a dot, has no namespace and is not routed.
         if (type.IndexOf('.') <= 0)
         {

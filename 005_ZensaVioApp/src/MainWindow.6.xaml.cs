@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using ZensaVio.Dispatch;
 using ZensaVio.App.Config;
 using ZensaVio.App.Modules;
-using ZensaVio.App.Audio;
 using ZensaVio.Group;
 using ZensaVio.Hangar;
 using ZensaVio.Overlay;
@@ -73,7 +72,7 @@ public partial class MainWindow : Window
             case "useInDispatch":
             {
                 var gs = _group.Snapshot();
-                _dispatch.UseGroupRoute(gs.Code, gs.LeaderName ?? "", gs.FlightPlan, gs.Route ?? Array.Empty<AirportFix>(), gs.Resolved, persist: false);
+                _dispatch.UseGroupRoute(gs.Code, gs.LeaderName ?? "", gs.FlightPlan, gs.Route ?? Array.Empty<AirportFix>(), gs.Resolved, quiet: false);
                 break;
             }
             // A missing, non-numeric or non-Int32 nm makes no case match, so the message is
@@ -177,7 +176,7 @@ public partial class MainWindow : Window
                 // sends the leader as empty.
                 var leader = GroupService.NameProblem(Str(msg, "name")) is "" ? Str(msg, "name") : "";  // a name Dispatch would refuse is sent empty
                 _dispatch.UseGroupRoute(Str(msg, "code"), leader, names, fixes,
-                    new Dictionary<string, double[]>(), persist: false);
+                    new Dictionary<string, double[]>(), quiet: false);
                 break;
             }
             // The guard both removes the tab and tests the result, so an unknown code falls
@@ -217,7 +216,7 @@ public partial class MainWindow : Window
                 // Dispatch.
                 if (codes.Count >= 2)
                     _dispatch.UseGroupRoute(Str(msg, "code")!, Str(msg, "leader"), codes,
-                        endpoints ? gs.Route! : Array.Empty<AirportFix>(), new(), persist: false);
+                        endpoints ? gs.Route! : Array.Empty<AirportFix>(), new Dictionary<string, double[]>(), quiet: false);
                 break;
             }
             case "soloChallenge":

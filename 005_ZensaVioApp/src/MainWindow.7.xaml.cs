@@ -333,7 +333,7 @@ public partial class MainWindow : Window
                         .Select(k => ("the " + k.Item1 + " set's key", k.Item2))).Concat(
                     _widgets?.MapKeys() ?? Array.Empty<(string, PttKey)>())
                 .Concat(new[] { ("the voice mute key", _app.SpeechMuteKey) })
-                .Concat((_triggers?.Store.Snapshot().Triggers ?? new List<Trigger>()).Where(t => t.When.Event == "key" && t.When.KeyVk > 0)
+                .Concat((_triggers?.Store.Snapshot().Triggers ?? new List<ZensaVio.Launcher.Trigger>()).Where(t => t.When.Event == "key" && t.When.KeyVk > 0)
                     .Select(t => ("the " + t.Name + " routine's shortcut", new PttKey { Vk = t.When.KeyVk, Mods = t.When.KeyMods.ToList() })))),
             prefs = new { closeToTray = _app.CloseToTray, startMinimised = _app.StartMinimised, obsBarScreen = _app.ObsBarScreen, obsCardsScreen = _app.ObsCardsScreen, accent = _app.Accent, accentInk = _app.AccentInk, startWithWindows = StartWithWindows.Enabled, pilotName = _group.PilotName, devMode = _app.DevMode,
                 localApi = _app.LocalApi,

@@ -18,24 +18,6 @@ public partial class MainWindow : System.Windows.Window
 {
     private sealed partial record MedalsPayload;
 
-    /// <summary>Reads a JSON null as NaN and writes a non-finite value as null.</summary>
-    public sealed class FiniteDouble : JsonConverter<double>
-    {
-        /// <summary>
-        /// NaN written as null reads back as NaN, so a missing value survives a round trip. For
-        /// example, NaN becomes null and then NaN again.
-        /// </summary>
-        public override double Read(ref Utf8JsonReader r, Type t, JsonSerializerOptions o)
-            => r.TokenType == JsonTokenType.Null ? double.NaN : r.GetDouble();
-
-        public override void Write(Utf8JsonWriter w, double v, JsonSerializerOptions o)
-        {
-            // Infinity is also written as null and so reads back as NaN, not infinity.
-            if (double.IsFinite(v)) w.WriteNumberValue(v);
-            else w.WriteNullValue();
-        }
-    }
-
     private void StartVoice()
     {
         _api = new ApiHost(_app.ApiEnabled, _app.ApiPort);

@@ -257,7 +257,7 @@ public partial class MainWindow
         var r = StartSim(id);
         if (r.Outcome != ZensaVio.Launcher.StartOutcome.Started)
             Post("hangar.notice", new { heading = "Launch", text = r.Message,
-                tone = r.Outcome == ZensaVio.Launcher.StartOutcome.AlreadyRunning ? "" : "warn" });
+                tone = r.Outcome == ZensaVio.Launcher.StartOutcome.AlreadyOpen ? "" : "warn" });
     }
 
     /// <summary>Start the chosen simulator install unless it is already running. Nothing here
@@ -269,11 +269,11 @@ public partial class MainWindow
         var installs = _hangar.Service.Installs;
         // An id that matches no install falls back to the first install found.
         var inst = installs.FirstOrDefault(s => s.Id == id) ?? installs.FirstOrDefault();
-        if (inst is null) return new(ZensaVio.Launcher.StartOutcome.NoSimulator, "No MSFS was found on this PC.");
+        if (inst is null) return new(ZensaVio.Launcher.StartOutcome.Missing, "No MSFS was found on this PC.");
         // The running check compares by install name, so a second copy of the same sim is reported
         // as already running.
         if (SimService.RunningSimNow() == inst.Name)
-            return new(ZensaVio.Launcher.StartOutcome.AlreadyRunning, $"{inst.Name} is already running.");
+            return new(ZensaVio.Launcher.StartOutcome.AlreadyOpen, $"{inst.Name} is already running.");
         var options = ZensaVio.Hangar.SimInstalls.CleanOptions(stepOptions);
         // Options from a profile step always win. The pilot's defaults are used only when the step
         // gave none and the defaults switch is on.
@@ -290,36 +290,10 @@ public partial class MainWindow
     /// launch makes the older waiter stand down instead of queueing behind it.</summary>
     private void WatchLaunch(string name, string source)
     {
-        // Each launch takes a new number. The waiter passes it to the process wait and checks it
-        // again afterwards, so only the newest launch reports.
+        // Each launch takes a new number. The watch checks it after each wait, so only the newest
+        // launch reports.
         int run = Interlocked.Increment(ref _launchWatch);
-        _ = Task.Run(async () =>
-        {
-            var ok = await SimLaunch.WaitForSimProcess(window:
-                (sim, _, generation) => sim == name && generation == run);
-            // This is checked after the wait, because another launch may have begun while this one
-            // waited.
-            if (_launchWatch != run) return;             // a newer launch took over
-            await Dispatcher.InvokeAsync(() =>
-            {
-                if (ok)
-                {
-                    // Reports run on the UI thread because _voice and the window belong to it.
-                    _voice.Say("info", $"app: {name} is running now, {ZensaVio.Sim.SimService.RunningCount()} simulator{(ZensaVio.Sim.SimService.RunningCount() == 1 ? "" : "s")} running");
-                    return;
-                }
-                // Nothing came to answer the name - but a sim that stopped before the watch saw it
-                // restarted still counts, so retest the running SET before reporting failure.
-                if (SimService.RunningSimNow() == name) return;
-                // A focused window belonging to a known game process hints that the sim is up but
-                // the link could not read it.
-                var front = ZensaVio.Sim.SimService.ForegroundWindow();
-                bool inGame = front != null && ZensaVio.Sim.SimService.GameProcesses
-                               .Contains(front.ProcessName.ToLowerInvariant());
-                _voice.Say("warn", $"app: {name} does not appear to be running after {source}"
-                    + (inGame ? "; the focused window is a sim the link could not read" : ""));
-            });
-        });
+        _ = new LaunchWatch { run = run, Owner = this, name = name, source = source }.WatchAsync();
     }
 
     // ----- Feedback -------------------------------------------------------
@@ -389,7 +363,8 @@ public partial class MainWindow
         if (snap.Phase is not ("leaderLobby" or "lobby" or "flight") || string.IsNullOrEmpty(snap.Code)) return null;
         return new ZensaVio.Debrief.RecorderGroup(
             snap.Code, snap.LeaderName ?? "",
-            snap.Pilots.Select(q => new ZensaVio.Debrief.PilotLanding(q.Name, q.Fpm, q.Score, q.State, q.Leader)).ToList(),
+            snap.Pilots.Select(q => new ZensaVio.Debrief.PilotLanding { IsYou = q.IsYou, Name = q.Name, Icao = q.Landing?.Icao ?? "", Fpm = q.Landing?.Fpm, G = q.Landing?.G,
+                At = DateTime.TryParse(q.Landing?.At, null, DateTimeStyles.RoundtripKind, out var at) ? at : null, Score = q.Landing?.Score, KudosFrom = q.Landing?.KudosFrom?.ToList() }).ToList(),
             _challenge?.Record(), _challenge?.Earlier());
     }
 
@@ -472,18 +447,7 @@ public partial class MainWindow
         // Cached answers are handed over outside the lock, so callbacks never run while it is
         // held.
         if (cached != null) { done(title, cached); return; }
-        _sim.ListInputEvents(events =>
-        {
-            // Names are upper-cased, duplicates are removed, and the list is sorted ordinally, so
-            // every waiter gets the same stable list.
-            var names = events.Select(e => e.Name.ToUpperInvariant())
-                .Distinct().OrderBy(s => s, StringComparer.Ordinal).ToList();
-            List<Action<string, IReadOnlyList<string>?>>? waiting;
-            // The list is taken and cleared under the lock, so a caller arriving afterwards starts
-            // a new question instead of joining one already answered.
-            lock (_inputsLock) { waiting = _inputWaiters; _inputWaiters = null; }
-            foreach (var w in waiting ?? new()) w(title, names);
-        });
+        _sim.ListInputEvents(new AircraftInputs { Owner = this, title = title }.OnInputs);
     }
 
     /// <summary>A local duration as the result to speak: "6 minutes", "1 hour 5 minutes".</summary>

@@ -326,7 +326,7 @@ public partial class MainWindow
         {
             tabs = _app.StandingTabs.Select(kv => new { key = kv.Key, on = kv.Value }).ToList(),
             clubs = gs.RecentCodes.Take(10).ToList(),
-            overlays = _widgets.SetsForDeck().items,
+            overlays = _widgets.SetsForDeck().Names,
             allOverlays = OverlayKeys.All().Select(k => new { key = k, name = OverlayKeys.Name(k) }).ToList(),
             allRoutines = trigs.Triggers.Select(t => new { id = t.Id, name = t.Name }).ToList(),
             allRunIt = launch.Profiles.Select(p => new { id = p.Id, name = p.Name }).ToList(),

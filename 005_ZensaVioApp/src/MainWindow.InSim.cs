@@ -112,8 +112,8 @@ public partial class MainWindow
               .ContinueWith(_ => Dispatcher.BeginInvoke(() => Post("insim.lookPics", new { code })));
         Post("insim.lookPicker", new
         {
-            code, hasMine = mine.HasValue || lib is not null, mine = PicsPayload(mine?.pics), mineLeft = mine?.left ?? 0,
-            lib = PicsPayload(lib), current = _app.GroupLiveries.TryGetValue(code, out var e) ? e.Look?.Payload() : null,
+            code, hasMine = mine.HasValue || lib is not null, mine = PicRows(mine?.pics), mineLeft = mine?.left ?? 0,
+            lib = PicRows(lib), current = _app.GroupLiveries.TryGetValue(code, out var e) ? e.Look?.Payload() : null,
             standingTabs = _standingOwned.Where(c => !string.Equals(c, code, StringComparison.OrdinalIgnoreCase))
                  .Select(c => new { code = c,
                      look = _app.GroupLiveries.TryGetValue(c, out var l) ? l.Look?.Payload() : null }).ToArray()

@@ -11,7 +11,6 @@ using ZensaVio.Hangar;
 using ZensaVio.Launcher;
 using ZensaVio.Overlay;
 using ZensaVio.Sim;
-using VoiceLink.Core;
 
 namespace ZensaVio.App;
 
@@ -126,7 +125,7 @@ public partial class MainWindow : Window
                     if (pilots.Count == 0) { Ack(false, "nobody else"); break; }
                     // FindIndex gives -1 when the watched pilot is not in the list, such as when
                     // nobody is watched or that pilot has left.
-                    int at = pilots.FindIndex(n => n == _group.Current.Value.WatchedPilot);
+                    int at = pilots.FindIndex(n => n == _group.Snapshot().FollowTarget);
                     // With nobody watched at first press, that means the first or the last, not
                     // the middle: the list is a circle and the button follows its direction.
                     int start = at < 0 ? (I(a, "delta") >= 0 ? -1 : 0) : at;
@@ -196,7 +195,7 @@ public partial class MainWindow : Window
                 {
                     var sounds = _av.Snapshot().Sounds;
                     if (sounds.Count == 0) break;
-                    int at = sounds.FindIndex(d => d.Id == _widgets.SoundChoiceForDeck);
+                    int at = sounds.FindIndex(d => d.Id == _av.PlayingSound);
                     RouteJson("av.set", new
                     {
                         sound = false,
