@@ -224,7 +224,6 @@ namespace ZensaVio.App
                 var score = ScoreNow();
                 _group.ReportLanding(l.Fpm, l.G, near, _app.ShareLandings, score, l.AirborneS,
                     near.Length > 0 ? _debrief.CountryOf(near) : null);
-                _medalIcao = near;
                 OnTargetLanded(near, l);
                 _challenge.Landed(l.Fpm, l.G, l.Kias, RunwaySpot(near, l.Lat, l.Lon, _sim.LastInstruments?.HdgTrue ?? double.NaN));
                 _widgets.Landed(l.Fpm, l.G, l.Kias, near, l.At, score);
@@ -313,7 +312,7 @@ namespace ZensaVio.App
                 () => _group.OverlayFrame(), Dispatcher)
                 { KeyCheck = result => Post("overlay.keyCheck", result) };
             _overlay.Changed += () => { Post("overlay.state", _overlay.State()); UpdateTray(); };
-            _voice.Flash += (st, label, say) => _overlay.VoiceFlash(st, label ?? "", say ?? "");
+            _voice.Flash += (st, label, say) => { if (_voice.Settings.Overlay) _overlay.VoiceFlash(st, label ?? "", say ?? ""); };
             _voice.StatusChanged += () => _overlay.SetVoiceResting(VoiceResting(),
                 _voice.Settings.OverlayIdleDot);
             _hangar = new HangarModule(this, Settings.Dir,
@@ -352,13 +351,13 @@ namespace ZensaVio.App
             _debrief.PassportDepartures = _app.PassportDepartures;
             _hangar.Service.Visited += poi => _ = _debrief.Passport.NoteVisit(poi);
             _hangar.PictureChanged += _debrief.Places.Invalidate;
-            _hangar.OpenFolder = ShellOpen;
+            _hangar.OpenFolder = OnOpenFolder;
             _debrief.Recorder.Bounced += q.Bounced;
             _debrief.Recorder.RolledOut += q.RolledOut;
             _debrief.Recorder.Saved += SendMedalFacts;
             _sim.Instruments += _debrief.Info.Read;
-            // The medals' figures are sampled only while their watch is on.
-            _sim.Instruments += v => { if (Volatile.Read(ref _medalsOn) == 1) _medalWatch.Sample(v, DateTime.UtcNow); };
+            // The medals' figures are sampled while a medal airport is armed (the group's flight is on).
+            _sim.Instruments += v => { if (_medalIcao.Length > 0) _medalWatch.Sample(v, DateTime.UtcNow); };
             _medalWatch.Group = MedalGroup;
             _widgets = new WidgetsModule(Settings.Dir, (n, v) => Post("widgets." + n, v),
                 (level, text) => LogEvent("widgets", level, text),
@@ -413,6 +412,11 @@ namespace ZensaVio.App
             {
                 _challenge.CarriedLeg = carried; _app.ChallengeInAir = null; SaveApp();
             }
+            // Overrides win whenever any exist at the point, and the answer is then exact. With no
+            // overrides, null is returned so the caller decides.
+            _challenge.Tracker.IsAt = (lat, lon, code) => _hangar.Overrides.Places(lat, lon) is var f && f.Any()
+                ? f.Exists(p => string.Equals(p.Code, code, StringComparison.OrdinalIgnoreCase))
+                : null;
             _challenge.AirportCheck = code => _extras?.ChallengeAirport(code, 5) ?? (false, false, Array.Empty<string>());
             _challenge.AtAirport = (lat, lon, code) => _extras?.AtAirport(lat, lon, code, 5);
             _challenge.AirportsNear = (la, lo, nm) => _hangar.Service.Index.Within(la, lo, nm)
@@ -559,6 +563,7 @@ namespace ZensaVio.App
             _challenge.GatesOf = q.GatesBetween;
             _challenge.NoGates = q.RaceNoGates;
             _challenge.GateGround = q.GroundOf;
+            _challenge.RaceClockStarted = q.ChallengeRaceStarted;
             _sim.PanelCommand += OnPanelCommand;
             _group.MarkersChanged += OnMarkers;
             _group.PingArrived += OnGroupPing;

@@ -246,7 +246,7 @@ public partial class MainWindow : Window
         _widgets.Tick();
         TickGuard("the group's medals", () =>
         {
-            MedalTick(gs, open);
+            _medalGs = gs;   // the group the watch and the medal facts read
             (string icao, string planType, int pax, int fuel, int crew, string key) = MedalKey(gs);
             bool replay = _sim.IsReplay;
             // A replay's facts must never fire a medal, and turning the sound off does the same,
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
             string code = _medalWatch.Tick(_sim.Connected && icao.Length > 0 && !replay && double.IsFinite(_sim.LastInstruments?.FuelLb ?? double.NaN), icao, planType, pax, fuel, crew);
             if (code != _medalCode) _medalCode = code;
         });
-        if (_ticks % 2 == 0) TickGuard("the in-sim panel", () => _api.Tick(_sim.Connected));
+        if (_ticks % 2 == 0) TickGuard("the in-sim panel", () => { _api.Tick(_sim.Connected); _inSim?.Tick(); });
         if (_ticks % 4 == 0 && open) PushMarkers();
         // Work on a 120-tick cycle runs about every 30 seconds; the offsets 30, 45, 60 and 90
         // spread these jobs across different ticks.
@@ -294,7 +294,8 @@ public partial class MainWindow : Window
         _launcher.Push(open);
         _triggers.Push(open);
         _widgets.Push(open);
-        if (_ticks % 4 == 0) TickGuard("audio and visual", () => _voice.PushStatus());
+        if (_ticks % 4 == 0) TickGuard("audio and visual", () => _av.Tick(SimService.RunningPid(), _ownKind, open, _flownTitle,
+            outside: _sim.CameraKnown && !_sim.CameraInAircraft, simNight: _av.WantsSimNight ? SimNightNow() : null));
         if (_ticks % 4 == 0) TickGuard("pause at top of descent", PauseCheck);
         if (_ticks % 4 == 0) TickGuard("the page's beat", CheckPageBeat);
         if (_ticks % 4 == 0) TickGuard("the group's time and spacing", GroupFlightTick);
