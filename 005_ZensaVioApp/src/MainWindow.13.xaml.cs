@@ -43,9 +43,9 @@ namespace ZensaVio.App
             }
         }
 
-        /// <summary>One line of the app's log, under the part it is about.</summary>
+        /// <summary>One line of the app's log, under the part it is about (once, when the text names it already).</summary>
         private void LogEvent(string area, string level, string text) =>
-            _voice?.Say(level, area.Length > 0 ? area + ": " + text : text);
+            _voice?.Say(level, area.Length == 0 || text.StartsWith(area + ": ", StringComparison.Ordinal) ? text : area + ": " + text);
 
         /// <summary>The answer to the Stream Deck key being run.</summary>
         private void Ack(bool ok, string why = "") => _deck?.Ack(ok, why);
