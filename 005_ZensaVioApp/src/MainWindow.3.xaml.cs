@@ -55,6 +55,7 @@ public partial class MainWindow : Window
     private string _medalIcao = "";
     private string _medalKey = "";
     private string _medalCode = "";
+    private string _medalArmed = "";   // the arrival and set-up the watch is armed for (MedalKey's key)
     private readonly Dictionary<string, object> _ils = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, object> _facts = new(StringComparer.OrdinalIgnoreCase);
     private readonly LocalApi _api = new();
@@ -252,13 +253,12 @@ public partial class MainWindow : Window
             // A replay's facts must never fire a medal, and turning the sound off does the same,
             // so both restart the watch every tick.
             _medalWatch.Restart(replay || !_app.SoundOnMedal);   // showing a replay's facts must not fire it
-            if (_medalIcao != icao || _medalKey != key)
+            if (_medalIcao != icao || _medalArmed != key)
             {
-                _medalIcao = icao; _medalKey = key;
+                _medalIcao = icao; _medalArmed = key;
                 _medalWatch.Arm(icao, key);                       // what it will say depends on this, not on the fuel gauge's jitter
             }
-            string code = _medalWatch.Tick(_sim.Connected && icao.Length > 0 && !replay && double.IsFinite(_sim.LastInstruments?.FuelLb ?? double.NaN), icao, planType, pax, fuel, crew);
-            if (code != _medalCode) _medalCode = code;
+            MedalTick(gs, open);
         });
         if (_ticks % 2 == 0) TickGuard("the in-sim panel", () => { _api.Tick(_sim.Connected); _inSim?.Tick(); });
         if (_ticks % 4 == 0 && open) PushMarkers();

@@ -241,4 +241,12 @@ public sealed class MedalWatch
 	public Dictionary<string, double> LastLeg() { lock (_gate) return new(_done); }
 
 	public void Reset() { lock (_gate) { _seen = false; _takeoffAt = default; _done = []; } }
+
+	/// <summary>Starts the leg over while <paramref name="now"/> holds (a replay, or medals
+	/// turned off), so what was sampled then never counts.</summary>
+	public void Restart(bool now) { if (now) Reset(); }
+
+	/// <summary>Points the watch at a new arrival airport or aircraft set-up: the leg starts over,
+	/// since its facts were for the other one.</summary>
+	public void Arm(string icao, string key) => Reset();
 }
