@@ -187,7 +187,8 @@ public partial class MainWindow
 
         internal RaceGate? RaceNextNow()
         {
-            return ers._group.RaceNextNow;
+            // The race's own next gate (or a hunt's nearest treasure) first, else the group's.
+            return ers._challenge.Tracker.NextGate ?? ers._group.RaceNextNow;
         }
 
         internal RaceTickerFeed? RaceTicker()
@@ -266,7 +267,7 @@ public partial class MainWindow
 
         internal void Say(string words)
         {
-            ers._speech.Say(words, VoiceLink.Speech.SpeechSource.App);
+            ers._speech.Say(words, VoiceLink.Speech.SpeechSource.Routines);
         }
 
         internal void SendKey(string keys)

@@ -138,6 +138,7 @@ namespace ZensaVio.App
             Trace.Listeners.Add(new LogTraceListener(Log) { Limit = 20 });
 
             DevLog.Start((level, text) => _voice.Say(level, text));
+            _devWatch = new DevWatch(Dispatcher, (level, text) => _voice.Say(level, text), () => _lastPageMsg);
             if (AppSettings.LoadNote is string note) Log("app", "warn", note);
 
             ApplyAccent();
@@ -356,8 +357,8 @@ namespace ZensaVio.App
             _debrief.Recorder.RolledOut += q.RolledOut;
             _debrief.Recorder.Saved += SendMedalFacts;
             _sim.Instruments += _debrief.Info.Read;
-            // The medals' figures are sampled while a medal airport is armed (the group's flight is on).
-            _sim.Instruments += v => { if (_medalIcao.Length > 0) _medalWatch.Sample(v, DateTime.UtcNow); };
+            // The medals' figures are sampled while the watch is on (MedalTick: the group's flight is flown).
+            _sim.Instruments += v => { if (Volatile.Read(ref _medalsOn) == 1) _medalWatch.Sample(v, DateTime.UtcNow); };
             _medalWatch.Group = MedalGroup;
             _widgets = new WidgetsModule(Settings.Dir, (n, v) => Post("widgets." + n, v),
                 (level, text) => LogEvent("widgets", level, text),
@@ -400,7 +401,13 @@ namespace ZensaVio.App
             _widgets.RunwaysFrom((code, lat, lon) =>
                 (IReadOnlyList<MapRunway>?)AirportWeather.ForMap(_debriefFacts?.EndsFor(code)!, lat, lon) ?? new List<MapRunway>());
             _launcher = new LauncherModule(this, Settings.Dir, (n, v) => Post("launcher." + n, v),
-                (level, text) => LogEvent("launcher", level, text), _sim, (id, options) => StartSim(id, options), OpenUrl);
+                (level, text) => LogEvent("launcher", level, text), _sim, (id, options) =>
+                {
+                    var r = StartSim(id, options);
+                    // A program starting successfully counts as a break in the debrief.
+                    if (r.Outcome == StartOutcome.Started) _debrief.NoticeBreak("", "");
+                    return r;
+                }, OpenUrl);
             _challenge = new ChallengeModule(_group, _sim, (n, v) => Post(n, v), (level, text) => LogEvent("group", level, text),
                 place: code => _hangar.Service.Index.TryPlace(code, out var la, out var lo) ? (la, lo) : null,
                 store: new ZensaVio.Group.ChallengeStore(Settings.Dir));

@@ -105,6 +105,7 @@ public partial class MainWindow : Window
     private SimHealthModule _health = null!;
     private CrashFinder _finder = null!;
     private ZensaVio.App.Diagnostics.MemoryTrim? _trim;
+    private ZensaVio.App.Diagnostics.DevWatch? _devWatch;
     private AvModule _av = null!;
     private FeedbackSender _feedback = null!;
     private ObsModule? _obs;
@@ -294,10 +295,16 @@ public partial class MainWindow : Window
         _launcher.Push(open);
         _triggers.Push(open);
         _widgets.Push(open);
-        if (_ticks % 4 == 0) TickGuard("audio and visual", () => _av.Tick(SimService.RunningPid(), _ownKind, open, _flownTitle,
-            outside: _sim.CameraKnown && !_sim.CameraInAircraft, simNight: _av.WantsSimNight ? SimNightNow() : null));
+        if (_ticks % 4 == 0) TickGuard("audio and visual", () =>
+        {
+            // The screen the sim is on ("" with no sim window), for the page's screens.
+            _av.SimMonitorIs(GroupOverlayWindow.SimWindow() != 0 ? ScreenLooks.GdiOf(GroupOverlayWindow.SimMonitor()) : "");
+            _av.Tick(SimService.RunningPid(), _ownKind, open, _flownTitle,
+                outside: _sim.CameraKnown && !_sim.CameraInAircraft, simNight: _av.WantsSimNight ? SimNightNow() : null);
+        });
         if (_ticks % 4 == 0) TickGuard("pause at top of descent", PauseCheck);
         if (_ticks % 4 == 0) TickGuard("the page's beat", CheckPageBeat);
+        if (_ticks % 4 == 0) TickGuard("the memory line", () => _devWatch?.Memory(_profiler));
         if (_ticks % 4 == 0) TickGuard("the group's time and spacing", GroupFlightTick);
         if (_ticks % 4 == 0)
         {

@@ -436,9 +436,10 @@ public partial class MainWindow : Window
             if (_unseen.Count >= 8) _unseen.RemoveAt(0);
             _unseen.Add((type, payload));
             var text = "";
-            // The tray text is read from the payload's "text" property; a payload without one
-            // leaves the text empty, and an empty text means no tray notice, only the log line.
-            try { text = JsonSerializer.SerializeToElement(payload, Json).GetProperty("text").GetString() ?? ""; }
+            // The tray text is read from the payload's "text" property (a finder notice's "notice");
+            // a payload without one leaves the text empty, and an empty text means no tray notice,
+            // only the log line.
+            try { text = JsonSerializer.SerializeToElement(payload, Json).GetProperty(type == "notice" ? "notice" : "text").GetString() ?? ""; }
             catch (Exception e) { Trace.TraceWarning("app: a Sim health notice had no text for the tray: " + e.GetType().Name + ": " + e.Message); };
             _voice?.Say("info", "health: said with no page up, kept for the next one: " + text);
             // A crash notice opens the window on the crashes tab, any other on the finder tab.
