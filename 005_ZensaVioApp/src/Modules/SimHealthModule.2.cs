@@ -45,7 +45,7 @@ public sealed partial class SimHealthModule : IDisposable
         {
             try
             {
-                if (_nearest(p.Lat, p.Lon, 10) is { } na) { near = na.name; nearAddon = IsAddonAirport!(na.name); }
+                if (_nearest(p.Lat, p.Lon, 10) is { } na) { near = na.name; nearAddon = IsAddonAirport!(na.code); }
             }
             catch (Exception e) { _log("info", "health: the airport near a stutter could not be found: " + e.GetType().Name); }
         }
