@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -165,5 +166,30 @@ public class CrashesTests : IDisposable
         var state = Assert.IsType<SimHealthModule.HealthState>(_posts.Wait<object>("state"));
         Assert.True(state.AskAgain);
         Assert.Equal(["state"], _posts.Types());
+    }
+
+    [Fact]
+    public void The_servers_add_on_notes_are_shown_for_the_add_ons_this_pc_has()
+    {
+        Report("AsoboReport-Crash-1.txt", At);
+        WindowsRecord(At.AddSeconds(20));
+        using var m = Module(HttpStatusCode.OK, """
+            {"notes":[{"name":"Zed Fly","text":"a","date":"2025-03-01","link":""},{"name":"My Livery","text":"b","date":null,"link":null},
+                      {"name":"KittyHawk","text":"c","date":"","link":""},{"name":"Not Here","text":"d","date":"","link":""}]}
+            """);
+        m.LibraryNames = () => [("zed-fly", "Zed Fly")];
+        m.Handle("crashes", Msg(new { }));
+        _posts.Wait<SimHealthModule.CrashesPayload>("crashes");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        try
+        {
+            m.Start();
+            var notes = _posts.Wait<List<SimHealthModule.NoteRow>>("notes");
+            Assert.Equal([("Zed Fly", "In your library"), ("My Livery", $"In your crash on {At.ToLocalTime():d MMMM}"), ("KittyHawk", "Hooked into your sim")],
+                notes.Select(n => (n.Name, n.Where)));
+            Assert.Equal("GET https://server.test/crashes/notes ", Assert.Single(_asked));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 }

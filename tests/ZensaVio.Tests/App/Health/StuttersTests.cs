@@ -44,11 +44,11 @@ public class StuttersTests : IDisposable
             $"Version 1\r\n{{Graphics\r\n\t{{Texture\r\n\t\tQuality {quality}\r\n\t}}\r\n}}\r\n{{Video\r\n\tFrameLimiter {limit}\r\n}}\r\n");
     }
 
-    /// <summary>What the sim link tells its listeners, as it does when the sim says so.</summary>
+    /// <summary>One of the sim link's events, raised as the link raises it (the stand-in sends no frame events).</summary>
     static void Raise<T>(SimService sim, string evt, Action<T> call) where T : Delegate =>
         call((T)typeof(SimService).GetField(evt, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(sim)!);
 
-    /// <summary>The page shown, the watch's tick run with the sim's process, and the session it opened.</summary>
+    /// <summary>The page shown, the watch's tick run for a sim process (an id no process has), and the session it opened.</summary>
     SimHealthModule Watching(int pid)
     {
         var m = _posts.Module(_sim, Path.Combine(_dir, "crashes"));
@@ -112,6 +112,26 @@ public class StuttersTests : IDisposable
         m.SimPid = () => 2_000_000_003;
         m.Sample();
         Assert.Equal("Took out zed-fly", _posts.Wait<SimHealthModule.LivePayload>("live", l => l.Advice?.Helped?.What.StartsWith("Took") == true).Advice!.Helped!.What);
+    }
+
+    [Fact]
+    public void The_dashboard_of_the_session_a_crash_ended_goes_with_the_crashs_detail()
+    {
+        using var m = Watching(2_000_000_001);
+        m.SimPid = () => 0;
+        m.Sample();
+        var crashes = Directory.CreateDirectory(Path.Combine(_dir, "crashes")).FullName;
+        File.WriteAllText(Path.Combine(crashes, "AsoboReport-Crash-1.txt"),
+            $"CRASH REPORT\n[Engine]\nTimeUTC={DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}\nTimeSpentRunningMs=60000\nFrameCount=900\n");
+
+        m.Handle("crashes", Msg(new { }));
+        _posts.Wait<SimHealthModule.CrashesPayload>("crashes");
+        m.Handle("detail", Msg(new { id = "AsoboReport-Crash-1.txt" }));
+
+        var dash = _posts.Wait<SimHealthModule.CrashDetail>("detail").Dashboard;
+        Assert.NotNull(dash);
+        Assert.Contains(dash.Session, e => e.Kind == "start");
+        Assert.NotEmpty(dash.Seconds);
     }
 
     [Fact]
