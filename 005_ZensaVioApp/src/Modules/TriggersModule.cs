@@ -177,6 +177,7 @@ public sealed partial class TriggersModule
             });
             if (!linked) ResetWatch();   // tick was the only thing resending values
         };
+        _sim.Connection += OnConnection;
         _sim.PausedChanged += OnPaused;
         _sim.Crashed += OnCrashed;
         _sim.Instruments += Watch;

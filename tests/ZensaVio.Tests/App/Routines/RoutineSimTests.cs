@@ -46,6 +46,7 @@ public sealed class RoutineSimTests : IDisposable
         Assert.True(TriggersModule.CrossAgrees(routine.When.Way == "down", above.Vs));
 
         // The first step as Basic sends it: the sim command's own events.
+        s.Until(() => s.Sim.InFlight, "in the aircraft");
         var step = routine.Steps[0];
         Assert.Equal("sim", step.Kind);
         foreach (var (ev, value) in TriggerCatalog.Sim(step.Action)!.Sends)

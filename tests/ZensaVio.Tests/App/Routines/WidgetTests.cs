@@ -87,13 +87,13 @@ public class WidgetTests : IDisposable
             Name = "Approach",
             Widgets = [new On { Id = "appr", Size = "m", Pick = 1 }, new On { Id = "map", Size = "l", MapUp = "track", MapZoom = 33 }],
         };
-        mine.Positions[mine.Widgets[0].Key] = new OverlayPos { X = 10, Y = 20 };
+        mine.Positions["any|" + mine.Widgets[0].Key] = new OverlayPos { X = 10, Y = 20 };
         var saved = new Saved { Sets = [.. StarterSets(), mine], ActiveSet = "Approach" };
         var back = JsonSerializer.Deserialize<Saved>(JsonSerializer.Serialize(saved, json), json)!;
 
         var set = back.Sets!.Single(s => s.Name == "Approach");
         Assert.Equal(["m:appr:1", "l:map"], set.Widgets.Select(w => w.Key));
-        Assert.Equal((10, 20), (set.Positions["m:appr:1"].X, set.Positions["m:appr:1"].Y));
+        Assert.Equal((10, 20), (set.Positions["any|m:appr:1"].X, set.Positions["any|m:appr:1"].Y));
         // Applying it: the map view follows the set's map widget, its zoom on the nearest range.
         var view = CleanMapView(new MapViewSettings { Up = set.Widgets[1].MapUp, Zoom = set.Widgets[1].MapZoom }, set.Widgets);
         Assert.Equal(("track", 40.0), (view.Up, view.Zoom));
