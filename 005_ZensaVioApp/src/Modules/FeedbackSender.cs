@@ -19,15 +19,13 @@ public sealed class FeedbackSender
 
     private readonly string? _base;
     private readonly Action<string, string> _log;
-    private readonly HttpClient _http;
+    private readonly HttpClient _http = ZensaVio.Hangar.Places.Client();
     private int _sending;
 
-    /// <summary>Sends through the server's own client, or through the one given.</summary>
-    public FeedbackSender(string? placesBase, Action<string, string> log, HttpClient? http = null)
+    public FeedbackSender(string? placesBase, Action<string, string> log)
     {
         _base = placesBase;
         _log = log;
-        _http = http ?? ZensaVio.Hangar.Places.Client();
     }
 
     public sealed record Outcome(string? Problem, string? Note = null);
@@ -62,7 +60,7 @@ public sealed class FeedbackSender
             return new Outcome($"That's over {MaxText} characters. Shorten it a little and send again.");
         if (string.IsNullOrWhiteSpace(pilot))
             return new Outcome("Add your pilot name first (Settings, General), so we know who it's from.");
-        if (_base == null) return new Outcome("ZENSAVIO has no server to send to.");
+        if (string.IsNullOrEmpty(_base)) return new Outcome("ZENSAVIO has no server to send to.");
         // Only one send runs at a time. The checks above return before the flag is taken, so they
         // never leave it set.
         if (Interlocked.Exchange(ref _sending, 1) == 1)

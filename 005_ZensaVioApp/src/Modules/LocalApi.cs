@@ -9,7 +9,6 @@ namespace ZensaVio.App.Modules;
 public sealed class LocalApi : IDisposable
 {
     public const int Port = 3301;
-    private readonly int _port;
     private readonly ConcurrentDictionary<Guid, WebSocket> _clients = new();
     private HttpListener? _listener;
     private CancellationTokenSource? _stop;
@@ -20,26 +19,23 @@ public sealed class LocalApi : IDisposable
     public bool Running => _listener is not null;
     private bool? _simConnected;
 
-    /// <summary>The API on <see cref="Port"/>, or on another port of this machine.</summary>
-    public LocalApi(int port = Port) => _port = port;
-
     public void Start()
     {
         if (_listener is not null) return;
         try
         {
             var listener = new HttpListener();
-            listener.Prefixes.Add($"http://localhost:{_port}/");
+            listener.Prefixes.Add($"http://localhost:{Port}/");
             listener.Start();
             _listener = listener;
             _stop = new CancellationTokenSource();
             _ = AcceptLoop(listener, _stop.Token);
-            Say("info", $"local API listening on ws://localhost:{_port}");
+            Say("info", $"local API listening on ws://localhost:{Port}");
         }
         catch (Exception ex)
         {
             _listener = null;
-            Say("error", $"could not start the local API on port {_port}: {ex.Message}");
+            Say("error", $"could not start the local API on port {Port}: {ex.Message}");
         }
     }
 

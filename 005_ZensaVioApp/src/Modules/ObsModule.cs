@@ -23,7 +23,7 @@ public sealed partial class ObsModule : IDisposable
     private readonly int _port;
     private readonly string _resources; // the folder holding the data-overlay web bundles
     private readonly Action<string, string> _log;
-    private readonly object? _ui;       // the window's Dispatcher; none for a server without the window
+    private readonly Dispatcher _ui;
     private HttpListener? _listener;
     private CancellationTokenSource? _stop;
     private Painter? _painter;
@@ -60,17 +60,10 @@ public sealed partial class ObsModule : IDisposable
     /// </summary>
     private void Asked(string key) => _asked[key.ToLowerInvariant()] = DateTime.UtcNow;
 
-    public ObsModule(string resources, Action<string, string> log, Dispatcher ui, int port)
-        : this(resources, log, port) => _ui = ui;
-
-    /// <summary>
-    /// A server without the app's window: the delegates are read on the request's own thread, and
-    /// no pictures are drawn, since drawing needs the window's thread.
-    /// </summary>
-    public ObsModule(string resources, Action<string, string> log, int port = Port)
+    public ObsModule(string resources, Action<string, string> log, Dispatcher ui, int port = Port)
     {
         _port = port;
-        _resources = resources; _log = log;
+        _resources = resources; _log = log; _ui = ui;
     }
 
     public void Start()
@@ -82,10 +75,10 @@ public sealed partial class ObsModule : IDisposable
             l.Prefixes.Add($"http://localhost:{_port}/");
             l.Start();
             _listener = l; _stop = new CancellationTokenSource();
-            if (_ui is not null) _painter ??= new Painter(_log);
+            _painter ??= new Painter(_log);
             Problem = "";
             _ = AcceptLoop(l, _stop.Token);
-            _log("info", $"OBS: listening on http://localhost:{_port}/ for OBS's Browser sources");
+            _log("info", $"OBS: listening on {Base} for OBS's Browser sources");
         }
         catch (Exception ex)
         {
@@ -94,7 +87,7 @@ public sealed partial class ObsModule : IDisposable
             // say which port so the fix is obvious.
             var inUse = ex is HttpListenerException h && (h.ErrorCode == 32 || h.ErrorCode == 183);
             Problem = inUse ? $"Another program is using port {_port}." : ex.Message;
-            _log("error", $"OBS: could not listen on http://localhost:{_port}/: {ex.GetType().Name}: {ex.Message}");
+            _log("error", $"OBS: could not listen on {Base}: {ex.GetType().Name}: {ex.Message}");
         }
     }
 
@@ -215,9 +208,7 @@ public sealed partial class ObsModule : IDisposable
     /// <summary>
     /// This uses Background priority, so reads wait behind the UI's own input and rendering work.
     /// </summary>
-    private Task<T> OnUi<T>(Func<T> f) => _ui is null ? Task.FromResult(f()) : OnDispatcher(f);
-
-    private Task<T> OnDispatcher<T>(Func<T> f) => ((Dispatcher)_ui!).InvokeAsync(f, DispatcherPriority.Background).Task;
+    private Task<T> OnUi<T>(Func<T> f) => _ui.InvokeAsync(f, DispatcherPriority.Background).Task;
 
     /// <summary>What each picture is, to OBS. One cached reading, since a page asks on every refresh.</summary>
     public async Task<Dictionary<string, int[]>> Sizes()
