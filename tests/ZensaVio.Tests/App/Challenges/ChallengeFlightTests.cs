@@ -1,0 +1,118 @@
+using System.Text.Json;
+using ZensaVio.App.Modules;
+using ZensaVio.Group;
+using ZensaVio.Sim;
+using Cards = ZensaVio.Group.Challenges;
+
+namespace ZensaVio.Tests.App.Challenges;
+
+/// <summary>A challenge chosen on the page and flown: the tracker fed as the sim feeds it, the score
+/// posted to the page and sent as the relay takes it.</summary>
+[Collection("VoiceLink folder")]
+public sealed class ChallengeFlightTests : ChallengeRig
+{
+    private static readonly (double Lat, double Lon) Egll = (Airports[0].Lat, Airports[0].Lon), Eghi = (Airports[1].Lat, Airports[1].Lon);
+    private const string Hop = """{"id":"hop1","name":"Hop","how":"time","start":"EGLL","finish":"EGHI","rules":[{"what":"gates","is":"every","n":0,"when":"air","cost":"t30each"}]}""";
+
+    private readonly DateTime _t0 = DateTime.UtcNow;
+
+    public ChallengeFlightTests()
+    {
+        Build(new SimService());
+        // Two gates between the airports: one on the way, one far off it.
+        var mid = Along(Egll, Eghi, 0.5);
+        var hdg = LandingTargetMath.Bearing(Egll.Lat, Egll.Lon, Eghi.Lat, Eghi.Lon);
+        Module.GatesOf = (from, to) => from == "EGLL" && to == "EGHI"
+            ? [new("towers", mid.Lat, mid.Lon, hdg, 100, 0, ""), new("towers", Along(Egll, Eghi, 0.75).Lat + 0.2, Along(Egll, Eghi, 0.75).Lon, hdg, 100, 0, "")]
+            : [];
+    }
+
+    private void Tick(double s) => Module.Tick(Group.Snapshot(), true, true, _t0.AddSeconds(s));
+
+    /// <summary>Takes off from EGLL at 10 s and flies to EGHI in 100 s, landing at 110 s.</summary>
+    private void Fly(bool toTheFinish = true)
+    {
+        Module.Tracker.Sample(At(Egll.Lat, Egll.Lon, true, _t0), _t0);
+        var end = toTheFinish ? Eghi : Along(Egll, Eghi, 0.6);
+        for (var i = 0; i <= 100; i++)
+        {
+            var (lat, lon) = Along(Egll, end, i / 100.0);
+            var t = _t0.AddSeconds(10 + i);
+            if (i == 0) Module.Tracker.Ground(false, t);
+            Module.Tracker.Sample(At(lat, lon, false, t), t);
+        }
+        var land = _t0.AddSeconds(110);
+        Module.Tracker.Ground(true, land);
+        Module.Tracker.Sample(At(end.Lat, end.Lon, true, land), land);
+    }
+
+    private JsonElement Me() => Last("group.challenge")!.Value.GetProperty("me");
+
+    [Fact]
+    public void A_challenge_set_and_flown_is_scored_posted_and_sent()
+    {
+        Handle("setChallenge", $$"""{"challenge":{{Hop}}}""");
+        Tick(1);
+        Assert.Equal("hop1", Last("group.challenge")!.Value.GetProperty("challenge").GetProperty("id").GetString());
+        Assert.Equal("ready", Me().GetProperty("state").GetString());
+
+        Fly();
+        Module.Landed(-180, 1.2, 70, Eghi);
+        Module.RolledOut(80);
+        Tick(120);
+
+        // 100 s flown, and 30 s for the gate missed off the way.
+        var me = Me();
+        Assert.Equal(("final", 130_000L), (me.GetProperty("state").GetString(), me.GetProperty("ms").GetInt64()));
+        Assert.Equal(["Missed gate 2 of 2"], me.GetProperty("lost").EnumerateArray().Select(l => l.GetProperty("text").GetString()));
+        var row = Last("group.challenge")!.Value.GetProperty("rows").EnumerateArray().Single();
+        Assert.Equal((1, "Tester", true), (row.GetProperty("place").GetInt32(), row.GetProperty("name").GetString(), row.GetProperty("you").GetBoolean()));
+
+        // What goes to the relay reads back as the same score for the others' boards.
+        var sent = Cards.ReadScore(JsonSerializer.SerializeToElement(ChallengeTracker.Payload(Module.Tracker.Snapshot(_t0.AddSeconds(120))!)), "Tester")!;
+        var card = Group.Snapshot().Challenge!;
+        Assert.Equal(("final", 130_000L), (sent.State, Cards.Rank(card, [sent], "Tester").Single().Score.Ms));
+        Assert.Contains(Module.Earlier().Append(Module.Record()!), r => r.Id == "hop1" && r.Places.Single().Place == 1);
+    }
+
+    [Fact]
+    public void A_restart_starts_the_card_afresh_and_a_crash_puts_the_pilot_out()
+    {
+        Handle("setChallenge", $$"""{"challenge":{{Hop}}}""");
+        Tick(1);
+        Fly();
+        Module.RolledOut(80);
+        Tick(120);
+        Assert.Equal("final", Me().GetProperty("state").GetString());
+
+        Handle("challengeRestart");
+        var again = Group.Snapshot().Challenge!.Id;
+        Assert.NotEqual("hop1", again);
+        Tick(130);
+        var post = Last("group.challenge")!.Value;
+        Assert.Equal((again, true, true), (post.GetProperty("answerId").GetString(), post.GetProperty("answered").GetBoolean(), post.GetProperty("joined").GetBoolean()));
+        Assert.Equal("ready", Me().GetProperty("state").GetString());
+
+        var t = _t0.AddSeconds(140);
+        Module.Tracker.Sample(At(Egll.Lat, Egll.Lon, true, t), t);
+        Module.Tracker.Ground(false, t.AddSeconds(1));
+        Module.Tracker.Sample(At(Egll.Lat, Egll.Lon + 0.01, false, t.AddSeconds(1)), t.AddSeconds(1));
+        Module.Tracker.Crash();
+        Tick(150);
+        Assert.Equal(("out", "crashed"), (Me().GetProperty("state").GetString(), Me().GetProperty("why").GetString()));
+        var watching = Last("group.challenge")!.Value.GetProperty("watching").EnumerateArray().Single();
+        Assert.Equal(("Tester", 0), (watching.GetProperty("name").GetString(), watching.GetProperty("place").GetInt32()));
+    }
+
+    [Fact]
+    public void A_landing_short_of_the_finish_is_out_and_unplaced()
+    {
+        Handle("setChallenge", $$"""{"challenge":{{Hop}}}""");
+        Tick(1);
+        Fly(toTheFinish: false);
+        Module.RolledOut(80);
+        Tick(120);
+        Assert.Equal(("out", "landed away from the finish EGHI"), (Me().GetProperty("state").GetString(), Me().GetProperty("why").GetString()));
+        Assert.Empty(Last("group.challenge")!.Value.GetProperty("rows").EnumerateArray().Where(r => r.GetProperty("place").GetInt32() > 0));
+    }
+}
