@@ -16,17 +16,19 @@ public abstract class ChallengeRig : VoiceFolder
 {
     public static readonly (string Code, double Lat, double Lon)[] Airports = [("EGLL", 51.4706, -0.4619), ("EGHI", 50.9503, -1.3568)];
 
-    protected readonly GroupService Group = new("", dev: true);
+    protected readonly GroupService Group;
     protected readonly ConcurrentQueue<(string Name, string Json)> Posts = new();
     protected readonly ConcurrentQueue<string> Log = new();
     protected readonly ChallengeStore Store;
     protected ChallengeModule Module = null!;
 
-    protected ChallengeRig()
+    /// <summary>With no group given, a dev-mode group this pilot has just made and leads.</summary>
+    protected ChallengeRig(GroupService? group = null)
     {
         Store = new ChallengeStore(Dir);
+        Group = group ?? new GroupService("", dev: true);
         Group.SetName("Tester");
-        Group.Create("ABC", [.. Airports.Select(a => a.Code)], "", [.. Airports.Select(a => new AirportFix(a.Code, a.Lat, a.Lon))]);
+        if (group is null) Group.Create("ABC", [.. Airports.Select(a => a.Code)], "", [.. Airports.Select(a => new AirportFix(a.Code, a.Lat, a.Lon))]);
     }
 
     protected void Build(SimService sim) =>
