@@ -29,19 +29,20 @@ public sealed class ChallengeFlightTests : ChallengeRig
 
     private void Tick(double s) => Module.Tick(Group.Snapshot(), true, true, _t0.AddSeconds(s));
 
-    /// <summary>Takes off from EGLL at 10 s and flies to EGHI in 100 s, landing at 110 s.</summary>
-    private void Fly(bool toTheFinish = true)
+    /// <summary>Takes off from EGLL at 10 s and flies to EGHI in 100 steps (a second each unless
+    /// told), landing a step after.</summary>
+    private void Fly(bool toTheFinish = true, double stepS = 1)
     {
         Module.Tracker.Sample(At(Egll.Lat, Egll.Lon, true, _t0), _t0);
         var end = toTheFinish ? Eghi : Along(Egll, Eghi, 0.6);
         for (var i = 0; i <= 100; i++)
         {
             var (lat, lon) = Along(Egll, end, i / 100.0);
-            var t = _t0.AddSeconds(10 + i);
+            var t = _t0.AddSeconds(10 + i * stepS);
             if (i == 0) Module.Tracker.Ground(false, t);
             Module.Tracker.Sample(At(lat, lon, false, t), t);
         }
-        var land = _t0.AddSeconds(110);
+        var land = _t0.AddSeconds(10 + 100 * stepS);
         Module.Tracker.Ground(true, land);
         Module.Tracker.Sample(At(end.Lat, end.Lon, true, land), land);
     }
@@ -114,5 +115,25 @@ public sealed class ChallengeFlightTests : ChallengeRig
         Tick(120);
         Assert.Equal(("out", "landed away from the finish EGHI"), (Me().GetProperty("state").GetString(), Me().GetProperty("why").GetString()));
         Assert.Empty(Last("group.challenge")!.Value.GetProperty("rows").EnumerateArray().Where(r => r.GetProperty("place").GetInt32() > 0));
+    }
+
+    [Fact]
+    public void A_balanced_race_is_timed_against_the_aircrafts_par()
+    {
+        // A C172's listed top speed is its par; the hop is flown at about that speed.
+        Module.RaceAircraft = () => new ChallengeTracker.RaceAircraft("C172", "single", RacePar.For("C172", "single", null, null, null));
+        Handle("setChallenge", """{"challenge":{"id":"bal1","name":"Balanced hop","how":"time","balanced":true,"start":"EGLL","finish":"EGHI","rules":[]}}""");
+        Tick(1);
+        var nm = LandingTargetMath.Nm(Egll.Lat, Egll.Lon, Eghi.Lat, Eghi.Lon);
+        Fly(stepS: nm / 126 * 3600 / 100);
+        Module.RolledOut(80);
+        Tick(2000);
+
+        var me = Me();
+        var ms = me.GetProperty("ms").GetInt64();
+        Assert.Equal((126, "list"), (me.GetProperty("parKt").GetInt32(), me.GetProperty("parFrom").GetString()));
+        Assert.Equal(Math.Round(ms * 1.26), me.GetProperty("bms").GetInt64(), 1.0);
+        Assert.Contains(Log, l => l.EndsWith("race par: C172 at 126 kt, from list"));
+        Assert.Contains("race par: C172", File.ReadAllText(Directory.GetFiles(Dir, "race-samples-*.csv").Single()));
     }
 }
