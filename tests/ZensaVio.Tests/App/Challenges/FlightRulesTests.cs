@@ -1,3 +1,4 @@
+using System.Globalization;
 using ZensaVio.App.Modules;
 using ZensaVio.Debrief;
 using ZensaVio.Group;
@@ -40,6 +41,14 @@ public sealed class FlightRulesTests
 
     [Fact]
     public void Arrival_spacing_numbers_the_queue_on_final_and_warns_too_close_until_clear_again()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;     // the distances are written in the pilot's own culture
+        try { ArrivalQueue(); }
+        finally { CultureInfo.CurrentCulture = culture; }
+    }
+
+    private static void ArrivalQueue()
     {
         var a = new ArrivalSpacing();
         // The field at 50N 0E; this aircraft 20 nm north of it, another 12 nm north.

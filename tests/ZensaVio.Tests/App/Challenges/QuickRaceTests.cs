@@ -150,3 +150,53 @@ public sealed class QuickRaceTests : ChallengeRig
         Assert.Equal(gs.Teams.Count, last.GetProperty("table").GetArrayLength());
     }
 }
+
+/// <summary>A challenge for each leg of the flight: the next leg is taken up on the ground at its start,
+/// where the sim's stand-in has the aircraft, and the leg left behind keeps its result for the debrief.</summary>
+[Collection("stand-in sim")]
+public sealed class ChallengeLegTests : ChallengeRig
+{
+    private static readonly (double Lat, double Lon) Egll = (Airports[0].Lat, Airports[0].Lon), Eghi = (Airports[1].Lat, Airports[1].Lon);
+    private readonly DateTime _t0 = DateTime.UtcNow;
+
+    [Fact]
+    public void The_next_leg_is_taken_up_at_its_start_and_the_one_flown_is_kept()
+    {
+        using var sim = new StandInSim(StandInSim.Flight.Replace("PLANE LATITUDE = 47.5", FormattableString.Invariant($"PLANE LATITUDE = {Eghi.Lat}"))
+            .Replace("PLANE LONGITUDE = -122.31", FormattableString.Invariant($"PLANE LONGITUDE = {Eghi.Lon}")).Replace("SIM ON GROUND = 0", "SIM ON GROUND = 1"));
+        Build(sim.Sim);
+        Handle("setChallenge", """{"challenge":{"id":"x","name":"Out","how":"time","rules":[]},"legs":[{"id":"out1","name":"Out","how":"time","start":"EGLL","finish":"EGHI","rules":[]},{"id":"back1","name":"Back","how":"time","start":"EGHI","finish":"EGLL","rules":[]}]}""");
+        Assert.Equal(["out1", "back1"], Group.Snapshot().ChallengeLegs.Select(l => l.Id));
+        Module.Tick(Group.Snapshot(), true, true, _t0);
+
+        Module.Tracker.Sample(At(Egll.Lat, Egll.Lon, true, _t0), _t0);
+        Module.Tracker.Ground(false, _t0.AddSeconds(10));
+        for (var i = 0; i <= 10; i++)
+            Module.Tracker.Sample(At(Along(Egll, Eghi, i / 10.0).Lat, Along(Egll, Eghi, i / 10.0).Lon, false, _t0.AddSeconds(10 + 60 * i)), _t0.AddSeconds(10 + 60 * i));
+        Module.Tracker.Ground(true, _t0.AddSeconds(610));
+        Module.RolledOut(80);
+        Module.Tick(Group.Snapshot(), true, true, _t0.AddSeconds(620));
+        var post = Last("group.challenge")!.Value;
+        Assert.Equal((1, "final"), (post.GetProperty("leg").GetInt32(), post.GetProperty("me").GetProperty("state").GetString()));
+
+        // On the ground at EGHI as the sim says: the way back is the leg now, the way out kept as flown.
+        sim.Sim.Start();
+        sim.Sim.WantInstruments("group", ZensaVio.Sim.SimValues.Flight | ZensaVio.Sim.SimValues.Route);
+        sim.Until(() => sim.Sim.LastInstruments is { OnGround: true } v && double.IsFinite(v.Lat), "on the ground at EGHI");
+        Module.Tick(Group.Snapshot(), true, true, _t0.AddSeconds(630));
+        post = Last("group.challenge")!.Value;
+        Assert.Equal((2, "back1", "ready"), (post.GetProperty("leg").GetInt32(), post.GetProperty("challenge").GetProperty("id").GetString(),
+            post.GetProperty("me").GetProperty("state").GetString()));
+        var kept = Module.Record()!;
+        Assert.Equal(("out1", 1, 600_000L), (kept.Id, kept.Places.Single().Place, kept.Places.Single().Ms));
+
+        // Wheels up on the way back: that leg is the one on the board, the way out one of the earlier ones.
+        sim.EndProcess();
+        sim.Until(() => !sim.Sim.Connected, "the sim gone");
+        Module.Tracker.Ground(false, _t0.AddSeconds(700));
+        Module.Tracker.Sample(At(Eghi.Lat, Eghi.Lon + 0.01, false, _t0.AddSeconds(700)), _t0.AddSeconds(700));
+        Module.Tick(Group.Snapshot(), true, true, _t0.AddSeconds(710));
+        Assert.Equal("back1", Module.Record()!.Id);
+        Assert.Equal(("out1", 1), Module.Earlier().Select(r => (r.Id, r.Places.Single().Place)).Single());
+    }
+}
