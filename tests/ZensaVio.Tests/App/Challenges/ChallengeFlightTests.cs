@@ -136,4 +136,53 @@ public sealed class ChallengeFlightTests : ChallengeRig
         Assert.Contains(Log, l => l.EndsWith("race par: C172 at 126 kt, from list"));
         Assert.Contains("race par: C172", File.ReadAllText(Directory.GetFiles(Dir, "race-samples-*.csv").Single()));
     }
+
+    [Fact]
+    public void A_points_card_takes_off_what_each_rule_costs_and_pays_the_landing_band()
+    {
+        Handle("setChallenge", """{"challenge":{"id":"pts1","name":"Low and soft","how":"points","start":"EGLL","finish":"EGHI","base":100,"bands":[{"upto":200,"points":15},{"upto":400,"points":5}],"rules":[{"what":"alt","is":"under","n":3000,"when":"any","cost":"p10each"},{"what":"fpm","is":"under","n":300,"when":"land","cost":"p10"},{"what":"bounce","is":"never","n":0,"when":"land","cost":"p20"}]}}""");
+        Tick(1);
+        // Above 3,000 ft twice on the way: each time costs.
+        var high = new HashSet<int> { 20, 21, 50 };
+        Module.Tracker.Sample(At(Egll.Lat, Egll.Lon, true, _t0), _t0);
+        for (var i = 0; i <= 100; i++)
+        {
+            var (lat, lon) = Along(Egll, Eghi, i / 100.0);
+            var t = _t0.AddSeconds(10 + i);
+            if (i == 0) Module.Tracker.Ground(false, t);
+            Module.Tracker.Sample(At(lat, lon, false, t) with { Alt = high.Contains(i) ? 3500 : 2500 }, t);
+        }
+        Module.Tracker.Ground(true, _t0.AddSeconds(111));
+        Module.Tracker.Sample(At(Eghi.Lat, Eghi.Lon, true, _t0.AddSeconds(111)), _t0.AddSeconds(111));
+        Module.Landed(-350, 1.4, 70, Eghi);
+        Module.Bounced();
+        Module.RolledOut(40);
+        Tick(120);
+
+        var me = Me();
+        Assert.Equal(("final", 100 - 10 - 10 - 10 + 5 - 20), (me.GetProperty("state").GetString(), me.GetProperty("points").GetInt32()));
+        Assert.Equal(["Stay under 3000 ft", "Stay under 3000 ft", "Land under 300 fpm", "Never bounce the landing"],
+            me.GetProperty("lost").EnumerateArray().Select(l => l.GetProperty("text").GetString()));
+    }
+
+    [Fact]
+    public void A_sim_rate_above_1x_for_ten_seconds_puts_the_pilot_out_and_a_shorter_burst_does_not()
+    {
+        Handle("setChallenge", $$"""{"challenge":{{Hop}}}""");
+        Tick(1);
+        Module.Tracker.Sample(At(Egll.Lat, Egll.Lon, true, _t0), _t0);
+        Module.Tracker.Ground(false, _t0.AddSeconds(10));
+        void Rate(int from, int to, double rate)
+        {
+            for (var s = from; s <= to; s++)
+                Module.Tracker.Sample(At(Egll.Lat, Egll.Lon + s * 0.001, false, _t0.AddSeconds(s)) with { SimRate = rate }, _t0.AddSeconds(s));
+        }
+        Rate(10, 19, 4);
+        Rate(20, 21, 1);
+        Tick(22);
+        Assert.Equal("flying", Me().GetProperty("state").GetString());
+        Rate(22, 32, 2);
+        Tick(33);
+        Assert.Equal(("out", "the sim rate was above 1x"), (Me().GetProperty("state").GetString(), Me().GetProperty("why").GetString()));
+    }
 }
