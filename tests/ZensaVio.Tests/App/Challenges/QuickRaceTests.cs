@@ -21,7 +21,8 @@ public sealed class QuickRaceTests : ChallengeRig
         Build(_sim.Sim);
         _sim.Sim.Start();
         _sim.Sim.WantInstruments("group", SimValues.Flight | SimValues.Route);   // as the window asks while a group flight is flown
-        _sim.Until(() => _sim.Sim.LastInstruments is { } v && double.IsFinite(v.Lat), "the aircraft's position");
+        try { _sim.Until(() => _sim.Sim.LastInstruments is { } v && double.IsFinite(v.Lat), "the aircraft's position"); }
+        catch { Dispose(); throw; }             // no test runs, so nothing else would end the sim's process
     }
 
     public override void Dispose()
