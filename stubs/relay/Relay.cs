@@ -36,6 +36,7 @@ public sealed class Relay : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly Dictionary<string, Group> _groups = new(StringComparer.Ordinal);
     private readonly object _gate = new();
+    private readonly Dictionary<string, string> _numbered = new(StringComparer.Ordinal);   // challenge number -> its file
     private int _conns;
 
     /// <summary>Starts listening on loopback at the port given (0: a free one) and returns the port.</summary>
@@ -213,6 +214,24 @@ public sealed class Relay : IDisposable
                 m["replay"] = false;
                 await ToGroup(me, m, false);
                 break;
+            case "challenge_number":
+            {
+                // Files the card under an 8-digit number that its key and file always give.
+                if (S("file").Length == 0) { await SendTo(me, new JsonObject { ["type"] = "challenge_number_refused", ["key"] = S("key"), ["why"] = "No challenge came with that." }); break; }
+                var number = (BitConverter.ToUInt64(SHA256.HashData(Encoding.UTF8.GetBytes(S("key") + "\n" + S("file")))) % 100_000_000).ToString("D8");
+                lock (_gate) _numbered[number] = S("file");
+                await SendTo(me, new JsonObject { ["type"] = "challenge_number", ["key"] = S("key"), ["number"] = number });
+                break;
+            }
+            case "challenge_fetch":
+            {
+                string? file;
+                lock (_gate) _numbered.TryGetValue(S("number"), out file);
+                await SendTo(me, file is null
+                    ? new JsonObject { ["type"] = "challenge_number_refused", ["number"] = S("number"), ["why"] = "No challenge has that number." }
+                    : new JsonObject { ["type"] = "challenge_fetched", ["number"] = S("number"), ["file"] = file });
+                break;
+            }
             case "landing_score": case "landing_bounce": case "challenge_score": case "challenge_answer":
             case "airport_coords": case "group_route": case "spacing":
                 await ToGroup(me, m, false);

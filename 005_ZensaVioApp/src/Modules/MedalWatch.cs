@@ -25,6 +25,7 @@ public sealed class MedalWatch
 	private double _formationS, _frontS, _tailS, _minGap = double.NaN, _leaderSum;
 	private int _leaderN, _firstRank, _lastRank;
 	private Dictionary<string, double> _done = [];
+	private string _armed = "";
 
 	/// The group: its leader, each other aircraft's name and where it is, and the point they race to.
 	public Func<(string Leader, IReadOnlyList<(string Name, double Lat, double Lon)> Others, double Nx, double Ny)>? Group { get; set; }
@@ -246,7 +247,12 @@ public sealed class MedalWatch
 	/// turned off), so what was sampled then never counts.</summary>
 	public void Restart(bool now) { if (now) Reset(); }
 
-	/// <summary>Points the watch at a new arrival airport or aircraft set-up: the leg starts over,
-	/// since its facts were for the other one.</summary>
-	public void Arm(string icao, string key) => Reset();
+	/// <summary>Points the watch at the group's arrival airport and aircraft set-up: a new airport
+	/// starts the leg over, since its facts were for the other one; a set-up change alone (a pilot
+	/// joining) keeps the leg in flight.</summary>
+	public void Arm(string icao, string key)
+	{
+		lock (_gate) { if (icao == _armed) return; _armed = icao; }
+		Reset();
+	}
 }

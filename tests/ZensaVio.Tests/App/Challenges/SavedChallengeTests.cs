@@ -57,8 +57,7 @@ public sealed class SavedChallengeTests : ChallengeRig
 }
 
 /// <summary>A saved race's number, asked of the group's server through the relay, and a number fetched
-/// back as a card of the pilot's own. The relay stand-in carries the asks; the server's answers are
-/// handed to the group client as they come off the wire.</summary>
+/// back as a card of the pilot's own; the relay stand-in files the cards.</summary>
 [Collection("VoiceLink folder")]
 public sealed class ChallengeNumberTests : ChallengeRig
 {
@@ -86,26 +85,24 @@ public sealed class ChallengeNumberTests : ChallengeRig
         Group.Start();
         await Eventually.Until(() => Group.Snapshot().Conn == "online", "online");
         Handle("challengeSave", """{"challenge":{"id":"r1","name":"Solent Dash","how":"time","race":true,"rules":[]},"route":[{"id":"EGLL"},{"id":"WP1","lat":51.2,"lon":-0.9},{"id":"EGHI"}]}""");
-        Assert.Null(Last("group.challengeNumber"));          // asked, not refused
-        var key = Store.Get("r1")!.NumberKey;
+        await Eventually.Until(() => Last("group.challengeNumber") is not null, "the number");
+        var made = Reply("group.challengeNumber");
+        Assert.Equal(("r1", true), (made.GetProperty("id").GetString(), made.GetProperty("ok").GetBoolean()));
+        var number = made.GetProperty("number").GetString()!;
+        Assert.Equal(number, new ChallengeStore(Dir).Get("r1")!.Def.Number);
 
-        Group.HandleForTest($$"""{"type":"challenge_number","key":"{{key}}","number":"12345678"}""");
-        Assert.Equal(("r1", true, "12345678"), (Reply("group.challengeNumber").GetProperty("id").GetString(),
-            Reply("group.challengeNumber").GetProperty("ok").GetBoolean(), Reply("group.challengeNumber").GetProperty("number").GetString()));
-        Assert.Equal("12345678", new ChallengeStore(Dir).Get("r1")!.Def.Number);
-
-        Handle("challengeFetch", """{"number":"8765 4321"}""");
-        Assert.Null(Last("group.challengeShared"));          // sent, the card comes later
-        var file = ChallengeStore.Export(Store.Get("r1")! with { Def = Store.Get("r1")!.Def with { Id = "theirs", Name = "Their Dash" } }, "1.0.0");
-        Group.HandleForTest(JsonSerializer.Serialize(new { type = "challenge_fetched", number = "87654321", file }));
+        Handle("challengeFetch", $$"""{"number":"{{number[..4]}} {{number[4..]}}"}""");
+        await Eventually.Until(() => Last("group.challengeShared") is not null, "the fetched card");
         var shared = Reply("group.challengeShared");
         Assert.True(shared.GetProperty("ok").GetBoolean());
         var fetched = Store.Get(shared.GetProperty("id").GetString()!)!;
-        Assert.Equal(("Their Dash", "87654321", true), (fetched.Def.Name, fetched.Def.Number, fetched.Imported));
+        Assert.Equal((number, true), (fetched.Def.Number, fetched.Imported));
 
         Handle("challengeFetch", """{"number":"1234"}""");
         Assert.Equal("A challenge number is 8 digits.", Reply("group.challengeShared").GetProperty("why").GetString());
-        Group.HandleForTest("""{"type":"challenge_number_refused","number":"11112222","why":"No race has that number."}""");
-        Assert.Equal((false, "No race has that number."), (Reply("group.challengeShared").GetProperty("ok").GetBoolean(), Reply("group.challengeShared").GetProperty("why").GetString()));
+        var unknown = number == "11112222" ? "22221111" : "11112222";
+        Handle("challengeFetch", $$"""{"number":"{{unknown}}"}""");
+        await Eventually.Until(() => Reply("group.challengeShared").GetProperty("why").GetString() != "A challenge number is 8 digits.", "the refusal");
+        Assert.Equal((false, "No challenge has that number."), (Reply("group.challengeShared").GetProperty("ok").GetBoolean(), Reply("group.challengeShared").GetProperty("why").GetString()));
     }
 }
