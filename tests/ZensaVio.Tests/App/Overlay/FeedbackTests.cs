@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using ZensaVio.App.Modules;
 using ZensaVio.Hangar;
@@ -12,7 +11,7 @@ public sealed class FeedbackTests
     [Fact]
     public async Task A_message_the_report_makes_too_large_is_sent_again_without_it()
     {
-        var port = FreePort();
+        var port = Loopback.FreePort();
         using var server = new HttpListener();
         server.Prefixes.Add($"http://localhost:{port}/");
         server.Start();
@@ -61,14 +60,5 @@ public sealed class FeedbackTests
         Assert.StartsWith("HEAD", kept);
         Assert.EndsWith("TAIL", kept);
         Assert.Contains("characters of older log left out", kept);
-    }
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }

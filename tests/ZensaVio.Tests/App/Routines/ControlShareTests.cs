@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using ZensaVio.App.Modules;
@@ -21,11 +20,7 @@ public sealed class ControlShareTests : IDisposable
 
     public ControlShareTests()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        _base = $"http://127.0.0.1:{port}";
+        _base = $"http://127.0.0.1:{Loopback.FreePort()}";
         _server.Prefixes.Add(_base + "/");
         _server.Start();
         _ = Task.Run(Serve);

@@ -1,30 +1,15 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using ZensaVio.App.Modules;
+using ZensaVio.Tests.Group;
 
 namespace ZensaVio.Tests.App.Shell;
 
 /// <summary>The Stream Deck plugin's link, driven as the plugin drives it over a loopback WebSocket.</summary>
 public class DeckTests
 {
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(20); !done(); await Task.Delay(20))
-            Assert.True(DateTime.UtcNow < end, "timed out");
-    }
-
     static Task Send(ClientWebSocket ws, string json) =>
         ws.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None);
 
@@ -39,7 +24,7 @@ public class DeckTests
     [Fact]
     public async Task The_plugin_says_its_keys_gets_each_changed_topic_once_and_its_press_answered()
     {
-        int port = FreePort();
+        int port = Loopback.FreePort();
         var calls = new List<string>();
         var wanted = new List<IReadOnlyCollection<string>>();
         int group = 1, changed = 0;
@@ -56,12 +41,12 @@ public class DeckTests
         deck.Tick(DateTime.UtcNow, streamDeckRunning: true);
         using var ws = new ClientWebSocket();
         await ws.ConnectAsync(new Uri($"ws://localhost:{port}/"), CancellationToken.None);
-        await Until(() => deck.Connected);
+        await Eventually.Until(() => deck.Connected, "the plugin connected");
 
         await Send(ws, """{"type":"hello","plugin":"0.9.0"}""");
         await Send(ws, """{"type":"keys","keys":["arm"],"topics":["group"],"codes":["ab1","toolong"],"values":["alt"]}""");
         // Changed: on connecting, on hello and on the keys.
-        await Until(() => changed == 3);
+        await Eventually.Until(() => changed == 3, "change 3");
         Assert.True(deck.PluginOld);
         Assert.Equal(["AB1"], deck.Codes);
         Assert.Equal(["alt"], wanted.Last());
@@ -79,7 +64,7 @@ public class DeckTests
 
         // The plugin going takes its keys with it.
         await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
-        await Until(() => changed == 4);
+        await Eventually.Until(() => changed == 4, "change 4");
         Assert.Equal((false, 0), (deck.Connected, deck.Keys.Count));
         Assert.Empty(wanted.Last());
     }
