@@ -489,7 +489,7 @@ public partial class MainWindow : Window
                 if (_showAt is var pending && pending.HasValue)
                 {
                     _showAt = null;
-                    Post("app.show", new { action = pending.Value.Action, code = pending.Value.Code });
+                    Post("app.show", new { module = pending.Value.Action, tab = pending.Value.Code });
                 }
                 PushDeck();
                 DeckPageReady();

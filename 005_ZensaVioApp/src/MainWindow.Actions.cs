@@ -256,7 +256,7 @@ public partial class MainWindow
         if (_launcher.LaunchWithProfile(id)) return;      // a profile names its own aircraft too
         var r = StartSim(id);
         if (r.Outcome != ZensaVio.Launcher.StartOutcome.Started)
-            Post("hangar.notice", new { heading = "Launch", text = r.Message,
+            Post("hangar.notice", new { title = "Launch", text = r.Message,
                 tone = r.Outcome == ZensaVio.Launcher.StartOutcome.AlreadyOpen ? "" : "warn" });
     }
 
