@@ -522,7 +522,7 @@ public sealed partial class SimService : IDisposable
         var parking = b.Parking.Select(p =>
         {
             var (lat, lon) = At(p.Item6, p.Item7);
-            return new TaxiParking(Math.Round(lat, 7), Math.Round(lon, 7), p.Item4, p.Item5, p.Item1, p.Item2, p.Item3);
+            return new TaxiParking(Math.Round(lat, 7), Math.Round(lon, 7), p.Item4, p.Item5, p.Item3, p.Item1, p.Item2);
         }).ToList();
         // The eight most common parking names are logged, with one sample label each.
         var parkingNames = string.Join(", ", parking.GroupBy(q => q.Name).OrderByDescending(g => g.Count()).Take(8)

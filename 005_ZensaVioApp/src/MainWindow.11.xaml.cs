@@ -162,11 +162,12 @@ public partial class MainWindow
 
         internal void Bounced(int n)
         {
-            // Only the first bounce of a landing is passed on; later bounces in the same landing
-            // are ignored here.
+            // Only the first bounce of a landing is passed on, to the challenge and the routines;
+            // later bounces in the same landing are ignored here.
             if (n == 1)
             {
                 ers._challenge.Bounced();
+                ers._triggers.Bounced();
             }
         }
 

@@ -192,6 +192,20 @@ namespace ZensaVio.App
                 if (Interlocked.Exchange(ref _notingPlaces, 1) == 0) NotePlacesVisited(_hangar.Service, p);
                 _debrief.Recorder.Position(p.Lat, p.Lon, p.Alt, p.Hdg, p.Spd, DateTime.UtcNow);
                 _widgets.NotePosition(p.Lat, p.Lon, p.Hdg);
+                // In flight, at most once per SimWindNm seconds: the taxiways of the nearest airport
+                // when low (within 3 nm under 50 ft, else 8), and of the plans' airports, with their
+                // score exceptions.
+                var now = DateTime.UtcNow;
+                if (!_sim.InFlight || now - _layoutLookAt < TimeSpan.FromSeconds(SimWindNm)) return;
+                _layoutLookAt = now;
+                if (double.IsFinite(p.Agl) && p.Agl <= 2500 && NearestAirport(p.Lat, p.Lon, p.Agl < 50 ? 3 : 8)?.Icao is { Length: > 0 } near)
+                    _sim.WantAirportLayout(near);
+                foreach (var code in _dispatch.PlanAirports().Concat(_group.Snapshot().FlightPlan
+                    .Where(c => ZensaVio.Shared.AirportCode.Is(c) && _hangar.Service.Index.TryPlace(c, out _, out _))))
+                {
+                    _sim.WantAirportLayout(code);
+                    _scoreEx?.Want(code, true);
+                }
             };
             // The sim's runways are forgotten when it goes, and the page told so with an empty code.
             _sim.Connection += (up, _) =>
@@ -206,6 +220,9 @@ namespace ZensaVio.App
             {
                 _group.AirportsResolved(found.Select(a => new AirportFix(a.Icao, a.Lat, a.Lon)));
                 _hangar.Service.AddCoordinates(found.Select(a => (a.Icao, a.Lat, a.Lon)));
+                // The local API's clients asked for these (resolve_airports).
+                _api.Broadcast(new { type = "airports_resolved",
+                    data = found.Select(a => new { icao = a.Icao, lat = Math.Round(a.Lat, 6), lon = Math.Round(a.Lon, 6) }) });
             };
             _sim.AirportListLearned += (from, found) =>
                 _hangar.Service.LearnAirports(from, found.Select(a => (a.Icao, a.Lat, a.Lon)));
@@ -563,7 +580,8 @@ namespace ZensaVio.App
                 RaceBegun = q.GroupRaceStarted,
                 SetNextPoint = q.SetNextPoint,
                 HuntFinds = q.HuntFinds,
-                SoundDevice = q.SpeechDevice
+                SoundDevice = q.SpeechDevice,
+                Version = VoiceLink.Engine.Version
             });
             _challenge.RaceAircraft = q.RaceAircraft;
             _challenge.RaceReading = q.SetRaceReading;

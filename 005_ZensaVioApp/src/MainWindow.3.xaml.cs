@@ -80,6 +80,8 @@ public partial class MainWindow : Window
     private string _timeAskCode = "", _timeKeptFor = "";
     private readonly ZensaVio.Group.GroupArrivals _arrivals = new();
     private DateTime _lastPositionAt = DateTime.MinValue;
+    /// <summary>When airport layouts were last wanted (at most once per SimWindNm seconds).</summary>
+    private DateTime _layoutLookAt = DateTime.MinValue;
     private readonly PauseAtDescent _pause = new();
     private readonly Dictionary<SimNavaid, double> _ilsTrue = new();
     private readonly Dictionary<string, (string json, long at)> _lastSent = new();

@@ -160,8 +160,17 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>What the in-sim parts hold: the panel's state, the add-on's copy and link, and the card.</summary>
     private void PushInSim()
     {
+        if (_inSim == null) return;
+        var installs = _hangar.Service.Installs;
+        Post("insim.state", new
+        {
+            panel = JsonSerializer.Deserialize<JsonElement>(_inSim.PanelState()),
+            installed = InSimInstall.Installed, linked = InSimInstall.Linked(installs), waiting = InSimInstall.Waiting,
+            card = new { on = _app.InSimUiOn, linked = InSimUi.Linked(installs), waiting = InSimUi.Waiting() },
+        });
     }
 
     // --- OBS window ---

@@ -122,6 +122,17 @@ public static class InSimInstall
                $"the in-sim add-on linked into MSFS 2024's Community ({link})";
     }
 
+    /// <summary>Whether the per-user copy is in place.</summary>
+    public static bool Installed => File.Exists(Path.Combine(Copy, "layout.json"));
+
+    /// <summary>Whether Community holds ZENSAVIO's link to the copy.</summary>
+    public static bool Linked(IEnumerable<SimInstall> sims) =>
+        sims.FirstOrDefault(s => s.Id == "msfs2024" && s.Community.Length > 0) is { } msfs
+        && Junction.IsLink(Path.Combine(msfs.Community, "zensavio-insim"));
+
+    /// <summary>Whether the copy in place is older than the shipped add-on: Ensure replaces it once the sim is closed.</summary>
+    public static bool Waiting => ShipId(Home) is { Length: > 0 } have && have != ShipId(Path.GetDirectoryName(Shipped)!);
+
     /// <summary>Passes a note on only when it differs from the last one passed on.</summary>
     private static string? Once(string text)
     {

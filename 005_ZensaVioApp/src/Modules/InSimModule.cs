@@ -137,9 +137,25 @@ public sealed class InSimModule : IDisposable
     private void Panel(GroupState? group)
     {
         if (!_sim.Connected) { _panelSent = ""; return; }
+        var state = PanelState(group);
+        // The panel drops a message it has seen; the same one is sent again only when it asks, or
+        // every ten seconds while it is open, in case one was missed.
+        var again = _resend || _sim.PanelOpen && DateTime.UtcNow - _panelAt > TimeSpan.FromSeconds(10);
+        if (state == _panelSent && !again) return;
+        if (!_sim.WritePanel(state)) return;
+        _resend = false;
+        _panelSent = state;
+        _panelAt = DateTime.UtcNow;
+    }
+
+    /// <summary>The panel's state as it stands, for the page.</summary>
+    public string PanelState() => PanelState(_host.Group());
+
+    private string PanelState(GroupState? group)
+    {
         var sets = _host.Sets();
         var me = _sim.Last;
-        var state = JsonSerializer.Serialize(new
+        return JsonSerializer.Serialize(new
         {
             k = "state",
             v = _host.Version,
@@ -165,14 +181,6 @@ public sealed class InSimModule : IDisposable
             } : null,
             race = _racing,
         });
-        // The panel drops a message it has seen; the same one is sent again only when it asks, or
-        // every ten seconds while it is open, in case one was missed.
-        var again = _resend || _sim.PanelOpen && DateTime.UtcNow - _panelAt > TimeSpan.FromSeconds(10);
-        if (state == _panelSent && !again) return;
-        if (!_sim.WritePanel(state)) return;
-        _resend = false;
-        _panelSent = state;
-        _panelAt = DateTime.UtcNow;
     }
 
     /// <summary>A command from the in-sim panel or a Flow tile: its number and its argument.</summary>

@@ -145,4 +145,21 @@ public sealed class SimLinkTests
         Assert.Contains(new SimNavaid("ZVO", "vordme", 47.6, -122.4, 116.8, double.NaN), navaids!);
         Assert.Contains(new SimNavaid("ZN", "ndb", 47.3, -122.2, 362, double.NaN), navaids!);
     }
+
+    [Fact]
+    public void AnAirportsStandsComeWithTheirKindNameAndNumber()
+    {
+        // KZVA gets a taxi point and stand C7 (name 14 is NAME_C), a ramp (type 2).
+        using var s = new StandInSim(StandInSim.Flight.Replace("facility VOR",
+            "facility TAXI_POINT\nTYPE = 1\nfacility TAXI_PARKING\nTYPE = 2\nNAME = 14\nNUMBER = 7\nRADIUS = 20\nfacility VOR"));
+        AirportLayout? layout = null;
+        s.Sim.AirportLayout += l => layout = l;
+        s.Sim.Start();
+        s.Until(() => s.Sim.InFlight && s.Sim.Last != null, "in flight");
+        s.Sim.WantAirportLayout("kzva");
+        s.Until(() => layout != null, "KZVA's layout");
+
+        var stand = Assert.Single(layout!.Parking);
+        Assert.Equal(("C7", 2, 7, 20.0), (stand.Label, stand.Kind, stand.Number, stand.RadiusM));
+    }
 }
