@@ -46,7 +46,7 @@ public sealed class VoiceModule : IDisposable
     public Action<Action<string, IReadOnlyList<string>?>>? ListAircraftControls { get; set; }
 
     private static string LegacyRecordPath => Path.Combine(Settings.Dir, "commands.json");
-    private static string SeedPath => Path.Combine(AppContext.BaseDirectory, "resources", "seed-commands.json");
+    internal static string SeedPath => Path.Combine(AppContext.BaseDirectory, "resources", "seed-commands.json");
 
     private string RecordPath
     {

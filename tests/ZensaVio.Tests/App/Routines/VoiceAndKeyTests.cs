@@ -1,3 +1,4 @@
+using Vosk;
 using VoiceLink;
 using VoiceLink.Config;
 using VoiceLink.Ptt;
@@ -54,6 +55,47 @@ public class VoiceAndKeyTests : VoiceFolder
         engine.TestCommand("brake");
         Assert.Equal(("brake", "practice"), tests[^1]);
         Assert.Single(sent);
+    }
+
+    [Fact]
+    public void The_shipped_list_fills_the_built_in_profiles_at_the_first_start_and_again_at_a_reset()
+    {
+        // The first start (MigrateAndLoadRecord): the shipped list goes to each profile with no list yet.
+        var profiles = ProfileSet.Load();
+        var seed = CommandSet.Load(VoiceModule.SeedPath);
+        var shipped = seed.Commands.SelectMany(c => c.Phrases).ToList();
+        Assert.Equal(["Flight Simulator 2020", "Flight Simulator 2024"], SeedSplitter.Split(seed, profiles));
+        var path = profiles.PathOf(profiles.Current!);
+        var list = UserLists.Load(path, (_, _) => { });
+        Assert.Equal(shipped, list.Commands.SelectMany(c => c.Phrases));
+        Assert.True(list.Remove("sim.gear_up"));
+        list.Save(path);
+        // A later start leaves the pilot's list alone; voice.resetRecord (ResetRecord) gives the shipped one back.
+        Assert.Empty(SeedSplitter.Split(seed, profiles));
+        Backups.Take("before-reset-" + profiles.Active, null, null);
+        File.Delete(path);
+        SeedSplitter.Split(seed, profiles);
+        Assert.Equal(shipped, UserLists.Load(path, (_, _) => { }).Commands.SelectMany(c => c.Phrases));
+    }
+
+    [Fact]
+    public void The_engine_on_the_placeholder_model_sends_the_shipped_command_it_hears()
+    {
+        // The model StartEngine finds beside the binaries; no microphone here, so the engine takes the
+        // list and the model, and a recogniser on that model is fed directly.
+        var model = Assert.Single(Directory.GetDirectories(Path.Combine(AppContext.BaseDirectory, "models"), "vosk-model-*"));
+        using var engine = new Engine();
+        var sent = new List<string?>();
+        engine.SendToSim = c => { sent.Add(c.SimEvent); return null; };
+        engine.Start(new Settings { ModifierSwap = "off" }, ProfileSet.Load(), CommandSet.Load(VoiceModule.SeedPath), model);
+        using var rec = new VoskEngine(engine.ModelPath, deviceNumber: -1) { TailMs = 0 };
+        rec.Result += engine.Hear;
+        rec.LoadGrammar(engine.Record);
+        VoskRecognizer.Hear("landing gear up");
+        rec.Start();
+        rec.Feed(new byte[3200], 3200);
+        rec.StopAndFlush();
+        Assert.Equal(["GEAR_UP"], sent);
     }
 
     [Fact]
