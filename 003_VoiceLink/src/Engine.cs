@@ -656,11 +656,7 @@ public sealed class Engine : IDisposable
     private string _lastQuestion = "";
     private DateTime _lastAsked = DateTime.MinValue;
 
-    /// <summary>What a recogniser fed directly heard, acted on as the engine's own recogniser's
-    /// results are (the tests: there is no microphone to start the engine's own).</summary>
-    internal void Hear(Heard h) => OnHeard(h);
-
-    private void OnHeard(Heard h)
+    internal void OnHeard(Heard h)
     {
         string device = _rec?.MicName ?? Settings.Mic;
         // A negative peak means the result carries no hold level, so the silent-hold check is

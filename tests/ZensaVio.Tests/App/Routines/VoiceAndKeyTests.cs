@@ -89,7 +89,7 @@ public class VoiceAndKeyTests : VoiceFolder
         engine.SendToSim = c => { sent.Add(c.SimEvent); return null; };
         engine.Start(new Settings { ModifierSwap = "off" }, ProfileSet.Load(), CommandSet.Load(VoiceModule.SeedPath), model);
         using var rec = new VoskEngine(engine.ModelPath, deviceNumber: -1) { TailMs = 0 };
-        rec.Result += engine.Hear;
+        rec.Result += engine.OnHeard;
         rec.LoadGrammar(engine.Record);
         VoskRecognizer.Hear("landing gear up");
         rec.Start();
