@@ -111,4 +111,67 @@ public sealed class RelayTests : IDisposable
         Assert.Equal(("QZX", at), heard!.Value);
         Assert.False(bob.SendSimTime(at));   // only the leader's clock goes out
     }
+
+    [Fact]
+    public async Task A_pilot_peeks_at_a_flight_before_joining_it()
+    {
+        var (alice, bob) = await Flight();
+        alice.StartFlight();
+        await Eventually.Until(() => bob.Snapshot().Phase == "flight", "the flight started");
+        var cara = await Online("Cara");
+        GroupService.GroupPeek? seen = null;
+        cara.Peeked += p => seen = p;
+        cara.Peek("qzx");
+        await Eventually.Until(() => seen != null, "the peek answered");
+        Assert.Equal(("QZX", true, false, 2, true), (seen!.Code, seen.Found, seen.Pin, seen.Pilots, seen.Flying));
+        Assert.Equal(["EGLL", "EHAM"], seen.Route);
+        Assert.Equal("none", cara.Snapshot().Phase);
+    }
+
+    [Fact]
+    public async Task The_leader_hands_the_lead_and_the_new_leader_starts_the_flight()
+    {
+        var (alice, bob) = await Flight();
+        await Eventually.Until(() => alice.Snapshot().Pilots.Any(p => p.Name == "Bob"), "Alice sees Bob");
+        alice.HandLead("Bob");
+        await Eventually.Until(() => bob.Snapshot().IsLeader && !alice.Snapshot().IsLeader, "the lead handed to Bob");
+        Assert.Equal(("Bob", "Bob"), (alice.Snapshot().LeaderName, bob.Snapshot().LeaderName));
+        bob.StartFlight();
+        await Eventually.Until(() => alice.Snapshot().Phase == "flight", "the flight started for Alice");
+    }
+
+    [Fact]
+    public async Task The_leaders_markers_and_ping_reach_the_members()
+    {
+        var (alice, bob) = await Flight();
+        GroupMarkers? markers = null;
+        GroupPing? ping = null;
+        bob.MarkersChanged += m => markers = m;
+        bob.PingArrived += p => ping = p;
+        var plan = new GroupMarkers(["EGLL", "EHAM"], ["beam", "balloon"], ["race"]);
+        Assert.True(alice.ShareMarkers(plan));
+        Assert.True(alice.SharePing(51.9, 2.1, 3000, 75, beam: true));
+        await Eventually.Until(() => markers != null && ping != null, "the markers and the ping reached Bob");
+        Assert.Equal(plan.Key, markers!.Key);
+        Assert.Equal(plan.Key, bob.Markers?.Key);
+        Assert.Equal(new GroupPing(51.9, 2.1, 3000, 75, "Alice", false, true), ping);
+        Assert.False(bob.SharePing(51.9, 2.1, 3000, 75));   // only the leader pings
+    }
+
+    [Fact]
+    public async Task The_leader_moves_the_flight_to_a_new_code_and_everyone_goes_with_it()
+    {
+        var (alice, bob) = await Flight();
+        var moved = new List<(string, string)>();
+        alice.CodeChanged += (from, to) => { lock (moved) moved.Add((from, to)); };
+        bob.CodeChanged += (from, to) => { lock (moved) moved.Add((from, to)); };
+        Assert.True(alice.ChangeCode("qzy"));
+        await Eventually.Until(() => moved.Count == 2, "both told of the move");
+        Assert.Equal([("QZX", "QZY"), ("QZX", "QZY")], moved);
+        Assert.Equal(("QZY", "QZY"), (alice.Snapshot().Code, bob.Snapshot().Code));
+        var cara = await Online("Cara");
+        cara.Join("QZY");
+        await Eventually.Until(() => cara.Snapshot().Phase == "lobby", "Cara joined QZY");
+        Assert.Equal("Alice", cara.Snapshot().LeaderName);
+    }
 }
