@@ -122,8 +122,8 @@ public sealed partial class ChallengeTracker
     /// <summary>The instruments a leg needs while it is flown.</summary>
     public static SimValues ValuesFor(ChallengeDef c)
     {
-        // where the aircraft is comes with the GPS route's values
-        var v = SimValues.Flight | SimValues.Fair | SimValues.Route;
+        // where the aircraft is comes with the GPS route's values, the sim rate with the outside ones
+        var v = SimValues.Flight | SimValues.Fair | SimValues.Route | SimValues.Outside;
         if (c.Rules.Any(r => r.What == "stall")) v |= SimValues.Lights;
         // a race also reads its aircraft flat out, for the par
         if (c.How == "time") v |= SimValues.Throttle | SimValues.FlapsTrim;

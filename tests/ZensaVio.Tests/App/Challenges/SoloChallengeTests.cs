@@ -18,23 +18,24 @@ public sealed class SoloChallengeTests() : ChallengeRig(new GroupService("", dev
     private static string Spot(double s, double f, bool ground) =>
         FormattableString.Invariant($"at {s}\nPLANE LATITUDE = {Along(Egll, Eghi, f).Lat}\nPLANE LONGITUDE = {Along(Egll, Eghi, f).Lon}\nSIM ON GROUND = {(ground ? 1 : 0)}\n");
 
-    [Fact]
-    public void A_solo_challenge_flown_alone_passes_its_gate_and_finishes()
+    private const string Hop = """{"id":"hop1","name":"Hop","how":"time","start":"EGLL","finish":"EGHI","rules":[{"what":"gates","is":"every","n":0,"when":"air","cost":"t30each"}]}""";
+
+    /// <summary>The module on the sim, with the hop set as StartSoloChallenge sets it and a gate half way.</summary>
+    private void Set(StandInSim sim)
     {
-        // On the ground at EGLL; off at 8 s, through the gate half way, down at EGHI at 14 s.
-        using var sim = new StandInSim(StandInSim.Flight + Spot(0, 0, true) + Spot(8, 0.02, false) + Spot(10, 0.49, false)
-            + Spot(11, 0.51, false) + Spot(12, 0.98, false) + Spot(14, 1, true));
         Build(sim.Sim);
         var mid = Along(Egll, Eghi, 0.5);
         Module.GatesOf = (from, to) => [new("towers", mid.Lat, mid.Lon, LandingTargetMath.Bearing(Egll.Lat, Egll.Lon, Eghi.Lat, Eghi.Lon), 100, 0, "")];
-        ChallengeTracker.Now? done = null;
-        Module.SoloFinished = (_, me) => done = me;
-        var def = Cards.Read(J("""{"id":"hop1","name":"Hop","how":"time","start":"EGLL","finish":"EGHI","rules":[{"what":"gates","is":"every","n":0,"when":"air","cost":"t30each"}]}"""), "Leader")!;
-        Module.Solo = new ChallengeModule.SoloRun("ABC", 1, def, ["EGLL", "EGHI"], DateTime.UtcNow.AddHours(1));
-        sim.Sim.Start();
+        Module.Solo = new ChallengeModule.SoloRun("ABC", 1, Cards.Read(J(Hop), "Leader")!, ["EGLL", "EGHI"], DateTime.UtcNow.AddHours(1));
+    }
 
+    /// <summary>Flown until the test has what it waits for (or 30 s): the module ticked as the window
+    /// ticks a solo run.</summary>
+    private void Fly(StandInSim sim, Func<bool> until)
+    {
+        sim.Sim.Start();
         var clock = Stopwatch.StartNew();
-        while (done is null && clock.Elapsed < TimeSpan.FromSeconds(30))
+        while (!until() && clock.Elapsed < TimeSpan.FromSeconds(30))
         {
             var gs = Group.Snapshot();
             var inGroup = gs.Phase is "leaderLobby" or "lobby" or "flight";
@@ -42,9 +43,30 @@ public sealed class SoloChallengeTests() : ChallengeRig(new GroupService("", dev
             if (Module.Tracker.State == "landed") Module.RolledOut(80);   // as the recorder says once the roll is over
             Thread.Sleep(100);
         }
+    }
+
+    [Fact]
+    public void A_solo_challenge_flown_alone_passes_its_gate_and_finishes()
+    {
+        // On the ground at EGLL; off at 8 s, through the gate half way, down at EGHI at 14 s.
+        using var sim = new StandInSim(StandInSim.Flight + Spot(0, 0, true) + Spot(8, 0.02, false) + Spot(10, 0.49, false)
+            + Spot(11, 0.51, false) + Spot(12, 0.98, false) + Spot(14, 1, true));
+        Set(sim);
+        ChallengeTracker.Now? done = null;
+        Module.SoloFinished = (_, me) => done = me;
+        Fly(sim, () => done is not null);
         Assert.NotNull(done);
         Assert.Equal("final", done.State);
         Assert.Empty(done.Lost);                // the gate flown: not lost as missed
         Assert.Null(Module.Solo);
+    }
+
+    [Fact]
+    public void A_solo_challenge_flown_at_a_faster_sim_rate_is_out()
+    {
+        using var sim = new StandInSim(StandInSim.Flight + Spot(0, 0, true) + Spot(3, 0.02, false) + "SIMULATION RATE = 4\n");
+        Set(sim);
+        Fly(sim, () => Module.Tracker.State == "out");
+        Assert.Equal("the sim rate was above 1x", Module.Tracker.Snapshot(DateTime.UtcNow)!.Why);
     }
 }
