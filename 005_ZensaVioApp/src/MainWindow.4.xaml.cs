@@ -167,7 +167,7 @@ public partial class MainWindow
         var installs = _hangar.Service.Installs;
         Post("insim.state", new
         {
-            panel = JsonSerializer.Deserialize<JsonElement>(_inSim.PanelState()),
+            panel = _inSim.PanelState(),
             installed = InSimInstall.Installed, linked = InSimInstall.Linked(installs), waiting = InSimInstall.Waiting,
             card = new { on = _app.InSimUiOn, linked = InSimUi.Linked(installs), waiting = InSimUi.Waiting() },
         });

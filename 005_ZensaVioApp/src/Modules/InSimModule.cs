@@ -137,7 +137,7 @@ public sealed class InSimModule : IDisposable
     private void Panel(GroupState? group)
     {
         if (!_sim.Connected) { _panelSent = ""; return; }
-        var state = PanelState(group);
+        var state = JsonSerializer.Serialize(PanelState(group));
         // The panel drops a message it has seen; the same one is sent again only when it asks, or
         // every ten seconds while it is open, in case one was missed.
         var again = _resend || _sim.PanelOpen && DateTime.UtcNow - _panelAt > TimeSpan.FromSeconds(10);
@@ -149,13 +149,13 @@ public sealed class InSimModule : IDisposable
     }
 
     /// <summary>The panel's state as it stands, for the page.</summary>
-    public string PanelState() => PanelState(_host.Group());
+    public object PanelState() => PanelState(_host.Group());
 
-    private string PanelState(GroupState? group)
+    private object PanelState(GroupState? group)
     {
         var sets = _host.Sets();
         var me = _sim.Last;
-        return JsonSerializer.Serialize(new
+        return new
         {
             k = "state",
             v = _host.Version,
@@ -180,7 +180,7 @@ public sealed class InSimModule : IDisposable
                 best = r.Top(5).Select(x => new object[] { x.Item1, Math.Round(x.Item2) }),
             } : null,
             race = _racing,
-        });
+        };
     }
 
     /// <summary>A command from the in-sim panel or a Flow tile: its number and its argument.</summary>
