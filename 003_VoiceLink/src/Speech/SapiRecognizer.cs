@@ -16,6 +16,8 @@ public sealed class SapiRecognizer : IDisposable
 
     private readonly SpeechRecognitionEngine _engine;
     private volatile bool _running;
+    private volatile bool _draining;
+    private readonly object _gate = new();
     private readonly Stopwatch _sinceStop = new();
     private Heard? _lastRejected;
 
@@ -55,6 +57,16 @@ public sealed class SapiRecognizer : IDisposable
 
         _engine.AudioLevelUpdated += (_, e) => { LastAudioLevel = e.AudioLevel; AudioLevel?.Invoke(e.AudioLevel); };
         _engine.SpeechRecognized  += (_, e) => Report(e.Result);
+        // Once a graceful stop has drained, a Start made meanwhile begins recognition here.
+        _engine.RecognizeCompleted += (_, _) =>
+        {
+            lock (_gate)
+            {
+                if (!_draining) return;
+                _draining = false;
+                if (_running) _engine.RecognizeAsync(RecognizeMode.Multiple);
+            }
+        };
         _engine.SpeechRecognitionRejected += (_, e) =>
         {
             // The rejected EventArgs can still carry a Result whose confidence
@@ -138,20 +150,27 @@ public sealed class SapiRecognizer : IDisposable
     public void Start()
     {
         // The flag stops a second RecognizeAsync on an engine that is already running.
-        if (_running) return;
-        _running = true;
-        _engine.RecognizeAsync(RecognizeMode.Multiple);
+        lock (_gate)
+        {
+            if (_running) return;
+            _running = true;
+            if (!_draining) _engine.RecognizeAsync(RecognizeMode.Multiple);
+        }
     }
 
     /// <summary>Graceful stop: flushes the buffered audio, so the final utterance counts.</summary>
     public void StopAndFlush()
     {
-        if (!_running) return;
-        _running = false;
-        // Restarted before the stop call so results from the flushed tail are timed from this
-        // point.
-        _sinceStop.Restart();
-        _engine.RecognizeAsyncStop();
+        lock (_gate)
+        {
+            if (!_running) return;
+            _running = false;
+            // Restarted before the stop call so results from the flushed tail are timed from this
+            // point.
+            _sinceStop.Restart();
+            _draining = true;
+            _engine.RecognizeAsyncStop();
+        }
     }
 
     public void Cancel()
@@ -194,6 +213,7 @@ public sealed class SapiRecognizer : IDisposable
     {
         // Cancel may throw on an engine that never started; that is ignored so Dispose always
         // reaches the engine.
+        _running = false;
         try { _engine.RecognizeAsyncCancel(); } catch { }
         _engine.Dispose();
     }
