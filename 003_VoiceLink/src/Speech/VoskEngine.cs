@@ -81,6 +81,9 @@ public sealed class VoskEngine : IRecognizer, IDisposable
     // on another - so all access to _rec goes through this lock.
     private readonly object _gate = new();
 
+    /// <summary>Serialises the hold's mic open in Start against the pooled close after a hold.</summary>
+    private readonly object _micGate = new();
+
     /// <summary>Phrase -> command Id for the current grammar. Replaced whole by LoadGrammar,
     /// so a reference swap is all the synchronisation it needs.</summary>
     private Dictionary<string, string> _phraseToId = new(StringComparer.OrdinalIgnoreCase);
@@ -354,7 +357,7 @@ public sealed class VoskEngine : IRecognizer, IDisposable
                 _rec.AcceptWaveform(ringData, ringBytes);
         }
 
-        StartMic();
+        lock (_micGate) StartMic();
         // Start must not replace the last transcript before its result has been delivered.
         if (carried != null)
             Report(carried, final: true);
@@ -422,7 +425,7 @@ public sealed class VoskEngine : IRecognizer, IDisposable
         // Mic only open during a hold. Closed on the pool, never here: StopMic
         // takes _gate and may wait on the mic thread.
         if (MicOnlyWhileHeld && closeMic)
-            ThreadPool.QueueUserWorkItem(_ => StopMic());
+            ThreadPool.QueueUserWorkItem(_ => { lock (_micGate) if (!_listening) StopMic(); });
         return final;
     }
 
