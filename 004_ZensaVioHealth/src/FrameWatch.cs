@@ -181,9 +181,9 @@ public sealed class FrameWatch
         lock (_gate)
         {
             _seconds.Clear(); _events.Clear();
-            // Clear does not change _inAircraft, but it drops the gap baseline until the next
-            // frame or state change.
-            _lastFrameMs = -1; _lastFps = double.NaN; _paused = false;
+            // Clear does not change _inAircraft or _paused, but it drops the gap baseline until
+            // the next frame or state change.
+            _lastFrameMs = -1; _lastFps = double.NaN;
             _sum = 0; _count = 0; _low = double.NaN; _secondStart = -1; _hungSeen = false;
         }
     }
