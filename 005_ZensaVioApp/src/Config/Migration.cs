@@ -138,8 +138,8 @@ public static class Migration
         string? size = S("overlaySize");
         if (size is "small" or "medium" or "large" or "xlarge") { s.OverlaySize = S("overlaySize")!; got.Add("overlay size"); }
 
-        if (root.TryGetProperty("overlayOpacity", out var op) && op.ValueKind == JsonValueKind.Number)
-        { s.OverlayOpacity = Math.Clamp(op.GetInt32(), 0, 100); got.Add("transparency"); }
+        if (root.TryGetProperty("overlayOpacity", out var op) && op.ValueKind == JsonValueKind.Number && op.TryGetDouble(out double opv))
+        { s.OverlayOpacity = (int)Math.Round(Math.Clamp(opv, 0, 100)); got.Add("transparency"); }
 
         string? follow = S("followTarget");
         // Taken quietly: the follow target is not listed among what was brought across.

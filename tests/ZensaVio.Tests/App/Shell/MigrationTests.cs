@@ -109,6 +109,9 @@ public class MigrationTests : VoiceFolder
         var none = new AppSettings();
         Assert.Null(Migration.ImportWingLink(WingLink("Empty"), none));
         Assert.Equal(("", "full"), (none.WingLinkImportedFrom, none.OverlayStyle));
+        Write(WingLink("Decimal"), """{"overlayOpacity":62.6}""");
+        Assert.NotNull(Migration.ImportWingLink(WingLink("Decimal"), none));
+        Assert.Equal(63, none.OverlayOpacity);
         Write(WingLink("Broken"), "{");
         Assert.StartsWith("could not read the WingLink settings in " + WingLink("Broken"), Migration.ImportWingLink(WingLink("Broken"), none));
     }
