@@ -70,6 +70,7 @@ public sealed class PageProfiler
         if (_running || _busy || _dead) return;
         _busy = true;
         try { await Begin(); }
+        catch (Exception x) { Fail("starting the profile", x); }
         finally { _busy = false; }
     }
 
