@@ -305,7 +305,7 @@ public partial class MainWindow
             // `shared`: whether the server answered about THIS code.
             var (shared, next) = await Library.LookAsync(code);
             // No answer: keep what was read before.
-            if (shared != true) return;
+            if (shared != true) continue;
             var l = LiveryEntry(code);
             l.Seen = DateTime.UtcNow;
             // Equals on MarkerLook decides whether the look changed. A null next means ZENSAVIO's
