@@ -255,9 +255,9 @@ namespace ZensaVio.App
         {
             // A member is handed the shared standing's look under the standing's code, which is not the member's own.
             var scode = gs.Standing?.Code;
-            // A standing code wins over the group code; a group code such as "ABCDE" is looked up
-            // as "ABC".
-            var code = scode is { Length: > 0 } ? scode : gs.Code.Length > 3 ? gs.Code[..3] : gs.Code; // a longer code is named by its first three characters
+            // A standing code wins over the group code; a family group code is looked up by its
+            // first three characters.
+            var code = scode is { Length: > 0 } ? scode : gs.Code.Length > 3 ? LookCode(gs.Code) : gs.Code; // a family code is named by its first three characters
             if (code.Length == 0 || !_app.GroupLiveries.TryGetValue(code, out var l)) return ("", "");
             // The null-forgiving operator assumes the folder is readable whenever a look is
             // remembered.
