@@ -1394,7 +1394,9 @@ public sealed partial class AvModule : IDisposable
         lock (_gate) s = _s;
         var listen = ListenOn(s.Output, s.OutputName, s.Output == WindowsDefault ? DefaultNow() : null);
         List<SoundDef> sounds;
-        lock (_gate) sounds = [.. s.Sounds];
+        Dictionary<string, string> kindSound;
+        List<AircraftSound> own, seen;
+        lock (_gate) { sounds = [.. s.Sounds]; kindSound = new(s.KindSound); own = [.. s.Own]; seen = [.. s.Seen]; }
         _post("sound", new
         {
             on = s.SoundOn,
@@ -1423,9 +1425,9 @@ public sealed partial class AvModule : IDisposable
             playingWhy = _playingWhy,
             editing = _editing ?? "",
             sounds,
-            kindSound = s.KindSound,
-            own = s.Own.Select(o => new { key = o.Key, title = o.Title, kind = o.Kind, group = GroupOf(o.Kind), sound = o.Sound, last = o.Last == DateTime.MinValue ? (DateTime?)null : o.Last, pkg = o.Pkg }),
-            seen = s.Seen.Select(o => new { key = o.Key, title = o.Title, kind = o.Kind, group = GroupOf(o.Kind), last = o.Last, pkg = o.Pkg }),
+            kindSound,
+            own = own.Select(o => new { key = o.Key, title = o.Title, kind = o.Kind, group = GroupOf(o.Kind), sound = o.Sound, last = o.Last == DateTime.MinValue ? (DateTime?)null : o.Last, pkg = o.Pkg }),
+            seen = seen.Select(o => new { key = o.Key, title = o.Title, kind = o.Kind, group = GroupOf(o.Kind), last = o.Last, pkg = o.Pkg }),
             hangar = HangarList().Select(h => new { key = h.Key, title = h.Title, type = h.Type, kind = h.Kind, group = GroupOf(h.Kind) }),
             pkg = _simPid != 0 ? _pkg : "",
             follow = s.SoundFollow,
