@@ -252,7 +252,7 @@ public static class AvSounds
             ["detailed"] = shape && s.Detailed,
             ["simple"] = shape ? s.Simple : new double[SimSound.Bands.Length],
             // sent empty instead of absent when the shape is left out
-            ["bands"] = shape ? s.Bands : new List<BandDef>(),
+            ["bands"] = shape ? s.Bands.Select(b => new Dictionary<string, object?> { ["type"] = b.Type, ["freq"] = b.Freq, ["gain"] = b.Gain, ["width"] = b.Width, ["on"] = b.On }).ToList() : new List<Dictionary<string, object?>>(),
             ["volume"] = shape ? s.Volume : 0d
         }).ToList();
         // ReadShared only checks that the marker is present, not what its value is.

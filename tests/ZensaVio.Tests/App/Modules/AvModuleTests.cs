@@ -93,16 +93,17 @@ public sealed class AvModuleTests : IDisposable
     {
         var bass = AvSounds.Clean(Bass("Big bass"));
         bass.Loud.Even = true;
-        var air = AvSounds.Clean(new SoundDef { Id = "air1", Name = "Air", Detailed = true, Bands = [new() { Type = "highcut", Freq = 9000, Gain = 5 }] });
+        var air = AvSounds.Clean(new SoundDef { Id = "air1", Name = "Air", Detailed = true, Bands = [new() { Type = "highcut", Freq = 9000, Gain = 5, On = false }] });
         var text = AvSounds.Export([bass, air], new Dictionary<string, string> { ["airliner"] = "Big bass" }, " Ann ", "1.2");
 
         var shared = AvSounds.ReadShared(Encoding.UTF8.GetBytes(text));
         Assert.Equal(("Ann", ""), (shared.From, shared.Refusal));
         Assert.Equal(["Big bass", "Air"], shared.Sounds!.Select(x => x.Name));
         Assert.Equal(bass.Simple, shared.Sounds![0].Simple);
-        // The shape goes; the sender's own loudness does not, and a cut keeps no gain.
+        // The shape goes, a band switched off staying off; the sender's own loudness does not, and a cut keeps no gain.
         Assert.False(shared.Sounds[0].Loud.Even);
-        Assert.Equal(("highcut", 9000d, 0d), (shared.Sounds[1].Bands[0].Type, shared.Sounds[1].Bands[0].Freq, shared.Sounds[1].Bands[0].Gain));
+        var cut = shared.Sounds[1].Bands[0];
+        Assert.Equal(("highcut", 9000d, 0d, false), (cut.Type, cut.Freq, cut.Gain, cut.On));
         Assert.Equal("Big bass", shared.Kinds["airliner"]);
         Assert.NotEqual(bass.Id, shared.Sounds[0].Id);
 
