@@ -19,7 +19,8 @@ public sealed partial class ChallengeModule
         double lat, lon;
         // The map pick is used only when both values are finite and the latitude is within 80
         // degrees. Otherwise the circuit is centred 5 nm ahead along the current heading.
-        if (msg.TryGetProperty("lat", out var la) && la.TryGetDouble(out var pickLat) && msg.TryGetProperty("lon", out var lo) && lo.TryGetDouble(out var pickLon)
+        if (msg.TryGetProperty("lat", out var la) && la.ValueKind == JsonValueKind.Number && la.TryGetDouble(out var pickLat)
+            && msg.TryGetProperty("lon", out var lo) && lo.ValueKind == JsonValueKind.Number && lo.TryGetDouble(out var pickLon)
             && double.IsFinite(pickLat) && double.IsFinite(pickLon) && Math.Abs(pickLat) <= 80)
         {
             lat = pickLat;
