@@ -326,6 +326,6 @@ public sealed partial class ChallengeModule
         var dealt = teams.SelectMany(t => t.Pilots).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // "would" here uses a fixed 200 kt: a 20 nm circuit shows 6 minutes. Pilots not in any
         // team are listed as standby.
-        return new { open = true, mode = "relay", kt = 2, d = QuickCourse.Payload(b.Points), nm = b.Nm, gates = b.Gates, shape = b.Shape, would = (int)Math.Round(b.Nm / 200 * 60), cap = 30, teams = RelayTeams.Payload(teams), standby = gs.Pilots.Select(p => p.Name).Where(n => !dealt.Contains(n)).ToArray(), name = gs.Challenge is { IsQuick: false } c ? c.Name : "" };
+        return new { open = true, mode = "relay", kt = 200, d = QuickCourse.Payload(b.Points), nm = b.Nm, gates = b.Gates, shape = b.Shape, would = (int)Math.Round(b.Nm / 200 * 60), cap = 30, teams = RelayTeams.Payload(teams), standby = gs.Pilots.Select(p => p.Name).Where(n => !dealt.Contains(n)).ToArray(), name = gs.Challenge is { IsQuick: false } c ? c.Name : "" };
     }
 }
