@@ -35,6 +35,9 @@ public sealed class CrashFinder : IDisposable
     private int _ticking;
     private bool _switching;
 
+    /// <summary>Whether the switch under way is the one putting add-ons back.</summary>
+    private bool _switchRestoring;
+
     /// <summary>When the tick noticed the sim last running was gone, so a brief moment at a
     /// load screen isn't read as the sim closing.</summary>
     private long _goneSince = -1;
@@ -305,6 +308,7 @@ public sealed class CrashFinder : IDisposable
             }
             h.Step = "switching";
             h.Problem = "";
+            _switchRestoring = h.Restoring;
         }
         // Set before the hangar is asked, so a tick that lands in the meantime doesn't start a
         // second switch. Switched clears it, and so does a refusal here.
@@ -338,6 +342,14 @@ public sealed class CrashFinder : IDisposable
             var why = string.Join(" · ", r.Failed.Take(3))
                       + (r.Failed.Count > 3 ? $" and {r.Failed.Count - 3} more" : "");
             Move(x => { x.Step = "problem"; x.Problem = why; }, "switching didn't work: " + why);
+            return;
+        }
+
+        if (h.Restoring && !_switchRestoring)
+        {
+            // The hunt was finished while a round's switch was going, so the add-ons are put
+            // back now.
+            Switch();
             return;
         }
 
