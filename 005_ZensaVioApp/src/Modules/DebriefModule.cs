@@ -422,8 +422,8 @@ namespace ZensaVio.App.Modules
         /// (flying on while it is earned).</summary>
         public void NoteMedal(string code, string icao, string id, bool soFar)
         {
-            // A medal without a code or an id is ignored.
-            if (code.Length == 0 || id.Length == 0) return;
+            // A medal without a code or an id, or with an id this build does not know, is ignored.
+            if (code.Length == 0 || id.Length == 0 || !Medals.ById.ContainsKey(id)) return;
             lock (_medalGate)
             {
                 var won = MedalsLoaded();
