@@ -217,8 +217,8 @@ public sealed partial class DispatchModule
         // and digits then keeps the base, so an accented letter becomes its plain one.
         var ident = new string((name ?? "").Normalize(NormalizationForm.FormD)
             .Where(ch => ch < 128 && char.IsLetterOrDigit(ch)).ToArray()).ToUpperInvariant();
-        // An empty name gives an empty ident, and the parameter n is never used.
-        if (ident.Length == 0) return "";
+        // A name with nothing usable gets a numbered ident from n.
+        if (ident.Length == 0) return "WP" + n;
         return ident.Length <= 15 ? ident : ident[..15];
     }
 

@@ -149,6 +149,7 @@ public class DispatchModuleTests
         Assert.Equal(["EGKK", "P0", "EGLL", "P1", "EGLC"],
             DispatchModule.TourRoute([a, b, c], null, [(F("P1", 51.72, -0.05), 1), (F("P0", 51.20, -0.30), 0)]).Select(f => f.Ident));
         Assert.Equal("ZURICHSUD", DispatchModule.TourIdent("Zürich Süd!", 1));
+        Assert.Equal("WP3", DispatchModule.TourIdent("東京", 3));
     }
 
     /// <summary>A web that answers one address with the given bytes, and says what it was asked.</summary>
