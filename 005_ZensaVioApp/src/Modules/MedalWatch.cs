@@ -97,7 +97,9 @@ public sealed class MedalWatch
 		if (_takeoffAt == default) return;
 		// The landing-light state is judged once at touchdown, from light index 0.
 		_lightsOff = v.Lights is { Length: > 0 } lt && !lt[0];
-		_done = Build();
+		// A hop too short to give a leg, such as a bounce at touchdown, keeps the leg already landed.
+		var leg = Build();
+		if (leg.Count > 0) _done = leg;
 		_takeoffAt = default;
 	}
 

@@ -29,11 +29,11 @@ public sealed class MedalParTests : ChallengeRig
         Assert.Equal("beacon", boards.Single(b => b.Icao == "EGHI").Medals["Tester"].Id);
         Assert.Equal("beacon", route!.Medals["Tester"].Id);
 
-        // The next leg, under 30 s in the air, gives no facts.
+        // A hop under 30 s in the air, such as a bounce, keeps the leg already landed.
         t = t.AddMinutes(5);
         watch.Sample(Watched(false, t), t);
         watch.Sample(Watched(true, t.AddSeconds(20)), t.AddSeconds(20));
-        Assert.Empty(watch.LastLeg());
+        Assert.Equal(leg, watch.LastLeg());
     }
 
     [Fact]
