@@ -223,7 +223,7 @@ public sealed class EnergySpeed
     public static bool FullPower(SimInstruments v) =>
         !v.OnGround && double.IsFinite(v.Tas) && double.IsFinite(v.Alt) && v.FlapsIndex == 0 && v.Spoilers <= 2
         && (!double.IsFinite(v.SimRate) || Math.Abs(v.SimRate - 1) <= 0.01)
-        && v.Throttle.Take(double.IsFinite(v.Engines) ? Math.Clamp((int)v.Engines, 1, v.Throttle.Length) : 1).All(t => t >= 95);
+        && v.Throttle.Take(double.IsFinite(v.Engines) ? Math.Clamp((int)v.Engines, 1, Math.Max(1, v.Throttle.Length)) : 1).All(t => t >= 95);
     /// <summary>
     /// The Engines count is clamped to between 1 and the number of throttles. A non-finite count
     /// checks only the first throttle.
