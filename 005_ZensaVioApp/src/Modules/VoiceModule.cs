@@ -216,6 +216,7 @@ public sealed class VoiceModule : IDisposable
                     _profiles.Active = first.Id;
             }
             _record = UserLists.Load(RecordPath, (l, t) => Engine.Say(l, t));
+            _recordUnsafe = null;
         }
         catch (Exception ex)
         {
@@ -1407,6 +1408,7 @@ public sealed class VoiceModule : IDisposable
             SimValue = target.SimValue,
             SimMine = target.SimMine,
             Aircraft = target.Aircraft,
+            Routine = target.Routine,
         };
         if (!_record.Upsert(cmd, out var why))
         {
