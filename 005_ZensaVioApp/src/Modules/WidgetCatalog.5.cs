@@ -493,7 +493,7 @@ public static partial class WidgetCatalog
     {
         // Turns a relative angle into a clock hour. A result of 0 is shown as 12 so that dead
         // ahead reads 12 o'clock.
-        int o = (int)Math.Round(((relativeDeg % 360) + 360) % 360 / PlanNearRouteNm);
+        int o = (int)Math.Round(((relativeDeg % 360) + 360) % 360 / 30.0);
         if (o == 0) o = 12;
         return o + " o'clock";
     }
