@@ -41,7 +41,7 @@ public sealed partial class WidgetsModule : IDisposable
         // degree of latitude is about 111,320 m. A degree of longitude shrinks by cos(lat); at 60°
         // it is about 55,660 m.
         double cos = Math.Cos(p.Item1 * Math.PI / 180) * 111320, m = 111320;
-        (double X, double Y) Rel(double lat, double lon) => ((lat - p.Item1) * m, (lon - p.Item2) * cos);
+        (double X, double Y) Rel(double lat, double lon) => ((lon - p.Item2) * cos, (lat - p.Item1) * m);
 
         var segs = new List<WidgetSeg>();
         // A taxiway is named only when the plane is within 40 m of its edge. The width is halved
