@@ -52,7 +52,7 @@ namespace ZensaVio
 			}
 		}
 		[DllImport("shell32.dll", EntryPoint="ExtractAssociatedIconA", CharSet=CharSet.Ansi, SetLastError=true, ExactSpelling=true)] public static extern IntPtr ExtractAssociatedIcon(IntPtr hInst, [MarshalAs(UnmanagedType.VBByRefStr)] ref string lpIconPath, ref int lpiIcon);
-		[DllImport("user32", CallingConvention=CallingConvention.Cdecl)] public static extern bool DestroyIcon(IntPtr hIcon);
+		[DllImport("user32", CallingConvention=CallingConvention.StdCall)] public static extern bool DestroyIcon(IntPtr hIcon);
 		/// <summary>
 		/// Replaces any loaded document with a fresh one; a load error is shown and leaves an empty
 		/// document.
