@@ -106,6 +106,8 @@ public sealed class ChallengeStore
             {
                 using var doc = JsonDocument.Parse(text);
                 var root = doc.RootElement;
+                if (root.ValueKind != JsonValueKind.Object)
+                    throw new JsonException($"the top level is {root.ValueKind}, not an object");
                 if (root.TryGetProperty("challenges", out var arr) && arr.ValueKind == JsonValueKind.Array)
                     foreach (var e in arr.EnumerateArray())
                     {

@@ -78,6 +78,11 @@ public sealed class ChallengeTests : IDisposable
         Assert.NotNull(store.Add(shared.Challenge, DateTime.UtcNow));
         Assert.Null(store.Add(shared.Challenge, DateTime.UtcNow));          // that id is kept already
         Assert.Equal(3, new ChallengeStore(_dir).List().Count);
+
+        // A file that reads but holds no object is set aside, never saved over.
+        File.WriteAllText(Path.Combine(_dir, ChallengeStore.FileName), "[]");
+        new ChallengeStore(_dir).List();
+        Assert.Equal("[]", File.ReadAllText(Directory.GetFiles(_dir, ChallengeStore.FileName + ".unreadable-*").Single()));
     }
 
     [Fact]
