@@ -58,7 +58,7 @@ public sealed partial class GroupService : IDisposable
         var to = Str(m, "to") ?? "";
         // Acts only on the group this client is waiting for, and never in dev mode. _waiting is
         // cleared first, so a second notice does nothing.
-        if (_dev || to.Length != 3 || _waiting is null) return;
+        if (_dev || to.Length != 3 || _waiting is null || _waiting.Code != to) return;
         _waiting = null;
         if (_code == to) return;
         fx.Log("info", "The leader of " + to + " went live: going in.");
