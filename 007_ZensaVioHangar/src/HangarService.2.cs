@@ -429,7 +429,7 @@ public sealed partial class HangarService
         }
         try
         {
-            var running = _runningSim();
+            var running = _runningSim() ?? "";
             // Links are not touched while the sim runs. The waiting note is said once per wait and
             // reset when the sim is found closed.
             if (running.Length > 0)
