@@ -349,7 +349,7 @@ public sealed partial class HangarService
                 continue;
             }
             var allFixed = true;
-            foreach (var link in step.Relinks)
+            foreach (var link in step.Relinks.Where(l => !SamePath(l, dest)))
             {
                 try
                 {
