@@ -201,8 +201,8 @@ public sealed partial class HangarService
             if (mine.Contains(p) != on && (!mine.Contains(p) || !BlocksOn(p)))
                 exact = false;
             bool wanted = want.Contains(p);
-            // A wanted package that may not be switched off is left out of both counts.
-            if (wanted && BlocksOn(p)) continue;
+            // A package that may not be switched off and is not wanted is left out of both counts.
+            if (!wanted && BlocksOn(p)) continue;
             if (wanted && !on) toOn++;
             if (!wanted && on)
             {
