@@ -68,7 +68,7 @@ public static class Taf
             if (Valid.Match(g) is { Success: true } valid)
             {
                 from = Stamp(int.Parse(valid.Groups[1].Value, CultureInfo.InvariantCulture), int.Parse(valid.Groups[2].Value, CultureInfo.InvariantCulture), 0, nowUtc);
-                to = Stamp(int.Parse(valid.Groups[3].Value, CultureInfo.InvariantCulture), int.Parse(valid.Groups[4].Value, CultureInfo.InvariantCulture), 0, from, after: true);
+                to = from == default ? default : Stamp(int.Parse(valid.Groups[3].Value, CultureInfo.InvariantCulture), int.Parse(valid.Groups[4].Value, CultureInfo.InvariantCulture), 0, from, after: true);
                 // Step past the validity group before breaking, so the body loop starts at the
                 // first forecast group.
                 i++;
@@ -119,7 +119,7 @@ public static class Taf
                 {
                     i++;
                     var start = Stamp(int.Parse(span.Groups[1].Value, CultureInfo.InvariantCulture), int.Parse(span.Groups[2].Value, CultureInfo.InvariantCulture), 0, from, after: true);
-                    var until = Stamp(int.Parse(span.Groups[3].Value, CultureInfo.InvariantCulture), int.Parse(span.Groups[4].Value, CultureInfo.InvariantCulture), 0, start, after: true);
+                    var until = start == default ? default : Stamp(int.Parse(span.Groups[3].Value, CultureInfo.InvariantCulture), int.Parse(span.Groups[4].Value, CultureInfo.InvariantCulture), 0, start, after: true);
                     // BECMG carries its change between the start and the end of its valid period; a
                     // TEMPO runs through its stated times.
                     starts.Add((g == "BECMG" ? "BECMG" : "TEMPO", probPct, g == "BECMG" ? until : start, g == "BECMG" ? to : until, start, new()));

@@ -72,6 +72,8 @@ public class WeatherTests
         Assert.Equal((30, 200), (t.Periods[3].ProbPct, t.Periods[3].Wx.CeilingFt));
         Assert.True(t.At(now.AddHours(26))!.Wx.Cavok);
         Assert.Same(t.Periods[3], t.PassingAt(now.AddHours(16)));
+        // A validity that starts on no real day reads as no bulletin.
+        Assert.Null(Taf.Decode("TAF EGLL 301100Z 3225/3118 24012KT 9999", now));
     }
 
     [Fact]
