@@ -30,7 +30,7 @@ public sealed record PopupCard(
     static readonly Regex MissLine = new(@"^([+-][^·]+?)\s+·\s+Missed (?:gate (\d+) of \d+|the (start|finish) arch)", RegexOptions.CultureInvariant);
     static readonly Regex Cost = new(@"^([+-])\s*(\d+(?::\d\d)?)\s*(s|min|points?|point)?$", RegexOptions.CultureInvariant);
     static readonly Regex Time = new(@"\b\d{1,2}:\d\d(?::\d\d)?(?:\.\d+)?Z?\b", RegexOptions.CultureInvariant);
-    static readonly Regex NumUnit = new(@"([+\-−]?\d[\d,]*(?:\.\d+)?)\s*(fpm|ft|nm|kt|m|lb|kg|min|pts|points?|%)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    static readonly Regex NumUnit = new(@"([+\-−]?\d[\d,]*(?:\.\d+)?)\s*(fpm|ft|nm|kt|m|lb|kg|min|pts|points?|%)(?!\w)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     static readonly Regex Code = new(@"\b[A-Z][A-Z0-9]{2,4}\b", RegexOptions.CultureInvariant);
     static readonly Regex Version = new(@"\b\d+\.\d+(?:\.\d+)*(?:-[a-z]+(?:\.\d+)?)?\b", RegexOptions.CultureInvariant);
 
@@ -89,7 +89,7 @@ public sealed record PopupCard(
         var clock = s >= 3_600
             ? $"{s / 3_600}:{s / 60 % 60:00}:{s % 60:00}"
             : $"{s / 60}:{s % 60:00}";
-        return new PopupCard($"{found} OF {of} FOUND", clock, " LEFT", s <= 60 ? "bad" : "info", "balloon", marks, null);
+        return new PopupCard($"{found} OF {of} FOUND", clock, " LEFT", s <= 60 ? "bad" : "info", "balloon", marks, arrow);
     }
 
     /// <summary>A rally checkpoint: the next number, how far off schedule it is
