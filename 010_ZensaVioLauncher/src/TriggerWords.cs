@@ -136,9 +136,11 @@ public static class TriggerWords
         }
 
         // Pieces split on commas, "then" and "and", but a comma before exactly three digits is
-        // kept, so "wait 1,000" is not cut in two. A leftover leading "then" or "and" is stripped
-        // from each piece.
-        var pieces = Regex.Split(steps, @",(?!\d{3}\b)|\s+then\s+|\s+and\s+|^then\s+")
+        // kept, so "wait 1,000" is not cut in two, and inside a say or key step only an "and"
+        // before a step verb splits. A leftover leading "then" or "and" is stripped from each
+        // piece.
+        var pieces = Regex.Split(steps, @",(?!\d{3}\b)|\s+then\s+|\s+and\s+(?=(?:press|hit|wait|pause for|say|speak|call out|start|open|launch|run|turn|switch|put|set|push)\b)"
+            + @"|(?<!(?:^|,|\bthen|\band)\s*(?:say|speak|call out|callout|press|hit|key|push)\s(?:(?!\bthen\b)[^,])*)\s+and\s+|^then\s+")
             .Select(p => Regex.Replace(p.Trim(), @"^(then|and)\s+", "").Trim()).Where(p => p.Length > 0)
             .Select(p => MatchStep(p, sets)).ToList();
 
@@ -188,7 +190,7 @@ public static class TriggerWords
         numberOnly = false;
 
         int? amount = null;
-        var fl = Regex.Match(w, @"\bfl\s?(\d{2,3})\b");
+        var fl = Regex.Match(w, @"\b(?:fl|flight level)\s?(\d{2,3})\b");
         if (fl.Success)
         {
             // Flight levels are hundreds of feet: "fl350" or "fl 350" gives 35000.

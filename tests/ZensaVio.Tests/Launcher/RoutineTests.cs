@@ -145,6 +145,11 @@ public class RoutineTests : IDisposable
         Assert.Equal(600, r.Steps[1].Step.Seconds);
         Assert.Equal("A wait is 10 minutes at most, so this one is 10 minutes.", r.Steps[1].Note);
         Assert.Equal("gear is down", r.Steps[2].Step.Text);
+
+        // "and" inside a say or key step stays in it; between sim steps it splits them.
+        var and = TriggerWords.Parse("when gear down, say gear down and locked, press ctrl and g, gear up and flaps up", []);
+        Assert.Equal(["say", "key", "sim", "sim"], and.Steps.Select(p => p.Step.Kind));
+        Assert.Equal(("gear down and locked", "ctrl+g"), (and.Steps[0].Step.Text, and.Steps[1].Step.Keys));
     }
 
     [Fact]
@@ -152,6 +157,7 @@ public class RoutineTests : IDisposable
     {
         var fl = TriggerWords.Parse("when climbing through fl100, switch to the cruise set", ["Cruise"]);
         Assert.Equal(("altitude", 10000, "up"), (fl.When.Event, fl.When.Value, fl.When.Way));
+        Assert.Equal(35000, TriggerWords.Parse("when climbing through flight level 350, say hi", []).When.Value);
         Assert.Equal(("set", "Cruise"), (fl.Steps[0].Step.Kind, fl.Steps[0].Step.Text));
 
         // A crossing said with no direction offers both, and the step running on from it is kept.
