@@ -110,7 +110,7 @@ public sealed partial class HangarService
                 var sim = CurrentSim();
                 if (sim != null) _s.Library = DefaultLibrary(sim);
             }
-            _running = _runningSim();
+            _running = _runningSim() ?? "";
         }
         if (note != null) Say("warn", note);
         Say("info", _sims.Count == 0
