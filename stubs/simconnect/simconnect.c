@@ -1,6 +1,6 @@
 /*
  * STAND-IN for the flight simulator's SimConnect client library (SimConnect.dll). It is not the
- * simulator and not its library: it lets ZensaVio's sim link (001_ZensaVioSim) run on a machine
+ * simulator and not its library: it lets ZensaVio's sim link (ZensaVio.Sim) run on a machine
  * without the simulator. Built with gcc into native/msfs2024/SimConnect.dll (an ELF shared
  * object) beside the binaries that load it, it exports the SimConnect_* calls SimConnectLibrary
  * binds, keeps the data definitions, requests, subscriptions and facility definitions it is
