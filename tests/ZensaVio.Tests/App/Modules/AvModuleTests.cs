@@ -93,7 +93,7 @@ public sealed class AvModuleTests : IDisposable
     {
         var bass = AvSounds.Clean(Bass("Big bass"));
         bass.Loud.Even = true;
-        var air = AvSounds.Clean(new SoundDef { Id = "air1", Name = "Air", Detailed = true, Bands = [new() { Type = "highcut", Freq = 9000, Gain = 5, On = false }] });
+        var air = AvSounds.Clean(new SoundDef { Id = "air1", Name = "Air", Detailed = true, Bands = [new() { Type = "highcut", Freq = 9000, Gain = 5 }, new() { Freq = 200, Gain = 3, On = false }] });
         var text = AvSounds.Export([bass, air], new Dictionary<string, string> { ["airliner"] = "Big bass" }, " Ann ", "1.2");
 
         var shared = AvSounds.ReadShared(Encoding.UTF8.GetBytes(text));
@@ -102,8 +102,8 @@ public sealed class AvModuleTests : IDisposable
         Assert.Equal(bass.Simple, shared.Sounds![0].Simple);
         // The shape goes, a band switched off staying off; the sender's own loudness does not, and a cut keeps no gain.
         Assert.False(shared.Sounds[0].Loud.Even);
-        var cut = shared.Sounds[1].Bands[0];
-        Assert.Equal(("highcut", 9000d, 0d, false), (cut.Type, cut.Freq, cut.Gain, cut.On));
+        Assert.Equal(("highcut", 9000d, 0d), (shared.Sounds[1].Bands[0].Type, shared.Sounds[1].Bands[0].Freq, shared.Sounds[1].Bands[0].Gain));
+        Assert.False(shared.Sounds[1].Bands[1].On);
         Assert.Equal("Big bass", shared.Kinds["airliner"]);
         Assert.NotEqual(bass.Id, shared.Sounds[0].Id);
 
