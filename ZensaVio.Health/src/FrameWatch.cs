@@ -297,7 +297,7 @@ public sealed class SimCounters : IDisposable
     // summed over every instance; shared usage lands in SharedBytes. The
     // first sample has no earlier one to compute utilization from, so it
     // reports NaN.
-    public (double gpuUtil, double vramMb) Read()
+    public (double gpuUtil, double vramBytes) Read()
     {
         if (_query == 0 || PdhCollectQueryData(_query) != 0)
         {
