@@ -67,7 +67,7 @@ public class StuttersTests : IDisposable
         using (var m = Watching(2_000_000_001))
         {
             Raise<Action<bool>>(_sim, "InFlightChanged", e => e(true));
-            Thread.Sleep(400);
+            Thread.Sleep(450);
             Raise<Action<float, float>>(_sim, "Frame", e => e(30f, 1f));
 
             m.Handle("stutters", Msg(new { day = "" }));
