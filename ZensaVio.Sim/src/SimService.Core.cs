@@ -165,7 +165,7 @@ public sealed partial class SimService : IDisposable
     /// <summary>Sim-thread: one runway of the airport in flight; false when the answer is not its.</summary>
     private bool OnRunwaysData(ReadOnlySpan<byte> buf)
     {
-        if (buf.Length < 40 || _runwaysBuild is not { } b || U32(buf, RecvAssignedObjectId) != b.Request) return false;
+        if (buf.Length < 40 || _runwaysBuild is not { } b || U32(buf, 12) != b.Request) return false;
         var d = buf[40..];
         // A runway is 2 doubles and 7 four-byte values (44 bytes); the airport's own 16 bytes carry nothing needed.
         if (d.Length == 44)
@@ -191,7 +191,7 @@ public sealed partial class SimService : IDisposable
     /// <summary>Sim-thread: the end of the airport in flight's runways.</summary>
     private bool OnRunwaysDataEnd(ReadOnlySpan<byte> buf)
     {
-        if (buf.Length < 16 || _runwaysBuild is not { } b || U32(buf, RecvAssignedObjectId) != b.Request) return false;
+        if (buf.Length < 16 || _runwaysBuild is not { } b || U32(buf, 12) != b.Request) return false;
         _runwaysBuild = null;
         FinishRunways(b);
         return true;
@@ -211,7 +211,7 @@ public sealed partial class SimService : IDisposable
     private void OnObjectAssigned(ReadOnlySpan<byte> buf)
     {
         if (buf.Length < 20) return;
-        uint request = U32(buf, RecvAssignedObjectId), id = U32(buf, 16);
+        uint request = U32(buf, 12), id = U32(buf, 16);
         if (_creating.Remove(request, out var item))
         {
             _objects.Add(id);
@@ -229,11 +229,11 @@ public sealed partial class SimService : IDisposable
     /// <summary>Sim-thread: one packet of the sim's list of models and liveries.</summary>
     private void OnObjectList(ReadOnlySpan<byte> buf)
     {
-        if (buf.Length < RecvFacilityData || U32(buf, RecvAssignedObjectId) != ObjectListRequest || _listing is not { } list) return;
-        int count = Math.Min((int)U32(buf, 16), (buf.Length - RecvFacilityData) / (2 * TitleBytes));
+        if (buf.Length < 28 || U32(buf, 12) != ObjectListRequest || _listing is not { } list) return;
+        int count = Math.Min((int)U32(buf, 16), (buf.Length - 28) / (2 * TitleBytes));
         for (int i = 0; i < count; i++)
         {
-            int at = RecvFacilityData + i * 2 * TitleBytes;
+            int at = 28 + i * 2 * TitleBytes;
             string title = Cstr(buf.Slice(at, TitleBytes)).Trim();
             if (title.Length > 0) list.Found.Add(new SimObjectTitle(title, Cstr(buf.Slice(at + TitleBytes, TitleBytes)).Trim()));
         }

@@ -517,7 +517,7 @@ public sealed partial class SimService : IDisposable
             var name = nameIndex >= 0 && nameIndex < b.Names.Count ? b.Names[nameIndex] : "";
             // Seven decimals is about a centimetre.
             paths.Add(new TaxiPath(Math.Round(from.Lat, 7), Math.Round(from.Lon, 7), Math.Round(to.Lat, 7), Math.Round(to.Lon, 7),
-                double.IsFinite(width) ? Math.Round(width, 1) : LastDescentMinFpm, name, type));
+                double.IsFinite(width) ? Math.Round(width, 1) : 20, name, type));
         }
         var parking = b.Parking.Select(p =>
         {

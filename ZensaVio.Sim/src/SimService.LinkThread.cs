@@ -50,7 +50,7 @@ public sealed partial class SimService : IDisposable
 	void OnFlowEvent(System.ReadOnlySpan<byte> buf)
 	{
 		if (buf.Length < 16) return;
-		var kind = (int)U32(buf, RecvAssignedObjectId);
+		var kind = (int)U32(buf, 12);
 		string path;
 		// The file name runs to 256 bytes after a 16-byte header, and the packet can come back
 		// trimmed to the header when there is no name, so only the bytes actually there are read.
@@ -505,7 +505,7 @@ public sealed partial class SimService : IDisposable
 
 	bool OnReadOnce(ReadOnlySpan<byte> buf, int dataAt)
 	{
-		var id = U32(buf, RecvAssignedObjectId);
+		var id = U32(buf, 12);
 		// Ids below the read range belong to other data requests, which are handled elsewhere;
 		// false tells the caller this packet was not a read-back.
 		if (id < FirstReadDefine || !_reads.Remove(id, out var call)) return false;
@@ -530,10 +530,10 @@ public sealed partial class SimService : IDisposable
 	{
 		if (buf.Length < 32) return;
 		// The hash as it came off the sim, published unchanged.
-		var hash = BitConverter.ToUInt64(buf.Slice(RecvAssignedObjectId, 8));
+		var hash = BitConverter.ToUInt64(buf.Slice(12, 8));
 		// A non-zero value here means the change is not a plain number, and only numbers are
 		// published.
-		if (U32(buf, RecvNdbList) != 0) return;
+		if (U32(buf, 20) != 0) return;
 		var value = BitConverter.ToDouble(buf.Slice(24, 8));
 		if (!double.IsFinite(value)) return;
 		Invoke("InputEventChanged", () => InputEventChanged?.Invoke(hash, value));
@@ -543,15 +543,15 @@ public sealed partial class SimService : IDisposable
 	{
 		// The list answer is matched to the one request this sends and dropped when nothing is
 		// waiting for it, including one that already timed out.
-		if (buf.Length < RecvFacilityData || U32(buf, RecvAssignedObjectId) != InputEventsRequest || _inputs is null) return;
+		if (buf.Length < 28 || U32(buf, 12) != InputEventsRequest || _inputs is null) return;
 		var pending = _inputs.Value;
 		var count = (int)U32(buf, 16);
-		var packet = U32(buf, RecvNdbList);
+		var packet = U32(buf, 20);
 		var packets = U32(buf, 24);
 		// The stride is worked out from the packet rather than assumed: 10 entries in 800 bytes
 		// past the header give 80 bytes each, of which the first 64 are the name and the next 8
 		// the hash.
-		var rowBytes = count > 0 ? (buf.Length - RecvFacilityData) / count : 0;
+		var rowBytes = count > 0 ? (buf.Length - 28) / count : 0;
 		// Too few bytes per entry is a build whose entries are not what this was written for: an
 		// event name is 64 bytes and its hash 8, so a shorter stride cannot be read safely.
 		if (count > 0 && rowBytes < 72)
@@ -563,7 +563,7 @@ public sealed partial class SimService : IDisposable
 		}
 		for (var i = 0; i < count; i++)
 		{
-			var row = RecvFacilityData + i * rowBytes;
+			var row = 28 + i * rowBytes;
 			var name = Cstr(buf.Slice(row, 64)).Trim();
 			var hash = BitConverter.ToUInt64(buf.Slice(row + 64, 8));
 			if (name.Length > 0) pending.Acc.Add(new SimInputEvent(name, hash));

@@ -12,7 +12,7 @@ public sealed partial class SimService : IDisposable
     // panel is open. A new counter value means a new command.
     bool OnPanelData(ReadOnlySpan<byte> buf, int dataAt)
     {
-        if (U32(buf, RecvAssignedObjectId) != MailboxWatchRequest || buf.Length < dataAt + NameBytes) return false;
+        if (U32(buf, 12) != MailboxWatchRequest || buf.Length < dataAt + 32) return false;
         var cmd = F64(buf, dataAt); var param = F64(buf, dataAt + 8);
         var pid = F64(buf, dataAt + 16); var active = F64(buf, dataAt + 24);
 
@@ -135,8 +135,8 @@ public sealed partial class SimService : IDisposable
 
     void OnNavaidList(ReadOnlySpan<byte> buf)
     {
-        if (buf.Length < RecvFacilityData || _lib is null) return;
-        uint requestId = U32(buf, RecvAssignedObjectId);
+        if (buf.Length < 28 || _lib is null) return;
+        uint requestId = U32(buf, 12);
         int ident = _lib.AirportIdentLength;
 
         // Ident, region and location (three doubles) come first in every entry, then
@@ -148,18 +148,18 @@ public sealed partial class SimService : IDisposable
         {
             66 => common + 4,
             65 => common + 8,
-            64 => common + 8 + RecvSubscribeInputEvent,
+            64 => common + 8 + 36,
             _ => 0,
         };
         int entry = Stride();
         if (entry == 0) return;
 
         int count = (int)U32(buf, 16);
-        uint entryNumber = U32(buf, RecvNdbList);
+        uint entryNumber = U32(buf, 20);
         uint outOf = U32(buf, 24);
         // Count is clamped to the entries that actually fit in the buffer, so a short packet can
         // never be read past its end.
-        int room = (buf.Length - RecvFacilityData) / entry;
+        int room = (buf.Length - 28) / entry;
         if (count > room) count = room;
 
         SimPosition? now;
@@ -170,7 +170,7 @@ public sealed partial class SimService : IDisposable
         {
             for (int i = 0; i < count; i++)
             {
-                int at = RecvFacilityData + i * entry;
+                int at = 28 + i * entry;
                 int at2 = at + ident + 3; // skip the ident and the region
                 double lat = F64(buf, at2), lon = F64(buf, at2 + 8);
                 // 0,0 is taken as "no position" rather than a real spot in the ocean.
@@ -193,11 +193,11 @@ public sealed partial class SimService : IDisposable
                     // crowd out the beacons.
                     if (_navRadio >= MaxRadio) continue;
                     // Frequencies come in Hz: an NDB's is kept in kHz, a VOR's in MHz.
-                    uint freq = U32(buf, at2 + RecvFacilityData);
+                    uint freq = U32(buf, at2 + 28);
                     if (requestId == NdbRequest) { kind = "ndb"; mhz = Math.Round(freq / 1000.0, 1); }
                     else
                     {
-                        uint altType = U32(buf, at2 + NameBytes);
+                        uint altType = U32(buf, at2 + 32);
                         mhz = Math.Round(freq / 1e6, 2);
                         bool isVor = (altType & 1) != 0, isLoc = (altType & 2) != 0;
                         bool isGs = (altType & 4) != 0, isDme = (altType & 8) != 0;
@@ -206,7 +206,7 @@ public sealed partial class SimService : IDisposable
                         kind = isLoc ? (isGs ? "ils" : "loc") : isVor ? (isDme ? "vordme" : "vor") : isDme ? "dme" : "vor";
                         if (isLoc)
                         {
-                            float loc = BitConverter.ToSingle(buf.Slice(at2 + RecvSubscribeInputEvent, 4));
+                            float loc = BitConverter.ToSingle(buf.Slice(at2 + 36, 4));
                             course = double.IsFinite(loc) ? Math.Round(loc, 1) : double.NaN;
                             float mv = BitConverter.ToSingle(buf.Slice(at2 + 24, 4));
                             magVar = double.IsFinite(mv) ? Math.Round(mv, 1) : double.NaN;
@@ -267,13 +267,13 @@ public sealed partial class SimService : IDisposable
 
     bool OnObjectScan(ReadOnlySpan<byte> buf)
     {
-        if (buf.Length < MaxObjects || U32(buf, RecvAssignedObjectId) != ScanRequest || _scanning is not { } scan) return false;
-        uint objectId = U32(buf, 16), entryNumber = U32(buf, RecvFacilityData), outOf = U32(buf, NameBytes);
+        if (buf.Length < 40 || U32(buf, 12) != ScanRequest || _scanning is not { } scan) return false;
+        uint objectId = U32(buf, 16), entryNumber = U32(buf, 28), outOf = U32(buf, 32);
         // An entry shorter than 320 bytes is skipped but still counts toward completion. Below 576
         // bytes the ATC id is left empty.
         if (buf.Length >= 320) scan.Found.Add(new SimNearbyObject(objectId,
-            Cstr(buf.Slice(MaxObjects, MailboxSlots)).Trim(), F64(buf, 296), F64(buf, 304), F64(buf, 312),
-            buf.Length >= 576 ? Cstr(buf.Slice(320, MailboxSlots)).Trim() : ""));
+            Cstr(buf.Slice(40, 256)).Trim(), F64(buf, 296), F64(buf, 304), F64(buf, 312),
+            buf.Length >= 576 ? Cstr(buf.Slice(320, 256)).Trim() : ""));
         // Clearing _scanning first lets a new scan be queued from inside done().
         if (entryNumber >= outOf)
         {
@@ -542,8 +542,8 @@ public sealed partial class SimService : IDisposable
         foreach (var (sendId, item) in _creating.Where(kv => now - kv.Value.Sent > TimeSpan.FromSeconds(10)).ToList())
         {
             _creating.Remove(sendId);
-            // The abandoned set is bounded by clearing it whole once it reaches MailboxSlots.
-            if (_abandoned.Count >= MailboxSlots) _abandoned.Clear();
+            // The abandoned set is bounded by clearing it whole once it reaches 256.
+            if (_abandoned.Count >= 256) _abandoned.Clear();
             _abandoned.Add(sendId);
             Interlocked.Decrement(ref _objectCount);
             Say("info", $"the sim never answered placing {item.Command.Title}");

@@ -32,24 +32,24 @@ public sealed partial class SimService : IDisposable
             return;
         }
 
-        if (buf.Length >= 48 && U32(buf, RecvAssignedObjectId) == 8u)
+        if (buf.Length >= 48 && U32(buf, 12) == 8u)
         {
             OnCamera(F64(buf, 40));
             return;
         }
 
-        if (buf.Length >= 48 && U32(buf, RecvAssignedObjectId) == AvatarRequest)
+        if (buf.Length >= 48 && U32(buf, 12) == AvatarRequest)
         {
             OnAvatar(F64(buf, 40) >= 0.5);
             return;
         }
-        if (buf.Length >= 48 && U32(buf, RecvAssignedObjectId) is 3u or GroundAskRequest)
+        if (buf.Length >= 48 && U32(buf, 12) is 3u or GroundAskRequest)
         {
             OnGround(F64(buf, 40) >= 0.5);
             return;
         }
 
-        if (buf.Length >= 88 && U32(buf, RecvAssignedObjectId) == 4u)
+        if (buf.Length >= 88 && U32(buf, 12) == 4u)
         {
             OnTouchdown(buf, 40);
             return;
@@ -57,22 +57,22 @@ public sealed partial class SimService : IDisposable
         // The flight and approach replies are dropped while the camera shows a menu or loading
         // screen. This check must stay ahead of the approach and flight branches, or menu data
         // would reach them.
-        if (_camera >= 0 && !_inFlight && U32(buf, RecvAssignedObjectId) is 5u or ApproachRequest)
+        if (_camera >= 0 && !_inFlight && U32(buf, 12) is 5u or ApproachRequest)
         {
             return;
         }
-        if (buf.Length >= 72 && U32(buf, RecvAssignedObjectId) == TouchCondRequest)
+        if (buf.Length >= 72 && U32(buf, 12) == TouchCondRequest)
         {
             OnTouchConditions(buf, 40);
             return;
         }
         // The ILS reply is dropped in the same way when there is no flight. Below this point only
         // a real flight's ILS data gets through.
-        if (_camera >= 0 && !_inFlight && U32(buf, RecvAssignedObjectId) == IlsRequest)
+        if (_camera >= 0 && !_inFlight && U32(buf, 12) == IlsRequest)
         {
             return;
         }
-        if (buf.Length >= 168 && U32(buf, RecvAssignedObjectId) == IlsRequest)
+        if (buf.Length >= 168 && U32(buf, 12) == IlsRequest)
         {
             // Every 8-byte value after the header becomes one double. For example, a 200-byte
             // reply gives (200-40)/8 = 20 values, which is enough for IlsFrom's optional bearing
@@ -90,7 +90,7 @@ public sealed partial class SimService : IDisposable
             }
             return;
         }
-        if (buf.Length >= 80 && U32(buf, RecvAssignedObjectId) == ApproachRequest)
+        if (buf.Length >= 80 && U32(buf, 12) == ApproachRequest)
         {
             // The fourth value is stored as its magnitude. The sixth is read only when the reply
             // is long enough, and is true when that value is below 0.5.
@@ -104,7 +104,7 @@ public sealed partial class SimService : IDisposable
             Invoke(nameof(Approach), () => Approach?.Invoke(app));
             return;
         }
-        if (buf.Length >= 88 && U32(buf, RecvAssignedObjectId) == 5u)
+        if (buf.Length >= 88 && U32(buf, 12) == 5u)
         {
             var f = new SimFlight(
                 F64(buf, 40),
@@ -125,7 +125,7 @@ public sealed partial class SimService : IDisposable
             Invoke(nameof(Flight), () => Flight?.Invoke(f));
             return;
         }
-        if (buf.Length >= 56 && U32(buf, RecvAssignedObjectId) == SpeedsRequest)
+        if (buf.Length >= 56 && U32(buf, 12) == SpeedsRequest)
         {
             double vc = F64(buf, 40), mo = F64(buf, 48);
             // A non-finite or non-positive speed becomes null, meaning the aircraft has no such
@@ -137,7 +137,7 @@ public sealed partial class SimService : IDisposable
             return;
         }
         // The aircraft's kind and mass.
-        if (buf.Length >= 128 && U32(buf, RecvAssignedObjectId) == 7u)
+        if (buf.Length >= 128 && U32(buf, 12) == 7u)
         {
             string title = Cstr(buf.Slice(40, NameBytes)).Trim();
             string atc = Cstr(buf.Slice(96, NameBytes)).Trim();
@@ -148,9 +148,9 @@ public sealed partial class SimService : IDisposable
             PublishKind();
             return;
         }
-        if (buf.Length >= 296 && U32(buf, RecvAssignedObjectId) == 6u)
+        if (buf.Length >= 296 && U32(buf, 12) == 6u)
         {
-            string title = Cstr(buf.Slice(40, MailboxSlots)).Trim();
+            string title = Cstr(buf.Slice(40, 256)).Trim();
             string atc = buf.Length >= 328 ? Cstr(buf.Slice(296, NameBytes)).Trim() : "";
             Say("info", "Aircraft: " + title + (atc.Length > 0 ? " (" + atc + ")" : ""));
             Invoke(nameof(Aircraft), () => Aircraft?.Invoke(title, atc));
@@ -173,7 +173,7 @@ public sealed partial class SimService : IDisposable
             return;
         }
         // Only the position request's own reply is a position.
-        if (U32(buf, RecvAssignedObjectId) != 1u || U32(buf, 20) != 1u)
+        if (U32(buf, 12) != 1u || U32(buf, 20) != 1u)
         {
             return;
         }
@@ -435,12 +435,12 @@ public sealed partial class SimService : IDisposable
     }
     private void OnAirportList(ReadOnlySpan<byte> buf, int identLen)
     {
-        if (buf.Length < RecvFacilityData)
+        if (buf.Length < 28)
         {
             return;
         }
 
-        if (U32(buf, RecvAssignedObjectId) != 2u)
+        if (U32(buf, 12) != 2u)
         {
             return;
         }
@@ -452,7 +452,7 @@ public sealed partial class SimService : IDisposable
         // read as the coordinates. The count the sim claims is capped at the number of whole
         // records actually present.
         int recordLen = identLen + 3 + 24;
-        int n = (buf.Length - RecvFacilityData) / recordLen;
+        int n = (buf.Length - 28) / recordLen;
         if (arrayCount > n)
         {
             arrayCount = n;
@@ -471,7 +471,7 @@ public sealed partial class SimService : IDisposable
 
             for (int i = 0; i < arrayCount; i++)
             {
-                int rec = RecvFacilityData + (i * recordLen);
+                int rec = 28 + (i * recordLen);
                 string icao = Cstr(buf.Slice(rec, identLen)).Trim().ToUpperInvariant();
                 if (icao.Length == 0)
                 {
@@ -904,7 +904,7 @@ public sealed partial class SimService : IDisposable
             return false;
         }
 
-        uint request = U32(buf, RecvAssignedObjectId);
+        uint request = U32(buf, 12);
         ReadOnlySpan<byte> data = buf[40..];
         if (request == build.RunwaysRequest)
         {
@@ -981,7 +981,7 @@ public sealed partial class SimService : IDisposable
             return false;
         }
 
-        uint request = U32(buf, RecvAssignedObjectId);
+        uint request = U32(buf, 12);
         if (request == build.RunwaysRequest)
         {
             build.RunwaysDone = true;

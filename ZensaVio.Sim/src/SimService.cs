@@ -380,9 +380,8 @@ public sealed partial class SimService : IDisposable
     private bool OnFactsData(ReadOnlySpan<byte> buf)
     {
         if (buf.Length < 40) return false;
-        // The request id sits at byte offset 12 of the received message, which is the same value
-        // as RecvAssignedObjectId.
-        uint assigned = U32(buf, RecvAssignedObjectId);
+        // The request id sits at byte offset 12 of the received message.
+        uint assigned = U32(buf, 12);
         if (assigned < FactsReqFirst ||
             assigned >= FactsReqFirst + FactsGens * (uint)FactsGroups.Length) return false;
 
@@ -472,7 +471,7 @@ public sealed partial class SimService : IDisposable
     private bool OnFactsEnd(ReadOnlySpan<byte> buf)
     {
         if (buf.Length < 16) return false;
-        uint assigned = U32(buf, RecvAssignedObjectId);
+        uint assigned = U32(buf, 12);
         if (assigned < FactsReqFirst ||
             assigned >= FactsReqFirst + FactsGens * (uint)FactsGroups.Length) return false;
         if ((assigned - FactsReqFirst) / (uint)FactsGroups.Length != _factsGen)
