@@ -185,7 +185,7 @@ public sealed partial class SimService : IDisposable {
     /// Reads the 4 bytes at offset "at" as a float in the machine's byte order. Slice throws if
     /// fewer than 4 bytes remain past "at".
     /// </summary>
-    internal static float db(ReadOnlySpan<byte> s, int at) => BitConverter.ToSingle(s.Slice(at, 4));
+    internal static float Float32At(ReadOnlySpan<byte> s, int at) => BitConverter.ToSingle(s.Slice(at, 4));
     
     abstract partial record Outgoing(string What) : IEquatable<Outgoing> {
         readonly string my = What;

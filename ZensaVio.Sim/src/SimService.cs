@@ -406,7 +406,7 @@ public sealed partial class SimService : IDisposable
                     b.ElevationM = BitConverter.ToDouble(d[..8]);
                     // TransitionM, Stands and Jetways are read at offsets 8, 12 and 16, so the
                     // 20-byte record is an 8-byte elevation followed by three 4-byte values.
-                    b.TransitionM = db(d, 8);
+                    b.TransitionM = Float32At(d, 8);
                     b.Stands = I32(d, 12);
                     b.Jetways = I32(d, 16);
                 }
@@ -427,7 +427,7 @@ public sealed partial class SimService : IDisposable
                 if (d.Length == 24)
                 {
                     b.Runways.Add(new AirportRunwayFacts(RunwayName(I32(d, 0), I32(d, 4)),
-                        RunwayName(I32(d, 8), I32(d, 12)), db(d, 16), db(d, 20), 0, 0, 0, 0));
+                        RunwayName(I32(d, 8), I32(d, 12)), Float32At(d, 16), Float32At(d, 20), 0, 0, 0, 0));
                     // A 24-byte record starts a new runway, so the per-runway counters reset. The
                     // 8-byte and 4-byte records after it belong to this runway, which is the last
                     // one in the list.
@@ -445,11 +445,11 @@ public sealed partial class SimService : IDisposable
                         {
                             // Written as !(x > 0) so that a NaN value also counts as unset.
                             if (!(last.PapiSecondary > 0))
-                                last = last with { PapiSecondary = db(d, 4) };
+                                last = last with { PapiSecondary = Float32At(d, 4) };
                         }
                         else if (!(last.PapiPrimary > 0))
                         {
-                            last = last with { PapiPrimary = db(d, 4) };
+                            last = last with { PapiPrimary = Float32At(d, 4) };
                         }
                         b.Runways[^1] = last;
                     }
@@ -460,8 +460,8 @@ public sealed partial class SimService : IDisposable
                     // The first 4-byte record is the primary threshold. Every later one overwrites
                     // the secondary threshold.
                     b.Runways[^1] = b.Threshold++ != 0
-                        ? last with { ThresholdSecondaryM = db(d, 0) }
-                        : last with { ThresholdPrimaryM = db(d, 0) };
+                        ? last with { ThresholdSecondaryM = Float32At(d, 0) }
+                        : last with { ThresholdPrimaryM = Float32At(d, 0) };
                 }
                 break;
         }
