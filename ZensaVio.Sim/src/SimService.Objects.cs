@@ -128,9 +128,9 @@ public sealed partial class SimService : IDisposable
 
         // The request id passed here selects the entry layout in OnNavaidList's Stride. A new list
         // kind needs its own case there, or its packets are ignored.
-        Check(_lib.RequestFacilitiesList(_handle, (uint)Facility.ListVor, 64), "VOR list request");
-        Check(_lib.RequestFacilitiesList(_handle, (uint)Facility.ListNdb, NdbRequest), "NDB list request");
-        Check(_lib.RequestFacilitiesList(_handle, (uint)Facility.ListWaypoint, WaypointRequest), "waypoint list request");
+        Check(_lib.RequestFacilitiesList(_handle, Facility.ListVor, 64), "VOR list request");
+        Check(_lib.RequestFacilitiesList(_handle, Facility.ListNdb, NdbRequest), "NDB list request");
+        Check(_lib.RequestFacilitiesList(_handle, Facility.ListWaypoint, WaypointRequest), "waypoint list request");
     }
 
     void OnNavaidList(ReadOnlySpan<byte> buf)
