@@ -80,7 +80,7 @@ public partial class MainWindow : Window
     private string _timeAskCode = "", _timeKeptFor = "";
     private readonly ZensaVio.Group.GroupArrivals _arrivals = new();
     private DateTime _lastPositionAt = DateTime.MinValue;
-    /// <summary>When airport layouts were last wanted (at most once per SimWindNm seconds).</summary>
+    /// <summary>When airport layouts were last wanted (at most once per 10 seconds).</summary>
     private DateTime _layoutLookAt = DateTime.MinValue;
     private readonly PauseAtDescent _pause = new();
     private readonly Dictionary<SimNavaid, double> _ilsTrue = new();

@@ -159,7 +159,7 @@ partial class MainWindow
     {
         Dispatcher.BeginInvoke(() =>
         {
-            _widgets.Note("UPDATE ZENSAVIO  ·  this series flight needs " + min + " or newer to count you", LooksInSim);
+            _widgets.Note("UPDATE ZENSAVIO  ·  this series flight needs " + min + " or newer to count you", 12);
             Post("app.toast", new
             {
                 title = "Update ZENSAVIO to be counted",
@@ -211,7 +211,7 @@ partial class MainWindow
         {
             Post("group.seriesLive", offer);
             if (offer.Differs.Count == 0)
-                _widgets.Note(offer.Leader.ToUpperInvariant() + "'S LIVE FLIGHT HAS STARTED  ·  move across in ZENSAVIO's Group flight", LooksInSim);
+                _widgets.Note(offer.Leader.ToUpperInvariant() + "'S LIVE FLIGHT HAS STARTED  ·  move across in ZENSAVIO's Group flight", 12);
         });
     }
 

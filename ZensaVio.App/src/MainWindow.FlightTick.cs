@@ -50,8 +50,8 @@ public partial class MainWindow
                 // Fuel is read in pounds and converted at 2.20462 pounds to the kilo when the
                 // dispatch units aren't "lb".
                 double whole = kg ? v.FuelLb / 2.20462 : v.FuelLb;
-                // Rounded to a multiple of SimWindNm before it is said.
-                string said = $"{Math.Round(whole / SimWindNm) * SimWindNm:#,0} {(kg ? "kilos" : "pounds")} on board";
+                // Rounded to a multiple of 10 before it is said.
+                string said = $"{Math.Round(whole / 10) * 10:#,0} {(kg ? "kilos" : "pounds")} on board";
                 var (endH, fromSim) = WidgetCatalog.EnduranceHours(v, route);
                 if (!v.OnGround && double.IsFinite(endH) && endH > 0)
                     said += ", about " + SpokenTime(Math.Min(99, endH) * 3600) + (fromSim ? " of endurance" : " at this burn");
@@ -254,7 +254,7 @@ public partial class MainWindow
             // Off: the bar cleared.
             if (gs.Spacing == 0) { _spacing.Reset(); return; }
             // The airport the aircraft is at, looked up on the ground and not more often than the interval.
-            if (v.OnGround && now - _spacingIcaoAt > TimeSpan.FromSeconds(SimWindNm))
+            if (v.OnGround && now - _spacingIcaoAt > TimeSpan.FromSeconds(10))
             {
                 _spacingIcaoAt = now;
                 _spacingIcao = NearestAirport(v.Lat, v.Lon, 3)?.Icao ?? "";

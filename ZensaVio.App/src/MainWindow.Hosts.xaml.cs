@@ -194,9 +194,9 @@ public partial class MainWindow : System.Windows.Window
                 _widgets?.NotePosition(p.Lat, p.Lon, p.Hdg);
                 if (!_sim.InFlight) return;
                 var now = DateTime.UtcNow;
-                // Layout requests happen at most once per SimWindNm seconds while in flight;
+                // Layout requests happen at most once per 10 seconds while in flight;
                 // updates in between only refresh _simAt and the widget position.
-                if (now - _layoutLookAt < TimeSpan.FromSeconds(SimWindNm)) return;
+                if (now - _layoutLookAt < TimeSpan.FromSeconds(10)) return;
                 _layoutLookAt = now;
                 // Taxiway layout is wanted for the nearest airport when low, and for any plan airports.
                 if (double.IsFinite(p.Agl) && p.Agl <= 2500)

@@ -154,7 +154,7 @@ public partial class MainWindow : Window
         static List<string> Route(JsonElement e) =>
             e.TryGetProperty("route", out var r) && r.ValueKind == JsonValueKind.Array
                 ? r.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String)
-                    .Select(x => x.GetString()!.ToUpperInvariant()).Take(LooksInSim).ToList()
+                    .Select(x => x.GetString()!.ToUpperInvariant()).Take(12).ToList()
                 : new List<string>();
 
         try

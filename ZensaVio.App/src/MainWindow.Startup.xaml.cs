@@ -192,11 +192,11 @@ namespace ZensaVio.App
                 if (Interlocked.Exchange(ref _notingPlaces, 1) == 0) NotePlacesVisited(_hangar.Service, p);
                 _debrief.Recorder.Position(p.Lat, p.Lon, p.Alt, p.Hdg, p.Spd, DateTime.UtcNow);
                 _widgets.NotePosition(p.Lat, p.Lon, p.Hdg);
-                // In flight, at most once per SimWindNm seconds: the taxiways of the nearest airport
+                // In flight, at most once per 10 seconds: the taxiways of the nearest airport
                 // when low (within 3 nm under 50 ft, else 8), and of the plans' airports, with their
                 // score exceptions.
                 var now = DateTime.UtcNow;
-                if (!_sim.InFlight || now - _layoutLookAt < TimeSpan.FromSeconds(SimWindNm)) return;
+                if (!_sim.InFlight || now - _layoutLookAt < TimeSpan.FromSeconds(10)) return;
                 _layoutLookAt = now;
                 if (double.IsFinite(p.Agl) && p.Agl <= 2500 && NearestAirport(p.Lat, p.Lon, p.Agl < 50 ? 3 : 8)?.Icao is { Length: > 0 } near)
                     _sim.WantAirportLayout(near);
@@ -276,7 +276,7 @@ namespace ZensaVio.App
                 runways = facts.Runways.Select(r => new
                 {
                     primary = r.Primary, secondary = r.Secondary, widthM = Math.Round(r.WidthM),
-                    circuitFt = Math.Round(r.CircuitM * 3.28084 / SimWindNm) * SimWindNm,
+                    circuitFt = Math.Round(r.CircuitM * 3.28084 / 10) * 10,
                     papiPrimary = Math.Round(r.PapiPrimary, 1), papiSecondary = Math.Round(r.PapiSecondary, 1),
                     thresholdPrimaryM = Math.Round(r.ThresholdPrimaryM), thresholdSecondaryM = Math.Round(r.ThresholdSecondaryM)
                 }),

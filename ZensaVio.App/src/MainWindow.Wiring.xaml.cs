@@ -70,7 +70,7 @@ public partial class MainWindow : Window
                     primary = r.Primary,
                     secondary = r.Secondary,
                     widthM = Math.Round(r.WidthM),
-                    circuitFt = Math.Round(r.CircuitM * 3.28084 / SimWindNm) * SimWindNm,
+                    circuitFt = Math.Round(r.CircuitM * 3.28084 / 10) * 10,
                     papiPrimary = Math.Round(r.PapiPrimary, 1),
                     papiSecondary = Math.Round(r.PapiSecondary, 1),
                     thresholdPrimaryM = Math.Round(r.ThresholdPrimaryM),
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke(() => Post("group.standingIdle", new { code, name }));
         _group.NeedsVersion = min => Dispatcher.BeginInvoke(() =>
         {
-            _widgets.Note("UPDATE ZENSAVIO  ·  this series flight needs " + min + " or newer to count you", LooksInSim);
+            _widgets.Note("UPDATE ZENSAVIO  ·  this series flight needs " + min + " or newer to count you", 12);
             Post("app.toast", new
             {
                 title = "Update ZENSAVIO to be counted",
@@ -412,7 +412,7 @@ public partial class MainWindow : Window
         {
             Post("group.seriesLive", offer);
             if (offer.Differs.Count == 0)
-                _widgets.Note(offer.Leader.ToUpperInvariant() + "'S LIVE FLIGHT HAS STARTED  ·  move across in ZENSAVIO's Group flight", LooksInSim);
+                _widgets.Note(offer.Leader.ToUpperInvariant() + "'S LIVE FLIGHT HAS STARTED  ·  move across in ZENSAVIO's Group flight", 12);
         });
         _group.Moved = (from, to) =>
             Dispatcher.BeginInvoke(() => _widgets.Note("MOVED TO " + to + "  ·  your leg carries on", 8));

@@ -396,10 +396,10 @@ public partial class MainWindow : Window
         lock (_cockpitLock) want = _cockpitWant;
         lock (_cockpitLock)
         {
-            // Polled words are deduplicated and capped at CockpitGiveUpS entries; the rest of the
+            // Polled words are deduplicated and capped at 30 entries; the rest of the
             // wanted set goes on as input events.
             _cockpitLvars = want.Where(w => CockpitPolled(w.Variable)).Select(w => w.Variable)
-                .Distinct().Take(CockpitGiveUpS).ToArray();
+                .Distinct().Take(30).ToArray();
         }
         want = want.Where(w => !CockpitPolled(w.Variable)).ToArray();
         // An empty title stands for "no aircraft to watch": not connected, not in flight, or
