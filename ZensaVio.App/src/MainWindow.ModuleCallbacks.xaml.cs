@@ -20,23 +20,23 @@ namespace ZensaVio.App;
 
 public partial class MainWindow
 {
-    private sealed partial class qu
+    private sealed partial class ModuleCallbacks
     {
         // The window the handlers below act on, its handle for the dialogs' owner, and its log.
-        internal MainWindow ers = null!;
+        internal MainWindow window = null!;
         internal nint mainHwnd;
-        private void esm(string area, string level, string text) => ers.LogEvent(area, level, text);
+        private void Log(string area, string level, string text) => window.LogEvent(area, level, text);
 
         internal IReadOnlyList<(double, double, double, double)> RunwaysFor(string icao)
         {
             IReadOnlyList<(double, double, double, double)> list2;
             try
             {
-                SimInstruments liveAircraft = ers._sim.LastInstruments;
+                SimInstruments liveAircraft = window._sim.LastInstruments;
                 // Runways are read only when both the debrief facts and live instruments exist;
                 // the live position is handed to the map lookup alongside the airport's runway
                 // ends.
-                List<MapRunway>? list = ((ers._debriefFacts != null && liveAircraft != null) ? AirportWeather.ForMap(ers._debriefFacts.EndsFor(icao), liveAircraft.Lat, liveAircraft.Lon) : null);
+                List<MapRunway>? list = ((window._debriefFacts != null && liveAircraft != null) ? AirportWeather.ForMap(window._debriefFacts.EndsFor(icao), liveAircraft.Lat, liveAircraft.Lon) : null);
                 if (list != null)
                 {
                     // Only runways marked real are kept, each as its two end points (lat1, lon1,
@@ -63,37 +63,37 @@ public partial class MainWindow
 
         internal void ChallengeNote(string text)
         {
-            if (ers._app.ChallengePopups)
+            if (window._app.ChallengePopups)
             {
-                ers._widgets.Note(text, 8);
+                window._widgets.Note(text, 8);
             }
         }
 
         internal void ChallengeNotice(string text)
         {
-            ers._widgets.Note(text, 10);
+            window._widgets.Note(text, 10);
         }
 
         internal void ChallengeLegNote(string text)
         {
-            if (ers._app.ChallengeLegPopups)
+            if (window._app.ChallengeLegPopups)
             {
-                ers._widgets.Note(text, 10);
+                window._widgets.Note(text, 10);
             }
         }
 
         internal (string Code, bool Alive)? CountedLine()
         {
-            if (!ers._app.ChallengeCountedLine)
+            if (!window._app.ChallengeCountedLine)
             {
                 return null;
             }
-            return ers._challenge.Counted;
+            return window._challenge.Counted;
         }
 
         internal void SoloRunEnded(ChallengeModule.SoloRun run, ChallengeTracker.Now? me)
         {
-            ((DispatcherObject)ers).Dispatcher.BeginInvoke((Action)delegate
+            ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)delegate
             {
                 // Series runs report per leg through SeriesLegEnded, so here a series only needs a
                 // post when it closed without being flown; a flown series returns without a
@@ -102,36 +102,36 @@ public partial class MainWindow
                 {
                     if (me == null)
                     {
-                        ers.Post("group.solo", new { replayed = false, series = true, id = run.Code, name = run.Def.Name, alive = false });
-                        esm("group", "info", "Series: " + run.Def.Name + " closed before it was flown");
+                        window.Post("group.solo", new { replayed = false, series = true, id = run.Code, name = run.Def.Name, alive = false });
+                        Log("group", "info", "Series: " + run.Def.Name + " closed before it was flown");
                     }
                     return;
                 }
                 // The post goes out before the null check so the page learns of unflown runs too,
                 // with completed false and no time or points.
-                ers.Post("group.solo", new { replayed = false, code = run.Code, flight = run.Flight, race = run.Def.Name, completed = me != null, ms = me?.Ms, points = me?.Points });
+                window.Post("group.solo", new { replayed = false, code = run.Code, flight = run.Flight, race = run.Def.Name, completed = me != null, ms = me?.Ms, points = me?.Points });
                 if (me == null)
                 {
-                    esm("group", "info", "Fly it later: " + run.Def.Name + " ran out of time before it was flown");
+                    Log("group", "info", "Fly it later: " + run.Def.Name + " ran out of time before it was flown");
                     return;
                 }
                 // A run still counted as the group race is sent to the starter's standing, keyed
                 // by the base of its code; time in ms is capped at int.MaxValue so a very long run
                 // cannot wrap negative, and a missing time is sent as null.
-                bool sent = ers._group.SendStandingResult(MainWindow.StandingBase(run.Code), run.Flight, (me.Ms.HasValue ? ((int)Math.Min(me.Ms.GetValueOrDefault(), 2147483647L)) : ((int?)null)), me.Points);
-                esm("group", sent ? "info" : "warn", $"Fly it later: {run.Def.Name} flown, the result {(sent ? "sent" : "NOT sent (offline)")} to {run.Code}'s flight");
-                ers._widgets.Note((sent ? (run.Def.Name + ": your result is in " + MainWindow.StandingBase(run.Code) + "'s flight") : (run.Def.Name + ": flown, but ZENSAVIO is offline so the result wasn't sent")), 10);
+                bool sent = window._group.SendStandingResult(MainWindow.StandingBase(run.Code), run.Flight, (me.Ms.HasValue ? ((int)Math.Min(me.Ms.GetValueOrDefault(), 2147483647L)) : ((int?)null)), me.Points);
+                Log("group", sent ? "info" : "warn", $"Fly it later: {run.Def.Name} flown, the result {(sent ? "sent" : "NOT sent (offline)")} to {run.Code}'s flight");
+                window._widgets.Note((sent ? (run.Def.Name + ": your result is in " + MainWindow.StandingBase(run.Code) + "'s flight") : (run.Def.Name + ": flown, but ZENSAVIO is offline so the result wasn't sent")), 10);
             }, Array.Empty<object>());
         }
 
         internal void SeriesLegEnded(ChallengeModule.SoloRun run, int leg, ChallengeTracker.Now me)
         {
-            ((DispatcherObject)ers).Dispatcher.BeginInvoke((Action)delegate
+            ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)delegate
             {
                 SeriesTag? series = run.Series;
                 if (series != null)
                 {
-                    bool flag = ers._group.SendSeriesResult(series, leg, me.State, me.Points, me.Fpm, me.Crashed, me.Why);
+                    bool flag = window._group.SendSeriesResult(series, leg, me.State, me.Points, me.Fpm, me.Crashed, me.Why);
                     // A run with no leg list is treated as one leg of its own definition, so the
                     // leg count is never zero and the clamp below always has a valid range.
                     IReadOnlyList<ChallengeDef> list = ((run.Legs.Count <= 0) ? new ChallengeDef[1] { run.Def } : run.Legs);
@@ -140,12 +140,12 @@ public partial class MainWindow
                     ChallengeDef challengeDef = list[Math.Clamp(leg, 0, list.Count - 1)];
                     // Leg numbers shown to the pilot are one-based; the tracker's leg index is
                     // zero-based.
-                    esm("group", flag ? "info" : "warn", $"Series: leg {leg + 1} of {list.Count} ({challengeDef.Start} to {challengeDef.Finish}) {me.State}, {me.Points} points, {me.Fpm} fpm, {(flag ? "sent" : "NOT sent (offline)")}");
+                    Log("group", flag ? "info" : "warn", $"Series: leg {leg + 1} of {list.Count} ({challengeDef.Start} to {challengeDef.Finish}) {me.State}, {me.Points} points, {me.Fpm} fpm, {(flag ? "sent" : "NOT sent (offline)")}");
                     // Only a "final" state shows points and descent rate; any other state shows as
                     // "out". One point reads "1 point", any other count "2 points" or "0 points".
                     string text = ((me.State == "final") ? (me.Points + " point" + ((me.Points != 1) ? "s" : "") + (me.Fpm.HasValue ? (", " + me.Fpm.GetValueOrDefault() + " fpm") : "")) : "out");
-                    ers._widgets.Note(flag ? (challengeDef.Finish + ": " + text + ". In the series") : (challengeDef.Finish + ": " + text + ", but ZENSAVIO is offline so it wasn't sent"), 10);
-                    ers.Post("group.solo", new
+                    window._widgets.Note(flag ? (challengeDef.Finish + ": " + text + ". In the series") : (challengeDef.Finish + ": " + text + ", but ZENSAVIO is offline so it wasn't sent"), 10);
+                    window.Post("group.solo", new
                     {
                         next = leg < list.Count - 1,
                         series = true,
@@ -166,153 +166,153 @@ public partial class MainWindow
             // later bounces in the same landing are ignored here.
             if (n == 1)
             {
-                ers._challenge.Bounced();
-                ers._triggers.Bounced();
+                window._challenge.Bounced();
+                window._triggers.Bounced();
             }
         }
 
         internal void RolledOut()
         {
-            ers._challenge.RolledOut(ers.ScoreNow());
+            window._challenge.RolledOut(window.ScoreNow());
         }
 
         internal ChallengeView? ChallengeViewNow()
         {
-            return ers._challenge.View;
+            return window._challenge.View;
         }
 
         internal ZensaVio.App.Modules.ChallengeTracker.RaceClock? RaceClockNow()
         {
-            return ers._challenge.RaceClock;
+            return window._challenge.RaceClock;
         }
 
         internal RaceGate? RaceNextNow()
         {
             // The race's own next gate (or a hunt's nearest treasure) first, else the group's.
-            return ers._challenge.Tracker.NextGate ?? ers._group.RaceNextNow;
+            return window._challenge.Tracker.NextGate ?? window._group.RaceNextNow;
         }
 
         internal RaceTickerFeed? RaceTicker()
         {
             // A challenge ticker takes priority; otherwise the in-sim landing target ticker is
             // used, and null when neither exists.
-            return ers._challenge.Ticker ?? ers._inSim?.TargetTicker(DateTime.UtcNow);
+            return window._challenge.Ticker ?? window._inSim?.TargetTicker(DateTime.UtcNow);
         }
 
         internal bool InSimShowRunning()
         {
-            return ers._inSim?.ShowRunning ?? false;
+            return window._inSim?.ShowRunning ?? false;
         }
 
         internal ZensaVio.App.Modules.ChallengeTracker.HuntClockNow HuntClock()
         {
-            return ers._challenge.HuntClock;
+            return window._challenge.HuntClock;
         }
 
         internal void PostTrigger(string type, object payload)
         {
-            ers.Post("triggers." + type, payload);
+            window.Post("triggers." + type, payload);
         }
 
         internal void TriggersLog(string level, string text)
         {
             // Strips a leading "triggers: " (10 characters) so the log line does not repeat the
             // category it is filed under.
-            esm("triggers", level, text.StartsWith("triggers: ", StringComparison.Ordinal) ? text.Substring(10) : text);
+            Log("triggers", level, text.StartsWith("triggers: ", StringComparison.Ordinal) ? text.Substring(10) : text);
         }
 
         internal string? FlownTitle()
         {
-            return ers._flownTitle;
+            return window._flownTitle;
         }
 
         internal string AircraftInputs()
         {
-            lock (ers._inputsLock)
+            lock (window._inputsLock)
             {
-                (string, string, Dictionary<string, ulong>)? aircraftInputs = ers._aircraftInputs;
+                (string, string, Dictionary<string, ulong>)? aircraftInputs = window._aircraftInputs;
                 // Stored inputs belong to one aircraft title; they are returned only while that
                 // same non-empty title is flown, otherwise an empty string, so another aircraft's
                 // inputs never leak across.
-                return (aircraftInputs.HasValue && aircraftInputs.GetValueOrDefault().Item1 == ers._flownTitle && ers._flownTitle.Length > 0) ? aircraftInputs.GetValueOrDefault().Item2 : "";
+                return (aircraftInputs.HasValue && aircraftInputs.GetValueOrDefault().Item1 == window._flownTitle && window._flownTitle.Length > 0) ? aircraftInputs.GetValueOrDefault().Item2 : "";
             }
         }
 
         internal string? AirportAt(double la, double lo)
         {
             // Only airports within 3 nm count as being at the position.
-            return ers.NearestAirport(la, lo, 3d)?.Icao;
+            return window.NearestAirport(la, lo, 3d)?.Icao;
         }
 
         internal IReadOnlyList<string> SetKeyNames()
         {
-            return (from k in ers._widgets.SetKeys()
+            return (from k in window._widgets.SetKeys()
                     select k.Item1).ToList();
         }
 
         internal IReadOnlyList<FoundProgram> ChosenPrograms()
         {
-            return ers._launcher.Store.ChosenPrograms();
+            return window._launcher.Store.ChosenPrograms();
         }
 
         internal void RememberChosen(string name, string path)
         {
-            ers._launcher.Store.RememberChosen(name, path);
+            window._launcher.Store.RememberChosen(name, path);
         }
 
         internal void ApplySet(string name)
         {
-            ers._overlay.Unhide();
-            ers._widgets.ApplySet(name);
+            window._overlay.Unhide();
+            window._widgets.ApplySet(name);
         }
 
         internal void Say(string words)
         {
-            ers._speech.Say(words, VoiceLink.Speech.SpeechSource.Routines);
+            window._speech.Say(words, VoiceLink.Speech.SpeechSource.Routines);
         }
 
         internal void SendKey(string keys)
         {
-            ers._voice.Engine.SendKey(keys);
+            window._voice.Engine.SendKey(keys);
         }
 
         internal string InstallTag()
         {
-            return ers._installTag;
+            return window._installTag;
         }
 
         internal void TriggersNote(string level, string text)
         {
-            esm("triggers", level, text);
+            Log("triggers", level, text);
         }
 
         internal string? PhraseFor(string id)
         {
             // Falls back to the command id itself when no command or phrase is found, so callers
             // always get text to show.
-            return ers._voice.Engine.Record.Commands.FirstOrDefault((VoiceLink.Speech.Command c) => c.Id == id)?.Phrases.FirstOrDefault() ?? id;
+            return window._voice.Engine.Record.Commands.FirstOrDefault((VoiceLink.Speech.Command c) => c.Id == id)?.Phrases.FirstOrDefault() ?? id;
         }
 
         internal IReadOnlyList<(string, string)> EnabledPhrases()
         {
-            return (from c in ers._voice.Engine.Record.Enabled
+            return (from c in window._voice.Engine.Record.Enabled
                     where c.Phrases.Count > 0
                     select (c.Id, c.Phrases[0])).ToList();
         }
 
         internal (string Id, string Error) AddRoutinePhrase(string text)
         {
-            return ers._voice.AddRoutinePhrase(text);
+            return window._voice.AddRoutinePhrase(text);
         }
 
         internal GroupState GroupSnapshot()
         {
-            return ers._group.Snapshot();
+            return window._group.Snapshot();
         }
 
         internal double NmToDescent(SimInstruments v)
         {
-            WidgetRoute? routeModel = ers.RouteForFlight();
+            WidgetRoute? routeModel = window.RouteForFlight();
             // NaN marks that there is no route for the flight, so no descent distance can be
             // worked out.
             return (routeModel != null) ? WidgetCatalog.NmToDescent(routeModel, v).Item1 : double.NaN;
@@ -320,22 +320,22 @@ public partial class MainWindow
 
         internal int? PlanCruiseFt()
         {
-            return ers._dispatch.PlanCruiseFt();
+            return window._dispatch.PlanCruiseFt();
         }
 
         internal double DistanceLeft(SimInstruments v)
         {
-            return WidgetCatalog.DistanceLeft(ers.RouteForFlight(), v.Lat, v.Lon);
+            return WidgetCatalog.DistanceLeft(window.RouteForFlight(), v.Lat, v.Lon);
         }
 
         internal void Note(string text, int seconds)
         {
-            ers._widgets.Note(text, seconds);
+            window._widgets.Note(text, seconds);
         }
 
         internal void LoadIntoAircraft(Action<bool, string> done)
         {
-            ers._dispatch.LoadIntoAircraft(done);
+            window._dispatch.LoadIntoAircraft(done);
         }
 
         internal string? OverlayAction(string action)
@@ -343,23 +343,23 @@ public partial class MainWindow
             switch (action)
             {
                 case "hide":
-                    ers._overlay.HideAll();
+                    window._overlay.HideAll();
                     break;
                 case "show":
-                    ers._overlay.Unhide();
+                    window._overlay.Unhide();
                     break;
                 case "bar_on":
                     // The bar can only be turned on when the overlay reports it available; the
                     // returned text is the reason shown to the user, and null means the change was
                     // made.
-                    if (!ers._overlay.Available)
+                    if (!window._overlay.Available)
                     {
                         return "the Flight bar needs the sim running or a flight";
                     }
-                    ers._overlay.SetOn(on: true);
+                    window._overlay.SetOn(on: true);
                     break;
                 case "bar_off":
-                    ers._overlay.SetOn(on: false);
+                    window._overlay.SetOn(on: false);
                     break;
                 default:
                     return "an overlay change ZENSAVIO doesn't know";
@@ -369,46 +369,46 @@ public partial class MainWindow
 
         internal string? VoiceFromTrigger(string action, string profile)
         {
-            return ers._voice.FromTrigger(action, profile);
+            return window._voice.FromTrigger(action, profile);
         }
 
         internal IReadOnlyList<(string, string)> ProfileList()
         {
-            return ers._voice.ProfileList();
+            return window._voice.ProfileList();
         }
 
         internal bool MarkDebrief(string text)
         {
-            return ers._debrief.Recorder.Mark(text, DateTime.UtcNow);
+            return window._debrief.Recorder.Mark(text, DateTime.UtcNow);
         }
 
         internal void PlanLoaded()
         {
-            ers._triggers.PlanLoaded();
+            window._triggers.PlanLoaded();
         }
 
         internal void TriggersRolledOut()
         {
-            ers._triggers.RolledOut();
+            window._triggers.RolledOut();
         }
 
         internal void PhraseHeard(string id, string a, bool ok)
         {
             if (ok)
             {
-                ers._triggers.PhraseHeard(id);
+                window._triggers.PhraseHeard(id);
             }
         }
 
         internal void HealthLog(string level, string text)
         {
             // Strips a leading "health: " (8 characters) before filing under the health category.
-            esm("health", level, text.StartsWith("health: ", StringComparison.Ordinal) ? text.Substring(8) : text);
+            Log("health", level, text.StartsWith("health: ", StringComparison.Ordinal) ? text.Substring(8) : text);
         }
 
         internal (string Code, string Name)? NearestAirport(double lat, double lon, double nm)
         {
-            Place? place = ers.NearestAirport(lat, lon, nm);
+            Place? place = window.NearestAirport(lat, lon, nm);
             if (place == null)
             {
                 return null;
@@ -418,59 +418,59 @@ public partial class MainWindow
 
         internal string? FlownTitleForHealth()
         {
-            return ers._flownTitle;
+            return window._flownTitle;
         }
 
         internal string? LastWatchedFolder()
         {
-            return ers._hangar.Service.WatchedFolders().LastOrDefault();
+            return window._hangar.Service.WatchedFolders().LastOrDefault();
         }
 
         internal string InstallTagForHealth()
         {
-            return ers._installTag;
+            return window._installTag;
         }
 
         internal bool? SceneryAirportOn(string icao)
         {
             // False both when the airport is listed as off and when it is not listed at all.
-            return new bool?(ers._hangar.Service.SceneryAirportsOn().TryGetValue(icao, out var value) & value);
+            return new bool?(window._hangar.Service.SceneryAirportsOn().TryGetValue(icao, out var value) & value);
         }
 
         internal IReadOnlyList<string> CommunityNames()
         {
-            return ers._hangar.Service.CommunityNames();
+            return window._hangar.Service.CommunityNames();
         }
 
         internal void FinderLog(string level, string text)
         {
-            esm("health", level, text.StartsWith("health: ", StringComparison.Ordinal) ? text.Substring(8) : text);
+            Log("health", level, text.StartsWith("health: ", StringComparison.Ordinal) ? text.Substring(8) : text);
         }
 
         internal void LaunchSim(string id)
         {
-            ((DispatcherObject)ers).Dispatcher.BeginInvoke((Action)delegate
+            ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)delegate
             {
-                ers.LaunchSim(id);
+                window.LaunchSim(id);
             }, Array.Empty<object>());
         }
 
         internal void ShowFinder()
         {
-            ers.ShowAt("health", "finder");
+            window.ShowAt("health", "finder");
         }
 
         internal bool QuietInTray()
         {
             // Stays quiet in the tray only while not flying; an active flight in a connected sim
             // keeps the app from being quiet.
-            return ers._inTray && (!ers._sim.Connected || !ers._sim.InFlight);
+            return window._inTray && (!window._sim.Connected || !window._sim.InFlight);
         }
 
         internal void AppLog(string level, string text)
         {
             // Strips a leading "app: " (5 characters) before filing under the app category.
-            esm("app", level, text.StartsWith("app: ", StringComparison.Ordinal) ? text.Substring(5) : text);
+            Log("app", level, text.StartsWith("app: ", StringComparison.Ordinal) ? text.Substring(5) : text);
         }
 
         internal void FlightChanged(bool on)
@@ -478,24 +478,24 @@ public partial class MainWindow
             // Only the end of a flight is acted on; a flight starting needs nothing here.
             if (!on)
             {
-                ers._trim?.FlightEnded();
+                window._trim?.FlightEnded();
             }
         }
 
         internal void PostAv(string type, object payload)
         {
-            ers.Post("av." + type, payload);
+            window.Post("av." + type, payload);
         }
 
         internal void AvLog(string level, string text)
         {
             // Strips a leading "av: " (4 characters) before filing under the av category.
-            esm("av", level, text.StartsWith("av: ", StringComparison.Ordinal) ? text.Substring(4) : text);
+            Log("av", level, text.StartsWith("av: ", StringComparison.Ordinal) ? text.Substring(4) : text);
         }
 
         internal void AvSendKey(string keys)
         {
-            ers._voice.Engine.SendKey(keys);
+            window._voice.Engine.SendKey(keys);
         }
 
         internal string? PickFolder(string title)
@@ -505,7 +505,7 @@ public partial class MainWindow
                 Title = title
             };
             // A cancelled or closed dialog gives null rather than a folder.
-            if (!openFolderDialog.ShowDialog(ers).GetValueOrDefault())
+            if (!openFolderDialog.ShowDialog(window).GetValueOrDefault())
             {
                 return null;
             }
@@ -519,7 +519,7 @@ public partial class MainWindow
 
         internal string? PilotName()
         {
-            return ers._group.PilotName;
+            return window._group.PilotName;
         }
 
         internal string? PickSoundExport(string name)
@@ -532,7 +532,7 @@ public partial class MainWindow
                 Title = "Export a sound to share",
                 Filter = "ZENSAVIO sounds, plain text (*.zensavio-sound.json)|*.zensavio-sound.json"
             };
-            if (!saveFileDialog.ShowDialog(ers).GetValueOrDefault())
+            if (!saveFileDialog.ShowDialog(window).GetValueOrDefault())
             {
                 return null;
             }
@@ -546,7 +546,7 @@ public partial class MainWindow
                 Title = "Import a sound",
                 Filter = "ZENSAVIO sounds (*.zensavio-sound.json;*.json)|*.zensavio-sound.json;*.json"
             };
-            if (!openFileDialog.ShowDialog(ers).GetValueOrDefault())
+            if (!openFileDialog.ShowDialog(window).GetValueOrDefault())
             {
                 return null;
             }
@@ -555,7 +555,7 @@ public partial class MainWindow
 
         internal (string Name, double Lat, double Lon)? AirportPlace(string icao)
         {
-            AirportIndex? index = ers._hangar?.Service.Index;
+            AirportIndex? index = window._hangar?.Service.Index;
             if (index == null || !index.TryPlace(icao, out var lat, out var lon))
             {
                 return null;
@@ -565,7 +565,7 @@ public partial class MainWindow
 
         internal IReadOnlyList<AvModule.HangarAircraft> OwnedAircraft()
         {
-            HangarService? service = ers._hangar?.Service;
+            HangarService? service = window._hangar?.Service;
             if (service == null)
             {
                 return Array.Empty<AvModule.HangarAircraft>();
@@ -576,12 +576,12 @@ public partial class MainWindow
 
         internal void AppNote(string level, string text)
         {
-            esm("app", level, text);
+            Log("app", level, text);
         }
 
         internal void ApiLog(string level, string text)
         {
-            esm("api", level, text);
+            Log("api", level, text);
         }
 
         internal object BridgeStatus()
@@ -589,24 +589,24 @@ public partial class MainWindow
             return new
             {
                 type = "bridge_status",
-                connected = ers._sim.Connected,
-                sim = ers._sim.SimVersion
+                connected = window._sim.Connected,
+                sim = window._sim.SimVersion
             };
         }
 
         internal void ResolveAirports(IReadOnlyList<string> codes)
         {
-            ers._sim.ResolveAirports(codes);
+            window._sim.ResolveAirports(codes);
         }
 
         internal void ObsLog(string level, string text)
         {
-            esm("obs", level, text);
+            Log("obs", level, text);
         }
 
         internal (GroupOverlayModel Bar, double X, double Y)? ObsBar()
         {
-            GroupOverlayModel groupOverlayModel = ers._overlay.ObsBar();
+            GroupOverlayModel groupOverlayModel = window._overlay.ObsBar();
             if (groupOverlayModel == null)
             {
                 return null;
@@ -617,141 +617,141 @@ public partial class MainWindow
 
         internal (IReadOnlyList<LandingCardView> Cards, string Name, int Id, bool Scroll, double H) ObsCards()
         {
-            var (cards, name, id, scroll) = ers._overlay.ObsCards();
+            var (cards, name, id, scroll) = window._overlay.ObsCards();
             return (cards, name, id, scroll, MainWindow.ObsScreen().Item2);
         }
 
         internal WidgetsModule.ObsSetFrame ObsFrame(string? name)
         {
-            WidgetsModule widgets = ers._widgets;
+            WidgetsModule widgets = window._widgets;
             // A named set is matched ignoring case and yields the stored spelling, or an empty
             // name when there is no match; no name falls back to the set chosen for the stream
             // view.
-            string name2 = ((!string.IsNullOrEmpty(name)) ? ((from n in ers._widgets.SetNames()
+            string name2 = ((!string.IsNullOrEmpty(name)) ? ((from n in window._widgets.SetNames()
                                                               where string.Equals(n, name, StringComparison.OrdinalIgnoreCase)
-                                                              select n).FirstOrDefault() ?? "") : ers.ObsSetName());
+                                                              select n).FirstOrDefault() ?? "") : window.ObsSetName());
             return widgets.ObsFrame(name2);
         }
 
         internal bool ObsOn()
         {
-            return ers._app.ObsOn;
+            return window._app.ObsOn;
         }
 
         internal void InSimLog(string level, string text)
         {
-            esm("insim", level, text);
+            Log("insim", level, text);
         }
 
         internal GroupState InSimGroupSnapshot()
         {
-            return ers._group.Snapshot();
+            return window._group.Snapshot();
         }
 
         internal (string Code, bool Alive)? InSimCounted()
         {
-            return ers._challenge.Counted;
+            return window._challenge.Counted;
         }
 
         internal string SpacingShown()
         {
-            return ers._spacingShown;
+            return window._spacingShown;
         }
 
         internal IReadOnlyList<string> SetNames()
         {
-            return ers._widgets.SetNames();
+            return window._widgets.SetNames();
         }
 
         internal string ActiveSet()
         {
-            return ers._widgets.ActiveSet;
+            return window._widgets.ActiveSet;
         }
 
         internal bool OverlayShown()
         {
-            return !ers._overlay.KeyHidden;
+            return !window._overlay.KeyHidden;
         }
 
         internal bool? VoiceArmed()
         {
-            if (!ers._voice.Settings.SetUp)
+            if (!window._voice.Settings.SetUp)
             {
                 return null;
             }
-            return ers._voice.Engine.Armed;
+            return window._voice.Engine.Armed;
         }
 
         internal void ToggleOverlay()
         {
-            ers._overlay.ToggleAll();
+            window._overlay.ToggleAll();
         }
 
         internal void ToggleSet(string name)
         {
             // Toggling the set that is already active turns it off; any other set is shown,
             // unhiding the overlay first so it is visible.
-            if (string.Equals(ers._widgets.ActiveSet, name, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(window._widgets.ActiveSet, name, StringComparison.OrdinalIgnoreCase))
             {
-                ers._widgets.SetOff(name);
+                window._widgets.SetOff(name);
                 return;
             }
-            ers._overlay.Unhide();
-            ers._widgets.ApplySet(name);
+            window._overlay.Unhide();
+            window._widgets.ApplySet(name);
         }
 
         internal void ToggleVoice()
         {
             // Voice arming does nothing until voice is set up; VoiceArmed reports null in that
             // state for the same reason.
-            if (ers._voice.Settings.SetUp)
+            if (window._voice.Settings.SetUp)
             {
-                ers._voice.Engine.SetArmed(!ers._voice.Engine.Armed);
+                window._voice.Engine.SetArmed(!window._voice.Engine.Armed);
             }
         }
 
         internal IReadOnlyList<int> FlowOnIds()
         {
-            return ers._widgets.FlowOnIds();
+            return window._widgets.FlowOnIds();
         }
 
         internal int ActiveSetId()
         {
-            return ers._widgets.ActiveSetId();
+            return window._widgets.ActiveSetId();
         }
 
         internal void ToggleFlowOverlay(int id)
         {
-            ers._widgets.ToggleFlowOverlay(id);
+            window._widgets.ToggleFlowOverlay(id);
         }
 
         internal void ToggleFlowSet(int id)
         {
-            ers._widgets.ToggleFlowSet(id);
+            window._widgets.ToggleFlowSet(id);
         }
 
         internal bool RouteBeaconsOn()
         {
-            return ers._app.InSimRouteBeacons;
+            return window._app.InSimRouteBeacons;
         }
 
         internal void SetRouteBeacons(bool on)
         {
-            ers._app.InSimRouteBeacons = on;
+            window._app.InSimRouteBeacons = on;
             // Saved at once so the choice outlasts a restart.
-            ers.SaveApp();
+            window.SaveApp();
         }
 
         internal ZensaVio.App.Modules.MarkerPlan MarkerPlanNow()
         {
             // Uses the marker plan matched to the group's flight plan, else the default in-sim
             // markers.
-            return ZensaVio.App.Modules.MarkerPlan.For(ers._group.Snapshot().FlightPlan, ers._app.InSimMarkerPlans, ers._app.InSimMarkers) ?? ers._app.InSimMarkers;
+            return ZensaVio.App.Modules.MarkerPlan.For(window._group.Snapshot().FlightPlan, window._app.InSimMarkerPlans, window._app.InSimMarkers) ?? window._app.InSimMarkers;
         }
 
         internal ZensaVio.App.Modules.MarkerPlan? GroupMarkerPlan()
         {
-            GroupMarkers markers = ers._group.Markers;
+            GroupMarkers markers = window._group.Markers;
             if (markers == null)
             {
                 return null;
@@ -761,123 +761,123 @@ public partial class MainWindow
 
         internal void SharePing(double lat, double lon, double alt, double hdg, bool beam)
         {
-            ers._group.SharePing(lat, lon, alt, hdg, beam);
+            window._group.SharePing(lat, lon, alt, hdg, beam);
         }
 
         internal bool ShareTarget(LandingTarget t)
         {
-            return ers._group.ShareTarget(t);
+            return window._group.ShareTarget(t);
         }
 
         internal bool ClearTarget()
         {
-            return ers._group.ClearTarget();
+            return window._group.ClearTarget();
         }
 
         internal void SendTargetResult(string id, double m)
         {
-            ers._group.SendTargetResult(id, m);
+            window._group.SendTargetResult(id, m);
         }
 
         internal string? TargetPilotName()
         {
-            return ers._group.PilotName;
+            return window._group.PilotName;
         }
 
         internal void TargetNote(string text, string tone)
         {
-            ers.Post("insim.targetNote", new
+            window.Post("insim.targetNote", new
             {
                 text,
                 tone
             });
             // Any tone other than "warn" shows as a good notice.
-            ers._widgets.GateNotice(text, (!(tone == "warn")) ? "good" : "bad");
+            window._widgets.GateNotice(text, (!(tone == "warn")) ? "good" : "bad");
         }
 
         internal void SetRace(RaceGate gate, bool fresh, bool finished)
         {
-            ers._group.SetRace(gate, fresh, finished);
+            window._group.SetRace(gate, fresh, finished);
             if (finished)
             {
-                ((DispatcherObject)ers).Dispatcher.BeginInvoke((Action)RaceFinishedTick, Array.Empty<object>());
+                ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)RaceFinishedTick, Array.Empty<object>());
             }
         }
 
         internal void RaceFinishedTick()
         {
-            ers.TickGuard("the Race set", ers._widgets.RaceFinished);
+            window.TickGuard("the Race set", window._widgets.RaceFinished);
         }
 
         internal void GateNotice(string text, string tone)
         {
-            WidgetsModule widgets = ers._widgets;
-            string text2 = ers.NotCountedWhy();
+            WidgetsModule widgets = window._widgets;
+            string text2 = window.NotCountedWhy();
             // A run that does not count is prefixed with the reason and always shown as a warning,
             // whatever tone was asked for.
-            widgets.GateNotice((text2 == null) ? text : ("NOT COUNTED · " + text2 + " · " + text), (ers.NotCountedWhy() != null) ? "warn" : tone);
+            widgets.GateNotice((text2 == null) ? text : ("NOT COUNTED · " + text2 + " · " + text), (window.NotCountedWhy() != null) ? "warn" : tone);
         }
 
         internal void GroupRaceStarted()
         {
-            ((DispatcherObject)ers).Dispatcher.BeginInvoke((Action)GroupRaceStartedTick, Array.Empty<object>());
+            ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)GroupRaceStartedTick, Array.Empty<object>());
         }
 
         internal void GroupRaceStartedTick()
         {
-            ers.TickGuard("the Race set", ers._widgets.RaceStarted);
+            window.TickGuard("the Race set", window._widgets.RaceStarted);
         }
 
         internal void SetNextPoint(RaceGate p)
         {
-            ers._group.SetNextPoint(p);
+            window._group.SetNextPoint(p);
         }
 
         internal (IReadOnlyList<DateTime?> Times, bool IrlUs)? HuntFinds(string id)
         {
-            return ers._challenge.HuntFinds(id);
+            return window._challenge.HuntFinds(id);
         }
 
         internal string SpeechDevice()
         {
-            return ers._app.SpeechDevice ?? "";
+            return window._app.SpeechDevice ?? "";
         }
 
         internal ZensaVio.App.Modules.ChallengeTracker.RaceAircraft RaceAircraft()
         {
             // Race readings are keyed by aircraft type, or by title when the type is empty;
             // SetRaceReading uses the same key so reads and writes match.
-            return new ZensaVio.App.Modules.ChallengeTracker.RaceAircraft(ers._flownType, ers._ownKind, RacePar.For(ers._flownType, ers._ownKind, ers._sim.DesignSpeeds.Item1, ers._sim.DesignSpeeds.Item2, ers._group.RacePars, RaceReadings.For((ers._flownType.Length > 0) ? ers._flownType : ers._flownTitle)), ers._flownTitle);
+            return new ZensaVio.App.Modules.ChallengeTracker.RaceAircraft(window._flownType, window._ownKind, RacePar.For(window._flownType, window._ownKind, window._sim.DesignSpeeds.Item1, window._sim.DesignSpeeds.Item2, window._group.RacePars, RaceReadings.For((window._flownType.Length > 0) ? window._flownType : window._flownTitle)), window._flownTitle);
         }
 
         internal void SetRaceReading(double kt)
         {
-            RaceReadings.Set((ers._flownType.Length > 0) ? ers._flownType : ers._flownTitle, kt);
+            RaceReadings.Set((window._flownType.Length > 0) ? window._flownType : window._flownTitle, kt);
         }
 
         internal IReadOnlyList<ZensaVio.App.Modules.ChallengeTracker.Gate> GatesBetween(string start, string finish)
         {
-            return ers._inSim?.GatesBetween(start, finish) ?? Array.Empty<ZensaVio.App.Modules.ChallengeTracker.Gate>();
+            return window._inSim?.GatesBetween(start, finish) ?? Array.Empty<ZensaVio.App.Modules.ChallengeTracker.Gate>();
         }
 
         internal string? RaceNoGates()
         {
-            return ers._inSim?.RaceNoGates();
+            return window._inSim?.RaceNoGates();
         }
 
         internal double? GroundOf(ZensaVio.App.Modules.ChallengeTracker.Gate g)
         {
-            return ers._inSim?.GroundOf(g.Spot);
+            return window._inSim?.GroundOf(g.Spot);
         }
 
         internal void ChallengeRaceStarted()
         {
-            ((DispatcherObject)ers).Dispatcher.BeginInvoke((Action)ChallengeRaceStartedTick, Array.Empty<object>());
+            ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)ChallengeRaceStartedTick, Array.Empty<object>());
         }
 
         internal void ChallengeRaceStartedTick()
         {
-            ers.TickGuard("the Race set", ers._widgets.RaceStarted);
+            window.TickGuard("the Race set", window._widgets.RaceStarted);
         }
     }
 }

@@ -119,7 +119,7 @@ namespace ZensaVio.App
         private async Task StartModules()
         {
             _app.Module = "home";
-            var q = new qu { ers = this };
+            var q = new ModuleCallbacks { window = this };
             _voice = new VoiceModule(this, (n, v) => Post("voice." + n, v));
             _voice.Engine.Logged += line => Post("app.log", LogPayload(line));
             CrashLog.Recorded += summary => LogEvent("app", "warn", summary);
