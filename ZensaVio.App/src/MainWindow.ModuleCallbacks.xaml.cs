@@ -44,9 +44,7 @@ public partial class MainWindow
                     List<(double, double, double, double)> obj = (from r in list
                                                                   where r.Real
                                                                   select (r.Lat1, r.Lon1, r.Lat2, r.Lon2)).ToList();
-                    IReadOnlyList<(double, double, double, double)> result = obj;
                     list2 = obj;
-                    list2 = result;
                 }
                 else
                 {
@@ -93,7 +91,7 @@ public partial class MainWindow
 
         internal void SoloRunEnded(ChallengeModule.SoloRun run, ChallengeTracker.Now? me)
         {
-            ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)delegate
+            window.Dispatcher.BeginInvoke((Action)delegate
             {
                 // Series runs report per leg through SeriesLegEnded, so here a series only needs a
                 // post when it closed without being flown; a flown series returns without a
@@ -126,7 +124,7 @@ public partial class MainWindow
 
         internal void SeriesLegEnded(ChallengeModule.SoloRun run, int leg, ChallengeTracker.Now me)
         {
-            ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)delegate
+            window.Dispatcher.BeginInvoke((Action)delegate
             {
                 SeriesTag? series = run.Series;
                 if (series != null)
@@ -449,7 +447,7 @@ public partial class MainWindow
 
         internal void LaunchSim(string id)
         {
-            ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)delegate
+            window.Dispatcher.BeginInvoke((Action)delegate
             {
                 window.LaunchSim(id);
             }, Array.Empty<object>());
@@ -623,14 +621,13 @@ public partial class MainWindow
 
         internal WidgetsModule.ObsSetFrame ObsFrame(string? name)
         {
-            WidgetsModule widgets = window._widgets;
             // A named set is matched ignoring case and yields the stored spelling, or an empty
             // name when there is no match; no name falls back to the set chosen for the stream
             // view.
             string name2 = ((!string.IsNullOrEmpty(name)) ? ((from n in window._widgets.SetNames()
                                                               where string.Equals(n, name, StringComparison.OrdinalIgnoreCase)
                                                               select n).FirstOrDefault() ?? "") : window.ObsSetName());
-            return widgets.ObsFrame(name2);
+            return window._widgets.ObsFrame(name2);
         }
 
         internal bool ObsOn()
@@ -800,7 +797,7 @@ public partial class MainWindow
             window._group.SetRace(gate, fresh, finished);
             if (finished)
             {
-                ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)RaceFinishedTick, Array.Empty<object>());
+                window.Dispatcher.BeginInvoke(RaceFinishedTick, Array.Empty<object>());
             }
         }
 
@@ -811,16 +808,15 @@ public partial class MainWindow
 
         internal void GateNotice(string text, string tone)
         {
-            WidgetsModule widgets = window._widgets;
             string text2 = window.NotCountedWhy();
             // A run that does not count is prefixed with the reason and always shown as a warning,
             // whatever tone was asked for.
-            widgets.GateNotice((text2 == null) ? text : ("NOT COUNTED · " + text2 + " · " + text), (window.NotCountedWhy() != null) ? "warn" : tone);
+            window._widgets.GateNotice((text2 == null) ? text : ("NOT COUNTED · " + text2 + " · " + text), (window.NotCountedWhy() != null) ? "warn" : tone);
         }
 
         internal void GroupRaceStarted()
         {
-            ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)GroupRaceStartedTick, Array.Empty<object>());
+            window.Dispatcher.BeginInvoke(GroupRaceStartedTick, Array.Empty<object>());
         }
 
         internal void GroupRaceStartedTick()
@@ -872,7 +868,7 @@ public partial class MainWindow
 
         internal void ChallengeRaceStarted()
         {
-            ((DispatcherObject)window).Dispatcher.BeginInvoke((Action)ChallengeRaceStartedTick, Array.Empty<object>());
+            window.Dispatcher.BeginInvoke(ChallengeRaceStartedTick, Array.Empty<object>());
         }
 
         internal void ChallengeRaceStartedTick()
