@@ -110,7 +110,7 @@ public partial class MainWindow : Window
             case "standingAsk" when msg.TryGetProperty("ask", out var ask)
                 && ask.ValueKind == JsonValueKind.Object:
             {
-                // A look-up from the web hub, relayed to the leader (GROUP.md §14).
+                // A look-up from the web hub, relayed to the leader.
                 var body = new Dictionary<string, object?>();
                 // String values are copied out as strings; every other value is cloned so it stays
                 // valid after the message's JsonDocument is released.
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
         Post("group.solo", new { started = false });
     }
 
-    // ---------- Overlay (OVERLAY.md §7) ----------
+    // ---------- Overlay ----------
 
     private void HandleOverlay(string name, System.Text.Json.JsonElement msg)
     {
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
                 // The guard admits only "on" or "off", so anything else changes nothing.
                 bool on = Str(msg, "waypoints") == "on";
                 _overlay.SetWaypoints(on);
-                _group.SetStripWaypoints(on);   // resend the strip's waypoints at its rate, not the DETAILS loop's 1.5s (OVERLAY.md §7)
+                _group.SetStripWaypoints(on);   // resend the strip's waypoints at its rate, not the DETAILS loop's 1.5s
                 break;
             }
             case "arrange": ArrangeAll(Bool(msg, "on")); break;
