@@ -182,7 +182,7 @@ public partial class MainWindow : Window
     {
         var g = _group.Snapshot();
         var simName = SimService.RunningSim();
-        var facts = new List<(string, string)>
+        return new List<(string, string)>
         {
             ("sim", _sim.Connected ? $"{_sim.SimVersion}, connected" : simName.Length > 0 ? $"{simName} running, not connected" : "not running"),
             ("relay", string.IsNullOrEmpty(g.ConnText) ? g.Conn : $"{g.Conn} ({g.ConnText})"),
@@ -198,7 +198,6 @@ public partial class MainWindow : Window
             ("scaling", $"{Math.Round(VisualTreeHelper.GetDpi(this).PixelsPerDip * 100)}% where the window is"),
             ("zensavio", Running()),
         };
-        return facts;
     }
 
     string WebViewVersion()
