@@ -65,7 +65,7 @@ public sealed partial class TriggersModule
         {
             // A Value under 1 is treated as 1, so the period is never zero and the trigger cannot
             // fire on every tick.
-            double period = Math.Max(1, t.When.Value) * UndoS;
+            double period = Math.Max(1, t.When.Value) * 60.0;
             // The key holds the value too, so editing the period starts a fresh schedule instead
             // of keeping the old target.
             var key = t.Id + "|" + t.When.Value;
@@ -90,7 +90,7 @@ public sealed partial class TriggersModule
             // Keyed by id and value: a changed limit is treated as first seen and records its
             // state without firing.
             var key = t.Id + "|" + t.When.Value;
-            bool met = _airSeconds >= Math.Max(1, t.When.Value) * UndoS;
+            bool met = _airSeconds >= Math.Max(1, t.When.Value) * 60.0;
             // The first sighting only records whether the limit is already met, so a routine
             // switched on mid-flight past its limit stays quiet.
             if (!_airborneFor.TryGetValue(key, out bool was)) _airborneFor[key] = met;
@@ -424,7 +424,7 @@ public sealed partial class TriggersModule
             {
                 var now = DateTime.UtcNow;
                 if (!_recent.TryGetValue(t.Id, out var q)) _recent[t.Id] = q = new Queue<DateTime>();
-                while (q.Count > 0 && (now - q.Peek()).TotalSeconds >= UndoS) q.Dequeue();
+                while (q.Count > 0 && (now - q.Peek()).TotalSeconds >= 60) q.Dequeue();
                 // A held request is not queued, so being refused does not extend the hold past the
                 // minute.
                 if (q.Count >= 3)
@@ -433,7 +433,7 @@ public sealed partial class TriggersModule
                     // other off stop here.
                     tooSoon = true;
                     // And said at most once a minute while it keeps being held.
-                    bool talk = !_heldSaid.TryGetValue(t.Id, out var said) || (now - said).TotalSeconds >= UndoS;
+                    bool talk = !_heldSaid.TryGetValue(t.Id, out var said) || (now - said).TotalSeconds >= 60;
                     toldHeld = talk;
                     if (talk) _heldSaid[t.Id] = now;
                 }

@@ -501,7 +501,7 @@ public sealed partial class TriggersModule
                         _stillSince ??= now;
                         // Example: after landing the plane must sit under 1 kt for 60 s before
                         // on_blocks; any faster sample restarts the wait.
-                        if ((now - _stillSince.Value).TotalSeconds >= UndoS)
+                        if ((now - _stillSince.Value).TotalSeconds >= 60)
                         {
                             _landedThisFlight = false;
                             _movedThisFlight = false;
@@ -554,7 +554,7 @@ public sealed partial class TriggersModule
                     _levelSince ??= now;
                     // Level means under 300 fpm held for 60 s; any faster sample restarts the
                     // wait.
-                    if ((now - _levelSince.Value).TotalSeconds >= UndoS)
+                    if ((now - _levelSince.Value).TotalSeconds >= 60)
                     {
                         _tocDone = true;
                         Hit("top_of_climb");
