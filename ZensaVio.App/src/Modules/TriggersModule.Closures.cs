@@ -8,18 +8,18 @@ using ZensaVio.Sim;
 
 namespace ZensaVio.App.Modules {
 public sealed partial class TriggersModule {
-	private sealed partial class anb {
+	private sealed partial class KeepShared {
 		
 		internal void ShareControl(TriggerData d) {
 			
-			Trigger m = Enumerable.FirstOrDefault<Trigger>((IEnumerable<Trigger>) d.Triggers, (Func<Trigger, bool>) (jyu ?? (jyu = new Func<Trigger, bool>(IsTrigger))));
+			Trigger m = Enumerable.FirstOrDefault<Trigger>((IEnumerable<Trigger>) d.Triggers, (Func<Trigger, bool>) (byTrigger ?? (byTrigger = new Func<Trigger, bool>(IsTrigger))));
 			TriggerStep r;
 			
 			if ((object) m == null) {
 				r = null;
 			} else {
 				
-				r = Enumerable.FirstOrDefault<TriggerStep>((IEnumerable<TriggerStep>) m.Steps, (Func<TriggerStep, bool>) (jyv ?? (jyv = new Func<TriggerStep, bool>(IsStep))));
+				r = Enumerable.FirstOrDefault<TriggerStep>((IEnumerable<TriggerStep>) m.Steps, (Func<TriggerStep, bool>) (byStep ?? (byStep = new Func<TriggerStep, bool>(IsStep))));
 			}
 			
 			TriggerStep a = r;
@@ -408,7 +408,7 @@ public sealed partial class TriggersModule {
 	/// than returning.
 	/// </summary>
 	private async Task<(string, string)> RunCockpitSequenceAsync(TriggerStep s, CancellationToken token) {
-		aly waiting = new aly();
+		ControlsWaiter waiting = new ControlsWaiter();
 		List<TriggerControl> seq = s.Sequence;
 		
 		if (seq == null || seq.Count <= 0) {
@@ -422,7 +422,7 @@ public sealed partial class TriggersModule {
 		// Continuations run asynchronously so the sim callback that completes this source does not
 		// go on to run the rest of the replay on its own thread.
 		waiting.got = new TaskCompletionSource<(string, string, IReadOnlyList<SimInputEvent>)>(TaskCreationOptions.RunContinuationsAsynchronously);
-		_host.AircraftControls(waiting.jvs);
+		_host.AircraftControls(waiting.OnAircraftControls);
 		
 		// The 5000 ms delay shares the token, so cancelling ends the wait and the next line turns
 		// it into an exception instead of a timeout message.
@@ -451,10 +451,10 @@ public sealed partial class TriggersModule {
 		// Controls the aircraft lacks are skipped and collected, not treated as failures, so the
 		// rest of the sequence still runs.
 		foreach (TriggerControl c in seq) {
-			alz match = new alz();
+			InputByName match = new InputByName();
 			match.c = c;
 			token.ThrowIfCancellationRequested();
-			SimInputEvent ev = Enumerable.FirstOrDefault<SimInputEvent>(list, new Func<SimInputEvent, bool>(match.jvt));
+			SimInputEvent ev = Enumerable.FirstOrDefault<SimInputEvent>(list, new Func<SimInputEvent, bool>(match.Matches));
 			
 			if (ev == null) {
 				missing.Add(c.Input);
@@ -490,25 +490,25 @@ public sealed partial class TriggersModule {
 	private Task<(string, string)> Cockpit(TriggerStep s, CancellationToken token) => RunCockpitSequenceAsync(s, token);
 	
 	// The other halves of the closures above: what each one captured.
-	private sealed partial class anb {
-		public Func<Trigger, bool> jyu;
-		public Func<TriggerStep, bool> jyv;
+	private sealed partial class KeepShared {
+		public Func<Trigger, bool> byTrigger;
+		public Func<TriggerStep, bool> byStep;
 		public string triggerId, stepId, key, title;
 		public ValueTuple<string, double> g;
 	}
 	
-	private sealed class aly {
+	private sealed class ControlsWaiter {
 		public TaskCompletionSource<(string, string, IReadOnlyList<SimInputEvent>)> got;
 		
-		internal void jvs(string title, string key, IReadOnlyList<SimInputEvent> list) {
+		internal void OnAircraftControls(string title, string key, IReadOnlyList<SimInputEvent> list) {
 			got.TrySetResult((title, key, list));
 		}
 	}
 	
-	private sealed class alz {
+	private sealed class InputByName {
 		public TriggerControl c;
 		
-		internal bool jvt(SimInputEvent e) {
+		internal bool Matches(SimInputEvent e) {
 			return e.Name == c.Input;
 		}
 	}
