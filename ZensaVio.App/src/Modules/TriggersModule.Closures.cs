@@ -12,35 +12,30 @@ public sealed partial class TriggersModule {
 		
 		internal void ShareControl(TriggerData d) {
 			
-			Trigger m = Enumerable.FirstOrDefault<Trigger>((IEnumerable<Trigger>) d.Triggers, (Func<Trigger, bool>) (byTrigger ?? (byTrigger = new Func<Trigger, bool>(IsTrigger))));
+			Trigger m = d.Triggers.FirstOrDefault(byTrigger ?? (byTrigger = new Func<Trigger, bool>(IsTrigger)));
 			TriggerStep r;
 			
-			if ((object) m == null) {
+			if (m is null) {
 				r = null;
 			} else {
 				
-				r = Enumerable.FirstOrDefault<TriggerStep>((IEnumerable<TriggerStep>) m.Steps, (Func<TriggerStep, bool>) (byStep ?? (byStep = new Func<TriggerStep, bool>(IsStep))));
+				r = m.Steps.FirstOrDefault(byStep ?? (byStep = new Func<TriggerStep, bool>(IsStep)));
 			}
 			
-			TriggerStep a = r;
-			
 			// Only "sim" steps hold single controls; a step kind changed meanwhile is left alone.
-			if ((object) a == null || a.Kind != "sim") {
+			if (r is null || r.Kind != "sim") {
 				return;
 			}
 			
 			{
-				TriggerStep e = a;
-				
-				if (e.Controls == null) {
+				if (r.Controls == null) {
 					
-					Dictionary<string, TriggerControl> f;
-          				e.Controls = f = new Dictionary<string, TriggerControl>((IEqualityComparer<string>) StringComparer.Ordinal);
+          				r.Controls = new Dictionary<string, TriggerControl>(StringComparer.Ordinal);
 				}
 				// Overwrites any control kept under the same aircraft key, so a step holds at most
 				// one control per aircraft. Marked Shared, unlike controls learned from the
 				// cockpit.
-				a.Controls[key] = new TriggerControl {
+				r.Controls[key] = new TriggerControl {
 					Input = g.Item1,
 					Value = g.Item2,
 					Title = title,
@@ -124,7 +119,6 @@ public sealed partial class TriggersModule {
 				Key = key,
 				Title = title,
 				Record = scope.record };
-			int b;
 			
 			foreach (SimInputEvent d in list) {
 				a.l.ByHash[d.Hash] = d;
@@ -145,9 +139,8 @@ public sealed partial class TriggersModule {
 			a.l.Since = DateTime.UtcNow;
 			// Recording sessions get the longer limit; the give-up message assumes these are 5
 			// minutes and 90 seconds.
-			b = scope.record ? RecordGiveUpS : LearnGiveUpS;
 			// A one-shot timer: Timeout.Infinite stops it repeating.
-			a.l.GiveUp = new Timer(new TimerCallback(a.Elapsed), null, b * 1000, Timeout.Infinite);
+			a.l.GiveUp = new Timer(new TimerCallback(a.Elapsed), null, (scope.record ? RecordGiveUpS : LearnGiveUpS) * 1000, Timeout.Infinite);
 			scope.module._log("info", $"triggers: {(scope.record ? "recording" : "learning")} from the cockpit: watching {list.Count} of {title}'s own controls");
 			scope.module._post("learning", new { triggerId = scope.triggerId, stepId = scope.stepId, state = "watching", record = scope.record, name = title, count = list.Count });
 		}
@@ -199,33 +192,28 @@ public sealed partial class TriggersModule {
 		
 		internal void Apply(TriggerData d) {
 			
-			Trigger m = Enumerable.FirstOrDefault<Trigger>((IEnumerable<Trigger>) d.Triggers, (Func<Trigger, bool>) (byTrigger ?? (byTrigger = new Func<Trigger, bool>(IsTrigger))));
+			Trigger m = d.Triggers.FirstOrDefault(byTrigger ?? (byTrigger = new Func<Trigger, bool>(IsTrigger)));
 			TriggerStep r;
 			
-			if ((object) m == null) {
+			if (m is null) {
 				r = null;
 			} else {
 				
-				r = Enumerable.FirstOrDefault<TriggerStep>((IEnumerable<TriggerStep>) m.Steps, (Func<TriggerStep, bool>) (byStep ?? (byStep = new Func<TriggerStep, bool>(IsStep))));
+				r = m.Steps.FirstOrDefault(byStep ?? (byStep = new Func<TriggerStep, bool>(IsStep)));
 			}
 			
-			TriggerStep a = r;
-			
-			if ((object) a == null || a.Kind != "sim") {
+			if (r is null || r.Kind != "sim") {
 				return;
 			}
 			
 			{
-				TriggerStep e = a;
-				
-				if (e.Controls == null) {
+				if (r.Controls == null) {
 					
-					Dictionary<string, TriggerControl> f;
-          				e.Controls = f = new Dictionary<string, TriggerControl>((IEqualityComparer<string>) StringComparer.Ordinal);
+          				r.Controls = new Dictionary<string, TriggerControl>(StringComparer.Ordinal);
 				}
 				// Keeps the last moved input and its value for this aircraft key, replacing any
 				// earlier one.
-				a.Controls[l.Key] = new TriggerControl {
+				r.Controls[l.Key] = new TriggerControl {
 					
 					Input = last.Item1.Name,
 					Value = last.Item2,
@@ -267,26 +255,24 @@ public sealed partial class TriggersModule {
 		
 		internal void Apply(TriggerData d) {
 			
-			Trigger i = Enumerable.FirstOrDefault<Trigger>((IEnumerable<Trigger>) d.Triggers, (Func<Trigger, bool>) (byTrigger ?? (byTrigger = new Func<Trigger, bool>(IsTrigger))));
+			Trigger i = d.Triggers.FirstOrDefault(byTrigger ?? (byTrigger = new Func<Trigger, bool>(IsTrigger)));
 			TriggerStep p;
 			
-			if ((object) i == null) {
+			if (i is null) {
 				p = null;
 			} else {
 				
-				p = Enumerable.FirstOrDefault<TriggerStep>((IEnumerable<TriggerStep>) i.Steps, (Func<TriggerStep, bool>) (byStep ?? (byStep = new Func<TriggerStep, bool>(IsStep))));
+				p = i.Steps.FirstOrDefault(byStep ?? (byStep = new Func<TriggerStep, bool>(IsStep)));
 			}
-			
-			TriggerStep a = p;
 			
 			// Sequences belong only to "cockpit" steps. The list is stored by reference, not
 			// copied.
-			if ((object) a == null || a.Kind != "cockpit") {
+			if (p is null || p.Kind != "cockpit") {
 				return;
 			}
-			a.Sequence = seq;
-			a.SequenceKey = l.Key;
-			a.SequenceAircraft = l.Title;
+			p.Sequence = seq;
+			p.SequenceKey = l.Key;
+			p.SequenceAircraft = l.Title;
 		}
 		
 		internal bool IsTrigger(Trigger t) {
@@ -316,30 +302,28 @@ public sealed partial class TriggersModule {
 		
 		internal void Apply(TriggerData d) {
 			
-			Trigger k = Enumerable.FirstOrDefault<Trigger>((IEnumerable<Trigger>) d.Triggers, (Func<Trigger, bool>) (byTrigger ?? (byTrigger = new Func<Trigger, bool>(IsTrigger))));
+			Trigger k = d.Triggers.FirstOrDefault(byTrigger ?? (byTrigger = new Func<Trigger, bool>(IsTrigger)));
 			TriggerStep p;
 			
-			if ((object) k == null) {
+			if (k is null) {
 				p = null;
 			} else {
 				
-				p = Enumerable.FirstOrDefault<TriggerStep>((IEnumerable<TriggerStep>) k.Steps, (Func<TriggerStep, bool>) (byStep ?? (byStep = new Func<TriggerStep, bool>(IsStep))));
+				p = k.Steps.FirstOrDefault(byStep ?? (byStep = new Func<TriggerStep, bool>(IsStep)));
 			}
 			
-			TriggerStep a = p;
-			
-			if ((object) a == null || a.Controls == null) {
+			if (p is null || p.Controls == null) {
 				return;
 			}
 			
-			Dictionary<string, TriggerControl> b = a.Controls;
+			Dictionary<string, TriggerControl> b = p.Controls;
 			
 			// Removing a key that is absent does nothing.
 			b.Remove(key);
 			
 			// An empty map is stored as null, matching the null checks that create it on demand.
 			if (b.Count == 0) {
-				a.Controls =  null;
+				p.Controls =  null;
 			}
 		}
 		
