@@ -241,9 +241,9 @@ public sealed partial class GroupService : IDisposable
             && Math.Abs((k.At - when).TotalSeconds) <= KudosMatchS);
         if (i < 0)
         {
-            // New entries stop once AllLandingsMax is reached. Givers can still be added to
+            // New entries stop once there are 500. Givers can still be added to
             // existing entries.
-            if (_kudos.Count >= AllLandingsMax) return false;
+            if (_kudos.Count >= 500) return false;
             _kudos.Add((to, when, new List<string> {from}));
             return true;
         }

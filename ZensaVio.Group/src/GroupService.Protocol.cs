@@ -40,10 +40,10 @@ public sealed partial class GroupService : IDisposable
             case "race_pars":
                 if (!(m.TryGetProperty("pars", out var rp) && rp.ValueKind == JsonValueKind.Object)) break;
                 var pars = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-                // The pair count is capped by FlightResolveRetryMs. Names must be 2 to 4 ASCII
+                // The pair count is capped at 4000. Names must be 2 to 4 ASCII
                 // letters or digits, and values must lie in 20..2000, so 15 or NaN is skipped
                 // while 20 and 2000 are kept.
-                foreach (var p in rp.EnumerateObject().Take(FlightResolveRetryMs))
+                foreach (var p in rp.EnumerateObject().Take(4000))
                 {
                     if (p.Name.Length is < 2 or > 4 || !p.Name.All(char.IsAsciiLetterOrDigit)) continue;
                     if (p.Value.ValueKind != JsonValueKind.Number || !p.Value.TryGetDouble(out var v) || !(v >= 20 && v <= 2000)) continue;
@@ -60,12 +60,12 @@ public sealed partial class GroupService : IDisposable
             {
                 // Which flight this code is, read-only.
                 var code2 = Str(m, "code") ?? "";
-                // Only string entries of 3 to 5 characters are kept, capped at LandingFeedMax; a
+                // Only string entries of 3 to 5 characters are kept, capped at 20; a
                 // route that is not an array gives an empty list.
                 var route = m.TryGetProperty("route", out var rt) && rt.ValueKind == JsonValueKind.Array
                     ? rt.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String)
                         .Select(x => x.GetString() ?? "").Where(x => x.Length is >= 3 and <= 5)
-                        .Take(LandingFeedMax).ToArray()
+                        .Take(20).ToArray()
                     : Array.Empty<string>();
                 // The pilot count is clamped to 0..999; a missing or non-number value gives 0.
                 var pilots = m.TryGetProperty("pilots", out var pc) && pc.ValueKind == JsonValueKind.Number ? Math.Clamp(pc.GetInt32(), 0, 999) : 0;
@@ -353,7 +353,7 @@ public sealed partial class GroupService : IDisposable
             // Everyone's current score, on joining or rejoining.
             case "challenge_scores":
                 if (_code == "" || _challenge == null || !m.TryGetProperty("scores", out var cs) || cs.ValueKind != JsonValueKind.Array) break;
-                foreach (var s in cs.EnumerateArray().Take(MaxFixes))
+                foreach (var s in cs.EnumerateArray().Take(200))
                 {
                     var pilot = Str(s, "name");
                     if (pilot == null) continue;

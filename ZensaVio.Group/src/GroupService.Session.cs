@@ -205,9 +205,9 @@ namespace ZensaVio.Group
             }
             catch (Exception ex)
             {
-                // Fault text is kept only up to LandingFeedMax entries, so a frame that fails
+                // Fault text is kept only up to 20 entries, so a frame that fails
                 // every tick cannot grow the list without limit.
-                if (_frameFaults.Count < LandingFeedMax) _frameFaults.Add(ex.GetType().Name + ": " + ex.Message);
+                if (_frameFaults.Count < 20) _frameFaults.Add(ex.GetType().Name + ": " + ex.Message);
                 LandingCard[] landings;
                 // The fallback frame still carries the landing feed, copied under the lock.
                 lock (_gate) landings = _landingFeed.ToArray();

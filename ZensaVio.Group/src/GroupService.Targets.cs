@@ -83,9 +83,9 @@ public sealed partial class GroupService : IDisposable
         if (type == "standing_flight" && m.TryGetProperty("flight", out var f) && f.ValueKind == JsonValueKind.Object
             && f.TryGetProperty("id", out var fid) && fid.TryGetInt64(out var id))
         {
-            // The cache is not trimmed entry by entry; once it holds more than LandingFeedMax
-            // flights it is emptied whole, so it never holds more than LandingFeedMax + 1.
-            if (_standingFlights.Count > LandingFeedMax) _standingFlights.Clear();
+            // The cache is not trimmed entry by entry; once it holds more than 20
+            // flights it is emptied whole, so it never holds more than 21.
+            if (_standingFlights.Count > 20) _standingFlights.Clear();
             _standingFlights[id] = f.GetRawText();
         }
         // The raw text is copied now, so the delayed handler gets a string and not the element

@@ -152,7 +152,7 @@ public sealed class PageProfiler
             {
                 try
                 {
-                    var stop = await Call("Profiler.stop", "{}", IntervalUs);
+                    var stop = await Call("Profiler.stop", "{}", 5_000);
                     _running = false;
                     // Up to 3 s more went by waiting for the pause, so the window read is the beat
                     // gap plus 3000 ms.
@@ -179,7 +179,7 @@ public sealed class PageProfiler
         if (_dead) return null;
         try
         {
-            using var doc = JsonDocument.Parse(await Call("Runtime.getHeapUsage", "{}", IntervalUs));
+            using var doc = JsonDocument.Parse(await Call("Runtime.getHeapUsage", "{}", 5_000));
             // usedSize is in bytes, and 1_048_576 bytes make one MB: 52_428_800 becomes 50.0.
             return doc.RootElement.GetProperty("usedSize").GetDouble() / 1_048_576.0;
         }
@@ -192,13 +192,13 @@ public sealed class PageProfiler
     {
         // Every new profile repeats the whole setup, so Debugger.paused events keep arriving after
         // a stop.
-        await Call("Debugger.enable", "{}", IntervalUs);
+        await Call("Debugger.enable", "{}", 5_000);
         // Pauses are not skipped, so a Debugger.pause really stops the page.
-        await Call("Debugger.setSkipAllPauses", "{\"skip\":false}", IntervalUs);
-        await Call("Profiler.enable", "{}", IntervalUs);
+        await Call("Debugger.setSkipAllPauses", "{\"skip\":false}", 5_000);
+        await Call("Profiler.enable", "{}", 5_000);
         // The interval is in microseconds: 5000 gives one sample every 5 ms.
-        await Call("Profiler.setSamplingInterval", "{\"interval\":" + IntervalUs + "}", IntervalUs);
-        await Call("Profiler.start", "{}", IntervalUs);
+        await Call("Profiler.setSamplingInterval", "{\"interval\":" + IntervalUs + "}", 5_000);
+        await Call("Profiler.start", "{}", 5_000);
         // This is set only after every step above succeeded. A throw leaves _running as it was.
         _running = true;
         _startedAt = DateTime.UtcNow;

@@ -197,9 +197,9 @@ public static class AvSounds
     } : [];
 
     /// <summary>
-    /// The first ten hex characters of a GUID are used; MaxBands only sets the length here.
+    /// The first ten hex characters of a GUID are used.
     /// </summary>
-    public static string NewId() => Guid.NewGuid().ToString("N")[..MaxBands];
+    public static string NewId() => Guid.NewGuid().ToString("N")[..10];
 
     public static string UniqueName(string name, IEnumerable<string> taken)
     {

@@ -39,7 +39,7 @@ public sealed partial class DispatchModule
         try
         {
             // The airport index loads in the background; give it a while before picking.
-            for (int tries = 0; tries < MaxTourPoints && !_hangar.Service.IndexLoaded; tries++)
+            for (int tries = 0; tries < 60 && !_hangar.Service.IndexLoaded; tries++)
                 await Task.Delay(500);
 
             // Taken after the wait whether or not loading finished, so a pick may run on a partial
@@ -154,7 +154,7 @@ public sealed partial class DispatchModule
         try
         {
             // The airport index loads in the background; give it a while before picking.
-            for (int tries = 0; tries < MaxTourPoints && !_hangar.Service.IndexLoaded; tries++)
+            for (int tries = 0; tries < 60 && !_hangar.Service.IndexLoaded; tries++)
                 await Task.Delay(500);
 
             RealRoutes? routes = real ? Routes() : null;

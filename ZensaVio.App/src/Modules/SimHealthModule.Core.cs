@@ -22,7 +22,7 @@ public sealed partial class SimHealthModule : IDisposable
     const int MaxAddons = 1000;
     /// <summary>How long before a stall its disk, page-fault and download rates are measured, and how long flying still counts after it was last seen.</summary>
     const long AroundMs = 5_000;
-    /// <summary>How many dashboard pictures are kept, and how few samples make no chart.</summary>
+    /// <summary>How many dashboard pictures are kept.</summary>
     const int SnapSlots = 10;
     /// <summary>Where the stutter history and the dashboard pictures are kept.</summary>
     static string SnapDir => Path.Combine(VoiceLink.Config.Settings.Dir, "health");

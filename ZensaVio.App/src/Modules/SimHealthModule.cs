@@ -83,9 +83,9 @@ public sealed partial class SimHealthModule : IDisposable
     // the page can put a gap there.
     static SimHealthModule.ChartRow Chart(SimCrash c)
     {
-        // Fewer than SnapSlots samples gives no chart at all, so the page shows nothing rather
+        // Fewer than 10 samples gives no chart at all, so the page shows nothing rather
         // than a short chart that would mislead.
-        if (c.Seconds.Count < SnapSlots) return null;
+        if (c.Seconds.Count < 10) return null;
         var picks = c.Seconds.TakeLast(240).ToList();
         // A value that is missing, NaN or infinite becomes null, not zero, so the chart shows a
         // gap instead of a false drop. Dividing kibibytes by 1048576 gives gigabytes: 3145728 KiB
@@ -275,8 +275,8 @@ public sealed partial class SimHealthModule : IDisposable
             _sim.WantInstruments("health", SimValues.Flight | SimValues.Fair);
             // A session line marks when watching began.
             lock (_gate) _session.Add(new SessionEvent(DateTime.UtcNow.ToString("o"), "start", "Watching began", _app.HealthWatch ? "Watch while I fly is on." : "While this page is open.", "", ""));
-            // MaxAddons is used both as the delay and as the period, in milliseconds.
-            _timer = new System.Threading.Timer(_ => Sample(), null, MaxAddons, MaxAddons);
+            // 1000 is used both as the delay and as the period, in milliseconds.
+            _timer = new System.Threading.Timer(_ => Sample(), null, 1000, 1000);
             _log("info", "health: watching the sim");
         }
         else

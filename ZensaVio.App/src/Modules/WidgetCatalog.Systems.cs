@@ -141,7 +141,7 @@ public static partial class WidgetCatalog
 
     /// <summary>Taxi-speed band: the field's idea of "normal moving" is up to 20 kt,
     /// up to 30 a brisk taxi, beyond that something is wrong.</summary>
-    public static string TaxiTone(double kt) => !(kt <= 20) ? !(kt <= PlanNearRouteNm) ? "bad" : "warn" : "good";
+    public static string TaxiTone(double kt) => !(kt <= 20) ? !(kt <= 30) ? "bad" : "warn" : "good";
 
     private static WidgetModel Taxi(SimInstruments? v)
     {
@@ -155,7 +155,7 @@ public static partial class WidgetCatalog
         // running.
         var push = systems == null || !double.IsFinite(systems.Pushback) ? Dash : Math.Round(systems.Pushback) == 3 ? "None" : "Running";
         var sub = v == null ? "" : v.OnGround ? "Pushback " + push.ToLowerInvariant() : "In the air";
-        return new WidgetModel { Kind = "arc", Corner = "Gauge", Value = value, Unit = "kt", Sub = sub, Tone = tone, Num = rolling ? v.Gs : double.NaN, Min = 0, Max = 40, Zero = 0, Ticks = new[] { new WidgetTick(0, "0"), new WidgetTick(10, "10"), new WidgetTick(20, "20"), new WidgetTick(PlanNearRouteNm, "30"), new WidgetTick(40, "40") },
+        return new WidgetModel { Kind = "arc", Corner = "Gauge", Value = value, Unit = "kt", Sub = sub, Tone = tone, Num = rolling ? v.Gs : double.NaN, Min = 0, Max = 40, Zero = 0, Ticks = new[] { new WidgetTick(0, "0"), new WidgetTick(10, "10"), new WidgetTick(20, "20"), new WidgetTick(30, "30"), new WidgetTick(40, "40") },
             Shown = new WidgetShown("TAXI", "Taxi speed", value, "kt", sub, tone),
             Choices = new[] { C("TAXI", value, "kt", tone), C("PUSH", push, "", push == "Running" ? "warn" : "") } };
     }
@@ -233,7 +233,7 @@ public static partial class WidgetCatalog
                 s is null ? 0 : s.OilPsi / 100.0, "good", false),
                 new WidgetBar("Oil temperature",
                 temperature == Dash ? Dash : temperature.Replace("-", "−") + " °C",
-                s is null ? 0 : s.OilC / SlotLowFt, "good", false) },
+                s is null ? 0 : s.OilC / 150.0, "good", false) },
             Shown = new WidgetShown("OIL", "Oil pressure", pressure, pressure == Dash ? "" : "psi", sub, ""),
             Choices = new[] { C("OIL PRESS", pressure, "psi"), C("OIL TEMP", temperature.Replace("-", "−"), "°C"), C("ITT", itt, "°C"), C("PROP", prop, "rpm") } };
     }

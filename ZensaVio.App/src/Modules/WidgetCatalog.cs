@@ -276,7 +276,7 @@ public static partial class WidgetCatalog
         string.Join(",", SnapKey(p.Lat, p.Lon, step), Math.Round(p.Heading / 2).ToString(Inv), p.Name, p.Role, p.Kind, p.Type);
 
     /// <summary>
-    /// Below the PlanNearRouteNm value in knots, or without a finite track, the true heading is
+    /// Below 30 knots, or without a finite track, the true heading is
     /// used. Otherwise the track is turned to true by adding the true − magnetic difference.
     /// Example: track 350, true heading 5, magnetic heading 10 gives 350 − 5 = 345. The +360 keeps
     /// a negative sum in 0–360.
@@ -285,7 +285,7 @@ public static partial class WidgetCatalog
     {
         double variation = double.IsFinite(v.HdgTrue) && double.IsFinite(v.HdgMag) ? v.HdgTrue - v.HdgMag : 0;
         double heading = double.IsFinite(v.HdgTrue) ? v.HdgTrue : double.NaN;
-        if (!(v.Gs > PlanNearRouteNm) || !double.IsFinite(v.Track))
+        if (!(v.Gs > 30) || !double.IsFinite(v.Track))
             return heading;
         return (v.Track + variation + 360) % 360;
     }
@@ -559,9 +559,9 @@ public static partial class WidgetCatalog
         var parts = new List<string>();
         if (v != null && double.IsFinite(v.HdgBug))
             parts.Add("Bug " + Heading(v.HdgBug));
-        // Track is shown only above the PlanNearRouteNm value in knots, matching MapTrack, since
+        // Track is shown only above 30 knots, matching MapTrack, since
         // at low speed it is unreliable.
-        if (v != null && double.IsFinite(v.Track) && v.Gs > PlanNearRouteNm)
+        if (v != null && double.IsFinite(v.Track) && v.Gs > 30)
             parts.Add("track " + Heading(v.Track));
         string sub = string.Join(" · ", parts);
         return new WidgetModel
@@ -578,7 +578,7 @@ public static partial class WidgetCatalog
             {
                 C("HDG", value, "°", "", ""),
                 C("HDG BUG", Heading(v?.HdgBug), "°", "", ""),
-                C("TRACK", v != null && double.IsFinite(v.Track) && v.Gs > PlanNearRouteNm ? Heading(v.Track) : Dash, "°", "", ""),
+                C("TRACK", v != null && double.IsFinite(v.Track) && v.Gs > 30 ? Heading(v.Track) : Dash, "°", "", ""),
             },
         };
     }

@@ -263,7 +263,7 @@ public sealed partial class WidgetsModule : IDisposable
                 if (plan is not null)
                 {
                     string? findings = PlanChecks.Mismatch(plan, _flownType(), v.Lat, v.Lon, _hereIcao(v.Lat, v.Lon));
-                    if (findings is not null) Popup(findings, MaxSets, "warn");
+                    if (findings is not null) Popup(findings, 20, "warn");
                 }
             }
             catch (Exception e) { Trace.TraceWarning("widgets: the plan mismatch could not be checked: {0}: {1}", e.GetType().Name, e.Message); }
