@@ -6,8 +6,8 @@ using System.Linq;
 using ZensaVio.Shared;
 
 /// <summary>
-/// A.27 — the rally-flying CLOCK ON TRACK, re-derived from the game research
-/// (docs/research/Rallying.md): Calculated Flying Speed, a course of checkpoints,
+/// The rally-flying CLOCK ON TRACK, re-derived from the game research:
+/// Calculated Flying Speed, a course of checkpoints,
 /// ten points lost at every missed one and one point for every second early or late
 /// beyond a two-second margin at every one reached.  The pure engine the glance CAN
 /// board and the cockpit panel both ride.

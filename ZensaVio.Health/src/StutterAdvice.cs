@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace ZensaVio.Health;
 
 /// <summary>
-/// Why a stutter happened, and what to do about it (issues #299 and #302).
+/// Why a stutter happened, and what to do about it.
 ///
 /// The report has always listed the numbers that bracket a stutter, and left
 /// the reader to connect them. This connects them: the same facts, picked in a

@@ -1,6 +1,6 @@
 // Stand-in for the group relay server (a game's server, which is not rebuilt here): a WebSocket
 // server on loopback that keeps groups by code and relays between their pilots what the client
-// sends, with the sender's name, in the messages the client reads (gaps/group.md section 3).
+// sends, with the sender's name, in the messages the client reads.
 // It answers from what it holds in memory: groups, their pilots, leader, code, look, markers,
 // landing target, race admins and a board of the landings relayed; challenges filed by number
 // and clubs' race lists. It keeps no standing groups (every standing_* ask gets standing_refused)

@@ -285,7 +285,7 @@ public sealed class SoundChain : ISampleProvider
         {
             // Exact octave edges: the UI's 72 segments draw BarOf(i*12).Angle, so
             // the analyzer and the dial must agree to the digit or lit segments
-            // and analyzed bands disagree at the bucket boundaries (issue #159 item 3).
+            // and analyzed bands disagree at the bucket boundaries.
             double f0 = 20 * Math.Pow(1000, (double)b / count);
             double f1 = 20 * Math.Pow(1000, (double)(b + 1) / count);
             // The lane's geometric centre sets t: t is 0 at or below 300 Hz and 1 at or above 700

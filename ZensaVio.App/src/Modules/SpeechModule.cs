@@ -13,7 +13,7 @@ namespace ZensaVio.App.Modules;
 /// Windows's own speech synthesiser speaks, the sound goes out the device the
 /// person chose, and ZENSAVIO's mute key switches it on and off.
 ///
-/// What it says -- #151. Each kind of line ZENSAVIO says has a switch of its
+/// What it says. Each kind of line ZENSAVIO says has a switch of its
 /// own, on top of the master one, so a flight can take the answers and leave
 /// the routines alone, or the other way round. Read-back follows VoiceLink's
 /// own setting. Two things do not ask leave at all: the test, and
@@ -51,7 +51,7 @@ public sealed class SpeechModule : IDisposable {
         Speaker = new Speaker {
             Log = (level, text) => _log(level, text.StartsWith("voice: ", StringComparison.Ordinal) ? text[7..] : text),
         };
-        // #151: whether a line may be said is asked of the switch for what
+        // Whether a line may be said is asked of the switch for what
         // it is at that moment.
         Speaker.Allowed = Allowed;
         // Holding is true only while hold is chosen and the engine is listening; with no engine it
@@ -64,7 +64,7 @@ public sealed class SpeechModule : IDisposable {
     }
 
     /// <summary>
-    /// Whether a line may be said, for what it is (#151).
+    /// Whether a line may be said, for what it is.
     ///
     /// Nothing is said while the master switch is off. Read-back follows
     /// VoiceLink's own setting, and is allowed when there is no engine.
@@ -135,7 +135,7 @@ public sealed class SpeechModule : IDisposable {
             break;
 
         case "stop":
-            // Stop talking: the line being said and anything waiting, gone (#151).
+            // Stop talking: the line being said and anything waiting, gone.
             Speaker.StopNow();
             _log("info", "ZENSAVIO's voice: Stop talking, the line being said and any waiting were dropped");
             break;
@@ -168,7 +168,7 @@ public sealed class SpeechModule : IDisposable {
         // kept.
         if (s("voice") is { } voice) _app.SpeechVoice = voice.Length == 0 || Speaker.Voices().Contains(voice) ? voice : _app.SpeechVoice;
         // A device by its identifier, which is Windows's own and survives a restart; the
-        // name rides along only so a device that is asleep can still be spoken of (#64).
+        // name rides along only so a device that is asleep can still be spoken of.
         if (s("device") is { } dev) {
             // An empty identifier means the default device and clears the remembered name.
             if (dev.Length == 0) { _app.SpeechDevice = ""; _app.SpeechDeviceName = ""; }
@@ -185,7 +185,7 @@ public sealed class SpeechModule : IDisposable {
             _app.SpeechKeepOpen = keep;
             _log("info", "ZENSAVIO's sound " + (keep ? "is kept open (Settings, ZENSAVIO's voice)" : "opens only while it plays"));
         }
-        // What it says -- #151. Each on its own, like the switch above.
+        // What it says. Each on its own, like the switch above.
         if (b("answers") is { } answers) _app.SpeakAnswers = answers;
         if (b("winglink") is { } delivery) _app.SpeakWingLink = delivery;
         if (b("routines") is { } routines) _app.SpeakRoutines = routines;
@@ -385,7 +385,7 @@ public sealed class SpeechModule : IDisposable {
 
     public sealed record SpeechDevice(string Id, string Name);
 
-    /// What it speaks, and what it says -- the person's own switches (#151).
+    /// What it speaks, and what it says -- the person's own switches.
     /// `On` is the master: off speaks nothing at all, whatever the switches
     /// below say.
     public sealed record SpeechState(bool On, bool Available, int Volume, int Rate, string Voice,
