@@ -235,7 +235,7 @@ public static class SampleFlights
         // modulo.
         var toH = int.Parse(new string(s.Rwy.TakeWhile(char.IsAsciiDigit).ToArray())) * 10 % 360;
         // WindOff is relative to the runway heading. Adding 360 keeps negative offsets in 0–359.
-        var toWH = (int)((toH + s.WindOff + 360) % 360);
+        var toWH = (toH + s.WindOff + 360) % 360;
         // The touchdown sample always carries exactly the spec's sink rate at field elevation.
         f.Track[^1][5] = -s.Fpm;
         f.Track[^1][3] = B.Elev;

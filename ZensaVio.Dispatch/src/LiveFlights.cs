@@ -214,7 +214,7 @@ public static class LiveFlights
     {
         var cs = Callsign(pasted);
         if (cs is null)
-            return ((LiveFlight)null,
+            return (null,
                 "Paste a Flightradar24 flight link, like flightradar24.com/BAW283/3c1f2a8b, or type the callsign.");
 
         var typed = cs;
@@ -267,7 +267,7 @@ public static class LiveFlights
 
         if (ac is null && route is null)
         {
-            return ((LiveFlight)null, feedDown
+            return (null, feedDown
                 ? "The live aircraft data could not be reached just now, so " + cs + " could not be looked up. Try again in a minute."
                 : candidates.Count > 0
                     ? cs + " is a flight number, and none of the callsigns it may fly under ("
@@ -317,7 +317,7 @@ public static class LiveFlights
 
         var flight = new LiveFlight(cs, fno, num, ac?.Type?.ToUpperInvariant() ?? "", ac?.Reg?.ToUpperInvariant() ?? "",
                                     flying, orig, oname, dest, dname, onLeg, note);
-        return (flight, (string)null);
+        return (flight, null);
     }
 
     /// <summary>"BA283 is British Airways' flight number; it flies as BAW283." — the paste was a flight number, not a callsign.</summary>

@@ -231,11 +231,10 @@ public static class TriggerWords
         var mine = Words(words);
         // Only events with no Value are offered by name; crossings are offered by the number
         // branch above.
-        var scored = TriggerCatalog.Events.Where(e => e.Value.Length == 0)
+        return TriggerCatalog.Events.Where(e => e.Value.Length == 0)
             .Select(e => (Event: e, Score: Math.Max(Score(mine, Words(e.Name)), Moments.Where(m => m.Event == e.Id).SelectMany(m => m.Words).Select(x => Score(mine, Words(x))).DefaultIfEmpty(0).Max())))
             .Where(x => x.Score >= .3).OrderByDescending(x => x.Score).Take(3)
             .Select(x => (x.Event.Name, new TriggerWhen { Event = x.Event.Id })).ToList();
-        return scored;
     }
 
     /// <summary>A sim action said by one of its spoken forms — "open the doors", "std", "local baro".</summary>

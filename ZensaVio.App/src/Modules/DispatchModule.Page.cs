@@ -746,7 +746,7 @@ public sealed partial class DispatchModule
     /// </summary>
     public static MetarReport WithWind(MetarReport m, int dir, int kt)
     {
-        var w = m with
+        return m with
         {
             WindDir = kt == 0 ? null : dir % 360 < 0 ? dir % 360 + 360 : dir % 360 == 0 ? 360 : dir % 360,
             WindKt = kt,
@@ -755,6 +755,5 @@ public sealed partial class DispatchModule
             VarFrom = null,
             VarTo = null,
         };
-        return w;
     }
 }

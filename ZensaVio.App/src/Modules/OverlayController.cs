@@ -359,9 +359,8 @@ public sealed class OverlayController : IDisposable
         ShowLandings(f);          // before the early return below: a card's time is its own, not the overlay's
         if (wanted && f is not null)
         {
-            var frame = f;
             EnsureGroupWindow();
-            _group!.Update(Model(frame));
+            _group!.Update(Model(f));
             // The saved place is applied only when the bar first appears, so a bar being updated
             // each tick is not pulled back from where it sits.
             if (!Visible) { _group.ShowOverlay(); PlaceSaved(); Visible = true; _pill.SetResting(PillResting()); Changed?.Invoke(); }

@@ -297,7 +297,7 @@ public static partial class WidgetCatalog
         v = Seen(v, 1);
         // The engine count is clamped to 0–4, and the levers are cut to that count.
         var count = v is null || !double.IsFinite(v.Engines) ? 0 : (int)Math.Clamp(Math.Round(v.Engines), 0, 4);
-        var levers = count == 0 ? Array.Empty<double>() : ((IEnumerable<double>)v!.Throttle).Take(count).ToArray();
+        var levers = count == 0 ? Array.Empty<double>() : v!.Throttle.Take(count).ToArray();
         // Reverse thrust reads "REV", never a negative percentage.
         var average = levers.Length == 0 ? double.NaN : levers.Average();
         // An average below −1 counts as reverse thrust. Smaller negatives are floored at 0 %.

@@ -529,7 +529,7 @@ public static partial class WidgetCatalog
     {
         var (value, dist, elev, _) = v != null
             ? DescentTarget(route, v.Lat, v.Lon)
-            : ("", double.NaN, (double)0, false);
+            : ("", double.NaN, 0, false);
         // If no descent target was found, the route's destination is still named.
         if (route != null && value.Length == 0)
             value = route.Dest;
