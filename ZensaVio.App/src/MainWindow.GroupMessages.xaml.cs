@@ -21,7 +21,7 @@ namespace ZensaVio.App;
 
 public partial class MainWindow : Window
 {
-    // ---------- Group challenges (GROUP.md GC) ----------
+    // ---------- Group challenges ----------
 
     private void HandleGroup(string name, System.Text.Json.JsonElement msg)
     {
@@ -43,7 +43,7 @@ public partial class MainWindow : Window
                 var plan = Strings(msg, "flightPlan");
                 // Set before Create so the watch-later look is already in place when the group is
                 // made.
-                _group.CreateLook = LookForCreate(Str(msg, "code"));  // Watch later (GROUP.md LK): claim it now
+                _group.CreateLook = LookForCreate(Str(msg, "code"));  // Watch later: claim it now
                 // An empty claim key is passed as null.
                 _group.Create(Str(msg, "code"), plan,
                     Str(msg, "claimKey") is { Length: > 0 } g ? g : null,
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
             case "mapShare" when Str(msg, "code") is { Length: 3 } ch && ch.All(char.IsAsciiLetterUpper)
                 && msg.TryGetProperty("on", out var mso) && (mso.ValueKind == JsonValueKind.True || mso.ValueKind == JsonValueKind.False):
             {
-                // Yourself on another group's map (GROUP.md GM10): one toggle per group, remembered;
+                // Yourself on another group's map: one toggle per group, remembered;
                 // the first turn-on asks once.
                 bool on = mso.GetBoolean();
                 // The spoken notice fires only when the setting is new or actually changed, and
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
             }
             case "planInDispatch":
             {
-                // "AGH → HAF → LEH" runs Plan in Dispatch without leaving the group (GROUP.md M8).
+                // "AGH → HAF → LEH" runs Plan in Dispatch without leaving the group.
                 // The route follows only if it is THIS board's plan: one tab can be
                 // open per group code (M8), and two may share a code while a "Use this code instead"
                 // decision waits — letting the second one's ending rewrite the first family's route

@@ -19,7 +19,7 @@ public sealed partial class SimHealthModule : IDisposable
     /// <summary>The wording of the health check's question; a pilot who agreed to an older one is asked again.</summary>
     public const int Wording = 1;
     /// <summary>The live watch's tick, in milliseconds.</summary>
-    const int MaxAddons = 1000;
+    const int TickMs = 1000;
     /// <summary>How long before a stall its disk, page-fault and download rates are measured, and how long flying still counts after it was last seen.</summary>
     const long AroundMs = 5_000;
     /// <summary>How many dashboard pictures are kept.</summary>

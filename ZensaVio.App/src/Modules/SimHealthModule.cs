@@ -275,8 +275,8 @@ public sealed partial class SimHealthModule : IDisposable
             _sim.WantInstruments("health", SimValues.Flight | SimValues.Fair);
             // A session line marks when watching began.
             lock (_gate) _session.Add(new SessionEvent(DateTime.UtcNow.ToString("o"), "start", "Watching began", _app.HealthWatch ? "Watch while I fly is on." : "While this page is open.", "", ""));
-            // 1000 is used both as the delay and as the period, in milliseconds.
-            _timer = new System.Threading.Timer(_ => Sample(), null, 1000, 1000);
+            // The tick is both the delay and the period.
+            _timer = new System.Threading.Timer(_ => Sample(), null, TickMs, TickMs);
             _log("info", "health: watching the sim");
         }
         else
