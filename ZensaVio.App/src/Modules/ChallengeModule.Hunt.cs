@@ -83,9 +83,7 @@ public sealed partial class ChallengeModule
         var why = HuntRefusal(gs, inAircraft);
         if (why.Length > 0) { _post("group.huntPreview", new { ok = false, message = why }); return; }
         double lat = sim!.Lat, lon = sim.Lon;
-        if (msg.TryGetProperty("lat", out var pl) && pl.ValueKind == System.Text.Json.JsonValueKind.Number && pl.TryGetDouble(out var la)
-            && msg.TryGetProperty("lon", out var pw) && pw.ValueKind == System.Text.Json.JsonValueKind.Number && pw.TryGetDouble(out var lo)
-            && double.IsFinite(la) && double.IsFinite(lo) && Math.Abs(la) <= 80)
+        if (MapPick(msg, out var la, out var lo))
         { lat = la; lon = lo; }
         var (count, radius, minutes) = HuntSize(msg);
         var id = GroupService.NewChallengeId();

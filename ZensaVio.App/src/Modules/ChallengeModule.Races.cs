@@ -6,6 +6,16 @@ namespace ZensaVio.App.Modules;
 
 public sealed partial class ChallengeModule
 {
+    /// <summary>The map pick a preview asks for: both values numbers, finite, and the latitude
+    /// within 80 degrees.</summary>
+    static bool MapPick(JsonElement msg, out double lat, out double lon)
+    {
+        lat = lon = double.NaN;
+        return msg.TryGetProperty("lat", out var la) && la.ValueKind == JsonValueKind.Number && la.TryGetDouble(out lat)
+            && msg.TryGetProperty("lon", out var lo) && lo.ValueKind == JsonValueKind.Number && lo.TryGetDouble(out lon)
+            && double.IsFinite(lat) && double.IsFinite(lon) && Math.Abs(lat) <= 80;
+    }
+
     void QuickPreview(GroupState gs, JsonElement msg, DateTime now)
     {
         var me = _sim.LastInstruments;
@@ -19,9 +29,7 @@ public sealed partial class ChallengeModule
         double lat, lon;
         // The map pick is used only when both values are finite and the latitude is within 80
         // degrees. Otherwise the circuit is centred 5 nm ahead along the current heading.
-        if (msg.TryGetProperty("lat", out var la) && la.ValueKind == JsonValueKind.Number && la.TryGetDouble(out var pickLat)
-            && msg.TryGetProperty("lon", out var lo) && lo.ValueKind == JsonValueKind.Number && lo.TryGetDouble(out var pickLon)
-            && double.IsFinite(pickLat) && double.IsFinite(pickLon) && Math.Abs(pickLat) <= 80)
+        if (MapPick(msg, out var pickLat, out var pickLon))
         {
             lat = pickLat;
             lon = pickLon;

@@ -155,16 +155,12 @@ public sealed partial class ChallengeModule
         // With a missing heading the circuit is laid as though the aircraft pointed true north.
         double hdg = double.IsFinite(o!.HdgTrue) ? o.HdgTrue : 0;
         // A map point centres the circuit; two nm or more from the aircraft it also sets the heading.
-        if (msg.TryGetProperty("lat", out var latE) && latE.ValueKind == JsonValueKind.Number && latE.TryGetDouble(out var clat)
-            && msg.TryGetProperty("lon", out var lonE) && lonE.ValueKind == JsonValueKind.Number && lonE.TryGetDouble(out var clon)
-            && double.IsFinite(clat) && double.IsFinite(clon) && Math.Abs(clat) <= 80
-            && LandingTargetMath.Nm(o.Lat, o.Lon, clat, clon) >= 2)
+        var picked = MapPick(msg, out var clat, out var clon);
+        if (picked && LandingTargetMath.Nm(o.Lat, o.Lon, clat, clon) >= 2)
             hdg = LandingTargetMath.Bearing(o.Lat, o.Lon, clat, clon);
         // A map point within 2 nm still centres the circuit, but the heading stays the aircraft's;
         // with no usable point the centre is 5 nm along the heading.
-        var (clat2, clon2) = msg.TryGetProperty("lat", out latE) && latE.ValueKind == JsonValueKind.Number && latE.TryGetDouble(out clat)
-            && msg.TryGetProperty("lon", out lonE) && lonE.ValueKind == JsonValueKind.Number && lonE.TryGetDouble(out clon)
-            && double.IsFinite(clat) && double.IsFinite(clon) && Math.Abs(clat) <= 80 ? (clat, clon) : QuickCourse.Ahead(o.Lat, o.Lon, hdg, 5);
+        var (clat2, clon2) = picked ? (clat, clon) : QuickCourse.Ahead(o.Lat, o.Lon, hdg, 5);
         // The airports the checkpoints must keep clear of.
         IReadOnlyList<(double Lat, double Lon)> airports = AirportsNear?.Invoke(clat2, clon2, 30) ?? Array.Empty<(double Lat, double Lon)>();
         // The sequence number makes each preview's seed new, so asking again in the same tick
@@ -301,14 +297,10 @@ public sealed partial class ChallengeModule
         if (pre.Length == 0 && deal is null) pre = "A relay race needs at least two pilots in the flight, one for each team.";
         if (pre.Length > 0) { _post("group.quickPreview", new { open = false, why = pre, mode = "relay" }); return; }
         double hdg = double.IsFinite(o!.HdgTrue) ? o.HdgTrue : 0;
-        if (msg.TryGetProperty("lat", out var latE) && latE.ValueKind == JsonValueKind.Number && latE.TryGetDouble(out var clat)
-            && msg.TryGetProperty("lon", out var lonE) && lonE.ValueKind == JsonValueKind.Number && lonE.TryGetDouble(out var clon)
-            && double.IsFinite(clat) && double.IsFinite(clon) && Math.Abs(clat) <= 80
-            && LandingTargetMath.Nm(o.Lat, o.Lon, clat, clon) >= 2)
+        var picked = MapPick(msg, out var clat, out var clon);
+        if (picked && LandingTargetMath.Nm(o.Lat, o.Lon, clat, clon) >= 2)
             hdg = LandingTargetMath.Bearing(o.Lat, o.Lon, clat, clon);
-        var (clat2, clon2) = msg.TryGetProperty("lat", out latE) && latE.ValueKind == JsonValueKind.Number && latE.TryGetDouble(out clat)
-            && msg.TryGetProperty("lon", out lonE) && lonE.ValueKind == JsonValueKind.Number && lonE.TryGetDouble(out clon)
-            && double.IsFinite(clat) && double.IsFinite(clon) && Math.Abs(clat) <= 80 ? (clat, clon) : QuickCourse.Ahead(o.Lat, o.Lon, hdg, 5);
+        var (clat2, clon2) = picked ? (clat, clon) : QuickCourse.Ahead(o.Lat, o.Lon, hdg, 5);
         IReadOnlyList<(double Lat, double Lon)> airports = AirportsNear?.Invoke(clat2, clon2, 30) ?? Array.Empty<(double Lat, double Lon)>();
         var built = QuickCourse.Race($"{gs.Code}|relay|{now.Ticks}|{++_previewSeq}", clat2, clon2, hdg,
             (a, b) => airports.All(x => LandingTargetMath.Nm(x.Lat, x.Lon, a, b) >= 1.5), true);
