@@ -192,7 +192,7 @@ public sealed partial class HangarService
         SimInstall sim, other;
         lock (_gate)
         {
-            _running = _runningSim() ?? "";
+            _running = _runningSim();
             sim = CurrentSim();
             work = _pending.ToList();
             instanceMoved = _community.Where(e => MovedTo(e) != null)
@@ -382,7 +382,7 @@ public sealed partial class HangarService
         }
         if (sim == null || lib.Length == 0)
             return new AdoptResult(0, ["No library folder is set."], null, null);
-        var running = _runningSim() ?? "";
+        var running = _runningSim();
         if (running.Length > 0)
             return new AdoptResult(0, [$"{running} {IsAre(running)} running and {HasHave(running)} these folders open. Close {ItThem(running)} first."], null, null);
         try { Directory.CreateDirectory(lib); }

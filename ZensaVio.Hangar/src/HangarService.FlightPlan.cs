@@ -165,7 +165,7 @@ public sealed partial class HangarService
         {
             return "That link isn't left behind any more.";
         }
-        var running = _runningSim() ?? "";
+        var running = _runningSim();
         if (running.Length > 0)
         {
             return $"{running} {IsAre(running)} running. Close {ItThem(running)} first.";

@@ -267,7 +267,7 @@ public sealed partial class HangarService
 
     public void Tick()
     {
-        var now = _runningSimTick() ?? "";
+        var now = _runningSimTick();
         bool changed, justClosed, ready;
         string closed = ""; int held = 0;
         lock (_gate)

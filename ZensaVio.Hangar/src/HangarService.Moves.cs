@@ -446,7 +446,7 @@ public sealed partial class HangarService
             oldVer = cur.Version;
             src = cur.Folder.Length > 0 ? cur.Folder : Path.Combine(lib, cur.Name);
         }
-        var running = _runningSim() ?? "";
+        var running = _runningSim();
         if (running.Length > 0)
             return new AdoptResult(0, new[] { $"{running} {IsAre(running)} running and {HasHave(running)} these folders open. Close {ItThem(running)} first." });
         // The new copy lands under this add-on's own name, so the older version has to be moved

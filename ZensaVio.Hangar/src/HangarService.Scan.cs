@@ -70,8 +70,9 @@ public sealed partial class HangarService
     {
         _dir = settingsDir;
         _findSims = findSims;
-        _runningSim = runningSim;
-        _runningSimTick = runningSimTick ?? runningSim;
+        // A sim-running answer of null counts as none running.
+        _runningSim = () => runningSim() ?? "";
+        _runningSimTick = runningSimTick is null ? _runningSim : () => runningSimTick() ?? "";
         _starterList = starterList;
         _chooseSim = chooseSim ?? ((id, community, packages)
             => SimInstalls.Chosen(id, community, packages, null, null));
@@ -110,7 +111,7 @@ public sealed partial class HangarService
                 var sim = CurrentSim();
                 if (sim != null) _s.Library = DefaultLibrary(sim);
             }
-            _running = _runningSim() ?? "";
+            _running = _runningSim();
         }
         if (note != null) Say("warn", note);
         Say("info", _sims.Count == 0
@@ -429,7 +430,7 @@ public sealed partial class HangarService
         }
         try
         {
-            var running = _runningSim() ?? "";
+            var running = _runningSim();
             // Links are not touched while the sim runs. The waiting note is said once per wait and
             // reset when the sim is found closed.
             if (running.Length > 0)

@@ -9,8 +9,8 @@ public sealed partial class HangarService
 {
     private readonly string _dir;
     private readonly Func<IReadOnlyList<SimInstall>> _findSims;
-    private readonly Func<string?> _runningSim;
-    private readonly Func<string?> _runningSimTick;
+    private readonly Func<string> _runningSim;
+    private readonly Func<string> _runningSimTick;
     private readonly Func<string, string?, string?, SimInstall> _chooseSim;
     private bool _loaded;
     private string? _loadNote;
