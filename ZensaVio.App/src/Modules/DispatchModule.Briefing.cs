@@ -406,6 +406,11 @@ public sealed partial class DispatchModule
         {
             if (File.Exists(SettingsPath))
                 _s = JsonSerializer.Deserialize<Saved>(File.ReadAllText(SettingsPath), Json) ?? new Saved();
+        }
+        catch (Exception e) { _log("warn", $"dispatch.json could not be read, starting empty: {e.Message}"); _s = new Saved(); }
+
+        try
+        {
             // The plan is kept, not just its id: the OFP is read back from this file, so a restart does not erase it.
             if (_s.PlanSource.Length > 0 && File.Exists(OfpPath))
             {
@@ -415,7 +420,7 @@ public sealed partial class DispatchModule
                 _briefing = b is null ? null : b with { LoadedAt = _s.PlanLoadedAt };
             }
         }
-        catch (Exception e) { _log("warn", $"dispatch.json could not be read, starting empty: {e.Message}"); _s = new Saved(); }
+        catch (Exception e) { _log("warn", $"dispatch-ofp.txt could not be read, starting without the kept plan: {e.Message}"); }
 
         try
         {

@@ -78,6 +78,19 @@ public class DispatchModuleTests
         Assert.Null(why);
         Assert.Equal(["EGLL", "EHAM"], pln!.Codes);
         Assert.Equal(6, pln.Fixes.Count);
+
+        // At start, a kept plan that can't be read (held open elsewhere) leaves the kept settings as they were.
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "dispatch.json"), """{"username":"pilot7","planSource":"LGWAMS.xml"}""");
+        File.WriteAllText(Path.Combine(dir, "simbrief-types.json"), """{"aircraft":{"A320":{"name":"A320"}}}""");
+        File.WriteAllText(Path.Combine(dir, "dispatch-ofp.txt"), Ofp);
+        var module = (DispatchModule)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(DispatchModule));
+        foreach (var (field, value) in new (string, object)[] { ("_dir", dir), ("_log", (Action<string, string>)((_, _) => { })),
+                     ("_gate", new object()), ("_busy", ""), ("_s", new DispatchModule.Saved()), ("_simbriefTypes", new List<TypeRow>()) })
+            typeof(DispatchModule).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(module, value);
+        using (new FileStream(Path.Combine(dir, "dispatch-ofp.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            module.Start();
+        Assert.Equal("pilot7", module.ForDeck().Item1);
     }
 
     [Fact]
