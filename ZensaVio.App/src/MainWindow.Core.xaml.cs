@@ -164,8 +164,8 @@ public partial class MainWindow : Window
         _uiClubsAskedAt = DateTime.MinValue, _uiAptsAt = DateTime.MinValue;
     private LiveryLibrary.Prepared? _picReady;
 
-    // How near the sim's wind counts (nm, and seconds old), and how high (ft above the ground).
-    private const int SimWindNm = 10, SimWindAglFt = 2000;
+    // How near the sim's wind counts (nm), how old its report may be (s), and how high (ft above the ground).
+    private const int SimWindNm = 10, SimWindAgeS = 10, SimWindAglFt = 2000;
     // How many looks are kept written in the sim.
     private const int LooksInSim = 12;
     // A cockpit switch is learnt within this many seconds, after the watch has settled this long.

@@ -298,7 +298,7 @@ public partial class MainWindow : Window
         DateTime now = DateTime.UtcNow;
         if (!_sim.Connected || !_sim.InFlight
             || _simWind is not { } w || _simAt is not { } a
-            || now - w.Item3 > TimeSpan.FromSeconds(SimWindNm) || now - a.Item4 > TimeSpan.FromSeconds(SimWindNm)
+            || now - w.Item3 > TimeSpan.FromSeconds(SimWindAgeS) || now - a.Item4 > TimeSpan.FromSeconds(SimWindAgeS)
             || !double.IsFinite(a.Item3) || a.Item3 > SimWindAglFt) return null;
         if (_hangar?.Service.Index.TryPlace(icao, out var plat, out var plon) != true) return null;
         return Geo.Nm(a.Item1, a.Item2, plat, plon) <= SimWindNm
